@@ -1,0 +1,352 @@
+using miralio;
+using miralio.App_Code;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Net;
+using System.ServiceProcess;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+
+public sealed partial class ConnectPanel : UserControl
+{
+    public void Connect()
+    {
+        MainWindow app = Application.Current.MainWindow as MainWindow;
+        ServerEntry country = SelectedCountry;
+        if (app.ConnectionState == ConnectionState.Disconnected)
+        {
+            return;
+        }
+        try
+        {
+            // statusMessage is the decoded worker response, split on commas. Index 0 is matched
+            // against Force_ENC and used as the entry name, index 1 or 2 is the server address, so
+            // a reply with fewer fields throws and ends in PrepareConnection.
+            string[] vpnS = statusMessage.Split(new char[] { ',' });
+            try
+            {
+                // A failure here, such as a null Force_ENC or an empty reply, is swallowed so the
+                // connection attempt still goes ahead with whatever encryption value is already
+                // set.
+                if (!app.Force_ENC.ToLower().Contains(vpnS[0].ToLower()))
+                {
+                    app.Encryption();
+                }
+                else
+                {
+                    app.EncryptionValue = EncryptionValue.Option2;
+                }
+            }
+            catch
+            {
+            }
+
+            Protocol protocol = new Protocol();
+            // Protocol 0 is treated like 2 for the pre-shared key, because the automatic entry may
+            // end up on L2TP.
+            if (SelectedProtocol == 2 || SelectedProtocol == 0)
+            {
+                Protocol serverProtocol = country.GetProtocol(ProtocolEnum.L2TP);
+                if (serverProtocol != null)
+                {
+                    protocol = serverProtocol;
+                }
+                else
+                {
+                    // When the server list has no L2TP entry, the dedicated server's shared key is
+                    // carried in Host and later passed to CreateEntry.
+                    protocol.Host = app.ConnectionView.ServerService.DedicatedServerSharedKey;
+                    if (app.ConnectionView.ServerService.IsDedicatedServerSelected
+                        && string.IsNullOrEmpty(app.ConnectionView.ServerService.DedicatedServerSharedKey))
+                    {
+                        SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                        return;
+                    }
+                }
+            }
+
+            int errorCode;
+            // A missing entry reports through GetCreateError, while an existing one is rewritten
+            // and reports through GetUpdateError, so errorCode always comes from the call that
+            // ran.
+            if (!app.CurrentNavigator.EntryExists(App.strProductName))
+            {
+                app.CurrentNavigator.CreateEntry(
+                    (ProtocolEnum)SelectedProtocol,
+                    SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
+                    LoginModel.Text,
+                    PasswordInput.Password,
+                    protocol.Host
+                    );
+                errorCode = app.CurrentNavigator.GetCreateError();
+            }
+            else
+            {
+                app.CurrentNavigator.IsEntryOutdated();
+                if (SelectedProtocol != 0)
+                {
+                    app.CurrentNavigator.CreateEntry(
+                        (ProtocolEnum)SelectedProtocol,
+                        SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
+                        LoginModel.Text,
+                        PasswordInput.Password,
+                        protocol.Host
+                        );
+                }
+                else
+                {
+                    app.CurrentNavigator.CreateEntry(
+                        (ProtocolEnum)SelectedProtocol,
+                        vpnS[2],
+                        LoginModel.Text,
+                        PasswordInput.Password,
+                        protocol.Host
+                        );
+                }
+                errorCode = app.CurrentNavigator.GetUpdateError();
+            }
+
+            // 711 and 720 are checked here before the general case. After 711 the dial still goes
+            // ahead once the service is confirmed running, and errorCode 0 stops without dialing.
+            if (errorCode == 711)
+            {
+                if (!EnsureRasServiceRunning())
+                {
+                    return;
+                }
+            }
+            else if (errorCode == 720)
+            {
+                app.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+                return;
+            }
+            else if (errorCode == 0)
+            {
+                return;
+            }
+
+            app.CurrentNavigator.SetEntryName(vpnS[0]);
+            app.CurrentNavigator.Dial();
+            // The retry counter is reset only after Dial is issued, so each user-started attempt
+            // begins counting from zero.
+            app.CurrentNavigator.RetryCount = 0;
+            app.ConnectionState = ConnectionState.Connecting;
+            // The remembered server is stored only when auto-connect is ticked. Otherwise it is
+            // cleared to 0 and Automatic, so a stale choice is not reused.
+            if (AutoConnectCheckBox.IsChecked == true)
+            {
+                app.AppSettings.SuccessServerId = Convert.ToInt32(country.CountryID);
+                app.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+            }
+            else
+            {
+                app.AppSettings.SuccessServerId = 0;
+                app.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
+            }
+        }
+        catch
+        {
+            // Any exception, including a short split array or a null SelectedCountry, restarts
+            // preparation instead of surfacing the error.
+            PrepareConnection();
+        }
+    }
+
+    public bool EnsureRasServiceRunning()
+    {
+        MainWindow app = Application.Current.MainWindow as MainWindow;
+        // This is checked before touching the service controller so that a missing service is
+        // reported separately from a service that fails to start.
+        if (!app.ProtectionView.CheckRasService())
+        {
+            app.ConnectionState = ConnectionState.Disconnected;
+            app.ChatView.ShowNotification(string.Format("RasMan service is not running on your Windows, please start that first."), false, false, "");
+            app.TrayIcon.BalloonTipText = "One of the required services (RasMan service) is not running, VPN will not work. Click here to fix it.";
+            app.TrayIcon.ShowBalloonTip(2000);
+            return false;
+        }
+
+        bool StartRRAS = true;
+        try
+        {
+            ServiceController sc = new ServiceController("RasMan");
+
+            // Only a Stopped service is started. Other states, such as StartPending, pass through
+            // and return true without waiting.
+            if (sc.Status == ServiceControllerStatus.Stopped)
+            {
+                sc.Start();
+                app.TrayIcon.BalloonTipText = "RRAS service was started successfully. You may now use " + App.strProductName + ".";
+                app.TrayIcon.ShowBalloonTip(2000);
+            }
+        }
+        catch (Exception)
+        {
+            app.ConnectionState = ConnectionState.Disconnected;
+            app.ChatView.ShowNotification(string.Format("There seems to be some issue with your Operating System, the RRAS service could not start."), false, false, "");
+            app.TrayIcon.BalloonTipText = "There seems to be some issue with your Operating System, the RRAS service could not start. Please consult our support.";
+            app.TrayIcon.ShowBalloonTip(2000);
+            StartRRAS = false;
+        }
+        return StartRRAS;
+    }
+
+    public void RefreshControls()
+    {
+        MainWindow app = Application.Current.MainWindow as MainWindow;
+        ServerEntry country = SelectedCountry;
+        if (app == null)
+        {
+            return;
+        }
+
+        // statusMessage holds the literal "Error" when the worker got an empty or undecodable
+        // response, so this branch re-enables the controls and falls back instead of parsing
+        // server fields.
+        if (string.Compare(statusMessage.ToLower(), "Error".ToLower()) == 0)
+        {
+            app.ConnectionView.ServerService.IsEnabled = true;
+            app.ConnectionView.ViewModel.IsEnabled = true;
+            app.ServerList.ConnectButton.IsEnabled = true;
+            app.KillSwitchView.PrimaryButton.IsEnabled = true;
+            app.KillSwitchView.SecondaryButton.IsEnabled = true;
+            app.KillSwitchView.OptionsButton.IsEnabled = true;
+            app.ConnectButton.IsEnabled = true;
+            if (SelectedProtocol == 4 || SelectedProtocol == 5 || app.Navigation.Protocol == ProtocolEnum.SSTP)
+            {
+                ChooseServer();
+            }
+            else
+            {
+                PrepareConnection();
+            }
+            return;
+        }
+
+        // Any non-empty reply other than "Error" means the server details arrived. Protocols 4 and
+        // 5 and OpenVPN_UDP go to the adapter path, and the rest dial the Windows entry.
+        if (statusMessage != "")
+        {
+            app.ConnectionView.ServerService.IsEnabled = true;
+            app.ConnectionView.ViewModel.IsEnabled = true;
+            app.ServerList.ConnectButton.IsEnabled = true;
+            app.KillSwitchView.PrimaryButton.IsEnabled = true;
+            app.KillSwitchView.SecondaryButton.IsEnabled = true;
+            app.KillSwitchView.OptionsButton.IsEnabled = true;
+            app.ConnectButton.IsEnabled = true;
+            if (4 != SelectedProtocol && 5 != SelectedProtocol && app.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
+            {
+                Connect();
+            }
+            else
+            {
+                RefreshAdapterSettings();
+            }
+            return;
+        }
+
+        // An empty statusMessage means no fetch has happened yet, so the controls are locked and
+        // the background fetch is started.
+        app.IsConnectControlsEnabled = false;
+        app.ConnectionState = ConnectionState.Connecting;
+        if (SelectedProtocol == 4 || SelectedProtocol == 5)
+        {
+            app.OVPNConnectionState = OVPNConnectionState.Connecting;
+        }
+
+        if (SelectedProtocol == 0 && app.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+        {
+            app.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for OpenVPN ", false, false);
+            app.OVPNConnectionState = OVPNConnectionState.Connecting;
+        }
+        else if (SelectedProtocol != 0)
+        {
+            app.ChatView.ShowStatus("Identifying the fastest server in " + country.Country, false, false);
+        }
+        else
+        {
+            app.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for PPTP & L2TP ", false, false);
+        }
+
+        app.ConnectionView.ServerService.IsEnabled = false;
+        app.ConnectionView.ViewModel.ContentGrid.IsEnabled = true;
+        app.KillSwitchView.PrimaryButton.IsEnabled = false;
+        app.KillSwitchView.SecondaryButton.IsEnabled = false;
+        app.KillSwitchView.OptionsButton.IsEnabled = false;
+        // The guard keeps a second click from calling RunWorkerAsync on a busy worker, which would
+        // throw.
+        if (ConnectWorker.IsBusy)
+        {
+            return;
+        }
+        ConnectWorker.RunWorkerAsync();
+    }
+
+    public static string DownloadString(string url)
+    {
+        string ret;
+        try
+        {
+            // The bytes are decoded with the client's UTF-8 encoding explicitly instead of relying
+            // on DownloadString's response-header detection.
+            using (WebClient wcc = new WebClient())
+            {
+                wcc.Encoding = Encoding.UTF8;
+                var data = wcc.DownloadData(url);
+                ret = wcc.Encoding.GetString(data);
+            }
+        }
+        catch
+        {
+            // Every network failure collapses to an empty string, which the worker then turns into
+            // "Error".
+            ret = string.Empty;
+        }
+        return ret;
+    }
+
+    public static void EnableControls()
+    {
+        MainWindow app = Application.Current.MainWindow as MainWindow;
+        app.ConnectionView.ServerService.IsEnabled = true;
+        app.ConnectionView.ViewModel.IsEnabled = true;
+        app.ServerList.ConnectButton.IsEnabled = true;
+        app.KillSwitchView.PrimaryButton.IsEnabled = true;
+        app.KillSwitchView.SecondaryButton.IsEnabled = true;
+        app.KillSwitchView.OptionsButton.IsEnabled = true;
+        app.ConnectButton.IsEnabled = true;
+    }
+
+    private void OnWorkerDoWork(object sender, DoWorkEventArgs e)
+    {
+        // This runs on the worker thread and only sets statusMessage. All UI work waits for
+        // OnWorkerCompleted.
+        statusMessage = DownloadString(ServiceUrl);
+        statusMessage = SpeedChartStaticB.DecodeResponse(statusMessage);
+        if (statusMessage == "")
+        {
+            statusMessage = "Error";
+        }
+    }
+
+    private void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+    {
+        // A worker exception leaves the controls as they were, because RefreshControls is not
+        // called.
+        if (e.Error == null)
+        {
+            RefreshControls();
+        }
+    }
+
+    private void OnHyperlinkClick(object sender, RoutedEventArgs e)
+    {
+        InfoPopup.IsOpen = false;
+        Hyperlink link = sender as Hyperlink;
+        string url = link.NavigateUri.ToString();
+        Process.Start(new ProcessStartInfo(url));
+    }
+}

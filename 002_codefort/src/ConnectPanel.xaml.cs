@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Net.NetworkInformation;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using miralio.App_Code;
+
+public sealed partial class ConnectPanel : UserControl, IComponentConnector
+{
+    /// <summary>
+    /// Dials the panel's selected server directly, with no random pick. It connects only when the
+    /// dial reports a code other than 0 and 720.
+    /// </summary>
+    public void StartConnection()
+    {
+        MainWindow application = Application.Current.MainWindow as MainWindow;
+        ServerEntry selectedCountry = this.SelectedCountry;
+        if (application.ConnectionView.ServerService.IsDedicatedServerSelected)
+            application.ConnectionView.ServerService.RefreshHostNameTextBoxes();
+        miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
+        if (SelectedProtocol == 0 || SelectedProtocol == 2)
+        {
+            // The dedicated server's shared key goes in Host for protocols 0 and 2, even when no
+            // dedicated server is selected.
+            protocol.Host = application.ConnectionView.ServerService.DedicatedServerSharedKey;
+            // An empty key stops the dial only when a dedicated server is selected.
+            if (application.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(application.ConnectionView.ServerService.DedicatedServerSharedKey))
+            {
+                SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                return;
+            }
+        }
+        bool hasEntry = application.CurrentNavigator.HasEntry(miralio.App.EntryName);
+        if (hasEntry)
+            application.CurrentNavigator.IsActive();
+        string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
+        application.CurrentNavigator.Dial((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.text, this.PasswordInput.Password, protocol.Host);
+        // Which error getter is read depends on whether the phone-book entry existed before
+        // dialing.
+        int errorCode = hasEntry ? application.CurrentNavigator.GetDialError() : application.CurrentNavigator.GetErrorCode();
+        // For 711, the connection continues only if EnsureRasServiceRunning returns true.
+        if (errorCode == 711)
+        {
+            if (!this.EnsureRasServiceRunning())
+                return;
+        }
+        else if (errorCode == 720)
+        {
+            application.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+            return;
+        }
+        else if (errorCode == 0)
+        {
+            // Code 0 ends here, so Connect, the state change and the auto-connect settings are all
+            // skipped.
+            return;
+        }
+        application.CurrentNavigator.Connect();
+        application.CurrentNavigator.RetryCount = 0;
+        application.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
+        // When auto-connect is off, the stored server is reset to 0 with Automatic, so an earlier
+        // choice does not survive.
+        if (this.AutoConnectCheckBox.IsChecked == true)
+        {
+            application.AppSettings.SuccessServerId = Convert.ToInt32(selectedCountry.CountryID);
+            application.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+        }
+        else
+        {
+            application.AppSettings.SuccessServerId = 0;
+            application.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
+        }
+    }
+
+    /// <summary>
+    /// Same dial flow as StartConnection, but it returns at once when Disconnected and picks a
+    /// random server from the country unless a dedicated server is set.
+    /// </summary>
+    public void PrepareConnection()
+    {
+        MainWindow application = Application.Current.MainWindow as MainWindow;
+        if (application.ConnectionState == miralio.App_Code.ConnectionState.Disconnected)
+            return;
+        ServerEntry selectedCountry = this.SelectedCountry;
+        if (application.ConnectionView.ServerService.IsDedicatedServerSelected)
+            application.ConnectionView.ServerService.RefreshHostNameTextBoxes();
+        if (!application.ConnectionView.ServerService.IsDedicatedServerSelected)
+        {
+            List<ServerEntry> targetServers = application.ConnectionView.ServerService.GetSelectedCountryServers();
+            // The count is never negative. Random.Next(0) returns 0, so an empty list makes the
+            // indexing below throw.
+            int serverCount = targetServers.Count > 0 ? targetServers.Count : 0;
+            int index = new Random().Next(serverCount);
+            selectedCountry = targetServers[index];
+        }
+        miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
+        if (SelectedProtocol == 2)
+        {
+            // The server's own L2TP protocol is used when present. Otherwise the dedicated key is
+            // used, as in StartConnection.
+            miralio.App_Code.Protocol serverProtocol = selectedCountry.GetProtocol(ProtocolEnum.L2TP);
+            if (serverProtocol != null)
+            {
+                protocol = serverProtocol;
+            }
+            else
+            {
+                protocol.Host = application.ConnectionView.ServerService.DedicatedServerSharedKey;
+                if (application.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(application.ConnectionView.ServerService.DedicatedServerSharedKey))
+                {
+                    SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                    return;
+                }
+            }
+        }
+        try
+        {
+            // Any exception here, including one from a null Force_ENC or Url, is swallowed, so the
+            // encryption step is skipped and dialing goes on.
+            if (!string.Equals(application.Force_ENC.ToLower(), selectedCountry.Url.ToLower()))
+                application.Encryption();
+            else
+                application.EncryptionValue = EncryptionValue.Option2;
+        }
+        catch
+        {
+        }
+        // Protocols 0 and 3 dial the SSTP URL here. In the else branch below, only protocol 3
+        // does.
+        string str = (SelectedProtocol != 3 && SelectedProtocol != 0) ? selectedCountry.Url : selectedCountry.SstpUrl;
+        int errorCode;
+        if (application.CurrentNavigator.HasEntry(miralio.App.EntryName))
+        {
+            application.CurrentNavigator.IsActive();
+            application.CurrentNavigator.Dial((ProtocolEnum)SelectedProtocol, str, this.LoginModel.text, this.PasswordInput.Password, protocol.Host);
+            errorCode = application.CurrentNavigator.GetDialError();
+        }
+        else
+        {
+            string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
+            application.CurrentNavigator.Dial((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.text, this.PasswordInput.Password, protocol.Host);
+            errorCode = application.CurrentNavigator.GetErrorCode();
+        }
+        if (errorCode == 711)
+        {
+            if (!this.EnsureRasServiceRunning())
+                return;
+        }
+        else if (errorCode == 720)
+        {
+            application.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+            return;
+        }
+        else if (errorCode == 0)
+        {
+            return;
+        }
+        application.CurrentNavigator.Connect();
+        application.CurrentNavigator.RetryCount = 0;
+        application.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
+        if (this.AutoConnectCheckBox.IsChecked == true)
+        {
+            application.AppSettings.SuccessServerId = Convert.ToInt32(selectedCountry.CountryID);
+            application.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+        }
+        else
+        {
+            application.AppSettings.SuccessServerId = 0;
+            application.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
+        }
+    }
+
+    /// <summary>
+    /// Writes an OpenVPN config for a random server of the chosen protocol, then records the TAP
+    /// adapter. Any exception is logged, not rethrown.
+    /// </summary>
+    public void ChooseServer()
+    {
+        MainWindow application;
+        try
+        {
+            application = Application.Current.MainWindow as MainWindow;
+            if (application.ConnectionState != miralio.App_Code.ConnectionState.Disconnected)
+            {
+                ServerEntry selectedCountry = this.SelectedCountry;
+                string configPath = string.Empty;
+                // The UDP list is used when navigation is already OpenVPN_UDP and the panel
+                // protocol is 0.
+                if (application.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP && SelectedProtocol == 0)
+                {
+                    List<ServerEntry> udpServers = application.ConnectionView.ServerService.GetServersForProtocol(ProtocolEnum.OpenVPN_UDP);
+                    int serverCount = udpServers.Count > 0 ? udpServers.Count : 0;
+                    int index = new Random().Next(serverCount);
+                    selectedCountry = udpServers[index];
+                    // GetProtocol must return a value for the picked server, or reading Path
+                    // throws into the catch below.
+                    configPath = selectedCountry.GetProtocol(application.Navigation.Protocol).Path;
+                    application.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
+                    this.WriteVpnConfig((ProtocolEnum)SelectedProtocol, selectedCountry.OvpnUDPUrl, selectedCountry.OvpnUDPUrl, configPath);
+                }
+                else
+                {
+                    List<ServerEntry> servers = application.ConnectionView.ServerService.GetServersForProtocol((ProtocolEnum)SelectedProtocol);
+                    int serverCount = servers.Count > 0 ? servers.Count : 0;
+                    int index = new Random().Next(serverCount);
+                    selectedCountry = servers[index];
+                    configPath = selectedCountry.GetProtocol((ProtocolEnum)SelectedProtocol).Path;
+                    application.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
+                    // Protocol 4 takes the UDP address and every other protocol takes TCP. The
+                    // same URL is passed twice.
+                    string ovpnUrl = SelectedProtocol == 4 ? selectedCountry.OvpnUDPUrl : selectedCountry.OvpnTCPUrl;
+                    this.WriteVpnConfig((ProtocolEnum)SelectedProtocol, ovpnUrl, ovpnUrl, configPath);
+                }
+                if (this.AutoConnectCheckBox.IsChecked == true)
+                {
+                    // This stores the panel's country ID, not the ID of the randomly picked
+                    // server.
+                    application.AppSettings.SuccessServerId = Convert.ToInt32(this.SelectedCountry.CountryID);
+                    application.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+                }
+                application.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+                for (int i = 0; i < application.NetworkInterfaces.Length; i++)
+                {
+                    string description = application.NetworkInterfaces[i].Description.ToLower();
+                    // Both sides are lowered, so the match ignores case. There is no break, so the
+                    // last matching adapter wins.
+                    if (string.Equals(description, "TAP-Windows Adapter V9".ToLower()))
+                    {
+                        application.AdapterCount = i;
+                        application.ActiveAdapter = application.NetworkInterfaces[application.AdapterCount];
+                    }
+                }
+            }
+            // This log runs even when Disconnected. A null ActiveAdapter ends up in the catch log.
+            SpeedChartStaticC.Log(application.ActiveAdapter.ToString());
+        }
+        catch (Exception ex)
+        {
+            SpeedChartStaticC.Log(ex.ToString());
+        }
+    }
+}

@@ -1,0 +1,4 @@
+/// <summary>
+/// Servers Collection
+/// </summary>
+public sealed class ServerEntryCollection : System.Collections.ObjectModel.ObservableCollection<ServerEntry> { }

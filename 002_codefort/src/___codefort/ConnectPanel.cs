@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Markup;
+using System.Xml.Linq;
+using Microsoft.Research.DynamicDataDisplay;
+using Microsoft.Research.DynamicDataDisplay.Charts;
+using Microsoft.Research.DynamicDataDisplay.DataSources;
+using Microsoft.Research.DynamicDataDisplay.ViewportRestrictions;
+
+namespace ___codefort
+{
+    public sealed partial class ConnectPanel : UserControl, IComponentConnector
+    {
+        private ServerEntry currentCountry;
+        private string ServiceUrl;
+        private string statusMessage;
+        public System.ComponentModel.BackgroundWorker ConnectWorker;
+        public VpnController Launcher;
+
+        public static readonly DependencyProperty ProtocolsProperty;
+        public static readonly DependencyProperty SelectedProtocolProperty;
+        public static readonly DependencyProperty CountriesProperty;
+        public static readonly DependencyProperty SelectedCountryProperty;
+        public static readonly DependencyProperty DnsProperty;
+        public static readonly DependencyProperty ServerIdProperty;
+        public static readonly DependencyProperty PackagesProperty;
+        public static readonly DependencyProperty IconProperty;
+
+        private string[] protocolList;
+
+        internal ConnectPanel parentPanel;
+        internal Grid LayoutGrid;
+        internal ComboBox ProtocolBox;
+        internal ComboBox ServerBox;
+        internal IconTextBox LoginModel;
+        internal PasswordBox PasswordInput;
+        internal Button ConnectButton;
+        internal Button disconnectButton;
+        internal CheckBox AutoConnectCheckBox;
+        internal Popup InfoPopup;
+        internal Border infoBorder;
+        internal ChartPlotter chart;
+        internal TextBlock statusText;
+        internal TextBlock valueText;
+
+        private bool isLoaded;
+        private DateTime lastUpdated;
+
+        public DateTime LastUpdated
+        {
+            get { return lastUpdated; }
+            set { lastUpdated = value; }
+        }
+
+        public List<string> Protocols
+        {
+            get { return (List<string>)GetValue(ProtocolsProperty); }
+            set { SetValue(ProtocolsProperty, value); }
+        }
+
+        public int SelectedProtocol
+        {
+            get { return (int)GetValue(SelectedProtocolProperty); }
+            set { SetValue(SelectedProtocolProperty, value); }
+        }
+
+        public ObservableCollection<ServerEntry> Countries
+        {
+            get { return (ObservableCollection<ServerEntry>)GetValue(CountriesProperty); }
+            set { SetValue(CountriesProperty, value); }
+        }
+
+        public ServerEntry SelectedCountry
+        {
+            get { return (ServerEntry)GetValue(SelectedCountryProperty); }
+            set { SetValue(SelectedCountryProperty, value); }
+        }
+
+        public ObservableCollection<string> Dns
+        {
+            get { return (ObservableCollection<string>)GetValue(DnsProperty); }
+            set { SetValue(DnsProperty, value); }
+        }
+
+        public int ServerID
+        {
+            get { return (int)GetValue(ServerIdProperty); }
+            set { SetValue(ServerIdProperty, value); }
+        }
+
+        public ObservableCollection<string> Packages
+        {
+            get { return (ObservableCollection<string>)GetValue(PackagesProperty); }
+            set { SetValue(PackagesProperty, value); }
+        }
+
+        public static void SetIcon(UIElement element, string value)
+        {
+            element.SetValue(IconProperty, value);
+        }
+
+        public static string GetIcon(UIElement element)
+        {
+            return (string)element.GetValue(IconProperty);
+        }
+
+        /// <summary>
+        /// Re-syncs the country list with the main window's dedicated-server selection. Every
+        /// exception is swallowed, so a failed refresh leaves the list as it was.
+        /// </summary>
+        public void RefreshServers()
+        {
+            try
+            {
+                // A tracked country is dropped before the dedicated-server check, so the list
+                // holds at most the one entry re-added below.
+                if (currentCountry != null && StringComparer.IsMatch(currentCountry.FullName, StringComparer.Default))
+                {
+                    RemoveCountry(currentCountry);
+                }
+                // The result is not null-checked here. A missing main window throws inside the try
+                // and ends the refresh silently, like any other error in this method.
+                MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+                if (mainWindow.ConnectionView.Selector.IsDedicatedServerSelected)
+                {
+                    // The Contains check keeps repeated refreshes from adding the same dedicated
+                    // server twice. The server is selected only when it is newly added.
+                    if (!Countries.Contains(mainWindow.ConnectionView.Selector.DedicatedServer))
+                    {
+                        Countries.Add(mainWindow.ConnectionView.Selector.DedicatedServer);
+                        InstanceHolder146.Select(ServerBox, mainWindow.ConnectionView.Selector.DedicatedServer, InstanceHolder146.Instance2);
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Like the chart methods below, this forwards to the main window's connection manager. It
+        /// does nothing when no main window is found.
+        /// </summary>
+        public void ResetViewport()
+        {
+            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            if (mainWindow != null)
+            {
+                mainWindow.ConnectionManager.ResetViewport();
+            }
+        }
+
+        /// <summary>
+        /// Sets the chart's visible range from the user's settings, then hands the data on to the
+        /// connection manager.
+        /// </summary>
+        public void ApplyChartBounds(SeriesData data)
+        {
+            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            if (mainWindow == null)
+            {
+                return;
+            }
+            // With autoscaling on, the chart is refreshed and left to fit its data. Otherwise the
+            // visible area is pinned from the settings.
+            if (mainWindow.AppSettings.IsChartAutoscaled)
+            {
+                Disposer.Refresh(chart, Disposer.Default);
+            }
+            else
+            {
+                Viewport2D viewport = InstanceHolder022.GetViewport(chart, InstanceHolder022.Instance);
+                // The fixed view is built from 0, 0, 60 and the user's Bound. With a Bound of 100,
+                // the values passed are 0, 0, 60 and 100.
+                InstanceHolder024.SetVisible(viewport, InstanceHolder023.CreateRect(0d, 0d, 60d, mainWindow.AppSettings.Bound, InstanceHolder023.Instance), InstanceHolder024.Instance);
+            }
+            // The data is forwarded only after the visible area has been refreshed or pinned. When
+            // no main window is found, neither step runs.
+            mainWindow.ConnectionManager.ApplyChartBounds(data);
+        }
+
+        public void ApplyChartScale(double scale)
+        {
+            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            if (mainWindow != null)
+            {
+                mainWindow.ConnectionManager.ApplyChartScale(scale);
+            }
+        }
+
+        public void ApplyChartSeries(Collection<SeriesData> series)
+        {
+            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            if (mainWindow != null)
+            {
+                mainWindow.ConnectionManager.ApplyChartSeries(series);
+            }
+        }
+
+        public void AddCountry(ServerEntry country)
+        {
+            var existing = Countries.Where(MatchesCountryUrl).FirstOrDefault();
+            // The "ZZZ" sort key is set on every call, even when the entry is not added to the
+            // list below.
+            country.Sort = "ZZZ";
+            // A country is added only while no current country is tracked. Otherwise the list
+            // stays as it is, and only the tracked reference moves to the new entry.
+            if (currentCountry == null)
+            {
+                Countries.Add(country);
+            }
+            currentCountry = country;
+        }
+
+        public void RemoveCountry(ServerEntry country)
+        {
+            // Clearing the tracked country lets the next AddCountry call add its entry to the list
+            // again.
+            currentCountry = null;
+            Countries.Remove(country);
+        }
+    }
+}

@@ -1,0 +1,232 @@
+namespace ___codefort
+{
+    using System;
+    using System.ComponentModel;
+    using System.IO;
+    using System.Net.NetworkInformation;
+    using System.Security.AccessControl;
+    using System.Security.Principal;
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Data;
+
+    using miralio.App_Code;
+
+    /// <summary>
+    /// Interaction logic for ConnectPanel.xaml
+    /// </summary>
+    public sealed partial class ConnectPanel : UserControl
+    {
+        #region Public methods
+
+        /// <summary>
+        /// Checks the selection, the credentials and the settings before connecting.
+        /// </summary>
+        /// <returns>
+        /// True when the connection may go ahead.
+        /// </returns>
+        public bool ValidateAndConnect()
+        {
+            var a = Application.Current.MainWindow as MainWindow;
+
+            if (a.StopState)
+            {
+                a.ProtectionView.AddRoute(a);
+                a.StopState = false;
+            }
+
+            if (a.Settings.InternetCheck && a.ProtectionView.RouteDeleted)
+            {
+                SpeedChartStaticB.ShowMessage(
+                    "Please first re-enable your Internet by unchecking \"Activate Internet Kill Switch\" from the Settings tab",
+                    false);
+
+                return false;
+            }
+
+            if (a == null)
+            {
+                return true;
+            }
+
+            if (a.ProtectionView.IsAdmin() && a.AppSettings.Dns && !a.ProtectionView.CompareDns())
+            {
+                if (!a.ProtectionView.ChangeDns())
+                {
+                    return false;
+                }
+            }
+
+            if (a.Settings.InternetCheck && !a.ProtectionView.IsAdmin())
+            {
+                SpeedChartStaticB.ShowMessage(
+                    "You have activated \"Internet Kill Switch\",to use this feature,start program with Admin rights then press connect",
+                    false);
+
+                return false;
+            }
+
+            if (a.ServerList.SelectedProtocol == 4 || a.ServerList.SelectedProtocol == 5
+                || a.ServerList.SelectedProtocol == 0)
+            {
+                try
+                {
+                    int nbr;
+                    bool availableNetworkCard = false;
+                    string networkInterfaceName = "TAP-Windows Adapter V9";
+
+                    a.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+                    for (nbr = 0; nbr < a.NetworkInterfaces.Length; nbr++)
+                    {
+                        if (a.NetworkInterfaces[nbr].Description.ToLower().Contains(networkInterfaceName.ToLower()))
+                        {
+                            a.AdapterCount = nbr;
+                            a.ActiveAdapter = a.NetworkInterfaces[a.AdapterCount];
+                            availableNetworkCard = true;
+                        }
+                    }
+
+                    if (!availableNetworkCard)
+                    {
+                        SpeedChartStaticB.ShowMessage("Please install TAP Driver to use OpenVPN. Right click on the task bar icon and click 'Reinstall OpenVPN' to quicky install the driver.", false);
+                        return false;
+                    }
+                }
+                catch
+                {
+                }
+            }
+
+            if (SelectedCountry.FullName == "Select Purpose or Country")
+            {
+                SpeedChartStaticB.ShowMessage("Please Select Purpose or Country.", false);
+                return false;
+            }
+
+            if (!string.IsNullOrEmpty(SelectedCountry.Purpose))
+            {
+                a.MainTabs.SelectedIndex = 1;
+                a.ConnectionView.ServerTabs.SelectedIndex = 0;
+                a.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
+                SpeedChartStaticB.ShowMessage("Please make selection on map, then press Connect.", false);
+                return false;
+            }
+
+            if (LoginModel.Text == null || LoginModel.Text == string.Empty)
+            {
+                a.ChatView.ShowNotification("Please Enter Username and password ", false, true);
+                return false;
+            }
+
+            LoginModel.Text = LoginModel.Text.Trim(new[] { ' ' });
+
+            if (PasswordInput.Password == null || PasswordInput.Password == string.Empty)
+            {
+                a.ChatView.ShowNotification("Please Enter Username and password ", false, true);
+                return false;
+            }
+
+            PasswordInput.Password = PasswordInput.Password.Trim(new[] { ' ' });
+
+            string FilePath;
+            StreamWriter Tempsw;
+            try
+            {
+                var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string appFolder = commonAppData + miralio.App.DataFolderName;
+                FilePath = appFolder + "config\\login.conf";
+
+                if (!string.IsNullOrEmpty(FilePath))
+                {
+                    var identity = WindowsIdentity.GetCurrent();
+                    var principal = new WindowsPrincipal(identity);
+                    if (principal.IsInRole(WindowsBuiltInRole.Administrator))
+                    {
+                        File.WriteAllText(FilePath, "");
+                        FileSecurity fs = File.GetAccessControl(FilePath);
+
+                        SecurityIdentifier dir = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        fs.AddAccessRule(new FileSystemAccessRule(dir, FileSystemRights.Write, AccessControlType.Allow));
+                        File.SetAccessControl(FilePath, fs);
+                    }
+                }
+
+                string UserPass = LoginModel.Text + Environment.NewLine + PasswordInput.Password;
+                Tempsw = new StreamWriter(FilePath, false);
+                try
+                {
+                    Tempsw.WriteLine(UserPass);
+                }
+                finally
+                {
+                    if (Tempsw != null) Tempsw.Dispose();
+                }
+            }
+            catch (Exception ex)
+            {
+                SpeedChartStaticB.ShowMessage(ex.ToString(), false);
+                return false;
+            }
+
+            if (a.ConnectionView.ServerService.IsDedicatedServerSelected)
+            {
+                if ((ProtocolEnum)ProtocolBox.SelectedValue == ProtocolEnum.OpenVPN_TCP
+                    || (ProtocolEnum)ProtocolBox.SelectedValue == ProtocolEnum.OpenVPN_UDP)
+                {
+                    SpeedChartStaticB.ShowMessage(
+                        "OpenVPN UDP and TCP are not supported with the Dedicated IP plan. Please select a different protocol.",
+                        false);
+                    return false;
+                }
+            }
+
+            try
+            {
+                if (a.ConnectionView.ServerService.IsDedicatedServerSelected
+                    && string.IsNullOrEmpty(a.ConnectionView.ServerService.DedicatedServer.Url))
+                {
+                    SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false);
+                    return false;
+                }
+            }
+            catch (Exception et)
+            {
+                Console.WriteLine(et.ToString());
+            }
+
+            return true;
+        }
+
+        #endregion
+
+        #region Private methods
+
+        /// <summary>
+        /// Refreshes the server list filter and the protocol filter.
+        /// </summary>
+        /// <param name="sender">
+        /// The sender.
+        /// </param>
+        /// <param name="e">
+        /// The event arguments.
+        /// </param>
+        private void OnServerFilterChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ICollectionView v;
+
+            v = CollectionViewSource.GetDefaultView(ServerBox.ItemsSource);
+
+            if (v != null)
+            {
+                v.Filter = null;
+                v.Filter += IsSelectionValid;
+                v.SortDescriptions.Add(new SortDescription("Sort", ListSortDirection.Ascending));
+                v.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
+            }
+            MainWindow m = Application.Current.MainWindow as MainWindow;
+            if (m != null && m.ConnectionView != null && m.ConnectionView.ServerService != null)
+                m.ConnectionView.ServerService.ProtocolFilter = (ProtocolEnum)ProtocolBox.SelectedValue;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,726 @@
+#pragma warning disable 1591
+
+namespace ___codefort {
+    using miralio;
+    using miralio.App_Code;
+    using System;
+    using System.CodeDom.Compiler;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using System.Linq;
+    using System.Net;
+    using System.Text;
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Controls.Primitives;
+    using System.Windows.Input;
+    using System.Windows.Markup;
+    using System.Windows.Media;
+    using System.Xml.Linq;
+
+    public sealed partial class PurposeSelector : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    {
+        private System.ComponentModel.ICollectionView purposesView;
+
+        private int encryptionFlag;
+
+        private string lastStatusText;
+
+        public string StatusText;
+
+        private string lastDownloadUrl;
+
+        public string DownloadUrl;
+
+        private System.ComponentModel.BackgroundWorker connectWorker;
+
+        private System.ComponentModel.BackgroundWorker purposeWorker;
+
+        public static readonly System.Windows.DependencyProperty PurposesProperty;
+
+        public static readonly System.Windows.DependencyProperty SelectedPurposeProperty;
+
+        public static readonly System.Windows.DependencyProperty ServersProperty;
+
+        public static readonly System.Windows.DependencyProperty SelectedServerProperty;
+
+        private SelectedServerChangedHandler selectedServerChangedHandler;
+
+        public bool IsBusy;
+
+        internal System.Windows.Controls.Grid RootGrid;
+
+        internal System.Windows.Controls.ComboBox PurposeComboBox;
+
+        internal System.Windows.Controls.ComboBox ProtocolComboBox;
+
+        internal System.Windows.Controls.Grid ServerListGrid;
+
+        internal System.Windows.Controls.Image StandardSecurityIcon;
+
+        internal System.Windows.Controls.Image HighSecurityIcon;
+
+        internal System.Windows.Controls.ItemsControl PurposeRadioList;
+
+        internal System.Windows.Controls.Button ConnectButton;
+
+        internal System.Windows.Controls.Border PurposeSelectorBorder;
+
+        internal System.Windows.Controls.Grid FooterGrid;
+
+        internal System.Windows.Controls.Label TitleLabel;
+
+        internal System.Windows.Controls.Label SubtitleLabel;
+
+        internal System.Windows.Controls.Grid ProgressGrid;
+
+        internal System.Windows.Controls.Border PurposeListBorder;
+
+        internal System.Windows.Controls.Grid ConnectionGrid;
+
+        internal System.Windows.Controls.Image ConnectingImage;
+
+        internal System.Windows.Controls.TextBlock StatusTextBlock;
+
+        internal System.Windows.Controls.Grid LoadingGrid;
+
+        internal System.Windows.Controls.Button CancelButton;
+
+        private bool contentLoaded;
+
+        private System.DateTime lastSelectionTime;
+        public System.DateTime LastSelectionTime
+        {
+            get
+            {
+                return lastSelectionTime;
+            }
+            set
+            {
+                lastSelectionTime = value;
+            }
+        }
+
+        public System.Collections.ObjectModel.ObservableCollection<App_Code.Purpose> Purposes
+        {
+            get
+            {
+                return ((System.Collections.ObjectModel.ObservableCollection<Purpose>)(this.GetValue(PurposesProperty)));
+            }
+            set
+            {
+                this.SetValue(PurposesProperty, value);
+            }
+        }
+
+        public Purpose SelectedPurpose
+        {
+            get
+            {
+                return ((Purpose)(this.GetValue(SelectedPurposeProperty)));
+            }
+            set
+            {
+                this.SetValue(SelectedPurposeProperty, value);
+            }
+        }
+
+        public System.Collections.ObjectModel.ObservableCollection<ServerEntry> Servers
+        {
+            get
+            {
+                return ((System.Collections.ObjectModel.ObservableCollection<ServerEntry>)(this.GetValue(ServersProperty)));
+            }
+            set
+            {
+                this.SetValue(ServersProperty, value);
+            }
+        }
+
+        public ServerEntry SelectedServer
+        {
+            get
+            {
+                return ((ServerEntry)(this.GetValue(SelectedServerProperty)));
+            }
+            set
+            {
+                this.SetValue(SelectedServerProperty, value);
+            }
+        }
+
+        public event SelectedServerChangedHandler SelectedServerChanged;
+
+        public void LoadPurposes()
+        {
+            if (Purposes.Count > 0)
+            {
+                Purposes.Clear();
+                miralio.App_Code.Purpose placeholder = new miralio.App_Code.Purpose();
+                placeholder.Name = "Select Purpose";
+                Purposes.Add(placeholder);
+                SelectedPurpose = placeholder;
+            }
+            try
+            {
+                string purposesPath = "";
+                miralio.App_Code.AppSettings settings = InstanceHolder185.ekq(InstanceHolder178.ejw(System.Windows.Application.Current, InstanceHolder178.Instance), "appSettings", InstanceHolder185.Instance) as miralio.App_Code.AppSettings;
+                if (settings != null)
+                    purposesPath = settings.VC;
+                System.Xml.Linq.XDocument document = null;
+                System.Xml.XmlReader reader = null;
+                try
+                {
+                    try
+                    {
+                        reader = System.Xml.XmlReader.Create(purposesPath);
+                        document = System.Xml.Linq.XDocument.Load(reader);
+                    }
+                    catch
+                    {
+                        InstanceHolder059.esw(settings.VF, settings.VC, InstanceHolder059.Instance2);
+                        reader = System.Xml.XmlReader.Create(settings.VF);
+                        document = System.Xml.Linq.XDocument.Load(reader);
+                    }
+                }
+                finally
+                {
+                    if (reader != null)
+                        reader.Close();
+                }
+                System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement> purposeElements = document.Root.Elements("purposes").Elements("purpose");
+                foreach (System.Xml.Linq.XElement element in purposeElements)
+                {
+                    if (element.Attribute("id") == null || element.Value == null)
+                        continue;
+                    try
+                    {
+                        miralio.App_Code.Purpose purpose = new miralio.App_Code.Purpose();
+                        purpose.Id = int.Parse(element.Attribute("id").Value);
+                        purpose.Name = element.Value;
+                        purpose.Priority = int.Parse(element.Attribute("sort").Value);
+                        Purposes.Add(purpose);
+                    }
+                    catch
+                    {
+                    }
+                }
+                Purposes = new System.Collections.ObjectModel.ObservableCollection<App_Code.Purpose>(from element in Purposes
+                                                                                                      orderby element.Priority ascending
+                                                                                                      select element);
+                PurposeComboBox.ItemsSource = Purposes;
+            }
+            catch
+            {
+            }
+            ProtocolComboBox.SelectedIndex = 0;
+        }
+
+        public void LoadServers(string response)
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            encryptionFlag = 0;
+            mainWindow.Enc = miralio.App_Code.Enc.Enable;
+            try
+            {
+                if (Servers.Count > 0)
+                    Servers.Clear();
+                int start = response.IndexOf("<?xml", StringComparison.Ordinal);
+                if (start != -1)
+                {
+                    response = response.Substring(start, response.Length - start);
+                    System.Xml.Linq.XDocument document = System.Xml.Linq.XDocument.Parse(response);
+                    foreach (System.Xml.Linq.XElement serverElement in document.Descendants("server"))
+                    {
+                        if (serverElement.Attribute("id") == null
+                            || serverElement.Element("host") == null
+                            || serverElement.Element("host_sstp") == null
+                            || serverElement.Element("location").Element("city") == null
+                            || serverElement.Element("location").Element("country") == null)
+                            continue;
+                        ServerEntry server = new ServerEntry();
+                        server.Id = int.Parse(serverElement.Attribute("id").Value);
+                        server.Url = serverElement.Element("host").Value;
+                        server.SstpUrl = serverElement.Element("host_sstp").Value;
+                        server.Name = serverElement.Element("location").Element("city").Value;
+                        server.Country = serverElement.Element("location").Element("country").Value;
+                        server.FullName = string.Format("{0}, {1}", server.Name, server.Country);
+                        System.Collections.Generic.IEnumerable<XElement> protocolElements = serverElement.Element("protocols").Elements("protocol");
+                        server.Protocols = new System.Collections.ObjectModel.Collection<Protocol>();
+                        foreach (System.Xml.Linq.XElement protocolElement in protocolElements)
+                        {
+                            if (protocolElement.Attribute("name") == null || protocolElement.Attribute("status") == null)
+                                continue;
+                            try
+                            {
+                                Protocol protocol = new Protocol();
+                                if (protocolElement.Attribute("name").Value == "VPN-PROXY")
+                                    protocol.Name = miralio.App_Code.ProtocolEnum.VPN_PROXY;
+                                else
+                                    protocol.Name = (miralio.App_Code.ProtocolEnum)Enum.Parse(typeof(miralio.App_Code.ProtocolEnum), protocolElement.Attribute("name").Value);
+                                if (protocol.Name == miralio.App_Code.ProtocolEnum.L2TP && protocolElement.Attribute("key") != null && protocolElement.Attribute("key").Value != "")
+                                    protocol.Host = protocolElement.Attribute("key").Value;
+                                protocol.Port = int.Parse(protocolElement.Attribute("status").Value);
+                                server.Protocols.Add(protocol);
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        System.Collections.Generic.IEnumerable<XElement> purposeElements = serverElement.Element("purposes").Elements("purpose");
+                        server.Purposes = new System.Collections.ObjectModel.Collection<Purpose>();
+                        foreach (System.Xml.Linq.XElement purposeElement in purposeElements)
+                        {
+                            try
+                            {
+                                miralio.App_Code.Purpose purpose = new miralio.App_Code.Purpose();
+                                purpose.Id = int.Parse(purposeElement.Attribute("id").Value);
+                                purpose.Encryption = int.Parse(purposeElement.Attribute("do_enc").Value);
+                                server.do_enc = int.Parse(purposeElement.Attribute("do_enc").Value);
+                                if (SelectedPurpose.Id == purpose.Id && purpose.Encryption == 1)
+                                {
+                                    mainWindow.Enc = miralio.App_Code.Enc.Disable;
+                                    encryptionFlag = 1;
+                                }
+                                server.Purposes.Add(purpose);
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        Servers.Add(server);
+                        if (mainWindow.Enc == miralio.App_Code.Enc.Enable)
+                        {
+                            HighSecurityIcon.Visibility = Visibility.Collapsed;
+                            StandardSecurityIcon.Visibility = Visibility.Visible;
+                        }
+                        if (mainWindow.Enc == miralio.App_Code.Enc.Disable)
+                        {
+                            StandardSecurityIcon.Visibility = Visibility.Collapsed;
+                            HighSecurityIcon.Visibility = System.Windows.Visibility.Visible;
+                        }
+                    }
+                }
+                else
+                {
+                    SpeedChartStaticB.bog("Sorry, unable to receive server list, try again later or contact our support.", true);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                SpeedChartStaticB.bog(ex.Message, true);
+            }
+        }
+
+        private void OnServerSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null)
+            {
+                return;
+            }
+        }
+
+        private void OnSelectedServerChanged(object sender, SelectedServerEventArgs e)
+        {
+            for (int index = 0; index < PurposeRadioList.Items.Count; ++index)
+            {
+                ContentPresenter presenter = (PurposeRadioList.ItemContainerGenerator.ContainerFromIndex(index) as ContentPresenter);
+                System.Windows.Controls.RadioButton radioButton = SpeedChartStaticA.bnc<System.Windows.Controls.RadioButton>(presenter);
+                if (radioButton == null)
+                    continue;
+                ServerEntry server = radioButton.DataContext as ServerEntry;
+                if (server.Id == SelectedServer.Id)
+                {
+                    radioButton.IsChecked = true;
+                    return;
+                }
+            }
+        }
+
+        public static string DownloadPage(string url)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(url))
+                {
+                    System.Threading.Thread.Sleep(1000);
+                    return string.Empty;
+                }
+                byte[] data = new System.Net.WebClient().DownloadData(url);
+                return System.Text.Encoding.UTF8.GetString(data);
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+
+        private void OnPurposeWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error == null)
+            {
+                PurposeComboBox.Style = (this.FindResource("GreenComboBoxStyle") as Style);
+            }
+        }
+
+        private void OnDownloadWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            StatusText = DownloadPage(DownloadUrl);
+            StatusText = SpeedChartStaticB.boe(StatusText);
+            if (StatusText == "")
+                StatusText = "Error";
+        }
+
+        private void OnDownloadCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            try
+            {
+                if (e.Error != null)
+                {
+                    IsBusy = false;
+                }
+                else if (!e.Cancelled && !IsBusy)
+                {
+                    mainWindow.IsConnectingPopupShown = true;
+                    FastestConnect();
+                }
+                else
+                {
+                    IsBusy = false;
+                }
+            }
+            catch (System.Exception ex)
+            {
+                miralio.App.bkV.Hk("Exception in bw_Runworker:" + ex.ToString());
+            }
+        }
+
+        public void FastestConnect()
+        {
+            try
+            {
+                MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+                if (mainWindow == null)
+                    return;
+                if (string.Compare(AdapterHelper.egd(StatusText, AdapterHelper.efa), AdapterHelper.egd("Error", AdapterHelper.efa)) == 0)
+                {
+                    mainWindow.ConnectionView.ServerService.IsEnabled = true;
+                    mainWindow.ConnectionView.ViewModel.IsEnabled = true;
+                    mainWindow.ServerList.ConnectButton.IsEnabled = true;
+                    mainWindow.KillSwitchView.bme.IsEnabled = true;
+                    mainWindow.KillSwitchView.bma.IsEnabled = true;
+                    mainWindow.KillSwitchView.bmj.IsEnabled = true;
+                    mainWindow.ConnectButton.IsEnabled = true;
+                    ConnectionGrid.Visibility = Visibility.Collapsed;
+                    MainWindow.SetShowHideMyControl(ConnectingImage, false);
+                    ConnectButton.Visibility = Visibility.Visible;
+                    LoadingGrid.Visibility = Visibility.Collapsed;
+                    StatusTextBlock.Visibility = Visibility.Collapsed;
+                    WebEndpoints.aob("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
+                    int protocolIndex = ProtocolComboBox.SelectedIndex;
+                    if (4 == protocolIndex || 5 == protocolIndex || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+                    {
+                        mainWindow.IsBusy = true;
+                        cju();
+                    }
+                    else
+                    {
+                        mainWindow.IsBusy = true;
+                        mainWindow.CurrentNavigator.btn();
+                        cjv();
+                    }
+                }
+                else if (StatusText != "")
+                {
+                    mainWindow.ConnectionView.ServerService.IsEnabled = true;
+                    mainWindow.ConnectionView.ViewModel.IsEnabled = true;
+                    mainWindow.ServerList.ConnectButton.IsEnabled = true;
+                    mainWindow.KillSwitchView.bme.IsEnabled = true;
+                    mainWindow.KillSwitchView.bma.IsEnabled = true;
+                    mainWindow.KillSwitchView.bmj.IsEnabled = true;
+                    mainWindow.ConnectButton.IsEnabled = true;
+                    ConnectionGrid.Visibility = Visibility.Collapsed;
+                    LoadingGrid.Visibility = Visibility.Collapsed;
+                    MainWindow.SetShowHideMyControl(ConnectingImage, false);
+                    StatusTextBlock.Visibility = Visibility.Collapsed;
+                    ConnectButton.Visibility = Visibility.Visible;
+                    WebEndpoints.aob("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
+                    int protocolIndex = ProtocolComboBox.SelectedIndex;
+                    if (4 != protocolIndex && 5 != protocolIndex && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
+                    {
+                        mainWindow.IsConnectingPopupShown = false;
+                        cjw();
+                    }
+                    else
+                    {
+                        cjt();
+                    }
+                }
+                else if (!connectWorker.IsBusy)
+                {
+                    mainWindow.IsConnectControlsEnabled = false;
+                    mainWindow.ConnectionView.ServerService.IsEnabled = false;
+                    mainWindow.ConnectionView.ViewModel.IsEnabled = true;
+                    mainWindow.ConnectionView.ViewModel.LoadingGrid.IsEnabled = true;
+                    mainWindow.ServerList.ConnectButton.IsEnabled = false;
+                    mainWindow.KillSwitchView.bme.IsEnabled = false;
+                    mainWindow.KillSwitchView.bma.IsEnabled = false;
+                    mainWindow.ConnectButton.IsEnabled = false;
+                    mainWindow.KillSwitchView.bmj.IsEnabled = false;
+                    ConnectionGrid.Visibility = Visibility.Visible;
+                    LoadingGrid.Visibility = Visibility.Visible;
+                    MainWindow.SetShowHideMyControl(ConnectingImage, true);
+                    StatusTextBlock.Visibility = Visibility.Visible;
+                    CancelButton.Visibility = Visibility.Visible;
+                    CancelButton.IsEnabled = true;
+                    WebEndpoints.aob("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/index.php", SortMode.ByName);
+                    ConnectButton.Visibility = Visibility.Collapsed;
+                    LastSelectionTime = DateTime.Now;
+                    int protocolIndex = ProtocolComboBox.SelectedIndex;
+                    if (4 == protocolIndex || 5 == protocolIndex)
+                        mainWindow.OVPNConnectionState = miralio.App_Code.OVPNConnectionState.Connecting;
+                    if (0 == protocolIndex && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+                    {
+                        mainWindow.ChatView.asp("Identifying the fastest server for OpenVPN", false, false);
+                        mainWindow.OVPNConnectionState = miralio.App_Code.OVPNConnectionState.Connecting;
+                    }
+                    else if (0 == protocolIndex)
+                    {
+                        mainWindow.ChatView.asp("Identifying the fastest server for PPTP & L2TP ", false, false);
+                    }
+                    connectWorker.RunWorkerAsync();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                miralio.App.bkV.Hk("Exception in Fastestconnect" + ex.ToString());
+            }
+        }
+
+        internal static System.Windows.Media.ImageSource LoadPackImage(string assemblyName, string resourcePath)
+        {
+            System.Uri uri = new System.Uri("pack://application:,,,/" + assemblyName + ";component/" + resourcePath, System.UriKind.RelativeOrAbsolute);
+            return new System.Windows.Media.Imaging.BitmapImage(uri);
+        }
+
+        public void OnServerRadioChecked(object sender, System.Windows.RoutedEventArgs e)
+        {
+            System.Windows.Controls.RadioButton radioButton = sender as System.Windows.Controls.RadioButton;
+            SelectedServer = radioButton.DataContext as ServerEntry;
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null)
+                return;
+            ServerEntry match = SpeedChartStaticE.bou<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
+            if (match == null || !match.bks((miralio.App_Code.ProtocolEnum)mainWindow.ServerList.SelectedProtocol))
+                mainWindow.ServerList.SelectedCountry = mainWindow.ServerList.Countries[0];
+            else
+                mainWindow.ServerList.SelectedCountry = SpeedChartStaticE.bou<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
+        }
+
+        private bool FilterServer(object item)
+        {
+            if (item as ServerEntry == null)
+                return false;
+            else if (!((item as ServerEntry).bkt()))
+                return false;
+            return true;
+        }
+
+        private void OnPurposeListMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null)
+                return;
+            if (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Connected)
+            {
+                mainWindow.ChatView.asp("Disconnect VPN first.", false, true);
+            }
+        }
+
+        public void UpdateEncryptionIcons()
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            encryptionFlag = 0;
+            mainWindow.Enc = miralio.App_Code.Enc.Enable;
+            if (mainWindow.overlayController.ald(SelectedPurpose.Id))
+            {
+                mainWindow.Enc = miralio.App_Code.Enc.Disable;
+                encryptionFlag = 1;
+            }
+            if (mainWindow.Enc == miralio.App_Code.Enc.Disable)
+            {
+                HighSecurityIcon.Visibility = Visibility.Collapsed;
+                StandardSecurityIcon.Visibility = Visibility.Visible;
+            }
+            else if (mainWindow.Enc == miralio.App_Code.Enc.Enable)
+            {
+                StandardSecurityIcon.Visibility = Visibility.Collapsed;
+                HighSecurityIcon.Visibility = System.Windows.Visibility.Visible;
+            }
+            int protectionIndex = mainWindow.ProtectionView.Nc.SelectedIndex;
+            if (protectionIndex == 2 || protectionIndex == 3)
+            {
+                HighSecurityIcon.Visibility = Visibility.Collapsed;
+                StandardSecurityIcon.Visibility = Visibility.Visible;
+            }
+            if (string.Compare(AdapterHelper.egd(mainWindow.Settings.EncryptionState, AdapterHelper.efa), AdapterHelper.egd("Best of both Worlds Mode (128 bit encryption)", AdapterHelper.efa)) == 0)
+            {
+                HighSecurityIcon.Visibility = Visibility.Collapsed;
+                StandardSecurityIcon.Visibility = Visibility.Visible;
+            }
+            else if (string.Compare(AdapterHelper.egd(mainWindow.Settings.EncryptionState, AdapterHelper.efa), AdapterHelper.egd("High Security Mode (256 bit encryption)", AdapterHelper.efa)) == 0)
+            {
+                HighSecurityIcon.Visibility = Visibility.Collapsed;
+                StandardSecurityIcon.Visibility = Visibility.Visible;
+            }
+        }
+
+        public void UpdateCountrySummary(int serverCount, int purposeIndex)
+        {
+            StatusText = string.Empty;
+            try
+            {
+                PurposeComboBox.SelectedIndex = purposeIndex;
+                MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+                mainWindow.CountryCount = 0;
+                mainWindow.CountryString = string.Empty;
+                if (mainWindow == null)
+                    return;
+                mainWindow.overlayController.alm();
+                if (serverCount > 0)
+                {
+                    PurposeListBorder.Visibility = Visibility.Collapsed;
+                    PurposeSelectorBorder.IsEnabled = true;
+                }
+                if (serverCount == 0)
+                {
+                    PurposeListBorder.Visibility = Visibility.Visible;
+                    PurposeSelectorBorder.IsEnabled = false;
+                }
+                UpdateEncryptionIcons();
+                mainWindow.overlayController.all(serverCount);
+            }
+            catch
+            {
+            }
+        }
+
+        private void OnPurposeSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            StatusText = string.Empty;
+            try
+            {
+                MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+                mainWindow.CountryCount = 0;
+                mainWindow.CountryString = string.Empty;
+                if (mainWindow == null)
+                    return;
+                if (SelectedPurpose.Id == 0)
+                {
+                    PurposeListBorder.Visibility = Visibility.Visible;
+                    PurposeSelectorBorder.IsEnabled = false;
+                }
+                else if (SelectedPurpose.Id > 0)
+                {
+                    PurposeListBorder.Visibility = Visibility.Collapsed;
+                    PurposeSelectorBorder.IsEnabled = true;
+                    mainWindow.overlayController.all(SelectedPurpose.Id);
+                    if (SelectedPurpose.Id > 0)
+                    {
+                        mainWindow.ServerList.SelectedCountry = SpeedChartStaticE.box<ServerEntry>(mainWindow.ServerList.Countries, SelectedPurpose.Id);
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void OnListMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+        }
+
+        private void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+        }
+
+        private void OnCancelButtonClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            try
+            {
+                IsBusy = true;
+                if (connectWorker.IsBusy)
+                    connectWorker.CancelAsync();
+                MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+                if (mainWindow.OVPNConnectionState == miralio.App_Code.OVPNConnectionState.Connecting)
+                {
+                    mainWindow.ChatView.asp("Cancelled.", false, true);
+                    mainWindow.EnableGui();
+                }
+                else
+                {
+                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.bal, EnumeratorHelper.dyt))
+                        mainWindow.CurrentNavigator.bwm();
+                    if (mainWindow.CurrentNavigator.ban)
+                    {
+                        mainWindow.CurrentNavigator.ban = false;
+                        mainWindow.ChatView.asp("Cancelled.", false, true);
+                    }
+                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.bam, EnumeratorHelper.dyi))
+                        Disposer.ecg(mainWindow.CurrentNavigator.bam, Disposer.ebf);
+                }
+                mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Disconnected;
+                ConnectPanel.EnableControls();
+                mainWindow.EnableGui();
+                ConnectionGrid.Visibility = Visibility.Collapsed;
+                MainWindow.SetShowHideMyControl(ConnectingImage, false);
+                ConnectButton.Visibility = Visibility.Visible;
+                CancelButton.Visibility = Visibility.Collapsed;
+                mainWindow.IsConnectingPopupShown = false;
+                mainWindow.ChatView.asp("Cancelled.", false, true);
+            }
+            catch (System.Exception ex)
+            {
+                miralio.App.bkV.Hk("Exception in ConnectCancleButton_Click:" + ex.ToString());
+                miralio.App.bkV.Hk("Udp is not working correct!!! " + ex.ToString());
+            }
+        }
+
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent()
+        {
+            if (contentLoaded)
+                return;
+            contentLoaded = true;
+            System.Uri resourceLocator = new System.Uri("/miralio;component/pages/purposeselector.xaml", System.UriKind.Relative);
+            System.Windows.Application.LoadComponent(this, resourceLocator);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        internal System.Delegate CreateEventDelegate(System.Type delegateType, string handler)
+        {
+            return System.Delegate.CreateDelegate(delegateType, this, handler);
+        }
+
+        public sealed class SelectedServerEventArgs : System.EventArgs
+        {
+            public readonly ServerEntry SelectedServer;
+
+            public SelectedServerEventArgs(ServerEntry selectedServer)
+            {
+                SelectedServer = selectedServer;
+            }
+        }
+
+        public delegate void SelectedServerChangedHandler(object sender, SelectedServerEventArgs e);
+    }
+}
+
+#pragma warning restore 1591

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Concurrent;
+using System.Windows;
+using System.Windows.Markup;
+
+namespace ___codefort
+{
+    public sealed partial class ResourceExtension : MarkupExtension
+    {
+        private object key;
+        private object source;
+
+        /// <summary>
+        /// Returns Value whenever the markup is evaluated; the key and source fields are not used
+        /// in this method.
+        /// </summary>
+        public override object ProvideValue(IServiceProvider sp)
+        {
+            return Value;
+        }
+    }
+
+}

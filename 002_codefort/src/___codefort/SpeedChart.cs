@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Windows;
+
+namespace ___codefort
+{
+    /// <summary>
+    /// Turns cumulative in/out byte counters into per-sample deltas, sums them over five windows,
+    /// and keeps the last sixty totals of each window.
+    /// </summary>
+    public sealed class SpeedChart : DependencyObject
+    {
+        private SeriesData previousSample;
+        private Dictionary<RefreshInterval, Collection<SeriesData>> history;
+        private Dictionary<RefreshInterval, SeriesData> accumulated;
+        private Dictionary<RefreshInterval, int> countdown;
+        private bool isDirty;
+        public static readonly DependencyProperty CurrentSpeedProperty;
+
+        public Dictionary<RefreshInterval, Collection<SeriesData>> HistoryByPeriod
+        {
+            get
+            {
+                return this.history;
+            }
+        }
+
+        public bool IsDirty
+        {
+            get
+            {
+                return this.isDirty;
+            }
+        }
+
+        public SeriesData CurrentSpeed
+        {
+            get
+            {
+                return (SeriesData)this.GetValue(CurrentSpeedProperty);
+            }
+            set
+            {
+                this.SetValue(CurrentSpeedProperty, value);
+            }
+        }
+
+        public SpeedChart()
+        {
+            this.history = new Dictionary<RefreshInterval, Collection<SeriesData>>();
+            this.history.Add(RefreshInterval.OneMinute, new Collection<SeriesData>());
+            this.history.Add(RefreshInterval.TenMinutes, new Collection<SeriesData>());
+            this.history.Add(RefreshInterval.ThirtyMinutes, new Collection<SeriesData>());
+            this.history.Add(RefreshInterval.OneHour, new Collection<SeriesData>());
+            this.history.Add(RefreshInterval.FiveHours, new Collection<SeriesData>());
+            this.accumulated = new Dictionary<RefreshInterval, SeriesData>();
+            this.accumulated.Add(RefreshInterval.OneMinute, new SeriesData());
+            this.accumulated.Add(RefreshInterval.TenMinutes, new SeriesData());
+            this.accumulated.Add(RefreshInterval.ThirtyMinutes, new SeriesData());
+            this.accumulated.Add(RefreshInterval.OneHour, new SeriesData());
+            this.accumulated.Add(RefreshInterval.FiveHours, new SeriesData());
+            this.countdown = new Dictionary<RefreshInterval, int>();
+            this.countdown.Add(RefreshInterval.OneMinute, 1);
+            this.countdown.Add(RefreshInterval.TenMinutes, 10);
+            this.countdown.Add(RefreshInterval.ThirtyMinutes, 30);
+            this.countdown.Add(RefreshInterval.OneHour, 60);
+            this.countdown.Add(RefreshInterval.FiveHours, 300);
+            this.CurrentSpeed = new SeriesData();
+            this.previousSample = new SeriesData();
+        }
+
+        /// <summary>
+        /// Sets the baseline without recording a point, so the next RecordSample measures its delta
+        /// from this reading instead of from zero.
+        /// </summary>
+        public void ApplyUnitScale(SeriesData e)
+        {
+            miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
+            double num = 0.0;
+
+            if (appSettings.ChartUnit != "kbps")
+            {
+                num = 8E-06;
+            }
+            else
+            {
+                // 8/1024 (0.0078125) turns bytes into kilobits counted in 1024s; 8E-06 turns bytes
+                // into megabits counted in millions.
+                num = 0.0078125;
+            }
+
+            this.previousSample.In = e.In * num;
+            this.previousSample.Out = e.Out * num;
+        }
+
+        public void RecordSample(SeriesData e)
+        {
+            // Cleared on every call, so it is true only when the selected window closed on this
+            // very sample.
+            this.isDirty = false;
+            miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
+            double num = 0.0;
+
+            if (appSettings.ChartUnit != "kbps")
+            {
+                num = 8E-06;
+            }
+            else
+            {
+                num = 0.0078125;
+            }
+
+            e.In = e.In * num;
+            e.Out = e.Out * num;
+            SeriesData y = new SeriesData();
+
+            // A zero or negative reading gives no delta, yet it still becomes the new baseline
+            // below. The next positive reading then counts its full value as the delta.
+            if (e.In > 0.0)
+            {
+                y.In = e.In - this.previousSample.In;
+            }
+            else
+            {
+                y.In = 0.0;
+            }
+
+            // A counter that went backwards would give a negative speed, so the delta is held at
+            // zero.
+            if (y.In < 0.0)
+            {
+                y.In = 0.0;
+            }
+
+            if (e.Out > 0.0)
+            {
+                y.Out = e.Out - this.previousSample.Out;
+            }
+            else
+            {
+                y.Out = 0.0;
+            }
+
+            if (y.Out < 0.0)
+            {
+                y.Out = 0.0;
+            }
+
+            // Any exception here is swallowed and the computed delta is kept.
+            try
+            {
+                MainWindow window = Application.Current.MainWindow as MainWindow;
+                window.UpdateChecker.aku();
+
+                if (!window.UpdateChecker.bbW)
+                {
+                    y.In = 0.0;
+                    y.Out = 0.0;
+                }
+            }
+            catch { };
+
+            // The baseline must be updated only after both deltas are computed from the old one.
+            this.previousSample.In = e.In;
+            this.previousSample.Out = e.Out;
+
+            // Every window adds the delta before any window is flushed, so a sample that closes a
+            // window is counted in that window's total.
+            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            {
+                this.accumulated[d].In = this.accumulated[d].In + y.In;
+                this.accumulated[d].Out = this.accumulated[d].Out + y.Out;
+                this.countdown[d] = this.countdown[d] - 1;
+            }
+
+            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            {
+                if (this.countdown[d] == 0)
+                {
+                    // The reset count is the enum value divided by 60, so it only matches the
+                    // constructor's starting counts if each enum value is 60 times that count. For
+                    // example, a value of 600 gives 10 samples for TenMinutes.
+                    this.countdown[d] = (int)d / 60;
+
+                    // Caps each window at sixty points by dropping the oldest one.
+                    if (this.history[d].Count >= 60)
+                    {
+                        this.history[d].RemoveAt(0);
+                    }
+
+                    // The total object itself goes into history and CurrentSpeed. It is replaced
+                    // rather than zeroed afterwards, so those stored points are never changed
+                    // later.
+                    this.history[d].Add(this.accumulated[d]);
+
+                    // ChartDuration is compared against the raw enum value, so the setting must
+                    // use the same numbers.
+                    if ((int)d == appSettings.ChartDuration)
+                    {
+                        this.isDirty = true;
+                        this.CurrentSpeed = this.accumulated[d];
+                    }
+
+                    this.accumulated[d] = new SeriesData();
+                }
+            }
+        }
+
+        public void RecordSampleRaw(SeriesData e)
+        {
+            this.isDirty = false;
+
+            miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
+            double num = 0.0;
+
+            if (appSettings.ChartUnit != "kbps")
+            {
+                num = 8E-06;
+            }
+            else
+            {
+                // 8/1000 gives decimal kilobits, unlike the 1024-based factor in RecordSample.
+                num = 0.008;
+            }
+
+            e.In = e.In * num;
+            e.Out = e.Out * num;
+
+            SeriesData y = new SeriesData();
+
+            // Negative deltas are not clamped in this method, so a counter reset subtracts from
+            // the window totals.
+            if (e.In > 0.0)
+            {
+                y.In = e.In - this.previousSample.In;
+            }
+            else
+            {
+                y.In = 0.0;
+            }
+
+            if (e.Out > 0.0)
+            {
+                y.Out = e.Out - this.previousSample.Out;
+            }
+            else
+            {
+                y.Out = 0.0;
+            }
+
+            this.previousSample.In = e.In;
+            this.previousSample.Out = e.Out;
+
+            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            {
+                this.accumulated[d].In = this.accumulated[d].In + y.In;
+                this.accumulated[d].Out = this.accumulated[d].Out + y.Out;
+                this.countdown[d] = this.countdown[d] - 1;
+            }
+
+            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            {
+                if (this.countdown[d] == 0)
+                {
+                    this.countdown[d] = (int)d / 60;
+
+                    if (this.history[d].Count >= 60)
+                    {
+                        this.history[d].RemoveAt(0);
+                    }
+
+                    this.history[d].Add(this.accumulated[d]);
+
+                    if ((int)d == appSettings.ChartDuration)
+                    {
+                        this.isDirty = true;
+                        this.CurrentSpeed = this.accumulated[d];
+                    }
+
+                    this.accumulated[d] = new SeriesData();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,200 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using miralio.App_Code;
+
+namespace ___codefort
+{
+    /// <summary>
+    /// Interaction logic for UserControl1.xaml
+    /// </summary>
+    public sealed partial class ConnectPanel : UserControl, IComponentConnector
+    {
+        /// <summary>
+        /// Rewrites the OpenVPN config in place and then starts the tunnel. The remote line and the
+        /// launcher call both follow the same rule: only OpenVPN_TCP uses tcp, every other protocol
+        /// value uses udp. Any failure is logged, and nothing is rethrown.
+        /// </summary>
+        public void WriteVpnConfig(ProtocolEnum protocol, string server, string host, string port)
+        {
+            try
+            {
+                MainWindow onVar = Application.Current.MainWindow as MainWindow;
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), miralio.App.bkS);
+                string path = Path.Combine(folder, "config\\config.ovpn");
+                onVar.ConnectionState = ConnectionState.Connecting;
+                try
+                {
+                    if (onVar.SplitStatus == SplitStatus.Enable)
+                    {
+                        // Filtering before appending stops remote and route lines from piling up
+                        // across connects, because each pass rewrites the file with only the lines
+                        // the predicate keeps.
+                        List<string> list = File.ReadLines(path).Where(ShouldRouteAllTraffic).ToList<string>();
+                        File.WriteAllLines(path, list);
+                        using (FileStream fileStream = File.Open(path, FileMode.Append, FileAccess.Write))
+                        {
+                            using (StreamWriter _out = new StreamWriter(fileStream))
+                            {
+                                // route-nopull ignores routes pushed by the server. The default
+                                // route then goes through the tunnel with metric 9999, so any
+                                // lower-metric route wins. The host route keeps the VPN server
+                                // itself reachable via the local gateway.
+                                _out.WriteLine("route-nopull");
+                                _out.WriteLine("route 0.0.0.0 0.0.0.0 vpn_gateway 9999");
+                                _out.WriteLine("route vpn_gateway 255.255.255.255 net_gateway");
+                                if (protocol != ProtocolEnum.OpenVPN_TCP)
+                                {
+                                    _out.WriteLine("remote " + host + " " + port + " udp");
+                                }
+                                else
+                                {
+                                    _out.WriteLine("remote " + host + " " + port + " tcp");
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        List<string> list2 = File.ReadLines(path).Where(ShouldRouteAllTrafficCopy).ToList<string>();
+                        File.WriteAllLines(path, list2);
+                        using (FileStream fileStream = File.Open(path, FileMode.Append, FileAccess.Write))
+                        {
+                            using (StreamWriter _out = new StreamWriter(fileStream))
+                            {
+                                if (protocol != ProtocolEnum.OpenVPN_TCP)
+                                {
+                                    _out.WriteLine("remote " + host + " " + port + " udp");
+                                }
+                                else
+                                {
+                                    _out.WriteLine("remote " + host + " " + port + " tcp");
+                                }
+                            }
+                        }
+                    }
+                    // The appended text must be flushed and closed before this read, or the
+                    // certificate swap below would miss the new remote line.
+                    string text2 = File.ReadAllText(path);
+                    // FileMode.Create truncates the file, so the whole config is held in text2
+                    // until it is written back.
+                    using (FileStream fileStream = File.Open(path, FileMode.Create, FileAccess.Write))
+                    {
+                        using (StreamWriter streamWriter = new StreamWriter(fileStream))
+                        {
+                            bool flag = false;
+                            List<ServerEntry> list3 = CountryCatalog.bfH.Where(MatchesCountry).ToList<ServerEntry>();
+                            if (list3 != null && list3.Count > 0)
+                            {
+                                // If any catalog entry matching the country has the certificate
+                                // flag, ca2.crt is used. Otherwise the text is switched back to
+                                // ca.crt, so repeated connects can move between the two.
+                                flag = list3.Where(HasIvacCertificate).Count<ServerEntry>() > 0;
+                            }
+                            if (flag)
+                            {
+                                // Plain substring replacement, so any other text in the file
+                                // containing "ca.crt" changes too.
+                                text2 = text2.Replace("ca.crt", "ca2.crt");
+                                streamWriter.Write(text2);
+                            }
+                            else
+                            {
+                                text2 = text2.Replace("ca2.crt", "ca.crt");
+                                streamWriter.Write(text2);
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    SpeedChartStaticC.bok(ex.ToString());
+                }
+                // Reached even when the config rewrite above failed, because that inner catch only
+                // logs. The tunnel then starts with whatever file is on disk.
+                this.Launcher = new VpnController();
+                if (protocol != ProtocolEnum.OpenVPN_TCP)
+                {
+                    miralio.App.bkV.Hk("dashboard ovpnconnect udp");
+                    this.Launcher.ang("config", server, host, "udp", port);
+                }
+                else
+                {
+                    miralio.App.bkV.Hk("dashboard ovpnconnect tcp");
+                    this.Launcher.ang("config", server, host, "tcp", port);
+                }
+            }
+            catch (Exception ex)
+            {
+                SpeedChartStaticC.bok(ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Does nothing unless the state is Disconnected and validation passes.
+        /// </summary>
+        public void StartConnection2()
+        {
+            MainWindow onVar = Application.Current.MainWindow as MainWindow;
+            if (onVar.ConnectionState != ConnectionState.Disconnected)
+            {
+                return;
+            }
+            if (!this.ValidateAndConnect())
+            {
+                return;
+            }
+            ServerEntry selectedCountry = this.SelectedCountry;
+            if (onVar.ConnectionView.bla.Qy)
+            {
+                this.StartConnection();
+                return;
+            }
+            // With an ISO code, only the speed-test address is built and the controls are
+            // refreshed, with the state left as is. Without one, the state is set to Connecting
+            // and PrepareConnection runs.
+            bool flag = onVar.AppSettings.ISOCode != null && onVar.AppSettings.ISOCode != "";
+            if (flag)
+            {
+                this.ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}", new object[]
+                {
+                    "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
+                    selectedCountry.CountryID,
+                    onVar.AppSettings.ISOCode,
+                    onVar.AppSettings.VH
+                });
+                this.statusMessage = "";
+                this.RefreshControls();
+            }
+            else
+            {
+                onVar.ConnectionState = ConnectionState.Connecting;
+                this.PrepareConnection();
+            }
+        }
+
+        /// <summary>
+        /// Same address as in StartConnection2 plus a protocol parameter fixed at 9. ISOCode is
+        /// passed as given, so a null becomes an empty value in the query.
+        /// </summary>
+        public void BuildSpeedTestUrl()
+        {
+            MainWindow onVar = Application.Current.MainWindow as MainWindow;
+            ServerEntry selectedCountry = this.SelectedCountry;
+            this.ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", new object[]
+            {
+                "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
+                selectedCountry.CountryID,
+                onVar.AppSettings.ISOCode,
+                onVar.AppSettings.VH,
+                9
+            });
+            this.statusMessage = "";
+            this.RefreshControls();
+        }
+    }
+}

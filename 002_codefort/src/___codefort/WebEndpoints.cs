@@ -1,0 +1,142 @@
+using System;
+using System.Net;
+using System.Text;
+using System.Windows;
+using miralio.App_Code;
+
+namespace ___codefort
+{
+    public static class WebEndpoints
+    {
+        public const string PromotionBannerPath = "Banners/promotion.html";
+        public const string BillingBannerPath = "Banners/billing.html";
+        public const string FeedbackBannerPath = "Banners/feedback.html";
+        public const string GettingStartedBannerPath = "Banners/GettingStarted/index.html";
+
+        public const string TellAFriendPath = "about:blank/tell_a_friend.php";
+
+        public const string TicketsPath = "about:blank/tickets.php";
+        public const string FeedbackFormPath = "about:blank/feedback.php";
+        public const string FeedbackPagePath = "about:blank/feedback.php";
+
+        public const string HomePagePath = "about:blank/index.html";
+        public const string ChatPath = "about:blank/chat.html";
+        public const string AllowedUsersPath = "about:blank/allowed_user.txt";
+
+        public const string IpLocationUrl = @"http://api.vpnservice.example/dialer/select-location/Dialer_XMLS/ip_location.php";
+        public const string SuggestedServersUrl = @"https://api.vpnservice.example/dialer/select-location/Dialer_XMLS/suggested_servers.php";
+
+        public const string CedexisSpeedUrl = @"https://api.vpnservice.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&";
+        public const string CedexisSpeedLegacyUrl = @"https://api.vpnservice.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&";
+
+        public const string FlashLoaderIndexUrl = @"https://api.vpnservice.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/index.php";
+
+        public const string FlashLoaderUrl = @"https://api.vpnservice.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php";
+
+        public const string UpdateTextUrl = "https://downloads.vpnservice.example/windows/update_text.txt";
+        public const string ServerListUrl = "https://downloads.vpnservice.example/windows/servers.xml";
+        public const string VersionUrl = "https://downloads.vpnservice.example/windows/version.txt";
+        public const string OpenVpnConfigZipUrl = "https://downloads.vpnservice.example/windows/OpenVPN-Files/config.zip";
+        public const string OpenVpnVersionUrl = "https://downloads.vpnservice.example/windows/OpenVPN-Files/openvpn-version.xml";
+
+        public const string SupportUrl = @"http://www.vpnservice.example/support/";
+
+        public const int PacketSize = 1448;
+
+        /// <summary>
+        /// Reports the outcome of a values upload through SpeedChartStaticB. A null e is neither
+        /// success nor error; because the else-if tests e.Error, a null e throws there.
+        /// </summary>
+        private static void UploadValuesCallback(object sender, System.Net.UploadValuesCompletedEventArgs e)
+        {
+            if (e != null && e.Error == null)
+            {
+                if (false.Equals(e.Cancelled))
+                {
+                    string xmlData = Encoding.Default.GetString(e.Result);
+                    // Keeps the response up to and including the first "</xml>", which is six
+                    // characters long. If the tag is missing, IndexOf returns -1 and this keeps
+                    // the first five characters; a response shorter than five characters throws.
+                    string resultData = xmlData.Substring(0, xmlData.IndexOf("</xml>") + 6);
+
+                    SpeedChartStaticB.ShowMessage(string.Format("Success. Response:\n{0}", resultData), false);
+
+                    return;
+                }
+
+                SpeedChartStaticB.ShowMessage("Cancelled.", false);
+            }
+            else if (e.Error != null)
+            {
+                SpeedChartStaticB.ShowMessage(Utility.FormatException(e.Error), true);
+            }
+        }
+
+        public delegate void GetDataAsyncCompletedHandler(object sender, DownloadCompletedEventArgs e);
+
+        public sealed class DownloadCompletedEventArgs : System.EventArgs
+        {
+            public readonly bool IsSuccess;
+            public readonly string Result;
+            public readonly string RequestedUrl;
+            public readonly Exception Error;
+
+            public DownloadCompletedEventArgs(string requestedUrl, bool isSuccess, string result, Exception error)
+            {
+                this.IsSuccess = isSuccess;
+                this.Result = result;
+                this.RequestedUrl = requestedUrl;
+                this.Error = error;
+            }
+        }
+
+        private sealed class DownloadStringHandler
+        {
+            public string RequestUrl;
+
+            /// <summary>
+            /// Forwards every completion to the shared static handler, tagged with the URL that was
+            /// requested. A failure or cancellation is passed on with an empty Result and the
+            /// error, which is null when the download was cancelled.
+            /// </summary>
+            public void OnDownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
+            {
+                if (e.Error == null && !e.Cancelled)
+                {
+                    // With no handler attached, the result is dropped without notice.
+                    if (hsGetDataHandler == null)
+                        return;
+
+                    hsGetDataHandler(null, new DownloadCompletedEventArgs(RequestUrl, true, e.Result, null));
+                }
+                else
+                {
+                    if (hsGetDataHandler == null)
+                        return;
+
+                    hsGetDataHandler(null, new DownloadCompletedEventArgs(RequestUrl, false, "", e.Error));
+                }
+            }
+        }
+
+        private sealed class LogoVisibilityUpdater
+        {
+            public MainWindow Connection;
+
+            public void ShowLogo()
+            {
+                Connection.ConnectionView.StatusHeader.LogoImage.Visibility = Visibility.Visible;
+            }
+        }
+
+        /// <summary>
+        /// One handler is shared by all downloads, so subscribers tell the results apart by
+        /// RequestedUrl.
+        /// </summary>
+        static GetDataAsyncCompletedHandler hsGetDataHandler;
+
+        static WebEndpoints()
+        {
+        }
+    }
+}

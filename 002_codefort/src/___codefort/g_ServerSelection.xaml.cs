@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+
+using System.Collections.ObjectModel;
+
+namespace ___codefort
+{
+    using global::miralio.App_Code;
+
+    /// <summary>
+    /// Interaction logic for g_ServerSelection.xaml
+    /// </summary>
+    public sealed partial class ConnectPanel : System.Windows.Controls.UserControl
+    {
+
+
+        private void OnProtocolChanged(object e, System.Windows.Controls.SelectionChangedEventArgs m)
+        {
+
+            if (!(e is System.Windows.Controls.ComboBox)) { return; }
+            System.Windows.Controls.ComboBox x = e as System.Windows.Controls.ComboBox;
+            int y = x.SelectedIndex;
+            // With no selection the event is marked handled and nothing else runs.
+            if (y == -1)
+            {
+                m.Handled = true;
+                return;
+            }
+            MainWindow mw = System.Windows.Application.Current.MainWindow as MainWindow;
+            try
+            {
+                // Entries with PurposeID 88 or 89 redirect the box to Countries[1] instead of
+                // changing tabs, which raises this handler again for that entry.
+                if (SelectedCountry.PurposeID == 88 || SelectedCountry.PurposeID == 89)
+                {
+                    ServerBox.SelectedItem = Countries[1];
+                }
+                else if (!string.IsNullOrEmpty(SelectedCountry.Purpose))
+                {
+                    mw.CountryCount = 0;
+                    // If exit was confirmed, the flag is consumed here and the user is returned to
+                    // tab 0. Otherwise the user goes to tab 1 only when both credentials are
+                    // filled in.
+                    if (!mw.IsExitConfirmed)
+                    {
+                        if (!string.IsNullOrWhiteSpace(LoginModel.Text) && !string.IsNullOrWhiteSpace(PasswordInput.Password))
+                        {
+                            mw.MainTabs.SelectedIndex = 1;
+                        }
+                        else
+                        {
+                            mw.ChatView.ShowMessage("Please Enter Your Username and Password ", false, false);
+                        }
+                    }
+                    else
+                    {
+                        mw.IsExitConfirmed = false;
+                        mw.MainTabs.SelectedIndex = 0;
+                    }
+                    mw.ConnectionView.ServerTabs.SelectedIndex = 0;
+                    mw.ConnectionView.ViewModel.PopulateCountry(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
+                }
+            }
+            catch { }
+
+            // This runs even if the block above threw, because its exceptions are swallowed.
+            if (m.AddedItems.Count <= 0)
+            {
+                return;
+            }
+            ServerEntry selected = m.AddedItems[0] as ServerEntry;
+            if (mw == null || mw.ConnectionView == null || mw.ConnectionView.ServerService == null)
+            {
+                return;
+            }
+            CountrySelector service = mw.ConnectionView.ServerService;
+            if (service.DedicatedServer == null)
+            {
+                service.ResetDedicatedServer();
+            }
+
+            // The selection counts as the same server only when a dedicated URL is set; an empty
+            // dedicated URL never matches, so that path always rebuilds the dedicated server
+            // state.
+            bool sameServer = !string.IsNullOrEmpty(service.DedicatedServer.Url) && selected.Url == service.DedicatedServer.Url;
+            if (!sameServer)
+            {
+                mw.ConnectionView.ViewModel.SelectedServer = selected;
+                if (!string.IsNullOrEmpty(service.DedicatedServer.Url))
+                {
+                    string sharedKey = service.DedicatedServerSharedKey;
+                    Collection<miralio.App_Code.Protocol> protocols = new Collection<miralio.App_Code.Protocol>();
+                    App_Code.Protocol protocol = new App_Code.Protocol();
+                    // With no shared key the rebuilt entry uses PPTP with an empty host; with a
+                    // key it uses L2TP and the key goes in Host. Port 1 is set either way.
+                    protocol.Name = string.IsNullOrEmpty(sharedKey) ? ProtocolEnum.PPTP : ProtocolEnum.L2TP;
+                    protocol.Host = string.IsNullOrEmpty(sharedKey) ? "" : sharedKey;
+                    protocol.Port = 1;
+                    protocols.Add(protocol);
+                    string url = service.DedicatedServer.Url;
+                    service.SetDedicatedServer(0, url, url, protocols);
+                }
+                else
+                {
+                    service.ResetDedicatedServer();
+                }
+                // Saved settings are applied after the rebuild or reset, so a stored dedicated URL
+                // and shared key override whatever was just set on the service.
+                if (!string.IsNullOrEmpty(mw.Settings.DedicatedServer))
+                {
+                    service.DedicatedServer.Url = mw.Settings.DedicatedServer;
+                    if (!string.IsNullOrEmpty(mw.Settings.DedicatedSharedKey))
+                    {
+                        service.DedicatedServerSharedKey = mw.Settings.DedicatedSharedKey;
+                    }
+                }
+                service.IsDedicatedServerSelected = false;
+            }
+
+            System.Windows.Controls.ItemsControl items = service.serversItemsControl;
+            // Radio buttons are re-checked only when the selection is the dedicated server and its
+            // Id is not 9999.
+            if (selected.Url != service.DedicatedServer.Url || selected.Id == 9999)
+            {
+                return;
+            }
+            for (int i = 0; i < items.Items.Count; i++)
+            {
+                ContentPresenter presenter = items.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+                if (presenter == null)
+                {
+                    continue;
+                }
+                DataTemplateSelector selector = presenter.ContentTemplateSelector;
+                // The template is reselected and applied for each container so that FindName can
+                // locate the radio button inside it. Containers that have not been generated yet
+                // are skipped.
+                presenter.ContentTemplate = selector.SelectTemplate(items.Items[i], items);
+                presenter.ApplyTemplate();
+                RadioButton radio = (RadioButton)presenter.ContentTemplate.FindName("DedicatedServerRadioButton", presenter);
+                if (radio != null)
+                {
+                    radio.IsChecked = true;
+                }
+            }
+            service.IsDedicatedServerSelected = true;
+        }
+
+
+
+        private Boolean IsSelectionValid(object e)
+        {
+            if (e == null) return false;
+            ServerEntry m = e as ServerEntry;
+            if (m == null) return false;
+
+            // The placeholder entry, purpose entries and Id 0 entries are always accepted,
+            // whatever protocol is selected.
+            if (m.FullName == "Select Purpose or Country")
+            {
+                return true;
+            }
+            if (!string.IsNullOrEmpty(m.Purpose))
+            {
+                return true;
+            }
+            if (m.Id == 0)
+            {
+                return true;
+            }
+
+            miralio.App_Code.Protocol @as = m.GetProtocol((miralio.App_Code.ProtocolEnum)SelectedProtocol);
+            if (@as == null)
+            {
+                return false;
+            }
+            // SSTP is accepted only for port 1 with a non-empty SstpUrl. Any other SSTP entry is
+            // rejected, even with a nonzero port.
+            if (@as.Name == miralio.App_Code.ProtocolEnum.SSTP && @as.Port == 1 && !string.IsNullOrEmpty(m.SstpUrl))
+            {
+                return true;
+            }
+            if (@as.Name == miralio.App_Code.ProtocolEnum.SSTP)
+            {
+                return false;
+            }
+            // For other protocols, a port of 0 marks the protocol as unusable on this server.
+            return @as.Port != 0;
+        }
+
+        public string GetConfigUrl()
+        {
+            string e = string.Empty;
+            MainWindow m = System.Windows.Application.Current.MainWindow as MainWindow;
+            List<ServerEntry> y = m.ConnectionView.ServerService.GetSelectedCountryServers();
+            int @as = y.Count > 0 ? y.Count : 0;
+            int be = new Random().Next(@as);
+            ServerEntry x = y[be];
+            // Protocol 4, or OpenVPN UDP chosen in navigation, takes precedence over protocol 5,
+            // which uses the TCP URL. All other protocols use the plain Url.
+            if (SelectedProtocol == 4 || m.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { e = x.OvpnUDPUrl; }
+            else if (SelectedProtocol == 5) { e = x.OvpnTCPUrl; }
+            else { e = x.Url; }
+            return e;
+        }
+
+        public string PickRandomServerUrl()
+        {
+            string m = string.Empty;
+            MainWindow x = System.Windows.Application.Current.MainWindow as MainWindow;
+            List<ServerEntry> y = new List<ServerEntry>();
+            foreach (ServerEntry @as in Countries)
+            {
+                if (@as.CountryID == null) continue;
+                // Servers are matched to the main window's country string without regard to case.
+                // The placeholder, Id 9999, unavailable servers and servers without the selected
+                // protocol are left out of the pick.
+                if (!x.CountryString.ToLower().Equals(@as.CountryID.ToLower())) continue;
+                if (@as.Name == "Select Purpose or Country") continue;
+                if (@as.Id == 9999) continue;
+                if (!@as.IsAvailable()) continue;
+                if (!@as.SupportsProtocol((miralio.App_Code.ProtocolEnum)SelectedProtocol)) continue;
+                y.Add(@as);
+            }
+
+            int be = y.Count > 0 ? y.Count : 0;
+            int bf = new Random().Next(be);
+            ServerEntry e = y[bf];
+            if (SelectedProtocol == 4 || x.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { m = e.OvpnUDPUrl; }
+            else if (SelectedProtocol == 5) { m = e.OvpnTCPUrl; }
+            else { m = e.Url; }
+            return m;
+        }
+    }
+}

@@ -1,0 +1,2228 @@
+using miralio.App_Code;
+using IniParser;
+using IniParser.Model;
+using log4net;
+using Microsoft.Research.DynamicDataDisplay;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Management;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+
+namespace ___codefort
+{
+	public sealed partial class MainWindow : Window, IComponentConnector
+	{
+		public void Encryption()
+		{
+			AppSettings appSettings = new AppSettings();
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			if (string.Compare(appSettings.EncryptionState.ToLower(), "Fast Internet Mode (Encryption disabled)".ToLower()) == 0)
+			{
+				mainWindow.EncryptionValue = EncryptionValue.Option1;
+			}
+			else if (string.Compare(appSettings.EncryptionState.ToLower(), "Best of both Worlds Mode (128 bit encryption)".ToLower()) == 0)
+			{
+				mainWindow.EncryptionValue = EncryptionValue.Option2;
+			}
+			else if (string.Compare(appSettings.EncryptionState.ToLower(), "High Security Mode (256 bit encryption)".ToLower()) == 0)
+			{
+				mainWindow.EncryptionValue = EncryptionValue.Option3;
+			}
+			else if (string.Compare(appSettings.EncryptionState, "") == 0)
+			{
+				mainWindow.EncryptionValue = EncryptionValue.Default;
+			}
+		}
+
+		private Dictionary<ProtocolEnum, string> protocols;
+
+		public static readonly DependencyProperty ShowHideMyControlProperty;
+
+		public static void SetShowHideMyControl(DependencyObject self, bool value)
+		{
+			self.SetValue(ShowHideMyControlProperty, value);
+		}
+
+		public static bool GetShowHideMyControl(DependencyObject self)
+		{
+			return (bool)self.GetValue(ShowHideMyControlProperty);
+		}
+
+		private static readonly ILog log;
+
+		private System.Windows.Forms.NotifyIcon trayIcon;
+
+		public RasConnectionManager Navigation;
+
+		private LatencyChart latencyChart;
+
+		private DispatcherTimer connectionTimer;
+
+		private DispatcherTimer statusTimer;
+
+		private DispatcherTimer popupTimer;
+
+		private SpeedChart speedChart;
+
+		public AppSettings Settings;
+
+		private RedialTimerState redialState;
+
+		public NetworkMonitor UpdateChecker;
+
+		private DispatcherTimer reconnectTimer;
+
+		public bool IsPopupOpen;
+
+		private Stream[] iconStreams;
+
+		private System.Drawing.Icon currentIcon;
+
+		private System.Drawing.Icon[] trayIcons;
+
+		private string updateText;
+
+		private string corporatesText;
+
+		private BackgroundWorker corporatesWorker;
+
+		private BackgroundWorker natWorker;
+
+		public VpnController Reconnector;
+
+		private BackgroundWorker updateWorker;
+
+		private string Username;
+
+		private string natStatusResponse;
+
+		private BackgroundWorker versionWorker;
+
+		public NetworkInterface[] NetworkInterfaces;
+
+		public int AdapterCount;
+
+		public int AdapterIndex;
+
+		public NetworkInterface ActiveAdapter;
+
+		public DisconnectService overlayController;
+
+		public static readonly DependencyProperty PrimaryTextProperty;
+
+		public static readonly DependencyProperty SecondaryTextProperty;
+
+		public static readonly DependencyProperty DurationProperty;
+
+		public static readonly DependencyProperty TabItemHeaderTextProperty;
+
+		public static readonly DependencyProperty TabSubItemHeaderTextProperty;
+
+		public static readonly DependencyProperty UserProtocolProperty;
+
+		public static readonly DependencyProperty MalwareStatusProperty;
+
+		public static readonly DependencyProperty OpenVpnIpProperty;
+
+		public static readonly DependencyProperty NatStatusProperty;
+
+		public static readonly DependencyProperty NatStateProperty;
+
+		public static readonly DependencyProperty IsConnectControlsEnabledProperty;
+
+		public static readonly DependencyProperty IsConnectControlsDisabledProperty;
+
+		public static readonly DependencyProperty SelectedProtocolProperty;
+
+		public static readonly DependencyProperty SelectedServerProperty;
+
+		public static readonly DependencyProperty ConnectionLogsProperty;
+
+		public static readonly DependencyProperty ConnectionStateProperty;
+
+		public static readonly DependencyProperty StopStateProperty;
+
+		public static readonly DependencyProperty InternetInactivityPopupProperty;
+
+		public static readonly DependencyProperty SplitStatusProperty;
+
+		public static readonly DependencyProperty EncryptionValueProperty;
+
+		public static readonly DependencyProperty EncProperty;
+
+		public static readonly DependencyProperty MinutesProperty;
+
+		public static readonly DependencyProperty CountryCountProperty;
+
+		public static readonly DependencyProperty OpenVpnSleepStateProperty;
+
+		public static readonly DependencyProperty CountryStringProperty;
+
+		public static readonly DependencyProperty UpdateStringProperty;
+
+		public static readonly DependencyProperty CorporatesStringProperty;
+
+		public static readonly DependencyProperty ConnectPressTabIdProperty;
+
+		public static readonly DependencyProperty OvpnConnectionStateProperty;
+
+		public static readonly DependencyProperty ConnectionStateAttachedProperty;
+
+		public static readonly DependencyProperty EncryptionStateAttachedProperty;
+
+		public static readonly DependencyProperty EncStateAttachedProperty;
+
+		public static readonly DependencyProperty SplitStateAttachedProperty;
+
+		public static readonly DependencyProperty DnsIpProperty;
+
+		public static readonly DependencyProperty ForceEncProperty;
+
+		private ConnectionStateChangedHandler connectionStateChanged;
+
+		private SplitStateChangedHandler splitStateChanged;
+
+		private EncryptionStateChangedHandler encryptionStateChanged;
+
+		private EncStateChangedHandler encStateChanged;
+
+		private OVPNConnectionStateChangedHandler ovpnConnectionStateChanged;
+
+		private SelectedServerChangedHandler selectedServerChanged;
+
+		public bool IsConnectingPopupShown;
+
+		public bool IsClosingAllowed;
+
+		private bool isAutoConnect;
+
+		public bool IsExitConfirmed;
+
+		private int previousTabIndex;
+
+		internal MainWindow ParentWindow;
+
+		internal Grid RootGrid;
+
+		internal TabControl MainTabs;
+
+		internal TabItem DashboardTab;
+
+		internal ConnectPanel ServerList;
+
+		internal TabItem ServerTab;
+
+		internal ServerSelectorPage ConnectionView;
+
+		internal TabItem SupportTab;
+
+		internal SplitTunnelPage KillSwitchView;
+
+		internal TabItem SettingsTab;
+
+		internal SettingsPage ProtectionView;
+
+		internal TabItem AboutTab;
+
+		internal PackageSupportPage ChatHost;
+
+		internal TabItem ChatTab;
+
+		internal TextBlock StatusText;
+
+		internal Button ConnectButton;
+
+		internal TextBlock CountryText;
+
+		internal Grid StatusGrid;
+
+		internal TextBlock ProtocolText;
+
+		internal TextBlock TimeText;
+
+		internal LoginPage LeftPanel;
+
+		internal LoginImagePage RightPanel;
+
+		internal AdminNotification HelpPanel;
+
+		internal NotificationAreaUserControl ChatView;
+
+		internal ErrorNotification WebProtectionView;
+
+		internal LiveChatUserControl LiveChatHost;
+
+		internal Grid OverlayGrid;
+
+		internal System.Windows.Controls.Image LogoImage;
+
+		private DateTime lastChecked;
+
+		private bool isBusy;
+
+		private byte stateFlags;
+
+		private string statusMessage;
+
+		private string connectionMessage;
+
+		private bool isShuttingDown;
+
+		private bool isExitConfirmed2;
+
+		public DateTime LastChecked
+		{
+			get
+			{
+				return lastChecked;
+			}
+			set
+			{
+				lastChecked = value;
+			}
+		}
+
+		public bool IsBusy
+		{
+			get
+			{
+				return isBusy;
+			}
+			set
+			{
+				isBusy = value;
+			}
+		}
+
+		public DispatcherTimer ConnectionTimer
+		{
+			get
+			{
+				return connectionTimer;
+			}
+			set
+			{
+				connectionTimer = value;
+			}
+		}
+
+		public byte StateFlags
+		{
+			get
+			{
+				return stateFlags;
+			}
+			set
+			{
+				stateFlags = value;
+			}
+		}
+
+		public string StatusMessage
+		{
+			get
+			{
+				return statusMessage;
+			}
+			set
+			{
+				statusMessage = value;
+			}
+		}
+
+		public string ConnectionMessage
+		{
+			get
+			{
+				return connectionMessage;
+			}
+			set
+			{
+				connectionMessage = value;
+			}
+		}
+
+		public DispatcherTimer PopupTimer
+		{
+			get
+			{
+				return popupTimer;
+			}
+		}
+
+		public bool IsShuttingDown
+		{
+			get
+			{
+				return isShuttingDown;
+			}
+			set
+			{
+				isShuttingDown = value;
+			}
+		}
+
+		public bool IsExitConfirmed2
+		{
+			get
+			{
+				return isExitConfirmed2;
+			}
+			set
+			{
+				isExitConfirmed2 = value;
+			}
+		}
+
+		public RasConnectionManager Navigator
+		{
+			get
+			{
+				return Navigation;
+			}
+			set
+			{
+				Navigation = value;
+			}
+		}
+
+		public Dictionary<ProtocolEnum, string> Protocols
+		{
+			get
+			{
+				return protocols;
+			}
+		}
+
+		public System.Windows.Forms.NotifyIcon TrayIcon
+		{
+			get
+			{
+				return trayIcon;
+			}
+			set
+			{
+				trayIcon = value;
+			}
+		}
+
+		public LatencyChart ConnectionManager
+		{
+			get
+			{
+				return latencyChart;
+			}
+			set
+			{
+				latencyChart = value;
+			}
+		}
+
+		public SpeedChart BandwidthMonitor
+		{
+			get
+			{
+				return speedChart;
+			}
+		}
+
+		public AppSettings AppSettings
+		{
+			get
+			{
+				return Settings;
+			}
+		}
+
+		public RasConnectionManager CurrentNavigator
+		{
+			get
+			{
+				return Navigation;
+			}
+		}
+
+		public string Ip { get; set; }
+
+		public string Location { get; set; }
+
+		public string Duration
+		{
+			get
+			{
+				return (string)GetValue(DurationProperty);
+			}
+			set
+			{
+				SetValue(DurationProperty, value);
+			}
+		}
+
+		public string tabItemHeadertext
+		{
+			get
+			{
+				return (string)GetValue(TabItemHeaderTextProperty);
+			}
+			set
+			{
+				SetValue(TabItemHeaderTextProperty, value);
+			}
+		}
+
+		public string tabSubItemHeadertext
+		{
+			get
+			{
+				return (string)GetValue(TabSubItemHeaderTextProperty);
+			}
+			set
+			{
+				SetValue(TabSubItemHeaderTextProperty, value);
+			}
+		}
+
+		public string UserProtocol
+		{
+			get
+			{
+				return (string)GetValue(UserProtocolProperty);
+			}
+			set
+			{
+				SetValue(UserProtocolProperty, value);
+			}
+		}
+
+		public string MalwareStatus
+		{
+			get
+			{
+				return (string)GetValue(MalwareStatusProperty);
+			}
+			set
+			{
+				SetValue(MalwareStatusProperty, value);
+			}
+		}
+
+		public string OpenVPNIP
+		{
+			get
+			{
+				return (string)GetValue(OpenVpnIpProperty);
+			}
+			set
+			{
+				SetValue(OpenVpnIpProperty, value);
+			}
+		}
+
+		public string NATStatus
+		{
+			get
+			{
+				return (string)GetValue(NatStatusProperty);
+			}
+			set
+			{
+				SetValue(NatStatusProperty, value);
+			}
+		}
+
+		public bool NATState
+		{
+			get
+			{
+				return (bool)GetValue(NatStateProperty);
+			}
+			set
+			{
+				SetValue(NatStateProperty, value);
+			}
+		}
+
+		public ObservableCollection<string> ConnectionLogs
+		{
+			get
+			{
+				return (ObservableCollection<string>)GetValue(ConnectionLogsProperty);
+			}
+			set
+			{
+				SetValue(ConnectionLogsProperty, value);
+			}
+		}
+
+		public ConnectionState ConnectionState
+		{
+			get
+			{
+				return (ConnectionState)GetValue(ConnectionStateProperty);
+			}
+			set
+			{
+				SetValue(ConnectionStateProperty, value);
+			}
+		}
+
+		public bool StopState
+		{
+			get
+			{
+				return (bool)GetValue(StopStateProperty);
+			}
+			set
+			{
+				SetValue(StopStateProperty, value);
+			}
+		}
+
+		public bool InternetInactivityPOPUP
+		{
+			get
+			{
+				return (bool)GetValue(InternetInactivityPopupProperty);
+			}
+			set
+			{
+				SetValue(InternetInactivityPopupProperty, value);
+			}
+		}
+
+		public SplitStatus SplitStatus
+		{
+			get
+			{
+				return (SplitStatus)GetValue(SplitStatusProperty);
+			}
+			set
+			{
+				SetValue(SplitStatusProperty, value);
+			}
+		}
+
+		public EncryptionValue EncryptionValue
+		{
+			get
+			{
+				return (EncryptionValue)GetValue(EncryptionValueProperty);
+			}
+			set
+			{
+				SetValue(EncryptionValueProperty, value);
+			}
+		}
+
+		public Enc Enc
+		{
+			get
+			{
+				return (Enc)GetValue(EncProperty);
+			}
+			set
+			{
+				SetValue(EncProperty, value);
+			}
+		}
+
+		public int Minutes
+		{
+			get
+			{
+				return (int)GetValue(MinutesProperty);
+			}
+			set
+			{
+				SetValue(MinutesProperty, value);
+			}
+		}
+
+		public int CountryCount
+		{
+			get
+			{
+				return (int)GetValue(CountryCountProperty);
+			}
+			set
+			{
+				SetValue(CountryCountProperty, value);
+			}
+		}
+
+		public int OpenVPNSleepState
+		{
+			get
+			{
+				return (int)GetValue(OpenVpnSleepStateProperty);
+			}
+			set
+			{
+				SetValue(OpenVpnSleepStateProperty, value);
+			}
+		}
+
+		public string CountryString
+		{
+			get
+			{
+				return (string)GetValue(CountryStringProperty);
+			}
+			set
+			{
+				SetValue(CountryStringProperty, value);
+			}
+		}
+
+		public string UpdateString
+		{
+			get
+			{
+				return (string)GetValue(UpdateStringProperty);
+			}
+			set
+			{
+				SetValue(UpdateStringProperty, value);
+			}
+		}
+
+		public string CorporatesString
+		{
+			get
+			{
+				return (string)GetValue(CorporatesStringProperty);
+			}
+			set
+			{
+				SetValue(CorporatesStringProperty, value);
+			}
+		}
+
+		public int ConnectPressTabID
+		{
+			get
+			{
+				return (int)GetValue(ConnectPressTabIdProperty);
+			}
+			set
+			{
+				SetValue(ConnectPressTabIdProperty, value);
+			}
+		}
+
+		public OVPNConnectionState OVPNConnectionState
+		{
+			get
+			{
+				return (OVPNConnectionState)GetValue(OvpnConnectionStateProperty);
+			}
+			set
+			{
+				SetValue(OvpnConnectionStateProperty, value);
+			}
+		}
+
+		public string DnsIP
+		{
+			get
+			{
+				return (string)GetValue(DnsIpProperty);
+			}
+			set
+			{
+				SetValue(DnsIpProperty, value);
+			}
+		}
+
+		public string Force_ENC
+		{
+			get
+			{
+				return (string)GetValue(ForceEncProperty);
+			}
+			set
+			{
+				SetValue(ForceEncProperty, value);
+			}
+		}
+
+		public bool IsConnectControlsEnabled
+		{
+			get
+			{
+				return (bool)GetValue(IsConnectControlsEnabledProperty);
+			}
+			set
+			{
+				SetValue(IsConnectControlsEnabledProperty, value);
+				SetValue(IsConnectControlsDisabledProperty, !value);
+			}
+		}
+
+		public bool IsConnectControlsDisabled
+		{
+			get
+			{
+				return (bool)GetValue(IsConnectControlsDisabledProperty);
+			}
+			set
+			{
+				SetValue(IsConnectControlsDisabledProperty, value);
+			}
+		}
+
+		public ProtocolEnum SelectedProtocol
+		{
+			get
+			{
+				return (ProtocolEnum)GetValue(SelectedProtocolProperty);
+			}
+			set
+			{
+				SetValue(SelectedProtocolProperty, value);
+			}
+		}
+
+		public ServerEntry SelectedServer
+		{
+			get
+			{
+				return (ServerEntry)GetValue(SelectedServerProperty);
+			}
+			set
+			{
+				SetValue(SelectedServerProperty, value);
+			}
+		}
+
+		public event ConnectionStateChangedHandler ConnectionStateChanged
+		{
+			add
+			{
+				connectionStateChanged += value;
+			}
+			remove
+			{
+				connectionStateChanged -= value;
+			}
+		}
+
+		public event SplitStateChangedHandler SplitStateChanged
+		{
+			add
+			{
+				splitStateChanged += value;
+			}
+			remove
+			{
+				splitStateChanged -= value;
+			}
+		}
+
+		public event EncryptionStateChangedHandler EncryptionStateChanged
+		{
+			add
+			{
+				encryptionStateChanged += value;
+			}
+			remove
+			{
+				encryptionStateChanged -= value;
+			}
+		}
+
+		public event EncStateChangedHandler EncStateChanged
+		{
+			add
+			{
+				encStateChanged += value;
+			}
+			remove
+			{
+				encStateChanged -= value;
+			}
+		}
+
+		public event OVPNConnectionStateChangedHandler OvpnConnectionStateChanged
+		{
+			add
+			{
+				ovpnConnectionStateChanged += value;
+			}
+			remove
+			{
+				ovpnConnectionStateChanged -= value;
+			}
+		}
+
+		private static void OnConnectionStatePropertyChanged(DependencyObject e, DependencyPropertyChangedEventArgs m)
+		{
+			MainWindow mainWindow;
+			ConnectionStateChangedHandler connectionStateChangedHandler;
+			if (((mainWindow = (e as MainWindow)) != null) && ((connectionStateChangedHandler = mainWindow.connectionStateChanged) != null))
+			{
+				connectionStateChangedHandler.Invoke(mainWindow, EventArgs.Empty);
+			}
+		}
+
+		private static void OnSplitStatePropertyChanged(DependencyObject e, DependencyPropertyChangedEventArgs m)
+		{
+			MainWindow mainWindow;
+			SplitStateChangedHandler splitStateChangedHandler;
+			if (((mainWindow = (e as MainWindow)) != null) && ((splitStateChangedHandler = mainWindow.splitStateChanged) != null))
+			{
+				splitStateChangedHandler.Invoke(mainWindow, EventArgs.Empty);
+			}
+		}
+
+		public static void SetConnectionStateAttached(UIElement element, ConnectionState value)
+		{
+			element.SetValue(ConnectionStateAttachedProperty, value);
+		}
+
+		private static void OnEncryptionStatePropertyChanged(DependencyObject e, DependencyPropertyChangedEventArgs m)
+		{
+			MainWindow mainWindow;
+			EncryptionStateChangedHandler encryptionStateChangedHandler;
+			if (((mainWindow = (e as MainWindow)) != null) && ((encryptionStateChangedHandler = mainWindow.encryptionStateChanged) != null))
+			{
+				encryptionStateChangedHandler.Invoke(mainWindow, EventArgs.Empty);
+			}
+		}
+
+		public static ConnectionState GetConnectionStateAttached(UIElement element)
+		{
+			return (ConnectionState)element.GetValue(ConnectionStateAttachedProperty);
+		}
+
+		private static void OnEncStatePropertyChanged(DependencyObject e, DependencyPropertyChangedEventArgs m)
+		{
+			MainWindow mainWindow;
+			EncStateChangedHandler encStateChangedHandler;
+			if (((mainWindow = (e as MainWindow)) != null) && ((encStateChangedHandler = mainWindow.encStateChanged) != null))
+			{
+				encStateChangedHandler.Invoke(mainWindow, EventArgs.Empty);
+			}
+		}
+
+		public static void SetSplitStateAttached(UIElement element, SplitStatus value)
+		{
+			element.SetValue(SplitStateAttachedProperty, value);
+		}
+
+		public static SplitStatus GetSplitStateAttached(UIElement element)
+		{
+			return (SplitStatus)element.GetValue(SplitStateAttachedProperty);
+		}
+
+		public event SelectedServerChangedHandler SelectedServerChanged
+		{
+			add
+			{
+				selectedServerChanged += value;
+			}
+			remove
+			{
+				selectedServerChanged -= value;
+			}
+		}
+
+		public static void SetEncryptionStateAttached(UIElement element, EncryptionValue value)
+		{
+			element.SetValue(EncryptionStateAttachedProperty, value);
+		}
+
+		private static void OnOvpnConnectionStatePropertyChanged(DependencyObject e, DependencyPropertyChangedEventArgs m)
+		{
+			MainWindow mainWindow;
+			OVPNConnectionStateChangedHandler oVPNConnectionStateChangedHandler;
+			if (((mainWindow = (e as MainWindow)) != null) && ((oVPNConnectionStateChangedHandler = mainWindow.ovpnConnectionStateChanged) != null))
+			{
+				oVPNConnectionStateChangedHandler.Invoke(mainWindow, EventArgs.Empty);
+			}
+		}
+
+		public static EncryptionValue GetEncryptionStateAttached(UIElement element)
+		{
+			return (EncryptionValue)element.GetValue(EncryptionStateAttachedProperty);
+		}
+
+		public static void SetEncStateAttached(UIElement element, Enc value)
+		{
+			element.SetValue(EncStateAttachedProperty, value);
+		}
+
+		public static Enc GetEncStateAttached(UIElement element)
+		{
+			return (Enc)element.GetValue(EncStateAttachedProperty);
+		}
+
+		public sealed class SelectedServerEventArgs : EventArgs
+		{
+			public readonly ServerEntry SelectedServer;
+
+			public SelectedServerEventArgs(ServerEntry selectedServer)
+			{
+				SelectedServer = selectedServer;
+			}
+		}
+
+		public delegate void ConnectionStateChangedHandler(object sender, EventArgs e);
+
+		public delegate void SplitStateChangedHandler(object sender, EventArgs e);
+
+		public delegate void EncryptionStateChangedHandler(object sender, EventArgs e);
+
+		public delegate void EncStateChangedHandler(object sender, EventArgs e);
+
+		public delegate void OVPNConnectionStateChangedHandler(object sender, EventArgs e);
+
+		public delegate void SelectedServerChangedHandler(object sender, SelectedServerEventArgs e);
+
+		public void ApplyDefaultSelection()
+		{
+			SelectedProtocol = ProtocolEnum.None;
+			if (Settings.SuccessServerId > 0)
+			{
+				ServerEntry server = SpeedChartStaticE.FindById<ServerEntry>(ServerList.Countries, Settings.SuccessServerId);
+				if (server != null)
+				{
+					SelectedServer = server;
+					if (server.SupportsProtocol(Settings.SuccessServerProtocol))
+					{
+						SelectedProtocol = Settings.SuccessServerProtocol;
+					}
+					else
+					{
+						SelectedProtocol = SelectedServer.GetDefaultProtocol();
+					}
+				}
+				else if (ServerList.Countries.Count > 1)
+				{
+					SelectedServer = ServerList.Countries[1];
+					SelectedProtocol = ProtocolEnum.None;
+				}
+			}
+			else if (Settings.SuccessServerId != 0)
+			{
+				if (ServerList.Countries.Count > 1)
+				{
+					SelectedServer = ServerList.Countries[1];
+					SelectedProtocol = ProtocolEnum.Automatic;
+				}
+			}
+			else if (string.IsNullOrEmpty(Settings.DedicatedServer))
+			{
+				SelectedServer = ServerList.Countries[0];
+				SelectedProtocol = ProtocolEnum.Automatic;
+			}
+			else
+			{
+				Collection<Protocol> protocolList = new Collection<Protocol>();
+				Protocol protocol = new Protocol();
+				protocol.Name = !string.IsNullOrEmpty(Settings.DedicatedSharedKey) ? ProtocolEnum.L2TP : ProtocolEnum.None;
+				protocol.Host = string.IsNullOrEmpty(Settings.DedicatedSharedKey) ? "" : Settings.DedicatedSharedKey;
+				protocol.Port = 1;
+				protocolList.Add(protocol);
+				ConnectionView.ServerService.SetDedicatedServer(0, Settings.DedicatedServer, Settings.DedicatedServer, protocolList);
+				ConnectionView.ServerService.DedicatedServerSharedKey = Settings.DedicatedSharedKey;
+				ServerList.AddCountry(ConnectionView.ServerService.DedicatedServer);
+				SelectedServer = ConnectionView.ServerService.DedicatedServer;
+				if (Settings.SuccessServerProtocol == ProtocolEnum.SSTP)
+				{
+					SelectedProtocol = ProtocolEnum.SSTP;
+				}
+				else if (Settings.SuccessServerProtocol == ProtocolEnum.Automatic)
+				{
+					SelectedProtocol = ProtocolEnum.Automatic;
+				}
+				else
+				{
+					SelectedProtocol = (!string.IsNullOrEmpty(Settings.DedicatedSharedKey)) ? ProtocolEnum.L2TP : ProtocolEnum.PPTP;
+				}
+			}
+			if (SelectedServer != null && SelectedProtocol != ProtocolEnum.None)
+			{
+				ServerList.SelectedCountry = SelectedServer;
+				ServerList.SelectedProtocol = (int)SelectedProtocol;
+			}
+		}
+
+		public void ShowGettingStartedBanner()
+		{
+			MainTabs.SelectedIndex = 0;
+			string appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
+			string text2 = Path.Combine(appFolder, "Banners\\GettingStarted\\index.html");
+			LiveChatHost.ChatEngine = new ExtendedWebBrowser();
+			LiveChatHost.ChatEngine.Name = "LiveChatWebBrowser";
+			LiveChatHost.ChatEngine.ScriptErrorsSuppressed = true;
+			LiveChatHost.ChatEngine.Navigate(text2);
+			LiveChatHost.FormsHost.Child = LiveChatHost.ChatEngine;
+			LiveChatHost.Visibility = Visibility.Visible;
+			this.StateFlags |= 2;
+		}
+
+		public void ResetChatPanel()
+		{
+			try
+			{
+				if (LiveChatHost != null)
+				{
+					LiveChatHost.Visibility = Visibility.Collapsed;
+				}
+				this.StateFlags = (byte)(this.StateFlags & 1);
+				if (this.StateFlags == 0)
+				{
+					this.StateFlags = 255;
+				}
+				LiveChatHost.ChatEngine.Navigate("about:blank");
+			}
+			catch
+			{
+				LiveChatHost.Visibility = Visibility.Hidden;
+			}
+		}
+
+		public void ResetChatState()
+		{
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			this.StateFlags = (byte)(this.StateFlags & 1);
+			if (this.StateFlags == 0)
+			{
+				this.StateFlags = 255;
+			}
+			mainWindow.ChatHost.PackageDetails.EndChat();
+		}
+
+		public void AddConnectionLog(string log)
+		{
+			ConnectionLogs.Insert(0, log);
+			AppSettings.AppendLog(log);
+		}
+
+		private void OnGettingStartedClick(object sn, RoutedEventArgs e)
+		{
+		}
+
+		private void FeedbackButton_Click(object sn, RoutedEventArgs e)
+		{
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			if (mainWindow == null)
+			{
+				return;
+			}
+			FeedbackPage feedbackPage = mainWindow.MainTabs.FindName("myFeedback") as FeedbackPage;
+			if (feedbackPage != null)
+			{
+				feedbackPage.SetLoadingState(mainWindow.MainTabs.SelectedIndex);
+			}
+			mainWindow.MainTabs.SelectedIndex = 7;
+		}
+
+		private void SupportButton_Click(object sn, RoutedEventArgs e)
+		{
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			if (mainWindow == null)
+			{
+				return;
+			}
+			PackageDetailsView supportView = mainWindow.MainTabs.FindName("Support") as PackageDetailsView;
+			if (supportView != null)
+			{
+				supportView.SetLoadingState(mainWindow.MainTabs.SelectedIndex);
+			}
+			mainWindow.MainTabs.SelectedIndex = 6;
+		}
+
+		public void LoadIcons(object[] icons)
+		{
+			Type type = icons[0].GetType();
+			if (type.Name == "String")
+			{
+				trayIcons = new System.Drawing.Icon[icons.Length];
+				for (int i = 0; i < icons.Length; i++)
+				{
+					trayIcons[i] = new System.Drawing.Icon(icons[i].ToString());
+				}
+			}
+			if (type.Name == "Icon")
+			{
+				trayIcons = new System.Drawing.Icon[icons.Length];
+				for (int j = 0; j < icons.Length; j++)
+				{
+					trayIcons[j] = (System.Drawing.Icon)icons[j];
+				}
+			}
+			if (icons.Length > 0)
+			{
+				currentIcon = trayIcons[0];
+			}
+		}
+
+		public void LoadIconResources()
+		{
+			object[] icons = new object[7]
+			{
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh1.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream),
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh2.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream),
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh3.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream),
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh4.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream),
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh5.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream),
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh6.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream),
+				new System.Drawing.Icon(Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/icons/sh7.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream)
+			};
+			LoadIcons(icons);
+		}
+
+		public void UpdateTrayIcon()
+		{
+			Stream stream;
+			if (ConnectionState == ConnectionState.Connected)
+			{
+				try
+				{
+					trayIcon.Visible = false;
+					stream = Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/Resources/Miralio_icons/w-Connected.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream;
+					trayIcon.Icon = null;
+					trayIcon.Icon = new System.Drawing.Icon(stream);
+					trayIcon.Visible = true;
+					RefreshTrayMenu();
+				}
+				catch (Exception)
+				{
+				}
+				return;
+			}
+			if (ConnectionState == ConnectionState.Connecting)
+			{
+				try
+				{
+					trayIcon.Visible = false;
+					stream = Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/Miralio_icons/w-Connecting.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream;
+					trayIcon.Icon = null;
+					trayIcon.Icon = new System.Drawing.Icon(stream);
+					trayIcon.Visible = true;
+					RefreshTrayMenu();
+				}
+				catch (Exception)
+				{
+				}
+				return;
+			}
+			if (ConnectionState == ConnectionState.Disconnected)
+			{
+				try
+				{
+					trayIcon.Visible = false;
+					stream = Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/{0};component/resources/Miralio_icons/w-Disconnected.ico", Assembly.GetExecutingAssembly().GetName().Name), UriKind.RelativeOrAbsolute)).Stream;
+					trayIcon.Icon = null;
+					trayIcon.Icon = new System.Drawing.Icon(stream);
+					trayIcon.Visible = true;
+					RefreshTrayMenu();
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+
+		public void EnableGui()
+		{
+			miralio.App.Log.Info("Enabling GUI");
+			ConnectionView.ServerService.IsEnabled = true;
+			ConnectionView.ViewModel.IsEnabled = true;
+			KillSwitchView.IsEnabled = true;
+			ServerList.IsEnabled = true;
+			IsConnectControlsEnabled = true;
+		}
+
+		public void DisableGui()
+		{
+			try
+			{
+				miralio.App.Log.Info("Disabling GUI");
+				ConnectionView.ServerService.IsEnabled = false;
+				ConnectionView.ViewModel.LoadingGrid.IsEnabled = true;
+				KillSwitchView.IsEnabled = false;
+				ServerList.IsEnabled = false;
+				IsConnectControlsEnabled = false;
+				ConnectionState = ConnectionState.Disconnecting;
+				ConnectionView.ServerService.connectButton.Content = "Please Wait";
+				ConnectionView.ViewModel.ConnectButton.Content = "Please Wait";
+			}
+			catch (Exception ex)
+			{
+				miralio.App.Log.Info("Exception in GUIDisable" + ex.ToString());
+			}
+		}
+
+		public void UpdateConnectionUi()
+		{
+			BrushConverter brushConverter;
+			MainWindow mainWindow;
+			if (ConnectionState == ConnectionState.Disconnected)
+			{
+				StatusText.Text = "Disconnected";
+				brushConverter = new BrushConverter();
+				StatusText.Foreground = (Brush)brushConverter.ConvertFrom("#FF9b0101");
+				ConnectButton.Content = "Connect";
+				IsConnectControlsEnabled = true;
+				ConnectionView.ServerService.connectButton.Content = "Connect Now";
+				ConnectionView.ViewModel.ConnectButton.Content = "Connect Now";
+				mainWindow = Application.Current.MainWindow as MainWindow;
+				mainWindow.overlayController.Reset();
+				if (ChatHost.PackageDetails.ChatBorder.Visibility == Visibility.Visible)
+				{
+					ResetChatState();
+					mainWindow.ChatView.ShowNotification("Chat has been disconnected as you connected to VPN. Problem isn't solve? Start chat again.", false, true);
+				}
+				overlayController.Refresh();
+				if (TrayIcon.ContextMenu == null)
+				{
+					return;
+				}
+				TrayIcon.ContextMenu.MenuItems[1].Text = "Connect";
+				return;
+			}
+			if (ConnectionState == ConnectionState.Connecting)
+			{
+				if (Settings.MalwareActive && Settings.MalwareState)
+				{
+					InstanceHolder021.Invoke(InstanceHolder021.Instance1);
+				}
+				ConnectButton.Content = "Cancel";
+				ConnectionView.ServerService.connectButton.Content = "Cancel";
+				ConnectionView.ViewModel.ConnectButton.Content = "Cancel";
+				return;
+			}
+			if (ConnectionState != ConnectionState.Connected)
+			{
+				return;
+			}
+			StatusText.Text = "Connected";
+			brushConverter = new BrushConverter();
+			StatusText.Foreground = (Brush)brushConverter.ConvertFrom("#FF87C82A");
+			ConnectButton.Content = "Disconnect";
+			IsConnectControlsEnabled = false;
+			ConnectionView.ServerService.connectButton.Content = "Disconnect";
+			ConnectionView.ViewModel.ConnectButton.Content = "Disconnect";
+			mainWindow = Application.Current.MainWindow as MainWindow;
+			overlayController.Refresh();
+			if (ChatHost.PackageDetails.ChatBorder.Visibility == Visibility.Visible)
+			{
+				ResetChatState();
+				mainWindow.ChatView.ShowNotification("Chat has been disconnected as you connected to VPN. Problem isn't solve? Start chat again.", false, true);
+			}
+			if (OVPNConnectionState != OVPNConnectionState.Connected && mainWindow.SplitStatus == SplitStatus.Enable)
+			{
+				KillSwitchView.ApplySplitTunnel();
+			}
+			if (TrayIcon.ContextMenu != null)
+			{
+				TrayIcon.ContextMenu.MenuItems[1].Text = "Disconnect";
+			}
+			if (!Settings.IsChartAutoscaled)
+			{
+				ServerList.chart.Viewport.Visible = new Rect(0.0, 0.0, 60.0, Settings.Bound);
+			}
+			else
+			{
+				ServerList.chart.Viewport.Visible = new Rect(0.0, 0.0, 60.0, 100.0);
+			}
+			if (WindowState == WindowState.Minimized)
+			{
+				TrayIcon.BalloonTipText = string.Concat("You are now connected to ", miralio.App.ProductName, ".");
+				TrayIcon.ShowBalloonTip(1000);
+			}
+		}
+
+		private void UpdateConnectButtons(ConnectionState state)
+		{
+			try
+			{
+				if (state == ConnectionState.Connected)
+				{
+					ServerList.ConnectButton.Visibility = Visibility.Collapsed;
+					ServerList.disconnectButton.Visibility = Visibility.Visible;
+				}
+				else
+				{
+					ServerList.ConnectButton.Visibility = Visibility.Visible;
+					ServerList.disconnectButton.Visibility = Visibility.Collapsed;
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		private void MainWindow_ConnectionStateChanged(object e, EventArgs me)
+		{
+			UpdateTrayIcon();
+			UpdateConnectionUi();
+			if (ConnectionState == ConnectionState.Disconnected || ConnectionState == ConnectionState.Connected)
+			{
+				IsConnectingPopupShown = false;
+			}
+			UpdateConnectButtons(ConnectionState);
+		}
+
+		public void PlaceholderUpdate()
+		{
+		}
+
+		public void ShowConnectingState()
+		{
+			try
+			{
+				InstanceHolder021.Invoke(InstanceHolder021.Instance1);
+				InstanceHolder021.Invoke(InstanceHolder021.Instance2);
+				InstanceHolder021.Invoke(InstanceHolder021.Instance3);
+			}
+			catch
+			{
+			}
+		}
+
+		private static void ShowIdleState()
+		{
+			try
+			{
+				InstanceHolder021.Invoke(InstanceHolder021.Instance3);
+				InstanceHolder021.Invoke(InstanceHolder021.Instance4);
+				InstanceHolder021.Invoke(InstanceHolder021.Instance2);
+			}
+			catch
+			{
+			}
+		}
+
+		public static int[] BuildPortRange()
+		{
+			int[] numArray = new int[2];
+			for (int num = 8080; num <= 8700; num += 2)
+			{
+				if (!IsPortFree(num))
+				{
+					continue;
+				}
+				numArray[0] = num;
+				if (IsPortFree(num + 1))
+				{
+					numArray[1] = num + 1;
+					return numArray;
+				}
+			}
+			return numArray;
+		}
+
+		public static string DownloadString(string url)
+		{
+			string result;
+			try
+			{
+				WebClient webClient = new WebClient();
+				byte[] bytes = webClient.DownloadData(url);
+				result = new UTF8Encoding().GetString(bytes);
+			}
+			catch
+			{
+				result = string.Empty;
+			}
+			return result;
+		}
+
+		private void CorporatesWorker_DoWork(object sender, DoWorkEventArgs e)
+		{
+			corporatesText = DownloadString("about:blank/allowed_user.txt");
+			corporatesText = SpeedChartStaticB.Decode(corporatesText);
+		}
+
+		private void CorporatesWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		{
+			if (e.Error == null)
+			{
+				CorporatesString = corporatesText;
+			}
+		}
+
+		private void NatWorker_DoWork(object sender, DoWorkEventArgs e)
+		{
+			try
+			{
+				Thread.Sleep(2000);
+				string hashInput = Username + "NAT_FIREWALL_SALT_PLACEHOLDER";
+				string userHash = string.Empty;
+				MD5 md5 = MD5.Create();
+				try
+				{
+					userHash = GetMd5Hash(md5, hashInput);
+				}
+				finally
+				{
+					if (md5 != null)
+					{
+						md5.Dispose();
+					}
+				}
+				string action = "server_check_nat_firewall_status";
+				WebRequest httpWebRequest = WebRequest.Create("https://dialer-api.example/nat_firewall/nat_firewall_all.php");
+				httpWebRequest.Method = "POST";
+				string s = string.Format("&action={0}&var1={1}&var2={2}", action, userHash, Username);
+				byte[] bytes = Encoding.ASCII.GetBytes(s);
+				httpWebRequest.ContentType = "application/x-www-form-urlencoded";
+				httpWebRequest.ContentLength = bytes.Length;
+				Stream stream = httpWebRequest.GetRequestStream();
+				stream.Write(bytes, 0, bytes.Length);
+				stream.Close();
+				WebResponse response = httpWebRequest.GetResponse();
+				stream = response.GetResponseStream();
+				StreamReader streamReader = new StreamReader(stream);
+				natStatusResponse = streamReader.ReadToEnd();
+				streamReader.Close();
+				stream.Close();
+				response.Close();
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		public void ReleaseNatWorker()
+		{
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			if (mainWindow != null)
+			{
+				natWorker.CancelAsync();
+			}
+		}
+
+		private void UpdateWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		{
+			if (e.Error == null)
+			{
+				UpdateString = updateText;
+			}
+		}
+
+		public void ReleaseCorporatesWorker()
+		{
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			if (mainWindow != null)
+			{
+				corporatesWorker.CancelAsync();
+			}
+		}
+
+		private void TrayIcon_BalloonTipClicked(object sn, EventArgs me)
+		{
+			System.Windows.Forms.NotifyIcon notifyIcon = sn as System.Windows.Forms.NotifyIcon;
+			if (notifyIcon == null)
+			{
+				return;
+			}
+			try
+			{
+				string text = notifyIcon.BalloonTipText.ToString();
+				text = text.Trim();
+				UpdateString = UpdateString.Trim();
+				if (string.IsNullOrEmpty(text))
+				{
+					return;
+				}
+				if (string.Compare(text.ToLower(), "All your Internet activity has been stopped to protect your data. To resume Internet, close down all sensitive applications such as Browsers, File downloads etc and uncheck \"Activate Internet Kill Switch\" under \"Settings\" tab. Click here to do so.".ToLower()) == 0)
+				{
+					MainTabs.SelectedIndex = 3;
+				}
+				if (string.Compare(text.ToLower(), "All your Internet activity has been stopped to protect your data, as per your settings preference we are trying to auto-reconnect. If you do not wish to wait please cancel reconnect and un-check \"Activate Internet Kill Switch\" under \"Settings\" tab.".ToLower()) == 0)
+				{
+					MainTabs.SelectedIndex = 3;
+				}
+				if (string.Compare(text.ToLower(), "One of the required services (RasMan service) is not running, VPN will not work. Click here to fix it.".ToLower()) == 0)
+				{
+					ShowAdminNotice();
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		private void ShowAdminNotice()
+		{
+			if (ProtectionView.IsAdmin())
+			{
+				return;
+			}
+			ChatView.Visibility = Visibility.Collapsed;
+			HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
+		}
+
+		private void TrayIcon_MouseDoubleClick(object sn, System.Windows.Forms.MouseEventArgs me)
+		{
+			TrayIcon.ContextMenu.MenuItems[0].Text = "Hide";
+			Show();
+			WindowState = WindowState.Normal;
+			this.Visibility = Visibility.Visible;
+			Activate();
+			ShowInTaskbar = true;
+		}
+
+		private void OnDedicatedConnectResult(bool UserProtocolValue)
+		{
+			if (!UserProtocolValue)
+			{
+				ConnectionState = ConnectionState.Disconnected;
+				return;
+			}
+			ConnectionState = ConnectionState.Connected;
+			IsBusy = false;
+			if (ConnectionView.ServerService.IsDedicatedServerSelected)
+			{
+				ServerEntry dedicatedServer = ConnectionView.ServerService.DedicatedServer;
+				if (dedicatedServer != null)
+				{
+					AppSettings.DedicatedServer = ConnectionView.ServerService.DedicatedServer.Url;
+					AppSettings.DedicatedSharedKey = ConnectionView.ServerService.DedicatedServerSharedKey;
+				}
+			}
+			Settings.Save();
+			WebEndpoints.Fetch("http://dialer.example/dialer/select-location/Dialer_XMLS/ip_location.php");
+			ServerList.chart.FitToView();
+			if (ConnectionView.ServerService.IsDedicatedServerSelected)
+			{
+				ServerList.AddCountry(ConnectionView.ServerService.DedicatedServer);
+			}
+		}
+
+		private void OnStatusTimerTick(object sender, EventArgs e)
+		{
+			if (string.IsNullOrEmpty(StatusMessage))
+			{
+				try
+				{
+					WebEndpoints.Fetch("http://dialer.example/dialer/select-location/Dialer_XMLS/ip_location.php");
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		private void Settings_RefreshIntervalChanged(object sender, AppSettings.IntervalChangedEventArgs e)
+		{
+			latencyChart.SetData(speedChart.HistoryByPeriod[(RefreshInterval)e.Interval]);
+		}
+
+		private void Settings_SpeedUnitChanged(object sender, AppSettings.SpeedUnitChangedEventArgs ec)
+		{
+			double num = 0.0;
+			if (ec.Unit == "kbps")
+			{
+				num = 1000.0;
+			}
+			else
+			{
+				num = 0.0001;
+			}
+			ServerList.ApplyChartScale(num);
+			speedChart.SetScale(num);
+			speedChart.CurrentSpeed.In = Math.Round(speedChart.CurrentSpeed.In * num, 3);
+			SeriesData currentSpeed = speedChart.CurrentSpeed;
+			currentSpeed.Out = Math.Round(speedChart.CurrentSpeed.Out * num, 3);
+		}
+
+		public void NoOpHandlerOne()
+		{
+		}
+
+		public void NoOpHandlerTwo()
+		{
+		}
+
+		public void NoOpHandlerThree()
+		{
+		}
+
+		public void NoOpHandlerFour()
+		{
+		}
+
+		private void ExitMenuItem_Click(object sn, EventArgs ev)
+		{
+			IsClosingAllowed = true;
+			if (ConnectionState != ConnectionState.Connected)
+			{
+				try
+				{
+					Application.Current.Shutdown();
+				}
+				catch
+				{
+				}
+				return;
+			}
+			MessageBoxResult result = MessageBox.Show("Closing this app will also disconnect your VPN connection. Do you want to proceed?", Assembly.GetExecutingAssembly().GetName().CodeBase, MessageBoxButton.YesNo, MessageBoxImage.Question);
+			if (result != MessageBoxResult.Yes)
+			{
+				IsExitConfirmed2 = true;
+				return;
+			}
+			if (OVPNConnectionState == OVPNConnectionState.Connected)
+			{
+				IsBusy = true;
+				Reconnector.Disconnect();
+			}
+			else
+			{
+				IsBusy = true;
+				Navigation.Disconnect();
+			}
+			KillSwitchView.SaveApplications();
+			if (popupTimer.IsEnabled)
+			{
+				popupTimer.Stop();
+			}
+			NoOpHandlerThree();
+			Application.Current.Shutdown();
+		}
+
+		private void SplitTunnelToggle_Click(object AS, EventArgs H)
+		{
+			if (SplitStatus == SplitStatus.Disable)
+			{
+				SplitStatus = SplitStatus.Disable;
+				KillSwitchView.StatusText.Inlines.Clear();
+				KillSwitchView.StatusText.Inlines.Add(new Run("Disabled"));
+				KillSwitchView.ActionText.Inlines.Clear();
+				KillSwitchView.ActionText.Text = "[Click button to Enable]";
+			}
+			if (SplitStatus == SplitStatus.Enable)
+			{
+				SplitStatus = SplitStatus.Enable;
+				KillSwitchView.StatusText.Inlines.Clear();
+				KillSwitchView.StatusText.Inlines.Add(new Run("Enabled"));
+				KillSwitchView.ActionText.Inlines.Clear();
+				KillSwitchView.ActionText.Text = "[Click button to Disable]";
+			}
+		}
+
+		private void AboutMenuItem_Click(object sn, EventArgs me)
+		{
+			AboutUsWindow aboutUsWindow = new AboutUsWindow();
+			aboutUsWindow.Show();
+		}
+
+		private void OnTrayMenuPopup(object sn, EventArgs me)
+		{
+		}
+
+		private void CancelRedialMenuItem_Click(object sn, EventArgs me)
+		{
+			redialState.SetCancelled(true);
+		}
+
+		private void SettingsMenuItem_Click(object sn, EventArgs ev)
+		{
+			SettingsTab.IsSelected = true;
+			TrayIcon.ContextMenu.MenuItems[0].Text = "Hide";
+			ShowInTaskbar = true;
+			Show();
+			WindowState = WindowState.Normal;
+			this.Visibility = Visibility.Visible;
+			Activate();
+		}
+
+		private void ConnectMenuItem_Click(object sn, EventArgs ev)
+		{
+			if (ConnectionState == ConnectionState.Connected)
+			{
+				ServerList.ConnectToVpn();
+				return;
+			}
+			if (ServerList.ValidateAndConnect())
+			{
+				if (ConnectionState == ConnectionState.Connected)
+				{
+					ServerList.ConnectToVpn();
+					return;
+				}
+				if (ConnectionState == ConnectionState.Disconnected)
+				{
+					ServerList.ConnectToVpn();
+				}
+				return;
+			}
+			if (WindowState != WindowState.Minimized)
+			{
+				return;
+			}
+			if (ServerList.SelectedCountry.Name == "Select Purpose or Country")
+			{
+				TrayIcon.BalloonTipText = "Connection failed. Please select Country from dashboard.";
+				TrayIcon.ShowBalloonTip(1000);
+				return;
+			}
+			if (ServerList.LoginModel.Text == null || ServerList.LoginModel.Text == "")
+			{
+				TrayIcon.BalloonTipText = "Connection failed. Please enter user name on dashboard.";
+				TrayIcon.ShowBalloonTip(1000);
+				return;
+			}
+			if (ServerList.PasswordInput.Password == null || ServerList.PasswordInput.Password == "")
+			{
+				TrayIcon.BalloonTipText = "Connection failed. Please enter password on dashboard.";
+				TrayIcon.ShowBalloonTip(1000);
+			}
+		}
+
+		private void ShowHideMenuItem_Click(object sn, EventArgs ev)
+		{
+			if (TrayIcon.ContextMenu.MenuItems[0].Text == "Hide")
+			{
+				TrayIcon.ContextMenu.MenuItems[0].Text = "Open";
+				ShowInTaskbar = false;
+				Hide();
+				WindowState = WindowState.Minimized;
+				this.Visibility = Visibility.Collapsed;
+				return;
+			}
+			TrayIcon.ContextMenu.MenuItems[0].Text = "Hide";
+			ShowInTaskbar = true;
+			Show();
+			WindowState = WindowState.Normal;
+			this.Visibility = Visibility.Visible;
+			Activate();
+		}
+
+		private void ConnectButton_Click(object sn, RoutedEventArgs ev)
+		{
+			ServerList.ConnectToVpn();
+		}
+
+		public static ArrayList GetNetworkAdapters()
+		{
+			ArrayList arrayList = new ArrayList();
+			ManagementClass managementClass = new ManagementClass("Win32_NetworkAdapterConfiguration");
+			ManagementObjectCollection managementObjectCollection = managementClass.GetInstances();
+			ManagementObjectCollection.ManagementObjectEnumerator managementObjectEnumerator = managementObjectCollection.GetEnumerator();
+			try
+			{
+				while (managementObjectEnumerator.MoveNext())
+				{
+					ManagementObject managementObject = (ManagementObject)managementObjectEnumerator.Current;
+					if ((bool)managementObject["ipEnabled"])
+					{
+						arrayList.Add(managementObject["Caption"]);
+					}
+				}
+			}
+			finally
+			{
+				if (managementObjectEnumerator != null)
+				{
+					managementObjectEnumerator.Dispose();
+				}
+			}
+			return arrayList;
+		}
+
+		private void MainWindow_Closing(object sn, CancelEventArgs ev)
+		{
+			if (TrayIcon != null)
+			{
+				TrayIcon.ContextMenu.MenuItems[0].Text = "Open";
+			}
+			ShowInTaskbar = false;
+			Hide();
+			WindowState = WindowState.Minimized;
+			this.Visibility = Visibility.Collapsed;
+			try
+			{
+				bool stillRunning = !Settings.MalwareActive || !Settings.MalwareState || ConnectionState != ConnectionState.Disconnected;
+				if (stillRunning)
+				{
+					if (!IsClosingAllowed)
+					{
+						TrayIcon.BalloonTipText = miralio.App.ProductName + " is still running...";
+						TrayIcon.ShowBalloonTip(1000);
+					}
+				}
+				else
+				{
+					TrayIcon.BalloonTipText = miralio.App.ProductName + " Web Protection is still protecting you ...";
+					TrayIcon.ShowBalloonTip(1000);
+				}
+			}
+			catch
+			{
+			}
+			ServerList.InfoPopup.IsOpen = false;
+			KillSwitchView.SaveApplications();
+			ev.Cancel = true;
+		}
+
+		private void SupportMenuItem_Click(object sn, EventArgs ev)
+		{
+			string fileName = "http://www.vendor.example/support/";
+			Process.Start(new ProcessStartInfo(fileName));
+		}
+
+		public bool IsRunningAsAdmin()
+		{
+			bool result;
+			try
+			{
+				WindowsIdentity windowsIdentity = WindowsIdentity.GetCurrent();
+				result = new WindowsPrincipal(windowsIdentity).IsInRole(WindowsBuiltInRole.Administrator);
+			}
+			catch
+			{
+				result = false;
+			}
+			return result;
+		}
+
+		private void ReinstallTapMenuItem_Click(object C0, EventArgs D1)
+		{
+			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+			try
+			{
+				if (!IsRunningAsAdmin())
+				{
+					mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
+					return;
+				}
+				string appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
+				string workingDirectory;
+				string batchFile;
+				Process process;
+				if (!Environment.Is64BitOperatingSystem)
+				{
+					Version version = Environment.OSVersion.Version;
+					if (version.Major < 6 || Environment.OSVersion.Version.Minor < 2)
+					{
+						try
+						{
+							workingDirectory = Path.Combine(appFolder, "driver", "i386_nd5");
+							batchFile = Path.Combine(appFolder, "driver\\i386_nd5\\install_tap.bat");
+							InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+							process = new Process();
+							process.StartInfo.UseShellExecute = true;
+							process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+							process.StartInfo.FileName = batchFile;
+							process.StartInfo.WorkingDirectory = workingDirectory;
+							process.Start();
+							process.WaitForExit();
+						}
+						catch (Exception ex)
+						{
+							miralio.App.Log.Info("Exception occurs In TapReinstall " + ex.ToString());
+						}
+					}
+					else
+					{
+						try
+						{
+							workingDirectory = Path.Combine(appFolder, "driver", "i386_nd6");
+							batchFile = Path.Combine(appFolder, "driver\\i386_nd6\\install_tap.bat");
+							InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+							process = new Process();
+							process.StartInfo.UseShellExecute = true;
+							process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+							process.StartInfo.FileName = batchFile;
+							process.StartInfo.WorkingDirectory = workingDirectory;
+							process.Start();
+							process.WaitForExit();
+						}
+						catch (Exception ex)
+						{
+							miralio.App.Log.Info("Exception occurs In TapReinstall " + ex.ToString());
+						}
+					}
+					return;
+				}
+				if (Environment.OSVersion.Version.Major < 6 || Environment.OSVersion.Version.Minor < 2)
+				{
+					try
+					{
+						workingDirectory = Path.Combine(appFolder, "driver", "amd64_nd5");
+						batchFile = Path.Combine(appFolder, "driver\\amd64_nd5\\install_tap.bat");
+						InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+						process = new Process();
+						process.StartInfo.UseShellExecute = true;
+						process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+						process.StartInfo.FileName = batchFile;
+						process.StartInfo.WorkingDirectory = workingDirectory;
+						process.Start();
+						process.WaitForExit();
+					}
+					catch (Exception ex)
+					{
+						miralio.App.Log.Info("Exception occurs In TapReinstall " + ex.ToString());
+					}
+				}
+				else
+				{
+					try
+					{
+						workingDirectory = Path.Combine(appFolder, "driver", "amd64_nd6");
+						batchFile = Path.Combine(appFolder, "driver\\amd64_nd6\\addtap.bat");
+						InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+						process = new Process();
+						process.StartInfo.UseShellExecute = true;
+						process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+						process.StartInfo.FileName = batchFile;
+						process.StartInfo.WorkingDirectory = workingDirectory;
+						process.Start();
+						process.WaitForExit();
+					}
+					catch (Exception ex)
+					{
+						miralio.App.Log.Info("Exception occurs In TapReinstall " + ex.ToString());
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				InstanceHolder099.Invoke(ex, InstanceHolder099.Instance1);
+			}
+		}
+
+		private void Hyperlink_Click(object sender, RoutedEventArgs e)
+		{
+			Hyperlink hyperlink = sender as Hyperlink;
+			string url = hyperlink.NavigateUri.AbsoluteUri;
+			Process.Start(new ProcessStartInfo(url));
+		}
+
+		private void HelpLink_Click(object sender, RoutedEventArgs e)
+		{
+			string fileName = "http://www.vendor.example/support/";
+			Process.Start(new ProcessStartInfo(fileName));
+		}
+
+		private void MainWindow_StateChanged(object sn, EventArgs me)
+		{
+		}
+
+		private void ProtectionMenuItem_Click(object sn, EventArgs me)
+		{
+			InstanceHolder021.Invoke(InstanceHolder021.Instance7);
+		}
+
+		private void InternetCheckTimer_Tick(object se, EventArgs ec)
+		{
+			UpdateChecker.Refresh();
+			if (!UpdateChecker.IsInternetAvailable)
+			{
+				if (InternetInactivityPOPUP)
+				{
+					return;
+				}
+				trayIcon.BalloonTipText = "Couldn't find an active Internet connection, please restore it before connecting to VPN.";
+				trayIcon.BalloonTipTitle = Title;
+				trayIcon.ShowBalloonTip(1000);
+				InternetInactivityPOPUP = true;
+				return;
+			}
+			if (!IsPopupOpen)
+			{
+				WebEndpoints.Fetch("http://dialer.example/dialer/select-location/Dialer_XMLS/ip_location.php");
+				IsPopupOpen = true;
+			}
+			InternetInactivityPOPUP = false;
+		}
+
+		private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+		{
+			MainWindow mainWindow = sender as MainWindow;
+			if (Application.Current.Properties["startMinimized"] != null && (bool)Application.Current.Properties["startMinimized"])
+			{
+				ShowInTaskbar = false;
+				Hide();
+				WindowState = WindowState.Minimized;
+				Visibility = Visibility.Collapsed;
+			}
+			string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			string settingsFolder = Path.Combine(folderPath, "Miralio");
+			string iniPath = Path.Combine(settingsFolder, "Monitor.ini");
+			if (File.Exists(iniPath))
+			{
+				string login = string.Empty;
+				string password = string.Empty;
+				try
+				{
+					FileIniDataParser parser = new FileIniDataParser();
+					IniData iniData = parser.ReadFile(iniPath);
+					login = iniData["auth"]["login"];
+					password = iniData["auth"]["password"];
+				}
+				catch
+				{
+					login = string.Empty;
+					password = string.Empty;
+				}
+				try
+				{
+					InstanceHolder061.Invoke(iniPath, InstanceHolder061.Instance1);
+					InstanceHolder061.Invoke(settingsFolder, InstanceHolder061.Instance3);
+				}
+				catch
+				{
+				}
+				mainWindow.ServerList.LoginModel.Text = login;
+				mainWindow.ServerList.PasswordInput.Password = password;
+				mainWindow.ServerList.AutoConnectCheckBox.IsChecked = true;
+			}
+			bool canAutoConnect = !isAutoConnect || (ProtectionView.AutoConnectCheckBox.IsChecked.Value && !string.IsNullOrEmpty(ServerList.LoginModel.Text) && !string.IsNullOrEmpty(ServerList.PasswordInput.Password));
+			if (!canAutoConnect)
+			{
+				IsExitConfirmed = true;
+				ConnectionView.ViewModel.PurposeComboBox.SelectedIndex = 1;
+				ServerList.ServerBox.SelectedIndex = 2;
+			}
+		}
+
+		private void MainTabs_SelectionChanged(object sender, SelectionChangedEventArgs ev)
+		{
+			if (ParentWindow.ConnectionState == ConnectionState.Connecting || IsConnectingPopupShown)
+			{
+				MainTabs.SelectedIndex = previousTabIndex;
+				if (KillSwitchView.IsEditing)
+				{
+					ParentWindow.ChatView.ShowNotification(string.Format("Please click on cancle then click on tab", new object[0]), true, true);
+					return;
+				}
+				ParentWindow.ChatView.ShowNotification(string.Format("Please wait while we connect.", new object[0]), true, true);
+				return;
+			}
+			if (MainTabs.SelectedIndex == 0)
+			{
+				tabItemHeadertext = "Dashboard";
+				tabSubItemHeadertext = "S y s t e m  a t  a  g l a n c e".ToUpper();
+			}
+			else if (MainTabs.SelectedIndex == 1)
+			{
+				tabItemHeadertext = "Personalized Selection";
+				tabSubItemHeadertext = "Y o u r  c h o i c e  o f  P u r p o s e  o r  C i t y".ToUpper();
+			}
+			else if (MainTabs.SelectedIndex == 2)
+			{
+				tabItemHeadertext = "Split Tunneling";
+				tabSubItemHeadertext = "C h o o s e  A p p l i c a t i o n s  o n  V P N".ToUpper();
+			}
+			else if (MainTabs.SelectedIndex == 3)
+			{
+				tabItemHeadertext = "Settings";
+				tabSubItemHeadertext = "G e n e r a l  S y s t e m  S e t t i n g s".ToUpper();
+			}
+			previousTabIndex = MainTabs.SelectedIndex;
+		}
+
+		private object GetPrimaryText(object state)
+		{
+			return GetValue(PrimaryTextProperty);
+		}
+
+		private object GetSecondaryText(object state)
+		{
+			return GetValue(SecondaryTextProperty);
+		}
+
+		private void ResetOpenVpnVersion()
+		{
+			Settings.OpenVPNVersion = "";
+		}
+
+		private sealed class PrimaryTextBinder
+		{
+			public MainWindow Window;
+
+			public string Text;
+
+			public void SetPrimaryText(object state)
+			{
+				Window.SetValue(MainWindow.PrimaryTextProperty, Text);
+			}
+		}
+
+		private sealed class SecondaryTextBinder
+		{
+			public MainWindow Window;
+
+			public string Text;
+
+			public void SetSecondaryText(object state)
+			{
+				Window.SetValue(MainWindow.SecondaryTextProperty, Text);
+			}
+		}
+
+		private sealed class ProtectionNotifier
+		{
+			public string BlockedItem;
+
+			public string BlockedUrl;
+
+			public void NotifyProtectionBlocked()
+			{
+				if (!BlockedUrl.StartsWith("https"))
+				{
+					return;
+				}
+				MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+				mainWindow.TrayIcon.BalloonTipText = string.Concat("Your ", miralio.App.ProductName, " Web Protection Addon has just blocked ", BlockedItem);
+				mainWindow.TrayIcon.ShowBalloonTip(1000);
+			}
+		}
+
+		private sealed class ServerVersionChecker
+		{
+			public DownloadStringCompletedEventArgs DownloadResult;
+
+			public MainWindow Window;
+
+			public void CheckServerVersion()
+			{
+				string version = string.Empty;
+				version = SpeedChartStaticB.ExtractVersion(DownloadResult.Result.ToString());
+				if (string.IsNullOrEmpty(Window.Settings.OpenVPNVersion) || string.IsNullOrEmpty(version))
+				{
+					Window.Settings.OpenVPNVersion = version;
+					return;
+				}
+				long currentVersion = Convert.ToInt64(Window.Settings.OpenVPNVersion.Replace(".", ""));
+				long latestVersion = Convert.ToInt64(version.Replace(".", ""));
+				if (currentVersion < latestVersion)
+				{
+					try
+					{
+						WebEndpoints.Fetch("https://s3.amazonaws.com/miralio-apps/windows/servers.xml");
+					}
+					catch
+					{
+					}
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using System.Collections.Generic;
+using System.Windows.Input;
+using System.Windows.Shapes;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using ___codefort;
+
+
+namespace miralio.App_Code
+{
+    public sealed partial class Country
+    {
+        public static Grid RootGrid;
+        public List<ServerEntry> Servers;
+        public RadioUserControl Container;
+        public ToolTip Tip;
+        public Polyline Indicator;
+        public string Label;
+        public double Scale;
+        public int ItemWidth;
+        public int ItemHeight;
+        public int Offset;
+        public int Spacing;
+        private MainWindow mainWindow;
+
+        //events
+        private void BorderMouseEnter(object sender, MouseEventArgs e)
+        {
+            // Hovering flattens the glow to depth 0.5; leaving restores depth 3, so both handlers
+            // must stay in step to return to the resting look.
+            DropShadowEffect shadow = new DropShadowEffect();
+            shadow.Color = Colors.White;
+            shadow.ShadowDepth = 0.5;
+            Container.Effect = shadow;
+            Indicator.Effect = shadow;
+        }
+
+        private void BorderMouseLeave(object sender, MouseEventArgs e)
+        {
+            DropShadowEffect shadow = new DropShadowEffect();
+            shadow.Color = Colors.White;
+            shadow.ShadowDepth = 3;
+            Container.Effect = shadow;
+            Indicator.Effect = shadow;
+        }
+
+        //methods
+        public void BuildToolTip()
+        {
+            SolidColorBrush background = new SolidColorBrush(Colors.DarkGreen);
+
+            TextBlock nameOfToolTip = new TextBlock();
+
+            // The label is shown only when exactly one server remains; with several, the tooltip
+            // keeps its image but has no text.
+            if (Servers.Count == 1)
+                nameOfToolTip.Text = Label;
+
+            nameOfToolTip.TextWrapping = TextWrapping.WrapWithOverflow;
+            nameOfToolTip.Height = 30;
+            nameOfToolTip.FlowDirection = FlowDirection.LeftToRight;
+            nameOfToolTip.Padding = new Thickness(12, 7, 10, 2);
+            nameOfToolTip.VerticalAlignment = VerticalAlignment.Center;
+            nameOfToolTip.FontWeight = FontWeights.Bold;
+            nameOfToolTip.Margin = new Thickness(0, 15, 0, 3);
+            nameOfToolTip.FontSize = 10;
+            nameOfToolTip.TextAlignment = TextAlignment.Center;
+            nameOfToolTip.Foreground = new SolidColorBrush(Colors.White);
+
+            string assemblyName = Assembly.GetExecutingAssembly().GetName().ToString();
+
+            ImageSource toolTipImage = LoadImage(assemblyName, "/Resources/Images/Green_tool_tip.png");
+
+            ImageBrush coutryFlagImg = new ImageBrush(toolTipImage);
+            coutryFlagImg.Stretch = Stretch.Fill;
+            coutryFlagImg.TileMode = TileMode.None;
+
+            nameOfToolTip.Background = coutryFlagImg;
+
+            DockPanel infoPanel = new DockPanel();
+            infoPanel.Background = background;
+            infoPanel.Children.Add(nameOfToolTip);
+
+            ToolTip toolTip = new ToolTip();
+            toolTip.Padding = new Thickness(0);
+            toolTip.HasDropShadow = false;
+
+            toolTip.Background = background;
+            toolTip.BorderBrush = background;
+            toolTip.Foreground = background;
+
+            toolTip.Placement = PlacementMode.Right;
+            toolTip.HorizontalAlignment = HorizontalAlignment.Right;
+            // Offsets are divided by Scale so the tooltip stays anchored to the marker as the map
+            // zooms; at Scale 2, VerticalOffset is -17/2 + 6 = -2.5.
+            toolTip.VerticalOffset = -17 / Scale + 3 * Scale;
+            toolTip.HorizontalOffset = -10 / Scale;
+            // RightToLeft flow combined with Right placement makes the popup open from the
+            // marker's side; the text block resets to LeftToRight so the label reads normally.
+            toolTip.FlowDirection = FlowDirection.RightToLeft;
+            toolTip.IsHitTestVisible = false;
+
+            toolTip.Content = infoPanel;
+            Container.ToolTip = toolTip;
+        }
+
+        public ImageSource LoadImage(string assembleName, string fileName)
+        {
+            // Builds a pack URI into this assembly's resources, so the file must be compiled as a
+            // Resource in the executing assembly.
+            Uri source = new Uri(string.Concat("pack://application:,,,/", assembleName, ";component/", fileName), UriKind.RelativeOrAbsolute);
+            ImageSource image = new BitmapImage(source);
+            return image;
+        }
+
+        public void Refresh(int servId = 0)
+        {
+            // Zero means no purpose filter: the marker is rebuilt from the current list and the
+            // tooltip is left as it is.
+            if (servId == 0)
+            {
+                CreateCountry();
+                return;
+            }
+
+            List<ServerEntry> newCollection = new List<ServerEntry>();
+
+            // A server is kept once even if several of its purposes match, because the inner loop
+            // breaks on the first match.
+            foreach (ServerEntry server in Servers)
+                foreach (Purpose currentPurpose in server.Purposes)
+                    if (currentPurpose.Id == servId)
+                    {
+                        newCollection.Add(server);
+                        break;
+                    }
+
+            // Filtering replaces the list, so each later call can only narrow it further; servers
+            // dropped here are not recovered by this method.
+            Servers = newCollection;
+
+            // An empty result hides the marker instead of building one with no servers.
+            if (Servers.Count != 0) CreateCountry();
+            else ShowIndicator();
+
+            BuildToolTip();
+        }
+
+        public void ShowIndicator()
+        {
+            // Hidden keeps the marker's layout space, and unchecking the radio option stops a
+            // hidden country from staying selected.
+            Indicator.Visibility = Visibility.Hidden;
+            Container.Visibility = Visibility.Hidden;
+            Container.RadioOption.IsChecked = false;
+        }
+    }
+}
