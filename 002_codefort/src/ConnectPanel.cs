@@ -10,6 +10,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 
+namespace ___codefort
+{
 public sealed partial class ConnectPanel : UserControl
 {
     public void Connect()
@@ -72,7 +74,7 @@ public sealed partial class ConnectPanel : UserControl
             // A missing entry reports through GetCreateError, while an existing one is rewritten
             // and reports through GetUpdateError, so errorCode always comes from the call that
             // ran.
-            if (!app.CurrentNavigator.EntryExists(App.strProductName))
+            if (!app.CurrentNavigator.EntryExists(App.ProductName))
             {
                 app.CurrentNavigator.CreateEntry(
                     (ProtocolEnum)SelectedProtocol,
@@ -179,7 +181,7 @@ public sealed partial class ConnectPanel : UserControl
             if (sc.Status == ServiceControllerStatus.Stopped)
             {
                 sc.Start();
-                app.TrayIcon.BalloonTipText = "RRAS service was started successfully. You may now use " + App.strProductName + ".";
+                app.TrayIcon.BalloonTipText = "RRAS service was started successfully. You may now use " + App.ProductName + ".";
                 app.TrayIcon.ShowBalloonTip(2000);
             }
         }
@@ -272,7 +274,7 @@ public sealed partial class ConnectPanel : UserControl
         }
 
         app.ConnectionView.ServerService.IsEnabled = false;
-        app.ConnectionView.ViewModel.ContentGrid.IsEnabled = true;
+        app.ConnectionView.ViewModel.LoadingGrid.IsEnabled = true;
         app.KillSwitchView.PrimaryButton.IsEnabled = false;
         app.KillSwitchView.SecondaryButton.IsEnabled = false;
         app.KillSwitchView.OptionsButton.IsEnabled = false;
@@ -349,4 +351,5 @@ public sealed partial class ConnectPanel : UserControl
         string url = link.NavigateUri.ToString();
         Process.Start(new ProcessStartInfo(url));
     }
+}
 }

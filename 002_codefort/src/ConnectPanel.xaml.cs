@@ -6,6 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using miralio.App_Code;
 
+namespace ___codefort
+{
 public sealed partial class ConnectPanel : UserControl, IComponentConnector
 {
     /// <summary>
@@ -31,14 +33,14 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                 return;
             }
         }
-        bool hasEntry = application.CurrentNavigator.HasEntry(miralio.App.EntryName);
+        bool hasEntry = application.CurrentNavigator.EntryExists(miralio.App.ProductName);
         if (hasEntry)
-            application.CurrentNavigator.IsActive();
+            application.CurrentNavigator.IsEntryOutdated();
         string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
-        application.CurrentNavigator.Dial((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.text, this.PasswordInput.Password, protocol.Host);
+        application.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
         // Which error getter is read depends on whether the phone-book entry existed before
         // dialing.
-        int errorCode = hasEntry ? application.CurrentNavigator.GetDialError() : application.CurrentNavigator.GetErrorCode();
+        int errorCode = hasEntry ? application.CurrentNavigator.GetUpdateError() : application.CurrentNavigator.GetCreateError();
         // For 711, the connection continues only if EnsureRasServiceRunning returns true.
         if (errorCode == 711)
         {
@@ -56,7 +58,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
             // skipped.
             return;
         }
-        application.CurrentNavigator.Connect();
+        application.CurrentNavigator.Dial();
         application.CurrentNavigator.RetryCount = 0;
         application.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
         // When auto-connect is off, the stored server is reset to 0 with Automatic, so an earlier
@@ -130,17 +132,17 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         // does.
         string str = (SelectedProtocol != 3 && SelectedProtocol != 0) ? selectedCountry.Url : selectedCountry.SstpUrl;
         int errorCode;
-        if (application.CurrentNavigator.HasEntry(miralio.App.EntryName))
+        if (application.CurrentNavigator.EntryExists(miralio.App.ProductName))
         {
-            application.CurrentNavigator.IsActive();
-            application.CurrentNavigator.Dial((ProtocolEnum)SelectedProtocol, str, this.LoginModel.text, this.PasswordInput.Password, protocol.Host);
-            errorCode = application.CurrentNavigator.GetDialError();
+            application.CurrentNavigator.IsEntryOutdated();
+            application.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, str, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+            errorCode = application.CurrentNavigator.GetUpdateError();
         }
         else
         {
             string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
-            application.CurrentNavigator.Dial((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.text, this.PasswordInput.Password, protocol.Host);
-            errorCode = application.CurrentNavigator.GetErrorCode();
+            application.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+            errorCode = application.CurrentNavigator.GetCreateError();
         }
         if (errorCode == 711)
         {
@@ -156,7 +158,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         {
             return;
         }
-        application.CurrentNavigator.Connect();
+        application.CurrentNavigator.Dial();
         application.CurrentNavigator.RetryCount = 0;
         application.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
         if (this.AutoConnectCheckBox.IsChecked == true)
@@ -240,4 +242,5 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
             SpeedChartStaticC.Log(ex.ToString());
         }
     }
+}
 }

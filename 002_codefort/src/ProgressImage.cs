@@ -21,6 +21,31 @@ internal sealed partial class ProgressImage : System.Windows.Controls.Image
 	[DllImport( "gdi32.dll", EntryPoint = "DeleteObject", CharSet = CharSet.Auto, SetLastError = true )]
 	private static extern bool DeleteObject( IntPtr hObject );
 
+	public ProgressImage()
+	{
+		this.Loaded += new RoutedEventHandler( this.OnLoaded );
+		this.Unloaded += new RoutedEventHandler( this.OnUnloaded );
+	}
+
+	/// <summary>
+	/// Lets the bitmap's frames advance; each frame change comes back through OnFrameChanged.
+	/// </summary>
+	private void StartAnimate()
+	{
+		if( this.bitmap != null )
+		{
+			ImageAnimator.Animate( this.bitmap, new EventHandler( this.OnFrameChanged ) );
+		}
+	}
+
+	public void StopAnimate()
+	{
+		if( this.bitmap != null )
+		{
+			ImageAnimator.StopAnimate( this.bitmap, new EventHandler( this.OnFrameChanged ) );
+		}
+	}
+
 	private void OnLoaded( object sender, RoutedEventArgs e )
 	{
 		// Without the bundled picture the control keeps no bitmap and its size stays unchanged.
@@ -33,6 +58,7 @@ internal sealed partial class ProgressImage : System.Windows.Controls.Image
 		this.Height = ( double )this.bitmap.Height;
 		this.bitmapSource = this.GetBitmapSource();
 		this.Source = this.bitmapSource;
+		this.StartAnimate();
 	}
 
 	private void OnUnloaded( object sender, RoutedEventArgs e )

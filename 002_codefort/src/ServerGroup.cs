@@ -36,7 +36,7 @@ public sealed partial class ServerGroup : DependencyObject
       "IsGoldenPackage",
       typeof(bool),
       typeof(ServerGroup),
-      new FrameworkPropertyMetadata(false)
+      new PropertyMetadata(false)
       );
 
     public static readonly DependencyProperty SelectedServerProperty =
@@ -45,6 +45,30 @@ public sealed partial class ServerGroup : DependencyObject
       typeof(ServerEntry),
       typeof(ServerGroup)
       );
+
+    public string GroupName
+    {
+        get { return (string)GetValue(GroupNameProperty); }
+        set { SetValue(GroupNameProperty, value); }
+    }
+
+    public ServerEntryCollection Servers
+    {
+        get { return (ServerEntryCollection)GetValue(ServersProperty); }
+        set { SetValue(ServersProperty, value); }
+    }
+
+    public string Country
+    {
+        get { return (string)GetValue(CountryProperty); }
+        set { SetValue(CountryProperty, value); }
+    }
+
+    public bool IsGoldenPackage
+    {
+        get { return (bool)GetValue(IsGoldenPackageProperty); }
+        set { SetValue(IsGoldenPackageProperty, value); }
+    }
 
     public ServerGroup()
     {

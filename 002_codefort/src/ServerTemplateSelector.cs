@@ -27,7 +27,7 @@ public sealed class ServerTemplateSelector : DataTemplateSelector
         if (item == null || !(item is ServerGroup)) return null;
 
         var serverGroup = item as ServerGroup;
-        if (!serverGroup.IsGoldenPackage)
+        if (serverGroup.IsGoldenPackage)
         {
             return GoldenTemplate;
         }

@@ -20,6 +20,7 @@ using System.Xml;
 using System.ComponentModel;
 using System.Collections;
 using System.Windows.Threading;
+using ___codefort;
 
 public sealed partial class SettingsPage : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
 {
@@ -35,36 +36,6 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
     private int secondCount;
     private BackgroundWorker internetCheckWorker;
     private BackgroundWorker ipv6Worker;
-
-    internal System.Windows.Controls.Grid LayoutGrid;
-    internal System.Windows.Controls.CheckBox RedialCheckBox;
-    internal System.Windows.Controls.CheckBox AutoConnectCheckBox;
-    internal System.Windows.Controls.CheckBox LaunchOnStartupCheckBox;
-    internal System.Windows.Controls.Image InfoIcon;
-    internal System.Windows.Controls.Image WarningIcon;
-    internal System.Windows.Controls.Image StatusIcon;
-    internal System.Windows.Controls.ComboBox EncryptionComboBox;
-    internal System.Windows.Controls.Image SecureIcon;
-    internal System.Windows.Controls.CheckBox WindowsFirewallCheckBox;
-    internal System.Windows.Controls.Image ConnectionIcon;
-    internal System.Windows.Controls.CheckBox DnsCheckBox;
-    internal System.Windows.Controls.Image ProtectionIcon;
-    internal System.Windows.Controls.CheckBox Ipv6ProtectionCheckBox;
-    internal System.Windows.Controls.Image DisabledIcon;
-    internal System.Windows.Controls.CheckBox InternetCheckBox;
-    internal System.Windows.Controls.CheckBox RedialInternetCheckBox;
-    internal System.Windows.Controls.CheckBox StopInternetCheckBox;
-    internal System.Windows.Shapes.Line LeftLine;
-    internal System.Windows.Shapes.Line TopLine;
-    internal System.Windows.Shapes.Line RightLine;
-    internal System.Windows.Controls.ComboBox ChartUnitComboBox;
-    internal System.Windows.Controls.CheckBox ChartAutoscaleCheckBox;
-    internal System.Windows.Controls.TextBlock BoundTextBlock;
-    internal System.Windows.Controls.TextBox BoundTextBox;
-    internal System.Windows.Controls.TextBlock BoundLabel;
-    internal System.Windows.Controls.ComboBox ChartDurationComboBox;
-    internal System.Windows.Controls.Button ConnectButton;
-    private bool _contentLoaded;
 
     public bool RouteDeleted
     {
@@ -129,8 +100,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 mainWindow.ServerList.chj();
                 mainWindow.ServerList.ResetViewport();
                 settings.ChartDuration = (int)ChartDurationComboBox.SelectedValue;
-                settings.aiu();
-                mainWindow.ChatView.asp("Settings saved.", false, true);
+                settings.Save();
+                mainWindow.ChatView.ShowMessage("Settings saved.", false, true);
             }
             if (redialChanged && mainWindow != null)
             {
@@ -148,8 +119,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            SpeedChartStaticB.bog(ex.Message, true);
-            miralio.App.bkV.Hk("SaveSetting ButtonClick" + ex.ToString());
+            SpeedChartStaticB.ShowMessage(ex.Message, true);
+            miralio.App.Log.Info("SaveSetting ButtonClick" + ex.ToString());
         }
     }
 
@@ -183,7 +154,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("UpperRedial CheckBox" + ex.ToString());
+            miralio.App.Log.Info("UpperRedial CheckBox" + ex.ToString());
         }
     }
 
@@ -197,7 +168,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Check User is Admin or Not:" + ex.ToString());
+            miralio.App.Log.Info("Check User is Admin or Not:" + ex.ToString());
             return false;
         }
     }
@@ -209,8 +180,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             CheckBox checkBox = sender as CheckBox;
             networkMonitor = new NetworkMonitor();
-            networkMonitor.aku();
-            if (!networkMonitor.bbW)
+            networkMonitor.Refresh();
+            if (!networkMonitor.IsInternetAvailable)
             {
                 if (checkBox.IsChecked == false)
                 {
@@ -220,8 +191,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                SpeedChartStaticB.bog("Couldn't find an active Internet connection, please restore it before changing DNS settings.", false);
-                SpeedChartStaticC.bok("Couldn't find an active Internet connection, please restore it before changing DNS settings.");
+                SpeedChartStaticB.ShowMessage("Couldn't find an active Internet connection, please restore it before changing DNS settings.", false);
+                SpeedChartStaticC.Log("Couldn't find an active Internet connection, please restore it before changing DNS settings.");
                 return;
             }
             string dnsIp = mainWindow.DnsIP;
@@ -236,8 +207,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                SpeedChartStaticC.bok("To use this feature please start this program with ");
-                mainWindow.HelpPanel.apb("To use this feature please start this program with ", false, true);
+                SpeedChartStaticC.Log("To use this feature please start this program with ");
+                mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
                 return;
             }
             if (settings == null)
@@ -299,7 +270,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in SecureDNS CheckBox Event:" + ex.ToString());
+            miralio.App.Log.Info("Exception in SecureDNS CheckBox Event:" + ex.ToString());
         }
     }
 
@@ -322,7 +293,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception occured in CompareDns" + ex.ToString());
+            miralio.App.Log.Info("Exception occured in CompareDns" + ex.ToString());
         }
         return result == 0;
     }
@@ -334,7 +305,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (!IsAdmin())
             {
-                mainWindow.ChatView.asp("DNS has changed since you last connected. To secure DNS, restart with admin rights and then press Connect.", false, true);
+                mainWindow.ChatView.ShowMessage("DNS has changed since you last connected. To secure DNS, restart with admin rights and then press Connect.", false, true);
                 return false;
             }
             string dnsIp = mainWindow.DnsIP;
@@ -352,7 +323,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in ChangeDns:" + ex.ToString());
+            miralio.App.Log.Info("Exception in ChangeDns:" + ex.ToString());
         }
         return true;
     }
@@ -371,7 +342,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exceptio in Save Dns without Win " + ex.ToString());
+            miralio.App.Log.Info("Exceptio in Save Dns without Win " + ex.ToString());
         }
     }
 
@@ -388,7 +359,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in SaveDNS: " + ex.ToString());
+            miralio.App.Log.Info("Exception in SaveDNS: " + ex.ToString());
         }
     }
 
@@ -418,8 +389,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     }
                     catch (Exception ex)
                     {
-                        miralio.App.bkV.Hk("Exception has occurred in GetAllDns" + ex.ToString());
-                        miralio.App.bcr("Ex : GetAllDNS : " + ex.ToString());
+                        miralio.App.Log.Info("Exception has occurred in GetAllDns" + ex.ToString());
+                        miralio.App.Log.Info("Ex : GetAllDNS : " + ex.ToString());
                     }
                 }
             }
@@ -439,8 +410,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Ex : GetAllDNS :" + ex.ToString());
-            miralio.App.bcr("Ex : GetAllDNS : " + ex.ToString());
+            miralio.App.Log.Info("Ex : GetAllDNS :" + ex.ToString());
+            miralio.App.Log.Info("Ex : GetAllDNS : " + ex.ToString());
             return null;
         }
         return entries;
@@ -489,8 +460,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in GetDNS " + ex.ToString());
-            miralio.App.bcr("Ex : GetDNS : " + ex.ToString());
+            miralio.App.Log.Info("Exception in GetDNS " + ex.ToString());
+            miralio.App.Log.Info("Ex : GetDNS : " + ex.ToString());
         }
         return null;
     }
@@ -511,8 +482,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in SetAllDNS :" + ex.ToString());
-            miralio.App.bcr("Ex : SetAllDNS : " + ex.ToString());
+            miralio.App.Log.Info("Exception in SetAllDNS :" + ex.ToString());
+            miralio.App.Log.Info("Ex : SetAllDNS : " + ex.ToString());
         }
     }
 
@@ -532,7 +503,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             process.WaitForExit();
             if (process.ExitCode != 0)
             {
-                miralio.App.bcr("Unable to reset dns for interface " + name);
+                miralio.App.Log.Info("Unable to reset dns for interface " + name);
             }
             string[] servers = dns.Split(new char[] { ',' });
             for (int i = 0; i < servers.Length; i++)
@@ -554,14 +525,14 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
-                    miralio.App.bcr("Unable to set dns for interface " + name);
+                    miralio.App.Log.Info("Unable to set dns for interface " + name);
                 }
             }
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in setSecureDNS:" + ex.ToString());
-            miralio.App.bcr("Exception in setSecureDNS: " + ex.ToString());
+            miralio.App.Log.Info("Exception in setSecureDNS:" + ex.ToString());
+            miralio.App.Log.Info("Exception in setSecureDNS: " + ex.ToString());
         }
     }
 
@@ -571,21 +542,21 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         {
             foreach (DnsEntry entry in DnsEntries)
             {
-                SpeedChartStaticC.bok(entry.Ip + entry.Name + entry.NO);
+                SpeedChartStaticC.Log(entry.Ip + entry.Name + entry.NO);
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.Ip, true);
                 key.SetValue("NameServer", entry.NO);
             }
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in RevertAllDNS " + ex.ToString());
-            miralio.App.bcr("Ex : RevertAllDNS : " + ex.ToString());
+            miralio.App.Log.Info("Exception in RevertAllDNS " + ex.ToString());
+            miralio.App.Log.Info("Ex : RevertAllDNS : " + ex.ToString());
         }
     }
 
     private static string ReadSetting(string nodeName, string attributeName)
     {
-        string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), miralio.App.bkS);
+        string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), miralio.App.ProductName);
         string value = "";
         XmlDocument document = new XmlDocument();
         document.XmlResolver = null;
@@ -615,7 +586,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
                 if (mainWindow != null)
                 {
-                    mainWindow.ChatView.asp("Please save username/password and then try to enable this feature.", true, true);
+                    mainWindow.ChatView.ShowMessage("Please save username/password and then try to enable this feature.", true, true);
                 }
                 return;
             }
@@ -634,7 +605,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in AutoConnectCheckBox " + ex.ToString());
+            miralio.App.Log.Info("Exception in AutoConnectCheckBox " + ex.ToString());
         }
     }
 
@@ -663,7 +634,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in Launchup " + ex.ToString());
+            miralio.App.Log.Info("Exception in Launchup " + ex.ToString());
         }
     }
 
@@ -696,7 +667,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in ChartUnitComboBox:" + ex.ToString());
+            miralio.App.Log.Info("Exception in ChartUnitComboBox:" + ex.ToString());
         }
     }
 
@@ -748,7 +719,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in EncryptionComboBox:" + ex.ToString());
+            miralio.App.Log.Info("Exception in EncryptionComboBox:" + ex.ToString());
         }
     }
 
@@ -785,7 +756,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in IsChartAutoscaledCheckBox:" + ex.ToString());
+            miralio.App.Log.Info("Exception in IsChartAutoscaledCheckBox:" + ex.ToString());
         }
     }
 
@@ -832,7 +803,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                mainWindow.HelpPanel.apb("To use this feature please start this program with ", false, true);
+                mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
                 return;
             }
             if (settings == null)
@@ -864,7 +835,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     }
                     catch (Exception ex)
                     {
-                        miralio.App.bkV.Hk("An unhandled exception has occurred " + ex.ToString());
+                        miralio.App.Log.Info("An unhandled exception has occurred " + ex.ToString());
                     }
                 }
                 else if (checkBox.IsChecked == false)
@@ -890,7 +861,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     }
                     catch (Exception ex)
                     {
-                        miralio.App.bkV.Hk("An unhandled exception has occurred " + ex.ToString());
+                        miralio.App.Log.Info("An unhandled exception has occurred " + ex.ToString());
                     }
                 }
                 ConnectButton.IsEnabled = true;
@@ -906,7 +877,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in FirewallCheckBox Click: " + ex.ToString());
+            miralio.App.Log.Info("Exception in FirewallCheckBox Click: " + ex.ToString());
         }
     }
 
@@ -927,7 +898,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                mainWindow.HelpPanel.apb("To use this feature please start this program with ", false, true);
+                mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
                 return;
             }
             if (settings == null)
@@ -959,7 +930,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in Second Redial " + ex.ToString());
+            miralio.App.Log.Info("Exception in Second Redial " + ex.ToString());
         }
     }
 
@@ -980,14 +951,14 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                mainWindow.HelpPanel.apb("To use this feature please start this program with ", false, true);
+                mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
                 return;
             }
             if (!InternetCheckBox.IsChecked.Value)
             {
                 checkBox.IsChecked = new System.Nullable<bool>(false);
-                SpeedChartStaticB.bog("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
-                SpeedChartStaticC.bok("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
+                SpeedChartStaticB.ShowMessage("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
+                SpeedChartStaticC.Log("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
                 return;
             }
             if (settings == null)
@@ -1009,7 +980,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in StopInternetCheckBox click" + ex.ToString());
+            miralio.App.Log.Info("Exception in StopInternetCheckBox click" + ex.ToString());
         }
     }
 
@@ -1030,7 +1001,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             else
             {
                 checkBox.IsChecked = !checkBox.IsChecked;
-                mainWindow.HelpPanel.apb("To use this feature please start this program with ", false, true);
+                mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
                 checkBox.IsEnabled = true;
                 if (checkBox.IsChecked == true)
                 {
@@ -1046,7 +1017,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in InternetCheckBox_click" + ex.ToString());
+            miralio.App.Log.Info("Exception in InternetCheckBox_click" + ex.ToString());
         }
     }
 
@@ -1065,7 +1036,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             else
             {
-                string tcpRule = "advfirewall firewall add rule name =\"" + miralio.App.bkS + "-Rule1\" dir=out action=block profile=any remoteport=0-1722,1724-65535 protocol=tcp enable=yes";
+                string tcpRule = "advfirewall firewall add rule name =\"" + miralio.App.ProductName + "-Rule1\" dir=out action=block profile=any remoteport=0-1722,1724-65535 protocol=tcp enable=yes";
                 Process tcpProcess = new Process();
                 tcpProcess.StartInfo.CreateNoWindow = true;
                 tcpProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1074,7 +1045,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 tcpProcess.Start();
                 tcpProcess.WaitForExit();
                 tcpProcess.Close();
-                string udpRule = "advfirewall firewall add rule name =\"" + miralio.App.bkS + "-Rule2\" dir=out action=block profile=any remoteport=0-499,501-1700,1702-4499,4501-65535 protocol=udp enable=yes";
+                string udpRule = "advfirewall firewall add rule name =\"" + miralio.App.ProductName + "-Rule2\" dir=out action=block profile=any remoteport=0-499,501-1700,1702-4499,4501-65535 protocol=udp enable=yes";
                 Process udpProcess = new Process();
                 udpProcess.StartInfo.CreateNoWindow = true;
                 udpProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1089,7 +1060,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in RouteDelete " + ex.ToString());
+            miralio.App.Log.Info("Exception in RouteDelete " + ex.ToString());
         }
     }
 
@@ -1127,7 +1098,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             else
             {
-                string tcpRule = "advfirewall firewall delete rule name =\"" + miralio.App.bkS + "-Rule1\"";
+                string tcpRule = "advfirewall firewall delete rule name =\"" + miralio.App.ProductName + "-Rule1\"";
                 Process tcpProcess = new Process();
                 tcpProcess.StartInfo.CreateNoWindow = true;
                 tcpProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1136,7 +1107,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 tcpProcess.Start();
                 tcpProcess.WaitForExit();
                 tcpProcess.Close();
-                string udpRule = "advfirewall firewall delete rule name =\"" + miralio.App.bkS + "-Rule2\"";
+                string udpRule = "advfirewall firewall delete rule name =\"" + miralio.App.ProductName + "-Rule2\"";
                 Process udpProcess = new Process();
                 udpProcess.StartInfo.CreateNoWindow = true;
                 udpProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1151,7 +1122,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in AddRoute:" + ex.ToString());
+            miralio.App.Log.Info("Exception in AddRoute:" + ex.ToString());
         }
     }
 
@@ -1180,7 +1151,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
     private void DisabledOption_MouseDown(object sender, MouseButtonEventArgs e)
     {
         MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-        mainWindow.ChatView.asp("Disconnect Vpn First", false, true);
+        mainWindow.ChatView.ShowMessage("Disconnect Vpn First", false, true);
     }
 
     private void Ipv6ProtectionCheckBox_Click(object sender, RoutedEventArgs e)
@@ -1195,7 +1166,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             if (!IsAdmin())
             {
                 checkBox.IsChecked = new System.Nullable<bool>(!checkBox.IsChecked.Value);
-                mainWindow.HelpPanel.apb("To use this feature please start this program with ", false, true);
+                mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
             }
             else
             {
@@ -1210,21 +1181,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            miralio.App.bkV.Hk("Exception in IPv6Leak_Click: " + ex.ToString());
+            miralio.App.Log.Info("Exception in IPv6Leak_Click: " + ex.ToString());
         }
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-    [System.Diagnostics.DebuggerNonUserCode]
-    public void InitializeComponent()
-    {
-        if (_contentLoaded)
-        {
-            return;
-        }
-        _contentLoaded = true;
-        Uri resourceLocater = new Uri("/miralio;component/pages/settings.xaml", UriKind.Relative);
-        Application.LoadComponent(this, resourceLocater);
     }
 
     private void EnableDnsCheckBox()
@@ -1256,8 +1214,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 
     private static void ShowIksNoConnectionMessage()
     {
-        SpeedChartStaticB.bog("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
-        SpeedChartStaticC.bok("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
+        SpeedChartStaticB.ShowMessage("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
+        SpeedChartStaticC.Log("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
     }
 
     private static void ShowOverlay()
@@ -1369,7 +1327,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 			
 			public void ShowSecureLimitsMessage()
 			{
-				MainWindow.ChatView.asp("You've secured yourself to limits! Click here to understand how it works...", false, true);
+				MainWindow.ChatView.ShowMessage("You've secured yourself to limits! Click here to understand how it works...", false, true);
 			}
 			
 			public void DisableInternetCheckSettings()
@@ -1383,7 +1341,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 			
 			public void ShowConnectivityRestored()
 			{
-				MainWindow.ChatView.asp("Your Internet connectivity has been restored.", false, true);
+				MainWindow.ChatView.ShowMessage("Your Internet connectivity has been restored.", false, true);
 			}
 			
 			public void CollapseInternetPanel()

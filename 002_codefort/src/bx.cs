@@ -1,5 +1,6 @@
 using System.Windows;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
+using ___codefort;
 
 public sealed partial class LatencyChart : DependencyObject
 {

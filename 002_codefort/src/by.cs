@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using miralio.App_Code;
+using ___codefort;
 
 /// <summary>
 /// The bound value is cast to int, so a non-int value throws. The result is true when the value
@@ -19,9 +20,9 @@ public sealed class DedicatedServerConverter : ConverterExtension, IValueConvert
         if (parameter == null) return returnResult;
 
         var mainWindow = Application.Current.MainWindow as MainWindow;
-        if (mainWindow == null || mainWindow.ConnectionView == null || mainWindow.ConnectionView.CountrySelector == null) return returnResult;
+        if (mainWindow == null || mainWindow.ConnectionView == null || mainWindow.ConnectionView.ServerService == null) return returnResult;
 
-        var countrySelector = mainWindow.ConnectionView.CountrySelector;
+        var countrySelector = mainWindow.ConnectionView.ServerService;
         if ((int)value > 0 && countrySelector.SelectedServer != null && countrySelector.SelectedServer.Id == (int)value)
         {
             returnResult = true;

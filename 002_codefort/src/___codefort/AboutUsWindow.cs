@@ -12,16 +12,11 @@ namespace ___codefort
 
     public sealed partial class AboutUsWindow : Window, IComponentConnector
     {
-        internal Label VersionLabel;
-        internal Label CopyrightLabel;
-        internal TextBlock HeaderText;
-        internal Button CloseButton;
-        private bool _contentLoaded;
         public string VersionPrefix;
         /// <summary>
         /// Backing store for Version, so XAML bindings are notified when it is set.
         /// </summary>
-        public static readonly DependencyProperty VersionProperty;
+        public static readonly DependencyProperty VersionProperty = DependencyProperty.Register("Version", typeof(string), typeof(AboutUsWindow));
 
         public AboutUsWindow()
         {
@@ -58,17 +53,6 @@ namespace ___codefort
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
-        }
-
-        [DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (!this._contentLoaded)
-            {
-                this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/miralio;component/popups/aboutuswindow.xaml", UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
         }
     }
 }

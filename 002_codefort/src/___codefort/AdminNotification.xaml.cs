@@ -74,6 +74,46 @@ private bool isShown;
 			}
 		}
 
+public AdminNotification()
+{
+	InitializeComponent();
+	notificationTimer = new DispatcherTimer();
+	notificationTimer.Interval = new TimeSpan(0, 0, 25);
+	notificationTimer.Tick += new EventHandler(NotificationTimer_Tick);
+}
+
+/// <summary>
+/// Shows message (marked as an error when isError is set). With autoHide the notice is
+/// cleared after 25 seconds; otherwise it stays until the close button or the next notice.
+/// </summary>
+public void ShowNotification(string message, bool isError, bool autoHide)
+{
+	notificationTimer.Stop();
+	notificationTimer.Interval = new TimeSpan(0, 0, 25);
+	Message = message;
+	IsError = isError;
+	IsClosing = false;
+	PendingMessage = "";
+	// NotificationTimer_Tick clears the notice when IsShown is off and leaves it up otherwise.
+	IsShown = !autoHide;
+	Visibility = Visibility.Visible;
+	notificationTimer.Start();
+	return;
+}
+
+/// <summary>
+/// Hides the notice and drops the current and the queued message.
+/// </summary>
+public void ResetControl()
+{
+	Message = "";
+	IsError = false;
+	PendingMessage = "";
+	IsShown = false;
+	Visibility = Visibility.Collapsed;
+	return;
+}
+
 		/// <summary>
 		/// Opens the support page in the system's default handler for the link.
 		/// </summary>

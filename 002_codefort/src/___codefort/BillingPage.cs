@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -16,16 +18,16 @@ namespace ___codefort
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null) return;
-            mainWindow.ChatHost.No.SelectedIndex = 1;
-            mainWindow.ChatHost.Nq.azh(0);
+            mainWindow.ChatHost.MainTabs.SelectedIndex = 1;
+            mainWindow.ChatHost.PackageDetails.SetLoadingState(0);
         }
 
         private void OnProceedClick(object sender, RoutedEventArgs e)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null) return;
-            mainWindow.ChatHost.No.SelectedIndex = 1;
-            mainWindow.ChatHost.Nq.azd();
+            mainWindow.ChatHost.MainTabs.SelectedIndex = 1;
+            mainWindow.ChatHost.PackageDetails.StartChat();
         }
 
         public void SetGridVisibility(int index)
@@ -34,8 +36,13 @@ namespace ___codefort
             RootGrid.Visibility = System.Windows.Visibility.Visible;
         }
 
+        /// <summary>
+        /// Shows the billing banner from the install folder.
+        /// </summary>
         private void OnBrowserLoaded(object sender, RoutedEventArgs e)
         {
+            string bannerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WebEndpoints.BillingBannerPath);
+            Browser.Navigate(new Uri(bannerPath));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace ___codefort
             {
                 // The text needs at least one comma; with none, arrAlgs has one element and
                 // arrAlgs[1] throws before the configuration is written.
-                string[] arrAlgs = parentWindow.ConnectionView.PurposeSelector.StatusText.Split(',');
+                string[] arrAlgs = parentWindow.ConnectionView.ViewModel.StatusText.Split(',');
                 string configPath = string.Empty;
                 miralio.App_Code.Protocol openVpnProtocol;
 
@@ -59,7 +59,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                SpeedChartStaticC.AddLog(string.Concat((ProtocolEnum)SelectedProtocol, arrAlgs[0], configPath));
+                SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, arrAlgs[0], configPath));
                 // The session is stopped after the configuration is written and before the adapter
                 // list is read again.
                 parentWindow.overlayController.Disconnect();
@@ -98,8 +98,6 @@ namespace ___codefort
                 string configPath = string.Empty;
                 miralio.App_Code.Protocol openVpnProtocol;
 
-                // Unlike SaveConnectionSettings, protocol value 0 here takes its path from the
-                // server's IKEv2 entry.
                 if (SelectedProtocol != 0)
                 {
                     openVpnProtocol = selectedServer.GetProtocol((ProtocolEnum)SelectedProtocol);
@@ -107,7 +105,7 @@ namespace ___codefort
                 }
                 else
                 {
-                    openVpnProtocol = selectedServer.GetProtocol(ProtocolEnum.IKEv2);
+                    openVpnProtocol = selectedServer.GetProtocol(ProtocolEnum.OpenVPN_UDP);
                     configPath = openVpnProtocol.Path;
                 }
 
@@ -120,7 +118,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                SpeedChartStaticC.AddLog(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
+                SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
 
                 parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 for (int i = 0; i < parentWindow.NetworkInterfaces.Length; i++)
@@ -158,7 +156,7 @@ namespace ___codefort
                 }
                 else
                 {
-                    openVpnProtocol = selectedServer.GetProtocol(ProtocolEnum.IKEv2);
+                    openVpnProtocol = selectedServer.GetProtocol(ProtocolEnum.OpenVPN_UDP);
                     configPath = openVpnProtocol.Path;
                 }
 
@@ -171,7 +169,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                SpeedChartStaticC.AddLog(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
+                SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
                 parentWindow.overlayController.Disconnect();
 
                 parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
@@ -229,7 +227,7 @@ namespace ___codefort
                         parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                     }
 
-                    SpeedChartStaticC.AddLog(string.Concat((ProtocolEnum)SelectedProtocol, protocolList[0], configPath));
+                    SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, protocolList[0], configPath));
 
                     parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                     for (int i = 0; i < parentWindow.NetworkInterfaces.Length; i++)

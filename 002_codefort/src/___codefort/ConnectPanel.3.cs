@@ -30,7 +30,7 @@ namespace ___codefort
                 return;
             }
 
-            mainWindow.Enc = Enc.Disabled;
+            mainWindow.Enc = Enc.Disable;
             if (mainWindow == null)
                 return;
 
@@ -135,7 +135,7 @@ namespace ___codefort
 
             // With a server list already loaded the connection starts at once, and ServiceUrl
             // keeps its previous value.
-            if (mainWindow.ConnectionView.ServerService.HasServers)
+            if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
             {
                 StartConnection();
                 return;

@@ -34,23 +34,33 @@ namespace ___codefort
 
         private string[] protocolList;
 
-        internal ConnectPanel parentPanel;
-        internal Grid LayoutGrid;
-        internal ComboBox ProtocolBox;
-        internal ComboBox ServerBox;
-        internal IconTextBox LoginModel;
-        internal PasswordBox PasswordInput;
-        internal Button ConnectButton;
-        internal Button disconnectButton;
-        internal CheckBox AutoConnectCheckBox;
-        internal Popup InfoPopup;
-        internal Border infoBorder;
-        internal ChartPlotter chart;
-        internal TextBlock statusText;
-        internal TextBlock valueText;
-
-        private bool isLoaded;
         private DateTime lastUpdated;
+
+        static ConnectPanel()
+        {
+            ProtocolsProperty = DependencyProperty.Register("Protocols", typeof(List<string>), typeof(ConnectPanel));
+            SelectedProtocolProperty = DependencyProperty.Register("SelectedProtocol", typeof(int), typeof(ConnectPanel));
+            CountriesProperty = DependencyProperty.Register("Countries", typeof(ObservableCollection<ServerEntry>), typeof(ConnectPanel));
+            SelectedCountryProperty = DependencyProperty.Register("SelectedCountry", typeof(ServerEntry), typeof(ConnectPanel));
+            DnsProperty = DependencyProperty.Register("Dns", typeof(ObservableCollection<string>), typeof(ConnectPanel));
+            ServerIdProperty = DependencyProperty.Register("ServerID", typeof(int), typeof(ConnectPanel));
+            PackagesProperty = DependencyProperty.Register("Packages", typeof(ObservableCollection<string>), typeof(ConnectPanel));
+            IconProperty = DependencyProperty.RegisterAttached("Icon", typeof(string), typeof(ConnectPanel));
+        }
+
+        /// <summary>
+        /// The country list starts empty; the server list download fills it. The worker looks up
+        /// the fastest server in the background and can be cancelled from the Connect button.
+        /// </summary>
+        public ConnectPanel()
+        {
+            Countries = new ObservableCollection<ServerEntry>();
+            InitializeComponent();
+            ConnectWorker = new System.ComponentModel.BackgroundWorker();
+            ConnectWorker.WorkerSupportsCancellation = true;
+            ConnectWorker.DoWork += OnWorkerDoWork;
+            ConnectWorker.RunWorkerCompleted += OnWorkerCompleted;
+        }
 
         public DateTime LastUpdated
         {
@@ -127,14 +137,14 @@ namespace ___codefort
                 // The result is not null-checked here. A missing main window throws inside the try
                 // and ends the refresh silently, like any other error in this method.
                 MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
-                if (mainWindow.ConnectionView.Selector.IsDedicatedServerSelected)
+                if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
                 {
                     // The Contains check keeps repeated refreshes from adding the same dedicated
                     // server twice. The server is selected only when it is newly added.
-                    if (!Countries.Contains(mainWindow.ConnectionView.Selector.DedicatedServer))
+                    if (!Countries.Contains(mainWindow.ConnectionView.ServerService.DedicatedServer))
                     {
-                        Countries.Add(mainWindow.ConnectionView.Selector.DedicatedServer);
-                        InstanceHolder146.Select(ServerBox, mainWindow.ConnectionView.Selector.DedicatedServer, InstanceHolder146.Instance2);
+                        Countries.Add(mainWindow.ConnectionView.ServerService.DedicatedServer);
+                        InstanceHolder146.Select(ServerBox, mainWindow.ConnectionView.ServerService.DedicatedServer, InstanceHolder146.Instance2);
                     }
                 }
             }
@@ -200,6 +210,34 @@ namespace ___codefort
             if (mainWindow != null)
             {
                 mainWindow.ConnectionManager.ApplyChartSeries(series);
+            }
+        }
+
+        /// <summary>
+        /// Puts the connection manager's in and out lines on the chart; the dashboard calls this
+        /// when the chart is loaded without them.
+        /// </summary>
+        public void InitializeChart()
+        {
+            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            if (mainWindow != null && mainWindow.ConnectionManager != null)
+            {
+                mainWindow.ConnectionManager.Attach(chart);
+            }
+        }
+
+        /// <summary>
+        /// Shows the speed history of the selected chart duration again, for example after the
+        /// chart settings were saved. Nothing happens while no speed history exists.
+        /// </summary>
+        public void chj()
+        {
+            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            Collection<SeriesData> series;
+            if (mainWindow != null && mainWindow.BandwidthMonitor != null
+                && mainWindow.BandwidthMonitor.HistoryByPeriod.TryGetValue((RefreshInterval)mainWindow.AppSettings.ChartDuration, out series))
+            {
+                ApplyChartSeries(series);
             }
         }
 

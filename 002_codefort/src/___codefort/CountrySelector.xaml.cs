@@ -202,6 +202,11 @@ namespace ___codefort
         {
             InitializeComponent();
 
+            // The control listens to its own events: a newly generated server list gets its
+            // filters again, and a server picked here is selected on the dashboard too.
+            serversItemsControl.ItemContainerGenerator.StatusChanged += new EventHandler(CountryUpadate);
+            ProtocolFilterChanged += new ProtocolFilterChangedHandler(OnProtocolFilterChanged);
+            SelectedServerChanged += new SelectedServerChangedHandler(OnSelectedServerChanged);
         }
 
         #endregion
@@ -348,6 +353,129 @@ namespace ___codefort
             }
         }
 
+        /// <summary>
+        /// Takes a downloaded servers.xml (ServerGroupCollection.Parse): the groups by country, with
+        /// a golden-package group first holding "Connect to a random server" (Id 9999) and the
+        /// dedicated server, go to ServersByCountry; every server goes to CountryCatalog.bfH; the
+        /// dashboard list (MainWindow.ServerList.Countries) gets, in this order, the placeholder
+        /// "Select Purpose or Country" (Id -1), the random-server entry, one entry per purpose of the
+        /// Personalized Selection tab, then the servers. Entries of an earlier list are replaced;
+        /// the placeholder, the purpose entries and a dedicated server stay. A list that cannot be
+        /// read leaves everything as it was, tells the user and returns false.
+        /// </summary>
+        public Boolean LoadServerList(String xml)
+        {
+            ServerGroupCollection groups;
+            try
+            {
+                groups = ServerGroupCollection.Parse(xml);
+            }
+            catch (Exception ex)
+            {
+                miralio.App.Log.Info("Server list not loaded: " + ex.Message);
+                SpeedChartStaticB.ShowMessage("Sorry, unable to receive server list, try again later or contact our support.", true);
+                return false;
+            }
+
+            List<ServerEntry> servers = new List<ServerEntry>();
+            foreach (ServerGroup group in groups)
+                servers.AddRange(group.Servers);
+
+            // The random-server entry offers every protocol some server of the list offers.
+            ServerEntry randomServer = new ServerEntry();
+            randomServer.Id = 9999;
+            randomServer.CountryID = "0";
+            randomServer.Name = "Connect to a random server";
+            randomServer.FullName = "Connect to a random server";
+            randomServer.Sort = "1";
+            randomServer.Protocols = new Collection<Protocol>();
+            foreach (ProtocolEnum name in Enum.GetValues(typeof(ProtocolEnum)))
+            {
+                if (name == ProtocolEnum.Automatic || name == ProtocolEnum.None)
+                    continue;
+                ServerEntry server = servers.FirstOrDefault(s => s.SupportsProtocol(name));
+                if (server != null)
+                    randomServer.Protocols.Add(server.GetProtocol(name));
+            }
+
+            ServerEntryCollection goldenServers = new ServerEntryCollection();
+            goldenServers.Add(randomServer);
+            groups.Insert(0, new ServerGroup("Golden Package", goldenServers, true));
+
+            ServersByCountry = groups;
+            CountryCatalog.bfH = servers;
+            ResetServers();
+            if (DedicatedServer == null)
+                ResetDedicatedServer();
+
+            MainWindow mw = Application.Current.MainWindow as MainWindow;
+            if (mw == null || mw.ServerList == null)
+                return true;
+
+            if (mw.ServerList.Countries == null)
+                mw.ServerList.Countries = new ObservableCollection<ServerEntry>();
+            ObservableCollection<ServerEntry> countries = mw.ServerList.Countries;
+            ServerEntry selected = mw.ServerList.SelectedCountry;
+
+            // Entries of an earlier list (they all carry a CountryID) are dropped.
+            for (int i = countries.Count - 1; i >= 0; i--)
+            {
+                if (countries[i].CountryID != null)
+                    countries.RemoveAt(i);
+            }
+
+            if (countries.Count == 0 || countries[0].FullName != "Select Purpose or Country")
+            {
+                ServerEntry placeholder = new ServerEntry();
+                placeholder.Name = "Select Purpose or Country";
+                placeholder.FullName = "Select Purpose or Country";
+                placeholder.Sort = "0";
+                countries.Insert(0, placeholder);
+            }
+            countries.Insert(1, randomServer);
+
+            if (mw.ConnectionView != null && mw.ConnectionView.ViewModel != null && mw.ConnectionView.ViewModel.Purposes != null)
+            {
+                // PurposeSort is the purpose's index in the purpose combo box of that tab.
+                int index = 0;
+                foreach (Purpose purpose in mw.ConnectionView.ViewModel.Purposes)
+                {
+                    if (purpose.Id > 0 && SpeedChartStaticE.box<ServerEntry>(countries, purpose.Id) == null)
+                    {
+                        ServerEntry purposeEntry = new ServerEntry(purpose.Name, String.Empty, "ZZZ", true, true, purpose.Name, purpose.Id, false, String.Empty, index);
+                        purposeEntry.FullName = purpose.Name;
+                        purposeEntry.Sort = "2" + index.ToString("D3");
+                        countries.Add(purposeEntry);
+                    }
+                    index++;
+                }
+            }
+
+            foreach (ServerEntry server in servers)
+                countries.Add(server);
+
+            // A selection from the earlier list moves to the entry of the same Id.
+            if (selected != null && !countries.Contains(selected))
+            {
+                ServerEntry match = SpeedChartStaticE.FindById<ServerEntry>(countries, selected.Id);
+                if (match != null)
+                    mw.ServerList.SelectedCountry = match;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Puts the dedicated server back on the dashboard list and selects it there, as typing its
+        /// URL does.
+        /// </summary>
+        public void LoadDedicatedServer()
+        {
+            if (DedicatedServer == null || String.IsNullOrEmpty(DedicatedServer.Url))
+                return;
+
+            ASyncFunctionUrlChanged(DedicatedServer.Url);
+        }
+
         public String GetCountryServerName(String uniqueName)
         {
             String serverName = String.Empty;
@@ -396,12 +524,12 @@ namespace ___codefort
             MainWindow mw = Application.Current.MainWindow as MainWindow;
             if (mw == null) return;
 
-            // Pressing the button while connected does not dial. The window is marked busy, btn is
-            // called, and the popup timer is stopped.
+            // Pressing the button while connected does not dial. The window is marked busy,
+            // Disconnect is called, and the popup timer is stopped.
             if (mw.ConnectionState == ConnectionState.Connected)
             {
                 mw.IsBusy = true;
-                mw.CurrentNavigator.btn();
+                mw.CurrentNavigator.Disconnect();
                 if (mw.PopupTimer.IsEnabled)
                     mw.PopupTimer.Stop();
                 return;
@@ -413,18 +541,19 @@ namespace ___codefort
             {
                 if (mw.ConnectionState == ConnectionState.Connecting)
                 {
-                    // The cancel path stops bal if it is busy, clears the ban flag with a single
-                    // "Cancelled." notice, stops bam, and then forces the state to Disconnected.
-                    if (mw.CurrentNavigator.bal.IsBusy)
-                        mw.CurrentNavigator.bwm();
+                    // The cancel path stops WatcherWorker if it is busy, clears the CanReconnect
+                    // flag with a single "Cancelled." notice, stops ReconnectTimer, and then
+                    // forces the state to Disconnected.
+                    if (mw.CurrentNavigator.WatcherWorker.IsBusy)
+                        mw.CurrentNavigator.StopWatchers();
 
-                    if (mw.CurrentNavigator.ban)
+                    if (mw.CurrentNavigator.CanReconnect)
                     {
-                        mw.CurrentNavigator.ban = false;
-                        mw.ChatView.asp("Cancelled.", false, true);
+                        mw.CurrentNavigator.CanReconnect = false;
+                        mw.ChatView.ShowMessage("Cancelled.", false, true);
                     }
 
-                    if (mw.CurrentNavigator.bam.IsEnabled) mw.CurrentNavigator.bam.Stop();
+                    if (mw.CurrentNavigator.ReconnectTimer.IsEnabled) mw.CurrentNavigator.ReconnectTimer.Stop();
                     mw.ConnectionState = ConnectionState.Disconnected;
                 }
                 return;
@@ -439,12 +568,12 @@ namespace ___codefort
             // The checks run in a fixed order: something is selected, the dedicated entry exists,
             // its URL is set, and a key is present for L2TP or Automatic. The first one that fails
             // shows a message and stops.
-            if (!IsServerSelectionActive) { SpeedChartStaticB.bog("Please select server.", false); return; }
-            if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.bog("Please enter a dedicated server url.", false); return; }
-            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { SpeedChartStaticB.bog("Please enter a dedicated server url.", false); return; }
+            if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
+            if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
+            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
             if (IsDedicatedServerSelected && (ProtocolFilter == ProtocolEnum.L2TP || ProtocolFilter == ProtocolEnum.Automatic) && String.IsNullOrEmpty(DedicatedServerSharedKey))
             {
-                SpeedChartStaticB.bog("Please select a preshared key.", false);
+                SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
                 return;
             }
 
@@ -497,7 +626,7 @@ namespace ___codefort
                 // If the server has its own L2TP entry, or no shared key was entered, that entry
                 // is used as is, even when it is null. Otherwise the typed shared key is passed to
                 // the dial as the Host value.
-                Protocol l2tpProtocol = curServer.bkr(ProtocolEnum.L2TP);
+                Protocol l2tpProtocol = curServer.GetProtocol(ProtocolEnum.L2TP);
                 if (l2tpProtocol != null || String.IsNullOrEmpty(DedicatedServerSharedKey))
                     protocol = l2tpProtocol;
                 else
@@ -508,7 +637,7 @@ namespace ___codefort
 
             // This is the last gate before dialling. A server without a URL, including a freshly
             // created empty entry, stops here with a message.
-            if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.bog("Please select server.", false); return; }
+            if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
 
             try
             {
@@ -525,33 +654,34 @@ namespace ___codefort
             }
 
             int result;
-            // The dial result comes from btx when btt(bkS) is true and from btj otherwise. The
-            // first branch also calls bty before setting up the dial.
-            if (mw.CurrentNavigator.btt(miralio.App.bkS))
+            // The dial result comes from GetUpdateError when EntryExists(ProductName) is true and
+            // from GetCreateError otherwise. The first branch also calls IsEntryOutdated before
+            // setting up the dial.
+            if (mw.CurrentNavigator.EntryExists(miralio.App.ProductName))
             {
-                mw.CurrentNavigator.bty();
+                mw.CurrentNavigator.IsEntryOutdated();
                 // Here the dedicated URL is used only while the dedicated radio button is
                 // selected. In the else branch at 480 any non-empty dedicated URL wins, whatever
                 // is selected.
                 if (!String.IsNullOrEmpty(DedicatedServer.Url) && IsDedicatedServerSelected)
-                    mw.CurrentNavigator.bwe(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else if (ProtocolFilter == ProtocolEnum.Automatic)
-                    mw.CurrentNavigator.bwe(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else
-                    mw.CurrentNavigator.bwe(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
-                result = mw.CurrentNavigator.btx();
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                result = mw.CurrentNavigator.GetUpdateError();
             }
             else
             {
                 // Any non-empty DedicatedServer.Url takes precedence in this branch, even when a
                 // country server is selected.
                 if (!String.IsNullOrEmpty(DedicatedServer.Url))
-                    mw.CurrentNavigator.bwe(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else if (ProtocolFilter == ProtocolEnum.Automatic)
-                    mw.CurrentNavigator.bwe(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else
-                    mw.CurrentNavigator.bwe(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
-                result = mw.CurrentNavigator.btj();
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                result = mw.CurrentNavigator.GetCreateError();
             }
 
             // Only three results stop here. 711 carries on only if EnsureRasServiceRunning returns
@@ -563,7 +693,7 @@ namespace ___codefort
             }
             else if (result == 720)
             {
-                mw.WebProtectionView.apv("Connection failed with Error 720.", false, true);
+                mw.WebProtectionView.Show("Connection failed with Error 720.", false, true);
                 return;
             }
             else if (result == 0)
@@ -571,8 +701,8 @@ namespace ___codefort
                 return;
             }
 
-            mw.CurrentNavigator.OM();
-            mw.CurrentNavigator.Yl = 0;
+            mw.CurrentNavigator.Dial();
+            mw.CurrentNavigator.RetryCount = 0;
             mw.ConnectionState = ConnectionState.Connecting;
             // This stores the server's CountryID, not its Id. For a dedicated server,
             // Convert.ToInt32 turns a null CountryID into 0 and throws FormatException on
@@ -590,7 +720,8 @@ namespace ___codefort
 
         /// <summary>
         /// The connect flow with DNS and credential checks in front. The dial result always comes
-        /// from btx here, while Connect uses btj when btt(bkS) is false.
+        /// from GetUpdateError here, while Connect uses GetCreateError when EntryExists(ProductName)
+        /// is false.
         /// </summary>
         public void BeginConnect()
         {
@@ -607,7 +738,7 @@ namespace ___codefort
 
             if (String.IsNullOrEmpty(mw.AppSettings.Username) || String.IsNullOrEmpty(mw.AppSettings.Password))
             {
-                SpeedChartStaticB.bog("Please enter username/password on Dashboard.", false);
+                SpeedChartStaticB.ShowMessage("Please enter username/password on Dashboard.", false);
                 return;
             }
 
@@ -618,7 +749,7 @@ namespace ___codefort
             if (mw.ConnectionState == ConnectionState.Connected)
             {
                 mw.IsBusy = true;
-                mw.CurrentNavigator.btn();
+                mw.CurrentNavigator.Disconnect();
                 if (mw.PopupTimer.IsEnabled)
                     mw.PopupTimer.Stop();
                 return;
@@ -628,16 +759,16 @@ namespace ___codefort
             {
                 if (mw.ConnectionState == ConnectionState.Connecting)
                 {
-                    if (mw.CurrentNavigator.bal.IsBusy)
-                        mw.CurrentNavigator.bwm();
+                    if (mw.CurrentNavigator.WatcherWorker.IsBusy)
+                        mw.CurrentNavigator.StopWatchers();
 
-                    if (mw.CurrentNavigator.ban)
+                    if (mw.CurrentNavigator.CanReconnect)
                     {
-                        mw.CurrentNavigator.ban = false;
-                        mw.ChatView.asp("Cancelled.", false, true);
+                        mw.CurrentNavigator.CanReconnect = false;
+                        mw.ChatView.ShowMessage("Cancelled.", false, true);
                     }
 
-                    if (mw.CurrentNavigator.bam.IsEnabled) mw.CurrentNavigator.bam.Stop();
+                    if (mw.CurrentNavigator.ReconnectTimer.IsEnabled) mw.CurrentNavigator.ReconnectTimer.Stop();
                     mw.ConnectionState = ConnectionState.Disconnected;
                 }
                 return;
@@ -647,12 +778,12 @@ namespace ___codefort
             // DedicatedServer entry rather than one left from an earlier selection.
             ResetDedicatedServer();
 
-            if (!IsServerSelectionActive) { SpeedChartStaticB.bog("Please select server.", false); return; }
-            if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.bog("Please enter a dedicated server url.", false); return; }
-            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { SpeedChartStaticB.bog("Please enter a dedicated server url.", false); return; }
+            if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
+            if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
+            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
             if (IsDedicatedServerSelected && (ProtocolFilter == ProtocolEnum.L2TP || ProtocolFilter == ProtocolEnum.Automatic) && String.IsNullOrEmpty(DedicatedServerSharedKey))
             {
-                SpeedChartStaticB.bog("Please select a preshared key.", false);
+                SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
                 return;
             }
 
@@ -687,41 +818,41 @@ namespace ___codefort
             // read its Url.
             if (DedicatedServer == null) ResetDedicatedServer();
 
-            if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.bog("Please select server.", false); return; }
+            if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
 
             Protocol protocol = new Protocol();
             // Only the L2TP filter resolves a key here. For Automatic, protocol stays a new
             // Protocol and its default Host is passed on.
             if (ProtocolFilter == ProtocolEnum.L2TP && curServer != null)
             {
-                Protocol l2tpProtocol = curServer.bkr(ProtocolEnum.L2TP);
+                Protocol l2tpProtocol = curServer.GetProtocol(ProtocolEnum.L2TP);
                 if (l2tpProtocol != null || String.IsNullOrEmpty(DedicatedServerSharedKey))
                     protocol = l2tpProtocol;
                 else
                     protocol.Host = DedicatedServerSharedKey;
             }
 
-            if (mw.CurrentNavigator.btt(miralio.App.bkS))
+            if (mw.CurrentNavigator.EntryExists(miralio.App.ProductName))
             {
-                mw.CurrentNavigator.bty();
+                mw.CurrentNavigator.IsEntryOutdated();
                 if (!String.IsNullOrEmpty(DedicatedServer.Url) && IsDedicatedServerSelected)
-                    mw.CurrentNavigator.bwe(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else if (ProtocolFilter == ProtocolEnum.Automatic)
-                    mw.CurrentNavigator.bwe(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else
-                    mw.CurrentNavigator.bwe(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
             }
             else
             {
                 if (!String.IsNullOrEmpty(DedicatedServer.Url))
-                    mw.CurrentNavigator.bwe(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, DedicatedServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else if (ProtocolFilter == ProtocolEnum.Automatic)
-                    mw.CurrentNavigator.bwe(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, curServer.SstpUrl, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
                 else
-                    mw.CurrentNavigator.bwe(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
+                    mw.CurrentNavigator.CreateEntry(ProtocolFilter, ProtocolFilter == ProtocolEnum.SSTP ? curServer.SstpUrl : curServer.Url, mw.AppSettings.Username, mw.AppSettings.Password, protocol.Host);
             }
 
-            int result = mw.CurrentNavigator.btx();
+            int result = mw.CurrentNavigator.GetUpdateError();
             // Same result handling as in Connect. Any code other than 0 and 720, and 711 when the
             // RAS service check passes, is treated as a started dial.
             if (result == 711)
@@ -730,7 +861,7 @@ namespace ___codefort
             }
             else if (result == 720)
             {
-                mw.WebProtectionView.apv("Connection failed with Error 720.", false, true);
+                mw.WebProtectionView.Show("Connection failed with Error 720.", false, true);
                 return;
             }
             else if (result == 0)
@@ -738,8 +869,8 @@ namespace ___codefort
                 return;
             }
 
-            mw.CurrentNavigator.OM();
-            mw.CurrentNavigator.Yl = 0;
+            mw.CurrentNavigator.Dial();
+            mw.CurrentNavigator.RetryCount = 0;
             mw.ConnectionState = ConnectionState.Connecting;
             mw.AppSettings.SuccessServerId = Convert.ToInt32(curServer.CountryID);
             mw.AppSettings.SuccessServerProtocol = ProtocolFilter;
@@ -765,7 +896,7 @@ namespace ___codefort
                     MainWindow mw = Application.Current.MainWindow as MainWindow;
                     ServerEntry countryServer = SelectedServer;
                     String url = countryServer.OvpnUDPUrl;
-                    mw.ChatView.asp(String.Format("Connecting to {0} with protocol OpenVPN", url), false, false);
+                    mw.ChatView.ShowMessage(String.Format("Connecting to {0} with protocol OpenVPN", url), false, false);
                     mw.ServerList.SaveServer(url);
                 }
             }
@@ -802,10 +933,10 @@ namespace ___codefort
             {
                 if (!mw.ServerList.ValidateAndConnect()) return;
 
-                if (!IsServerSelectionActive) { SpeedChartStaticB.bog("Please select server.", false); return; }
+                if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
 
                 ServerEntry curServer = SelectedServer;
-                if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.bog("Please select server.", false); return; }
+                if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
 
                 String url = String.Empty;
                 // Automatic counts as UDP here; only the OpenVPN_TCP filter picks OvpnTCPUrl.
@@ -827,22 +958,34 @@ namespace ___codefort
             // first.
             if (mw.OVPNConnectionState != OVPNConnectionState.Connecting)
             {
-                mw.ChatView.asp("Cancelled.", false, true);
+                mw.ChatView.ShowMessage("Cancelled.", false, true);
                 mw.IsBusy = true;
             }
             else
             {
                 mw.IsBusy = true;
-                mw.ChatView.asp("Cancelled.", false, true);
+                mw.ChatView.ShowMessage("Cancelled.", false, true);
             }
 
-            if (mw.CurrentNavigator.bam.IsEnabled) mw.CurrentNavigator.bam.Stop();
+            if (mw.CurrentNavigator.ReconnectTimer.IsEnabled) mw.CurrentNavigator.ReconnectTimer.Stop();
             mw.ConnectionState = ConnectionState.Disconnected;
         }
 
         #endregion
 
         #region Private Functions
+
+        /// <summary>
+        /// Raises ProtocolFilterChanged and SelectedServerChanged when those properties change.
+        /// </summary>
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == ProtocolFilterProperty && ProtocolFilterChanged != null)
+                ProtocolFilterChanged(this, new ProtocolFilterChangedEventArgs((ProtocolEnum)e.NewValue));
+            else if (e.Property == SelectedServerProperty && SelectedServerChanged != null)
+                SelectedServerChanged(this, new SelectedServerChangedEventArgs(e.NewValue as ServerEntry));
+        }
 
         /// <summary>
         /// Runs synchronously on the calling thread. firstparam is the typed URL. With null it
@@ -859,9 +1002,9 @@ namespace ___codefort
                 String sharedKey = DedicatedServerSharedKey;
                 try
                 {
-                    // Any exception from bou leaves DedicatedServer null, which leads to the
+                    // Any exception from FindById leaves DedicatedServer null, which leads to the
                     // add-new path further down.
-                    DedicatedServer = SpeedChartStaticE.bou<ServerEntry>(mw.ServerList.Countries, 0);
+                    DedicatedServer = SpeedChartStaticE.FindById<ServerEntry>(mw.ServerList.Countries, 0);
                 }
                 catch
                 {
@@ -946,7 +1089,7 @@ namespace ___codefort
             Boolean match = false;
             foreach (ServerEntry server in group.Servers)
             {
-                match = server.bks(ProtocolFilter);
+                match = server.SupportsProtocol(ProtocolFilter);
                 if (match)
                     break;
             }
@@ -962,7 +1105,7 @@ namespace ___codefort
 
             // This is filter by protocol.
             if (!String.Equals(countryServer.Name, "Connect to a random server") || countryServer.Country != null)
-                return countryServer.bks(ProtocolFilter);
+                return countryServer.SupportsProtocol(ProtocolFilter);
 
             return true;
         }
@@ -1093,15 +1236,15 @@ namespace ___codefort
             {
                 MainWindow mw = Application.Current.MainWindow as MainWindow;
                 // A running SmartDNS connection blocks every VPN action from this button.
-                if (AppState.bsb != ConnectionState.Disconnected)
+                if (AppState.SmartDnsState != ConnectionState.Disconnected)
                 {
-                    mw.ChatView.asp("Disconnect SmartDNS first.", false, true);
+                    mw.ChatView.ShowMessage("Disconnect SmartDNS first.", false, true);
                     return;
                 }
 
                 if (mw.ConnectionState == ConnectionState.Disconnected)
                 {
-                    ((miralio.App)Application.Current).bcu("ConnectingCountry." + SelectedServer.Country);
+                    ((miralio.App)Application.Current).TrackFeature("ConnectingCountry." + SelectedServer.Country);
                 }
 
                 // OpenVPN filters go through Disconnect, which handles OpenVPN; every other filter
@@ -1124,7 +1267,7 @@ namespace ___codefort
             {
                 // Any exception, including a null SelectedServer in the tracking call, is only
                 // logged.
-                miralio.App.bkV.Hk("Exception occured in Country Selector" + ex.ToString());
+                miralio.App.Log.Info("Exception occured in Country Selector" + ex.ToString());
             }
         }
 
@@ -1149,8 +1292,8 @@ namespace ___codefort
             if (String.IsNullOrEmpty(DedicatedServer.Url)) return;
 
             // The URL is re-applied only when the selection is not already the entry returned by
-            // bou for index 0.
-            if (mw.ServerList.SelectedCountry != SpeedChartStaticE.bou<ServerEntry>(mw.ServerList.Countries, 0))
+            // FindById for Id 0.
+            if (mw.ServerList.SelectedCountry != SpeedChartStaticE.FindById<ServerEntry>(mw.ServerList.Countries, 0))
                 ASyncFunctionUrlChanged(null);
         }
 
@@ -1213,7 +1356,7 @@ namespace ___codefort
 
                 if (btn == null && mw.ConnectionState == ConnectionState.Connected)
                 {
-                    mw.ChatView.asp("Disconnect VPN first.", false, true);
+                    mw.ChatView.ShowMessage("Disconnect VPN first.", false, true);
                 }
             }
             catch { }

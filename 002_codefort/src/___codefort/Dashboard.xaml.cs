@@ -34,25 +34,25 @@ namespace ___codefort {
                 mainWindow.Navigation.Protocol = (miralio.App_Code.ProtocolEnum)SelectedProtocol;
                 if (!ValidateAndConnect()) return;
                 ServerEntry country = SelectedCountry;
-                if (mainWindow.ConnectionView.ServerService.UseDedicatedServer) {
+                if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected) {
                     StartConnection();
                     return;
                 }
                 if (SelectedProtocol == 4) {
-                    ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.IpAddress, 9);
+                    ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 9);
                 }
                 else if (SelectedProtocol == 5) {
-                    ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.IpAddress, 8);
+                    ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 8);
                 }
                 else {
-                    ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.IpAddress);
+                    ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP);
                 }
                 statusMessage = "";
                 RefreshControls();
                 return;
             }
             if (mainWindow.ConnectionState != miralio.App_Code.ConnectionState.Connecting) return;
-            if (mainWindow.OVPNConnectionState == miralio.App_Code.OVPNConnectionState.Disconnect) {
+            if (mainWindow.OVPNConnectionState == miralio.App_Code.OVPNConnectionState.Disconnected) {
                 if (ConnectWorker.WorkerSupportsCancellation == true) {
                     EnableControls();
                     ConnectWorker.CancelAsync();
@@ -120,7 +120,7 @@ namespace ___codefort {
             if (mainWindow == null) return;
             Microsoft.Research.DynamicDataDisplay.LineGraph lineGraph = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<Microsoft.Research.DynamicDataDisplay.LineGraph>((System.Collections.IEnumerable)chart.Children));
             if (lineGraph == null) InitializeChart();
-            if (mainWindow.ConnectionView.ServerService.UseDedicatedServer && mainWindow.ConnectionView.ServerService.DedicatedServer.Id != -1) {
+            if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected && mainWindow.ConnectionView.ServerService.DedicatedServer.Id != -1) {
                 mainWindow.ConnectionView.ServerService.LoadDedicatedServer();
             }
         }
@@ -133,27 +133,11 @@ namespace ___codefort {
                 ((miralio.App)System.Windows.Application.Current).SetUsername(LoginModel.Text);
                 return;
             }
-            SpeedChartStaticB.ShowAlert("User/Pass fields must not be empty.", true);
+            SpeedChartStaticB.ShowMessage("User/Pass fields must not be empty.", true);
             AutoConnectCheckBox.IsChecked = false;
         }
 
         private void OnUnusedTick(object sender, System.EventArgs args) {
-        }
-
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent() {
-            if (isLoaded) {
-                return;
-            }
-            isLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/miralio;component/pages/dashboard.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\Pages\Dashboard.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
         }
 
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]

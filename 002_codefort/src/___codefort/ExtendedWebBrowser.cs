@@ -21,6 +21,17 @@ namespace ___codefort
         }
 
         /// <summary>
+        /// The base sink is created first; the event sink is then advised on the ActiveX
+        /// control's connection point, and the cookie is kept for DetachSink.
+        /// </summary>
+        protected override void CreateSink()
+        {
+            base.CreateSink();
+            eventSink = new BrowserEventSink(this);
+            connectionCookie = new System.Windows.Forms.AxHost.ConnectionPointCookie(ActiveXInstance, eventSink, typeof(IBrowserEvents));
+        }
+
+        /// <summary>
         /// The connection point is released before the base detaches, so no callbacks reach the
         /// sink after teardown starts.
         /// </summary>
@@ -54,6 +65,28 @@ namespace ___codefort
             /// </summary>
             public BrowserEventSink(ExtendedWebBrowser browser)	{
                 owner = browser;
+            }
+
+            /// <summary>
+            /// DispId 259 is the control's document-complete event, so it is raised as
+            /// NavigationFinished.
+            /// </summary>
+            public void OnNewWindow(object pDisp, ref object URL)
+            {
+                owner.OnNavigationFinished(pDisp, URL);
+            }
+
+            public void OnCommandStateChange(long command, bool enable)
+            {
+                owner.OnCommandStateChanged(command, ref enable);
+            }
+
+            /// <summary>
+            /// The refs are handed on, so a handler's Cancel and PpDisp reach the control.
+            /// </summary>
+            public void OnNewWindowCancelable(ref object pDisp, ref bool cancel)
+            {
+                owner.OnNewWindowRequested(ref pDisp, ref cancel);
             }
         }
 

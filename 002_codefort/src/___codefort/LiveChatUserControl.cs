@@ -9,6 +9,11 @@ namespace ___codefort
     {
         private bool isLoaded;
 
+        public LiveChatUserControl()
+        {
+            this.InitializeComponent();
+        }
+
         private void OnContentLoaded(object sender, EventArgs e)
         {
             Loaded = true;
@@ -20,7 +25,7 @@ namespace ___codefort
             set { isLoaded = value; }
         }
 
-        private void OnLoadCompleted(object sender, NavigationEventArgs e)
+        private void OnLoadCompleted(object sender, NavigationFinishedEventArgs e)
         {
             Loaded = true;
         }

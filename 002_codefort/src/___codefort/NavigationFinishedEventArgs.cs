@@ -15,5 +15,11 @@ namespace ___codefort
             this.ppDisp = ppDisp;
             this.url = url;
         }
+
+        public object PpDisp
+        {
+            get { return ppDisp; }
+            set { ppDisp = value; }
+        }
     }
 }

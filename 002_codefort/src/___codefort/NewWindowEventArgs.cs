@@ -13,5 +13,11 @@ namespace ___codefort
             this.ppDisp = ppDisp;
             Cancel = cancel;
         }
+
+        public object PpDisp
+        {
+            get { return ppDisp; }
+            set { ppDisp = value; }
+        }
     }
 }

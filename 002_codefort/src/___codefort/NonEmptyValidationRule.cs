@@ -10,7 +10,7 @@ namespace ___codefort
         /// <summary>
         /// Null and "" both fail; whitespace-only text passes.
         /// </summary>
-        protected override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
 {
 	bool isValid = true;
 	string errorMessage = "";

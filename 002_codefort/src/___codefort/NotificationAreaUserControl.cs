@@ -10,13 +10,21 @@ namespace ___codefort
     public sealed partial class NotificationAreaUserControl : UserControl
     {
         private DispatcherTimer timer;
-        public static readonly DependencyProperty MessageProperty;
-        public static readonly DependencyProperty IsErrorProperty;
+        public static readonly DependencyProperty MessageProperty = DependencyProperty.Register("Message", typeof(string), typeof(NotificationAreaUserControl));
+        public static readonly DependencyProperty IsErrorProperty = DependencyProperty.Register("IsError", typeof(bool), typeof(NotificationAreaUserControl));
 
         private bool isOpen;
         private bool isMouseOver;
         private bool isTimerRunning;
         private string url;
+
+        public NotificationAreaUserControl()
+        {
+            this.InitializeComponent();
+            this.timer = new DispatcherTimer();
+            this.timer.Interval = new TimeSpan(0, 0, 25);
+            this.timer.Tick += new EventHandler(this.OnTimerTick);
+        }
 
         public bool IsOpen
         {
@@ -61,6 +69,66 @@ namespace ___codefort
             {
                 this.SetValue(NotificationAreaUserControl.IsErrorProperty, (object)value);
             }
+        }
+
+        /// <summary>
+        /// Shows message in the bar (marked as an error when isError is set). With autoHide the bar
+        /// closes after 25 seconds; otherwise the message stays until the next one or the close
+        /// button.
+        /// </summary>
+        public void ShowMessage(string message, bool isError, bool autoHide)
+        {
+            this.ShowMessageWithDetail(message, isError, autoHide, "");
+        }
+
+        public void ShowNotification(string message, bool isError, bool autoHide)
+        {
+            this.ShowMessageWithDetail(message, isError, autoHide, "");
+        }
+
+        /// <summary>
+        /// As ShowMessageWithDetail; url is the message queued behind this one (empty for none).
+        /// </summary>
+        public void ShowNotification(string message, bool isError, bool autoHide, string url)
+        {
+            this.ShowMessageWithDetail(message, isError, autoHide, url);
+        }
+
+        public void ShowStatus(string message, bool isError, bool autoHide)
+        {
+            this.ShowMessageWithDetail(message, isError, autoHide, "");
+        }
+
+        /// <summary>
+        /// Shows message for 25 seconds, then detail (not as an error), which then stays. Without a
+        /// detail the bar closes after the 25 seconds only when autoHide is set.
+        /// </summary>
+        public void ShowMessageWithDetail(string message, bool isError, bool autoHide, string detail)
+        {
+            this.timer.Stop();
+            this.timer.Interval = new TimeSpan(0, 0, 25);
+            this.Message = message;
+            this.IsError = isError;
+            this.IsOpen = true;
+            this.Url = detail;
+            // OnTimerTick closes the bar when this flag is off, and otherwise shows the queued
+            // message or leaves the current one up.
+            this.IsTimerRunning = !autoHide || !string.IsNullOrEmpty(detail);
+            this.Visibility = Visibility.Visible;
+            this.timer.Start();
+        }
+
+        /// <summary>
+        /// Closes the bar and drops the current and the queued message.
+        /// </summary>
+        public void asr()
+        {
+            this.Message = "";
+            this.IsError = false;
+            this.IsOpen = false;
+            this.Url = "";
+            this.IsTimerRunning = false;
+            this.Visibility = Visibility.Collapsed;
         }
 
         private void OnHyperlinkClick(object sender, RoutedEventArgs e)

@@ -38,9 +38,8 @@ namespace ___codefort
         {
             try
             {
-                // Stop and Dispose run only when IsDisposed is true, so a live browser is left as
-                // it is.
-                if (browser != null && !false.Equals(browser.IsDisposed))
+                // Stop and Dispose run only while the browser is not yet disposed.
+                if (browser != null && false.Equals(browser.IsDisposed))
                 {
                     browser.Stop();
                     browser.Dispose();
@@ -66,7 +65,7 @@ namespace ___codefort
                 // A null main window or one of another type throws here, and the swallowed
                 // exception leaves the display unchanged.
                 MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-                mainWindow.IpAddress = "-- N/A --";
+                mainWindow.Ip = "-- N/A --";
                 mainWindow.Location = "-- N/A --";
                 mainWindow.Duration = "-- N/A --";
                 mainWindow.UserProtocol = "";
@@ -227,6 +226,22 @@ namespace ___codefort
             }
 
             /// <summary>
+            /// Expects a CONNECTED state line (time, CONNECTED, result, tunnel IP, ...) and uses the
+            /// fourth field as the tunnel IP. The OpenVPN state is set before the connection state,
+            /// so the window sees an OpenVPN link when it reacts to Connected. SleepState 1 marks
+            /// the tunnel as up, which is when the connection worker starts to watch PingStatus.
+            /// </summary>
+            public void SetConnected()
+            {
+                string[] parts = IpAddress.Split(new string[] { "," }, StringSplitOptions.None);
+                Context.Connection.OpenVPNIP = parts[3].Trim();
+                Context.Connection.UserProtocol = Context.ProtocolName;
+                Context.Connection.OpenVPNSleepState = 1;
+                Context.Connection.OVPNConnectionState = OVPNConnectionState.Connected;
+                Context.Connection.ConnectionState = ConnectionState.Connected;
+            }
+
+            /// <summary>
             /// Handles a dropped tunnel. A busy window means the user asked to disconnect; a failed
             /// ping means the link dropped. Both paths send SIGHUP then SIGTERM and cancel both
             /// workers, and userInitiated keeps that from being sent twice.
@@ -306,7 +321,7 @@ namespace ___codefort
                             Context.Connection.ChatView.ShowMessage(string.Format("Connection lost to {0}. Consider reconnecting.", VpnController.serverName), true, true);
                         }
 
-                        Context.Connection.TrayIcon.BalloonTipText = "Your connection to " + miralio.App.AppName + " has lost. Consider reconnecting.";
+                        Context.Connection.TrayIcon.BalloonTipText = "Your connection to " + miralio.App.ProductName + " has lost. Consider reconnecting.";
                         // The balloon tip is shown for 2000 ms.
                         Context.Connection.TrayIcon.ShowBalloonTip(2000);
                         Context.Connection.OVPNConnectionState = OVPNConnectionState.Disconnected;
@@ -327,5 +342,47 @@ namespace ___codefort
         private string protocolName;
         private int attempts;
         private DispatcherTimer timer;
+        private bool cancelled;
+
+        /// <summary>
+        /// True once the user has cancelled redialing; the redial timer then brings nothing back.
+        /// </summary>
+        public bool IsCancelled
+        {
+            get
+            {
+                return cancelled;
+            }
+        }
+
+        /// <summary>
+        /// Remembers the connection the redial timer would bring back. Called on every start,
+        /// with the number of redials made so far.
+        /// </summary>
+        public void Track(string serverName, string protocolName, int attempts, DispatcherTimer timer)
+        {
+            this.serverName = serverName;
+            this.protocolName = protocolName;
+            this.attempts = attempts;
+            this.timer = timer;
+        }
+
+        /// <summary>
+        /// A new connection clears the flag. Cancelling while a redial is pending sets the window
+        /// to Disconnected; the VpnController follows that state, stops its redial timer and resets
+        /// the connection.
+        /// </summary>
+        public void SetCancelled(bool cancelled)
+        {
+            this.cancelled = cancelled;
+            if (!cancelled || timer == null || !timer.IsEnabled)
+                return;
+
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            miralio.App.Log.Info("openvpn redial cancelled " + serverName + " " + protocolName + " after " + attempts);
+            mainWindow.ChatView.ShowMessage(string.Format("Redialing {0} cancelled.", serverName), false, true);
+            mainWindow.OVPNConnectionState = OVPNConnectionState.Disconnected;
+            mainWindow.ConnectionState = ConnectionState.Disconnected;
+        }
     }
 }

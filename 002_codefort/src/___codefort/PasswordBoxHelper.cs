@@ -44,6 +44,34 @@ namespace ___codefort
             dp.SetValue(PasswordBoxHelper.IsUpdatingProperty, (object)value);
         }
 
+        /// <summary>
+        /// Writes a bound Password into the box, unless the change came from the box itself.
+        /// </summary>
+        private static void aqw(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        {
+            PasswordBox pBox = sender as PasswordBox;
+            if (pBox == null)
+                return;
+            pBox.PasswordChanged -= PasswordBoxHelper.OnPasswordChanged;
+            if (!PasswordBoxHelper.GetIsUpdating((DependencyObject)pBox))
+                pBox.Password = (string)e.NewValue;
+            pBox.PasswordChanged += PasswordBoxHelper.OnPasswordChanged;
+        }
+
+        /// <summary>
+        /// Attach = true makes the box copy every change of its password into Password.
+        /// </summary>
+        private static void bfY(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        {
+            PasswordBox pBox = sender as PasswordBox;
+            if (pBox == null)
+                return;
+            if ((bool)e.OldValue)
+                pBox.PasswordChanged -= PasswordBoxHelper.OnPasswordChanged;
+            if ((bool)e.NewValue)
+                pBox.PasswordChanged += PasswordBoxHelper.OnPasswordChanged;
+        }
+
         private static void OnPasswordChanged(object sender, RoutedEventArgs e)
         {
             PasswordBox pBox = sender as PasswordBox;

@@ -50,45 +50,49 @@ namespace ___codefort {
 
         public bool IsBusy;
 
-        internal System.Windows.Controls.Grid RootGrid;
+        static PurposeSelector()
+        {
+            PurposesProperty = System.Windows.DependencyProperty.Register("Purposes", typeof(System.Collections.ObjectModel.ObservableCollection<miralio.App_Code.Purpose>), typeof(PurposeSelector));
+            SelectedPurposeProperty = System.Windows.DependencyProperty.Register("SelectedPurpose", typeof(miralio.App_Code.Purpose), typeof(PurposeSelector));
+            ServersProperty = System.Windows.DependencyProperty.Register("Servers", typeof(System.Collections.ObjectModel.ObservableCollection<ServerEntry>), typeof(PurposeSelector));
+            SelectedServerProperty = System.Windows.DependencyProperty.Register("SelectedServer", typeof(ServerEntry), typeof(PurposeSelector), new System.Windows.PropertyMetadata(null, new System.Windows.PropertyChangedCallback(OnSelectedServerPropertyChanged)));
+        }
 
-        internal System.Windows.Controls.ComboBox PurposeComboBox;
+        public PurposeSelector()
+        {
+            Purposes = new System.Collections.ObjectModel.ObservableCollection<miralio.App_Code.Purpose>();
+            miralio.App_Code.Purpose placeholder = new miralio.App_Code.Purpose();
+            placeholder.Name = "Select Purpose";
+            Purposes.Add(placeholder);
+            SelectedPurpose = placeholder;
+            Servers = new System.Collections.ObjectModel.ObservableCollection<ServerEntry>();
+            StatusText = string.Empty;
+            DownloadUrl = string.Empty;
+            connectWorker = new System.ComponentModel.BackgroundWorker();
+            connectWorker.WorkerSupportsCancellation = true;
+            connectWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(OnDownloadWork);
+            connectWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(OnDownloadCompleted);
+            purposeWorker = new System.ComponentModel.BackgroundWorker();
+            purposeWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(OnPurposeWork);
+            purposeWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(OnPurposeWorkerCompleted);
+            SelectedServerChanged += new SelectedServerChangedHandler(OnSelectedServerChanged);
+            InitializeComponent();
+            purposesView = System.Windows.Data.CollectionViewSource.GetDefaultView(Servers);
+            purposesView.Filter = new System.Predicate<object>(FilterServer);
+            PurposeRadioList.ItemsSource = purposesView;
+            Country.RootGrid = ServerListGrid;
+            LoadPurposes();
+            purposeWorker.RunWorkerAsync();
+        }
 
-        internal System.Windows.Controls.ComboBox ProtocolComboBox;
-
-        internal System.Windows.Controls.Grid ServerListGrid;
-
-        internal System.Windows.Controls.Image StandardSecurityIcon;
-
-        internal System.Windows.Controls.Image HighSecurityIcon;
-
-        internal System.Windows.Controls.ItemsControl PurposeRadioList;
-
-        internal System.Windows.Controls.Button ConnectButton;
-
-        internal System.Windows.Controls.Border PurposeSelectorBorder;
-
-        internal System.Windows.Controls.Grid FooterGrid;
-
-        internal System.Windows.Controls.Label TitleLabel;
-
-        internal System.Windows.Controls.Label SubtitleLabel;
-
-        internal System.Windows.Controls.Grid ProgressGrid;
-
-        internal System.Windows.Controls.Border PurposeListBorder;
-
-        internal System.Windows.Controls.Grid ConnectionGrid;
-
-        internal System.Windows.Controls.Image ConnectingImage;
-
-        internal System.Windows.Controls.TextBlock StatusTextBlock;
-
-        internal System.Windows.Controls.Grid LoadingGrid;
-
-        internal System.Windows.Controls.Button CancelButton;
-
-        private bool contentLoaded;
+        private static void OnSelectedServerPropertyChanged(System.Windows.DependencyObject sender, System.Windows.DependencyPropertyChangedEventArgs e)
+        {
+            PurposeSelector selector = sender as PurposeSelector;
+            ServerEntry server = e.NewValue as ServerEntry;
+            if (selector == null || server == null || selector.SelectedServerChanged == null)
+                return;
+            selector.SelectedServerChanged(selector, new SelectedServerEventArgs(server));
+        }
 
         private System.DateTime lastSelectionTime;
         public System.DateTime LastSelectionTime
@@ -103,7 +107,7 @@ namespace ___codefort {
             }
         }
 
-        public System.Collections.ObjectModel.ObservableCollection<App_Code.Purpose> Purposes
+        public System.Collections.ObjectModel.ObservableCollection<miralio.App_Code.Purpose> Purposes
         {
             get
             {
@@ -207,7 +211,7 @@ namespace ___codefort {
                     {
                     }
                 }
-                Purposes = new System.Collections.ObjectModel.ObservableCollection<App_Code.Purpose>(from element in Purposes
+                Purposes = new System.Collections.ObjectModel.ObservableCollection<miralio.App_Code.Purpose>(from element in Purposes
                                                                                                       orderby element.Priority ascending
                                                                                                       select element);
                 PurposeComboBox.ItemsSource = Purposes;
@@ -257,7 +261,7 @@ namespace ___codefort {
                             {
                                 Protocol protocol = new Protocol();
                                 if (protocolElement.Attribute("name").Value == "VPN-PROXY")
-                                    protocol.Name = miralio.App_Code.ProtocolEnum.VPN_PROXY;
+                                    protocol.Name = miralio.App_Code.ProtocolEnum.VPNPROXY;
                                 else
                                     protocol.Name = (miralio.App_Code.ProtocolEnum)Enum.Parse(typeof(miralio.App_Code.ProtocolEnum), protocolElement.Attribute("name").Value);
                                 if (protocol.Name == miralio.App_Code.ProtocolEnum.L2TP && protocolElement.Attribute("key") != null && protocolElement.Attribute("key").Value != "")
@@ -305,12 +309,12 @@ namespace ___codefort {
                 }
                 else
                 {
-                    SpeedChartStaticB.bog("Sorry, unable to receive server list, try again later or contact our support.", true);
+                    SpeedChartStaticB.ShowMessage("Sorry, unable to receive server list, try again later or contact our support.", true);
                 }
             }
             catch (System.Exception ex)
             {
-                SpeedChartStaticB.bog(ex.Message, true);
+                SpeedChartStaticB.ShowMessage(ex.Message, true);
             }
         }
 
@@ -321,6 +325,12 @@ namespace ___codefort {
             {
                 return;
             }
+            // The dashboard panel dials, checks and stores with its own protocol, so it follows the
+            // protocol the user picks here (same index order: Automatic, PPTP, L2TP, SSTP, OpenVPN
+            // UDP/TCP). The default set while the window is built is left to the saved settings.
+            if (!IsLoaded || mainWindow.ServerList == null || ProtocolComboBox.SelectedIndex < 0)
+                return;
+            mainWindow.ServerList.SelectedProtocol = ProtocolComboBox.SelectedIndex;
         }
 
         private void OnSelectedServerChanged(object sender, SelectedServerEventArgs e)
@@ -358,10 +368,22 @@ namespace ___codefort {
             }
         }
 
+        private void OnPurposeWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            e.Result = DownloadPage(WebEndpoints.ServerListUrl);
+        }
+
         private void OnPurposeWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             if (e.Error == null)
             {
+                LoadServers(e.Result as string);
+                MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+                if (mainWindow != null && mainWindow.overlayController != null)
+                {
+                    mainWindow.overlayController.alm();
+                    mainWindow.overlayController.all(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
+                }
                 PurposeComboBox.Style = (this.FindResource("GreenComboBoxStyle") as Style);
             }
         }
@@ -369,7 +391,7 @@ namespace ___codefort {
         private void OnDownloadWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             StatusText = DownloadPage(DownloadUrl);
-            StatusText = SpeedChartStaticB.boe(StatusText);
+            StatusText = SpeedChartStaticB.DecodeResponse(StatusText);
             if (StatusText == "")
                 StatusText = "Error";
         }
@@ -395,7 +417,7 @@ namespace ___codefort {
             }
             catch (System.Exception ex)
             {
-                miralio.App.bkV.Hk("Exception in bw_Runworker:" + ex.ToString());
+                miralio.App.Log.Info("Exception in bw_Runworker:" + ex.ToString());
             }
         }
 
@@ -411,9 +433,9 @@ namespace ___codefort {
                     mainWindow.ConnectionView.ServerService.IsEnabled = true;
                     mainWindow.ConnectionView.ViewModel.IsEnabled = true;
                     mainWindow.ServerList.ConnectButton.IsEnabled = true;
-                    mainWindow.KillSwitchView.bme.IsEnabled = true;
-                    mainWindow.KillSwitchView.bma.IsEnabled = true;
-                    mainWindow.KillSwitchView.bmj.IsEnabled = true;
+                    mainWindow.KillSwitchView.PrimaryButton.IsEnabled = true;
+                    mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
+                    mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
                     mainWindow.ConnectButton.IsEnabled = true;
                     ConnectionGrid.Visibility = Visibility.Collapsed;
                     MainWindow.SetShowHideMyControl(ConnectingImage, false);
@@ -425,13 +447,13 @@ namespace ___codefort {
                     if (4 == protocolIndex || 5 == protocolIndex || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
                     {
                         mainWindow.IsBusy = true;
-                        cju();
+                        mainWindow.ServerList.ChooseServer();
                     }
                     else
                     {
                         mainWindow.IsBusy = true;
-                        mainWindow.CurrentNavigator.btn();
-                        cjv();
+                        mainWindow.CurrentNavigator.Disconnect();
+                        mainWindow.ServerList.PrepareConnection();
                     }
                 }
                 else if (StatusText != "")
@@ -439,9 +461,9 @@ namespace ___codefort {
                     mainWindow.ConnectionView.ServerService.IsEnabled = true;
                     mainWindow.ConnectionView.ViewModel.IsEnabled = true;
                     mainWindow.ServerList.ConnectButton.IsEnabled = true;
-                    mainWindow.KillSwitchView.bme.IsEnabled = true;
-                    mainWindow.KillSwitchView.bma.IsEnabled = true;
-                    mainWindow.KillSwitchView.bmj.IsEnabled = true;
+                    mainWindow.KillSwitchView.PrimaryButton.IsEnabled = true;
+                    mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
+                    mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
                     mainWindow.ConnectButton.IsEnabled = true;
                     ConnectionGrid.Visibility = Visibility.Collapsed;
                     LoadingGrid.Visibility = Visibility.Collapsed;
@@ -457,7 +479,7 @@ namespace ___codefort {
                     }
                     else
                     {
-                        cjt();
+                        mainWindow.ServerList.SaveConnectionSettings();
                     }
                 }
                 else if (!connectWorker.IsBusy)
@@ -467,10 +489,10 @@ namespace ___codefort {
                     mainWindow.ConnectionView.ViewModel.IsEnabled = true;
                     mainWindow.ConnectionView.ViewModel.LoadingGrid.IsEnabled = true;
                     mainWindow.ServerList.ConnectButton.IsEnabled = false;
-                    mainWindow.KillSwitchView.bme.IsEnabled = false;
-                    mainWindow.KillSwitchView.bma.IsEnabled = false;
+                    mainWindow.KillSwitchView.PrimaryButton.IsEnabled = false;
+                    mainWindow.KillSwitchView.SecondaryButton.IsEnabled = false;
                     mainWindow.ConnectButton.IsEnabled = false;
-                    mainWindow.KillSwitchView.bmj.IsEnabled = false;
+                    mainWindow.KillSwitchView.OptionsButton.IsEnabled = false;
                     ConnectionGrid.Visibility = Visibility.Visible;
                     LoadingGrid.Visibility = Visibility.Visible;
                     MainWindow.SetShowHideMyControl(ConnectingImage, true);
@@ -485,19 +507,112 @@ namespace ___codefort {
                         mainWindow.OVPNConnectionState = miralio.App_Code.OVPNConnectionState.Connecting;
                     if (0 == protocolIndex && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
                     {
-                        mainWindow.ChatView.asp("Identifying the fastest server for OpenVPN", false, false);
+                        mainWindow.ChatView.ShowMessage("Identifying the fastest server for OpenVPN", false, false);
                         mainWindow.OVPNConnectionState = miralio.App_Code.OVPNConnectionState.Connecting;
                     }
                     else if (0 == protocolIndex)
                     {
-                        mainWindow.ChatView.asp("Identifying the fastest server for PPTP & L2TP ", false, false);
+                        mainWindow.ChatView.ShowMessage("Identifying the fastest server for PPTP & L2TP ", false, false);
                     }
                     connectWorker.RunWorkerAsync();
                 }
             }
             catch (System.Exception ex)
             {
-                miralio.App.bkV.Hk("Exception in Fastestconnect" + ex.ToString());
+                miralio.App.Log.Info("Exception in Fastestconnect" + ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Dials the fastest server named in StatusText ("entry,host,sstp host") through Windows RAS
+        /// for the country chosen on the map, as the dashboard does with its own reply. Any failure,
+        /// such as a reply with too few fields, falls back to a random server of that country.
+        /// </summary>
+        public void cjw()
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            ConnectPanel panel = mainWindow.ServerList;
+            ServerEntry country = panel.SelectedCountry;
+            if (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Disconnected)
+                return;
+            try
+            {
+                string[] serverFields = StatusText.Split(new char[] { ',' });
+                try
+                {
+                    if (!mainWindow.Force_ENC.ToLower().Contains(serverFields[0].ToLower()))
+                        mainWindow.Encryption();
+                    else
+                        mainWindow.EncryptionValue = miralio.App_Code.EncryptionValue.Option2;
+                }
+                catch
+                {
+                }
+                miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
+                if (panel.SelectedProtocol == 2 || panel.SelectedProtocol == 0)
+                {
+                    miralio.App_Code.Protocol serverProtocol = country.GetProtocol(miralio.App_Code.ProtocolEnum.L2TP);
+                    if (serverProtocol != null)
+                    {
+                        protocol = serverProtocol;
+                    }
+                    else
+                    {
+                        protocol.Host = mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey;
+                        if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
+                        {
+                            SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                            return;
+                        }
+                    }
+                }
+                int errorCode;
+                if (!mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName))
+                {
+                    mainWindow.CurrentNavigator.CreateEntry((miralio.App_Code.ProtocolEnum)panel.SelectedProtocol, panel.SelectedProtocol == 3 ? serverFields[2] : serverFields[1], panel.LoginModel.Text, panel.PasswordInput.Password, protocol.Host);
+                    errorCode = mainWindow.CurrentNavigator.GetCreateError();
+                }
+                else
+                {
+                    mainWindow.CurrentNavigator.IsEntryOutdated();
+                    if (panel.SelectedProtocol != 0)
+                        mainWindow.CurrentNavigator.CreateEntry((miralio.App_Code.ProtocolEnum)panel.SelectedProtocol, panel.SelectedProtocol == 3 ? serverFields[2] : serverFields[1], panel.LoginModel.Text, panel.PasswordInput.Password, protocol.Host);
+                    else
+                        mainWindow.CurrentNavigator.CreateEntry((miralio.App_Code.ProtocolEnum)panel.SelectedProtocol, serverFields[2], panel.LoginModel.Text, panel.PasswordInput.Password, protocol.Host);
+                    errorCode = mainWindow.CurrentNavigator.GetUpdateError();
+                }
+                if (errorCode == 711)
+                {
+                    if (!panel.EnsureRasServiceRunning())
+                        return;
+                }
+                else if (errorCode == 720)
+                {
+                    mainWindow.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+                    return;
+                }
+                else if (errorCode == 0)
+                {
+                    return;
+                }
+                mainWindow.CurrentNavigator.SetEntryName(serverFields[0]);
+                mainWindow.CurrentNavigator.Dial();
+                mainWindow.CurrentNavigator.RetryCount = 0;
+                mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
+                if (panel.AutoConnectCheckBox.IsChecked == true)
+                {
+                    mainWindow.AppSettings.SuccessServerId = System.Convert.ToInt32(country.CountryID);
+                    mainWindow.AppSettings.SuccessServerProtocol = (miralio.App_Code.ProtocolEnum)panel.SelectedProtocol;
+                }
+                else
+                {
+                    mainWindow.AppSettings.SuccessServerId = 0;
+                    mainWindow.AppSettings.SuccessServerProtocol = miralio.App_Code.ProtocolEnum.Automatic;
+                }
+            }
+            catch
+            {
+                panel.PrepareConnection();
             }
         }
 
@@ -514,18 +629,18 @@ namespace ___codefort {
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             if (mainWindow == null)
                 return;
-            ServerEntry match = SpeedChartStaticE.bou<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
-            if (match == null || !match.bks((miralio.App_Code.ProtocolEnum)mainWindow.ServerList.SelectedProtocol))
+            ServerEntry match = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
+            if (match == null || !match.SupportsProtocol((miralio.App_Code.ProtocolEnum)mainWindow.ServerList.SelectedProtocol))
                 mainWindow.ServerList.SelectedCountry = mainWindow.ServerList.Countries[0];
             else
-                mainWindow.ServerList.SelectedCountry = SpeedChartStaticE.bou<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
+                mainWindow.ServerList.SelectedCountry = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
         }
 
         private bool FilterServer(object item)
         {
             if (item as ServerEntry == null)
                 return false;
-            else if (!((item as ServerEntry).bkt()))
+            else if (!((item as ServerEntry).IsAvailable()))
                 return false;
             return true;
         }
@@ -537,7 +652,7 @@ namespace ___codefort {
                 return;
             if (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Connected)
             {
-                mainWindow.ChatView.asp("Disconnect VPN first.", false, true);
+                mainWindow.ChatView.ShowMessage("Disconnect VPN first.", false, true);
             }
         }
 
@@ -561,7 +676,7 @@ namespace ___codefort {
                 StandardSecurityIcon.Visibility = Visibility.Collapsed;
                 HighSecurityIcon.Visibility = System.Windows.Visibility.Visible;
             }
-            int protectionIndex = mainWindow.ProtectionView.Nc.SelectedIndex;
+            int protectionIndex = mainWindow.ProtectionView.EncryptionComboBox.SelectedIndex;
             if (protectionIndex == 2 || protectionIndex == 3)
             {
                 HighSecurityIcon.Visibility = Visibility.Collapsed;
@@ -642,11 +757,63 @@ namespace ___codefort {
 
         private void OnListMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            // The hint over the map and the server list asks for a purpose first; a click on it
+            // opens the purpose list.
+            PurposeComboBox.IsDropDownOpen = true;
         }
 
         private void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null || mainWindow.overlayController == null)
+                return;
+            // The markers are laid out again now that the map has its size, and follow the
+            // connection state.
+            mainWindow.overlayController.all(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
+            mainWindow.overlayController.Refresh();
+        }
+
+        private void OnConnectButtonClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null)
+                return;
+            // Connected: the button reads "Disconnect" and ends the session the way the dashboard
+            // does. Connecting: it reads "Cancel".
+            if (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Connected)
+            {
+                mainWindow.ServerList.ConnectToVpn();
+                return;
+            }
+            if (mainWindow.ConnectionState != miralio.App_Code.ConnectionState.Disconnected)
+            {
+                OnCancelButtonClick(sender, e);
+                return;
+            }
+            if (AppState.SmartDnsState != miralio.App_Code.ConnectionState.Disconnected)
+            {
+                mainWindow.ChatView.ShowMessage("Disconnect SmartDNS first.", false, true);
+                return;
+            }
+            int protocolIndex = ProtocolComboBox.SelectedIndex < 0 ? 0 : ProtocolComboBox.SelectedIndex;
+            mainWindow.ServerList.SelectedProtocol = protocolIndex;
+            mainWindow.Navigation.Protocol = (miralio.App_Code.ProtocolEnum)protocolIndex;
+            // Credentials, kill switch, DNS, TAP driver, a country chosen on the map (not a
+            // purpose entry) and the OpenVPN login file are checked by the dashboard panel.
+            if (!mainWindow.ServerList.ValidateAndConnect())
+                return;
+            ServerEntry country = mainWindow.ServerList.SelectedCountry;
+            if (4 == protocolIndex)
+                DownloadUrl = string.Format("{0}?purpose={1}&country={2}&c={3}&ip={4}&protocol={5}", WebEndpoints.SuggestedServersUrl, SelectedPurpose.Id, country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 9);
+            else if (5 == protocolIndex)
+                DownloadUrl = string.Format("{0}?purpose={1}&country={2}&c={3}&ip={4}&protocol={5}", WebEndpoints.SuggestedServersUrl, SelectedPurpose.Id, country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 8);
+            else
+                DownloadUrl = string.Format("{0}?purpose={1}&country={2}&c={3}&ip={4}", WebEndpoints.SuggestedServersUrl, SelectedPurpose.Id, country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP);
+            // An empty status starts the fastest-server search; IsBusy is left set by a cancel.
+            StatusText = string.Empty;
+            IsBusy = false;
+            mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
+            FastestConnect();
         }
 
         private void OnCancelButtonClick(object sender, System.Windows.RoutedEventArgs e)
@@ -659,20 +826,20 @@ namespace ___codefort {
                 MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
                 if (mainWindow.OVPNConnectionState == miralio.App_Code.OVPNConnectionState.Connecting)
                 {
-                    mainWindow.ChatView.asp("Cancelled.", false, true);
+                    mainWindow.ChatView.ShowMessage("Cancelled.", false, true);
                     mainWindow.EnableGui();
                 }
                 else
                 {
-                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.bal, EnumeratorHelper.dyt))
-                        mainWindow.CurrentNavigator.bwm();
-                    if (mainWindow.CurrentNavigator.ban)
+                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.WatcherWorker, EnumeratorHelper.dyt))
+                        mainWindow.CurrentNavigator.StopWatchers();
+                    if (mainWindow.CurrentNavigator.CanReconnect)
                     {
-                        mainWindow.CurrentNavigator.ban = false;
-                        mainWindow.ChatView.asp("Cancelled.", false, true);
+                        mainWindow.CurrentNavigator.CanReconnect = false;
+                        mainWindow.ChatView.ShowMessage("Cancelled.", false, true);
                     }
-                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.bam, EnumeratorHelper.dyi))
-                        Disposer.ecg(mainWindow.CurrentNavigator.bam, Disposer.ebf);
+                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.ReconnectTimer, EnumeratorHelper.dyi))
+                        Disposer.ecg(mainWindow.CurrentNavigator.ReconnectTimer, Disposer.ebf);
                 }
                 mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Disconnected;
                 ConnectPanel.EnableControls();
@@ -682,24 +849,13 @@ namespace ___codefort {
                 ConnectButton.Visibility = Visibility.Visible;
                 CancelButton.Visibility = Visibility.Collapsed;
                 mainWindow.IsConnectingPopupShown = false;
-                mainWindow.ChatView.asp("Cancelled.", false, true);
+                mainWindow.ChatView.ShowMessage("Cancelled.", false, true);
             }
             catch (System.Exception ex)
             {
-                miralio.App.bkV.Hk("Exception in ConnectCancleButton_Click:" + ex.ToString());
-                miralio.App.bkV.Hk("Udp is not working correct!!! " + ex.ToString());
+                miralio.App.Log.Info("Exception in ConnectCancleButton_Click:" + ex.ToString());
+                miralio.App.Log.Info("Udp is not working correct!!! " + ex.ToString());
             }
-        }
-
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (contentLoaded)
-                return;
-            contentLoaded = true;
-            System.Uri resourceLocator = new System.Uri("/miralio;component/pages/purposeselector.xaml", System.UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocator);
         }
 
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]

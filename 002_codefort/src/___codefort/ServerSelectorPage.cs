@@ -12,12 +12,6 @@ namespace ___codefort
 
     public sealed partial class ServerSelectorPage : UserControl, IComponentConnector
     {
-        internal Grid RootGrid;
-        internal TabControl ServerTabs;
-        internal Image StatusImage;
-        internal PurposeSelector ViewModel;
-        internal CountrySelector ServerService;
-        private bool _contentLoaded;
         /// <summary>
         /// Last tab index the user was allowed to land on; used to undo a tab switch made while a
         /// connection is in progress.
@@ -60,8 +54,8 @@ namespace ___codefort
                 // Setting SelectedIndex raises SelectionChanged again; while still busy that
                 // nested call only reapplies the same index.
                 tabControl.SelectedIndex = this.selectedTabIndex;
-                // The wait message is shown only when KillSwitchView.bmx is false.
-                if (!app.KillSwitchView.bmx)
+                // The wait message is shown only when KillSwitchView.IsEditing is false.
+                if (!app.KillSwitchView.IsEditing)
                 {
                     string sMessage = "Please wait while we connect.";
                     app.ChatView.ShowMessage(sMessage, true, true);
@@ -72,17 +66,6 @@ namespace ___codefort
                 // Only accepted switches are remembered, so a vetoed change always falls back to
                 // the last accepted tab.
                 this.selectedTabIndex = tabControl.SelectedIndex;
-            }
-        }
-
-        [DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (!this._contentLoaded)
-            {
-                this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/miralio;component/pages/serverselector.xaml", UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
             }
         }
     }

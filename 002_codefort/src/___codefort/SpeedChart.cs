@@ -46,6 +46,11 @@ namespace ___codefort
             }
         }
 
+        static SpeedChart()
+        {
+            SpeedChart.CurrentSpeedProperty = DependencyProperty.Register("CurrentSpeed", typeof(SeriesData), typeof(SpeedChart));
+        }
+
         public SpeedChart()
         {
             this.history = new Dictionary<RefreshInterval, Collection<SeriesData>>();
@@ -68,6 +73,30 @@ namespace ___codefort
             this.countdown.Add(RefreshInterval.FiveHours, 300);
             this.CurrentSpeed = new SeriesData();
             this.previousSample = new SeriesData();
+        }
+
+        /// <summary>
+        /// Multiplies every kept value by the scale when the chart unit changes: the history of each
+        /// window, the running window totals and the baseline. History entries are replaced by
+        /// scaled copies, so the object held in CurrentSpeed is not scaled here; its caller scales it.
+        /// </summary>
+        public void SetScale(double scale)
+        {
+            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            {
+                Collection<SeriesData> series = this.history[d];
+                for (int i = 0; i < series.Count; i++)
+                {
+                    SeriesData scaled = new SeriesData();
+                    scaled.In = series[i].In * scale;
+                    scaled.Out = series[i].Out * scale;
+                    series[i] = scaled;
+                }
+                this.accumulated[d].In = this.accumulated[d].In * scale;
+                this.accumulated[d].Out = this.accumulated[d].Out * scale;
+            }
+            this.previousSample.In = this.previousSample.In * scale;
+            this.previousSample.Out = this.previousSample.Out * scale;
         }
 
         /// <summary>
@@ -151,9 +180,9 @@ namespace ___codefort
             try
             {
                 MainWindow window = Application.Current.MainWindow as MainWindow;
-                window.UpdateChecker.aku();
+                window.UpdateChecker.Refresh();
 
-                if (!window.UpdateChecker.bbW)
+                if (!window.UpdateChecker.IsInternetAvailable)
                 {
                     y.In = 0.0;
                     y.Out = 0.0;

@@ -12,16 +12,13 @@ namespace ___codefort
 
     public sealed partial class UpdateAvailableWindow : Window, IComponentConnector
     {
-        internal Button DownloadButton;
-        internal Button CancelButton;
-        private bool _contentLoaded;
         private string updaterPath;
-        public static readonly DependencyProperty VersionProperty;
+        public static readonly DependencyProperty VersionProperty = DependencyProperty.Register("Version", typeof(string), typeof(UpdateAvailableWindow));
         /// <summary>
         /// NewVersion holds the offered release; Version holds the running assembly's version, so
         /// the window can show both.
         /// </summary>
-        public static readonly DependencyProperty NewVersionProperty;
+        public static readonly DependencyProperty NewVersionProperty = DependencyProperty.Register("NewVersion", typeof(string), typeof(UpdateAvailableWindow));
 
         /// <summary>
         /// updaterPath is kept unchecked and is only used when Download is clicked.
@@ -49,17 +46,6 @@ namespace ___codefort
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
-        }
-
-        [DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (!this._contentLoaded)
-            {
-                this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/miralio;component/popups/updateavailablewindow.xaml", UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
         }
 
         public string NewVersion

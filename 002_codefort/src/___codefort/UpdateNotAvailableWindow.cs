@@ -10,8 +10,6 @@ namespace ___codefort
 
     public sealed partial class UpdateNotAvailableWindow : Window, IComponentConnector
     {
-        internal Button CloseButton;
-        private bool _contentLoaded;
 
         static UpdateNotAvailableWindow()
         {
@@ -26,17 +24,6 @@ namespace ___codefort
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             base.Close();
-        }
-
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0"), DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (!this._contentLoaded)
-            {
-                this._contentLoaded = true;
-                Uri resourceLocator = new Uri("/miralio;component/popups/updatenotavailablewindow.xaml", UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
         }
     }
 }

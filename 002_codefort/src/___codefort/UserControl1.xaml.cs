@@ -24,7 +24,7 @@ namespace ___codefort
             try
             {
                 MainWindow onVar = Application.Current.MainWindow as MainWindow;
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), miralio.App.bkS);
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), miralio.App.ProductName);
                 string path = Path.Combine(folder, "config\\config.ovpn");
                 onVar.ConnectionState = ConnectionState.Connecting;
                 try
@@ -112,25 +112,25 @@ namespace ___codefort
                 }
                 catch (Exception ex)
                 {
-                    SpeedChartStaticC.bok(ex.ToString());
+                    SpeedChartStaticC.Log(ex.ToString());
                 }
                 // Reached even when the config rewrite above failed, because that inner catch only
                 // logs. The tunnel then starts with whatever file is on disk.
                 this.Launcher = new VpnController();
                 if (protocol != ProtocolEnum.OpenVPN_TCP)
                 {
-                    miralio.App.bkV.Hk("dashboard ovpnconnect udp");
+                    miralio.App.Log.Info("dashboard ovpnconnect udp");
                     this.Launcher.ang("config", server, host, "udp", port);
                 }
                 else
                 {
-                    miralio.App.bkV.Hk("dashboard ovpnconnect tcp");
+                    miralio.App.Log.Info("dashboard ovpnconnect tcp");
                     this.Launcher.ang("config", server, host, "tcp", port);
                 }
             }
             catch (Exception ex)
             {
-                SpeedChartStaticC.bok(ex.ToString());
+                SpeedChartStaticC.Log(ex.ToString());
             }
         }
 
@@ -149,7 +149,7 @@ namespace ___codefort
                 return;
             }
             ServerEntry selectedCountry = this.SelectedCountry;
-            if (onVar.ConnectionView.bla.Qy)
+            if (onVar.ConnectionView.ServerService.IsDedicatedServerSelected)
             {
                 this.StartConnection();
                 return;
@@ -165,7 +165,7 @@ namespace ___codefort
                     "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
                     selectedCountry.CountryID,
                     onVar.AppSettings.ISOCode,
-                    onVar.AppSettings.VH
+                    onVar.AppSettings.ClientIP
                 });
                 this.statusMessage = "";
                 this.RefreshControls();
@@ -190,7 +190,7 @@ namespace ___codefort
                 "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
                 selectedCountry.CountryID,
                 onVar.AppSettings.ISOCode,
-                onVar.AppSettings.VH,
+                onVar.AppSettings.ClientIP,
                 9
             });
             this.statusMessage = "";

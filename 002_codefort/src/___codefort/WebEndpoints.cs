@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Net;
 using System.Text;
 using System.Windows;
@@ -137,6 +138,60 @@ namespace ___codefort
 
         static WebEndpoints()
         {
+        }
+
+        /// <summary>
+        /// Every Fetch reply is handed to the subscribers of this event, tagged with its URL.
+        /// </summary>
+        public static event GetDataAsyncCompletedHandler DataReceived
+        {
+            add { hsGetDataHandler += value; }
+            remove { hsGetDataHandler -= value; }
+        }
+
+        /// <summary>
+        /// Downloads url as text (UTF-8) in the background; the reply, or the error, reaches
+        /// DataReceived through a DownloadStringHandler that carries the URL. It raises the event on
+        /// a pool thread or on the calling thread, so subscribers hand it to their dispatcher.
+        /// </summary>
+        public static void Fetch(string url)
+        {
+            WebClient client = new WebClient();
+            client.Encoding = Encoding.UTF8;
+            DownloadStringHandler handler = new DownloadStringHandler();
+            handler.RequestUrl = url;
+            client.DownloadStringCompleted += new DownloadStringCompletedEventHandler(handler.OnDownloadStringCompleted);
+            client.DownloadStringAsync(new Uri(url));
+        }
+
+        /// <summary>
+        /// Posts the form (application/x-www-form-urlencoded) to url and returns the reply text
+        /// (UTF-8). Blocks until the reply is in; a failure is thrown to the caller.
+        /// </summary>
+        public static string aoa(string url, NameValueCollection form)
+        {
+            using (WebClient client = new WebClient())
+            {
+                byte[] reply = client.UploadValues(url, "POST", form);
+                return Encoding.UTF8.GetString(reply);
+            }
+        }
+
+        /// <summary>
+        /// Shows the widget page at url in the status header of the server page (above the
+        /// Personalized and Server Selection tabs), with the header's progress image while it loads.
+        /// The page is shown as given; mode does not change it.
+        /// </summary>
+        public static void aob(string url, SortMode mode)
+        {
+            MainWindow connection = Application.Current.MainWindow as MainWindow;
+            if (connection == null || connection.ConnectionView == null)
+                return;
+
+            connection.ConnectionView.StatusHeader.ShowPage(url);
+            LogoVisibilityUpdater updater = new LogoVisibilityUpdater();
+            updater.Connection = connection;
+            connection.Dispatcher.BeginInvoke(new Action(updater.ShowLogo));
         }
     }
 }

@@ -31,23 +31,7 @@ namespace ___codefort
 
         public static readonly DependencyProperty PackagesProperty = DependencyProperty.Register("Packages", typeof(ObservableCollection<string>), typeof(FeedbackPage));
 
-        internal Grid LoadingOverlay;
-
-        internal Grid MainGrid;
-
-        internal TextBox NameTextBox;
-
-        internal ComboBox CountryComboBox;
-
-        internal TextBox EmailTextBox;
-
-        internal TextBox MessageTextBox;
-
-        internal Button SubmitButton;
-
         private int tabOrder;
-
-        private bool _contentLoaded = false;
 
         /// <summary>
         /// A flag to check if the animation is complete for loadings screen is complete to show the page.
@@ -198,7 +182,7 @@ namespace ___codefort
                 // if country is not selected.
                 if (string.IsNullOrEmpty(this.SelectedCountry) || this.SelectedCountry == "-- Select Country --")
                 {
-                    SpeedChartStaticB.bog("Please select a country from the list.", true);
+                    SpeedChartStaticB.ShowMessage("Please select a country from the list.", true);
                 }
 
                 if (!nameResult.IsValid || !emailResult.IsValid || !messageResult.IsValid || string.IsNullOrEmpty(this.SelectedCountry) || this.SelectedCountry == "-- Select Country --")
@@ -233,7 +217,7 @@ namespace ___codefort
 
                 if (string.IsNullOrEmpty(response))
                 {
-                    SpeedChartStaticB.bog("Invalid server response.", true);
+                    SpeedChartStaticB.ShowMessage("Invalid server response.", true);
                 }
                 else
                 {
@@ -248,7 +232,7 @@ namespace ___codefort
 
                         if (status == 1)
                         {
-                            SpeedChartStaticB.bog("Feedback was sent.", false);
+                            SpeedChartStaticB.ShowMessage("Feedback was sent.", false);
                             this.NameTextBox.Text = "";
                             this.CountryComboBox.SelectedIndex = 0;
                             this.EmailTextBox.Text = "";
@@ -258,12 +242,12 @@ namespace ___codefort
                         {
                             XmlNode errorNode = root.SelectSingleNode("error_description");
                             string errorDescription = errorNode.InnerText;
-                            SpeedChartStaticB.bog(string.Format("The server returned the following error message: \"{0}\"", errorDescription), true);
+                            SpeedChartStaticB.ShowMessage(string.Format("The server returned the following error message: \"{0}\"", errorDescription), true);
                         }
                     }
                     catch (Exception ex)
                     {
-                        SpeedChartStaticB.bog(ex.Message, true);
+                        SpeedChartStaticB.ShowMessage(ex.Message, true);
                     }
                 }
             }
@@ -290,6 +274,7 @@ namespace ___codefort
         /// <param name="e">The RoutedEventArgs object.</param>
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
+            this.LoadingOverlay.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
@@ -389,22 +374,6 @@ namespace ___codefort
         }
 
         #region Temporary user control UI implementation
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent()
-        {
-            if (this._contentLoaded)
-            {
-                return;
-            }
-            this._contentLoaded = true;
-            System.Uri _resourceLocater = new System.Uri("/miralio;component/pages/feedback.xaml", System.UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, _resourceLocater);
-        }
 
         /// <summary>
         /// Creates a delegate for an event handler of this page.

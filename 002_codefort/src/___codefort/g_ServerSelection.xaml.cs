@@ -62,7 +62,7 @@ namespace ___codefort
                         mw.MainTabs.SelectedIndex = 0;
                     }
                     mw.ConnectionView.ServerTabs.SelectedIndex = 0;
-                    mw.ConnectionView.ViewModel.PopulateCountry(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
+                    mw.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
                 }
             }
             catch { }
@@ -94,7 +94,7 @@ namespace ___codefort
                 {
                     string sharedKey = service.DedicatedServerSharedKey;
                     Collection<miralio.App_Code.Protocol> protocols = new Collection<miralio.App_Code.Protocol>();
-                    App_Code.Protocol protocol = new App_Code.Protocol();
+                    miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
                     // With no shared key the rebuilt entry uses PPTP with an empty host; with a
                     // key it uses L2TP and the key goes in Host. Port 1 is set either way.
                     protocol.Name = string.IsNullOrEmpty(sharedKey) ? ProtocolEnum.PPTP : ProtocolEnum.L2TP;

@@ -218,62 +218,6 @@ namespace ___codefort
 
 		private int previousTabIndex;
 
-		internal MainWindow ParentWindow;
-
-		internal Grid RootGrid;
-
-		internal TabControl MainTabs;
-
-		internal TabItem DashboardTab;
-
-		internal ConnectPanel ServerList;
-
-		internal TabItem ServerTab;
-
-		internal ServerSelectorPage ConnectionView;
-
-		internal TabItem SupportTab;
-
-		internal SplitTunnelPage KillSwitchView;
-
-		internal TabItem SettingsTab;
-
-		internal SettingsPage ProtectionView;
-
-		internal TabItem AboutTab;
-
-		internal PackageSupportPage ChatHost;
-
-		internal TabItem ChatTab;
-
-		internal TextBlock StatusText;
-
-		internal Button ConnectButton;
-
-		internal TextBlock CountryText;
-
-		internal Grid StatusGrid;
-
-		internal TextBlock ProtocolText;
-
-		internal TextBlock TimeText;
-
-		internal LoginPage LeftPanel;
-
-		internal LoginImagePage RightPanel;
-
-		internal AdminNotification HelpPanel;
-
-		internal NotificationAreaUserControl ChatView;
-
-		internal ErrorNotification WebProtectionView;
-
-		internal LiveChatUserControl LiveChatHost;
-
-		internal Grid OverlayGrid;
-
-		internal System.Windows.Controls.Image LogoImage;
-
 		private DateTime lastChecked;
 
 		private bool isBusy;
@@ -409,6 +353,14 @@ namespace ___codefort
 			get
 			{
 				return protocols;
+			}
+		}
+
+		public RedialTimerState RedialState
+		{
+			get
+			{
+				return redialState;
 			}
 		}
 
@@ -1120,6 +1072,7 @@ namespace ___codefort
 
 		private void OnGettingStartedClick(object sn, RoutedEventArgs e)
 		{
+			ShowGettingStartedBanner();
 		}
 
 		private void FeedbackButton_Click(object sn, RoutedEventArgs e)
@@ -1453,7 +1406,7 @@ namespace ___codefort
 		private void CorporatesWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			corporatesText = DownloadString("about:blank/allowed_user.txt");
-			corporatesText = SpeedChartStaticB.Decode(corporatesText);
+			corporatesText = SpeedChartStaticB.DecodeResponse(corporatesText);
 		}
 
 		private void CorporatesWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
@@ -1733,6 +1686,7 @@ namespace ___codefort
 
 		private void OnTrayMenuPopup(object sn, EventArgs me)
 		{
+			RefreshTrayMenu();
 		}
 
 		private void CancelRedialMenuItem_Click(object sn, EventArgs me)
@@ -2138,6 +2092,465 @@ namespace ___codefort
 			previousTabIndex = MainTabs.SelectedIndex;
 		}
 
+		private System.Windows.Forms.MenuItem cancelRedialMenuItem;
+
+		private System.Windows.Forms.MenuItem webProtectionMenuItem;
+
+		private System.Windows.Forms.MenuItem splitTunnelMenuItem;
+
+		private DispatcherTimer internetCheckTimer;
+
+		private DateTime connectedAt;
+
+		private bool isFirstSample;
+
+		private int iconFrame;
+
+		private bool isDefaultSelectionApplied;
+
+		private DateTime ovpnConnectedAt;
+
+		private OVPNConnectionState previousOvpnConnectionState;
+
+		static MainWindow()
+		{
+			log = LogManager.GetLogger(typeof(MainWindow));
+			ShowHideMyControlProperty = DependencyProperty.RegisterAttached("ShowHideMyControl", typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
+			PrimaryTextProperty = DependencyProperty.Register("PrimaryText", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			SecondaryTextProperty = DependencyProperty.Register("SecondaryText", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			DurationProperty = DependencyProperty.Register("Duration", typeof(string), typeof(MainWindow), new PropertyMetadata("-- N/A --"));
+			TabItemHeaderTextProperty = DependencyProperty.Register("tabItemHeadertext", typeof(string), typeof(MainWindow), new PropertyMetadata("Dashboard"));
+			TabSubItemHeaderTextProperty = DependencyProperty.Register("tabSubItemHeadertext", typeof(string), typeof(MainWindow), new PropertyMetadata("S y s t e m  a t  a  g l a n c e".ToUpper()));
+			UserProtocolProperty = DependencyProperty.Register("UserProtocol", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			MalwareStatusProperty = DependencyProperty.Register("MalwareStatus", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			OpenVpnIpProperty = DependencyProperty.Register("OpenVPNIP", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			NatStatusProperty = DependencyProperty.Register("NATStatus", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			NatStateProperty = DependencyProperty.Register("NATState", typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
+			IsConnectControlsEnabledProperty = DependencyProperty.Register("IsConnectControlsEnabled", typeof(bool), typeof(MainWindow), new PropertyMetadata(true));
+			IsConnectControlsDisabledProperty = DependencyProperty.Register("IsConnectControlsDisabled", typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
+			SelectedProtocolProperty = DependencyProperty.Register("SelectedProtocol", typeof(ProtocolEnum), typeof(MainWindow), new PropertyMetadata(ProtocolEnum.None));
+			SelectedServerProperty = DependencyProperty.Register("SelectedServer", typeof(ServerEntry), typeof(MainWindow), new PropertyMetadata(null));
+			ConnectionLogsProperty = DependencyProperty.Register("ConnectionLogs", typeof(ObservableCollection<string>), typeof(MainWindow), new PropertyMetadata(null));
+			ConnectionStateProperty = DependencyProperty.Register("ConnectionState", typeof(ConnectionState), typeof(MainWindow), new PropertyMetadata(ConnectionState.Disconnected, OnConnectionStatePropertyChanged));
+			StopStateProperty = DependencyProperty.Register("StopState", typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
+			InternetInactivityPopupProperty = DependencyProperty.Register("InternetInactivityPOPUP", typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
+			SplitStatusProperty = DependencyProperty.Register("SplitStatus", typeof(SplitStatus), typeof(MainWindow), new PropertyMetadata(SplitStatus.Disable, OnSplitStatePropertyChanged));
+			EncryptionValueProperty = DependencyProperty.Register("EncryptionValue", typeof(EncryptionValue), typeof(MainWindow), new PropertyMetadata(EncryptionValue.Default, OnEncryptionStatePropertyChanged));
+			EncProperty = DependencyProperty.Register("Enc", typeof(Enc), typeof(MainWindow), new PropertyMetadata(Enc.Enable, OnEncStatePropertyChanged));
+			MinutesProperty = DependencyProperty.Register("Minutes", typeof(int), typeof(MainWindow), new PropertyMetadata(0));
+			CountryCountProperty = DependencyProperty.Register("CountryCount", typeof(int), typeof(MainWindow), new PropertyMetadata(0));
+			OpenVpnSleepStateProperty = DependencyProperty.Register("OpenVPNSleepState", typeof(int), typeof(MainWindow), new PropertyMetadata(0));
+			CountryStringProperty = DependencyProperty.Register("CountryString", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			UpdateStringProperty = DependencyProperty.Register("UpdateString", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			CorporatesStringProperty = DependencyProperty.Register("CorporatesString", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			ConnectPressTabIdProperty = DependencyProperty.Register("ConnectPressTabID", typeof(int), typeof(MainWindow), new PropertyMetadata(0));
+			OvpnConnectionStateProperty = DependencyProperty.Register("OVPNConnectionState", typeof(OVPNConnectionState), typeof(MainWindow), new PropertyMetadata(OVPNConnectionState.Disconnected, OnOvpnConnectionStatePropertyChanged));
+			ConnectionStateAttachedProperty = DependencyProperty.RegisterAttached("ConnectionStateAttached", typeof(ConnectionState), typeof(MainWindow), new PropertyMetadata(ConnectionState.Disconnected));
+			EncryptionStateAttachedProperty = DependencyProperty.RegisterAttached("EncryptionStateAttached", typeof(EncryptionValue), typeof(MainWindow), new PropertyMetadata(EncryptionValue.Default));
+			EncStateAttachedProperty = DependencyProperty.RegisterAttached("EncStateAttached", typeof(Enc), typeof(MainWindow), new PropertyMetadata(Enc.Enable));
+			SplitStateAttachedProperty = DependencyProperty.RegisterAttached("SplitStateAttached", typeof(SplitStatus), typeof(MainWindow), new PropertyMetadata(SplitStatus.Disable));
+			DnsIpProperty = DependencyProperty.Register("DnsIP", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+			ForceEncProperty = DependencyProperty.Register("Force_ENC", typeof(string), typeof(MainWindow), new PropertyMetadata(string.Empty));
+		}
+
+		public MainWindow()
+		{
+			Settings = (AppSettings)Application.Current.Resources["appSettings"];
+			isAutoConnect = Settings.AutoConnect;
+			protocols = new Dictionary<ProtocolEnum, string>();
+			protocols.Add(ProtocolEnum.Automatic, "Automatic");
+			protocols.Add(ProtocolEnum.PPTP, "PPTP");
+			protocols.Add(ProtocolEnum.L2TP, "L2TP");
+			protocols.Add(ProtocolEnum.SSTP, "SSTP");
+			protocols.Add(ProtocolEnum.OpenVPN_UDP, "OpenVPN UDP");
+			protocols.Add(ProtocolEnum.OpenVPN_TCP, "OpenVPN TCP");
+			ConnectionLogs = new ObservableCollection<string>();
+			Navigation = new RasConnectionManager(this, OnDedicatedConnectResult);
+			UpdateChecker = new NetworkMonitor();
+			overlayController = new DisconnectService();
+			Reconnector = new VpnController();
+			redialState = new RedialTimerState();
+			speedChart = new SpeedChart();
+			latencyChart = new LatencyChart();
+			InitializeComponent();
+			ProtectionView.DataContext = Settings;
+			ConnectionStateChanged += MainWindow_ConnectionStateChanged;
+			ConnectionStateChanged += OnConnectionStateTimers;
+			OvpnConnectionStateChanged += OnOvpnConnectionStateChanged;
+			Settings.RefreshIntervalChanged += Settings_RefreshIntervalChanged;
+			Settings.SpeedUnitChanged += Settings_SpeedUnitChanged;
+			WebEndpoints.DataReceived += WebEndpoints_DataReceived;
+			LoadIconResources();
+			CreateTrayIcon();
+			CreateTimers();
+			CreateWorkers();
+			Loaded += OnWindowLoadedStartServices;
+		}
+
+		private void CreateTrayIcon()
+		{
+			System.Windows.Forms.ContextMenu contextMenu = new System.Windows.Forms.ContextMenu();
+			contextMenu.MenuItems.Add("Hide", ShowHideMenuItem_Click);
+			contextMenu.MenuItems.Add("Connect", ConnectMenuItem_Click);
+			contextMenu.MenuItems.Add("-");
+			contextMenu.MenuItems.Add("About", AboutMenuItem_Click);
+			contextMenu.MenuItems.Add("Settings", SettingsMenuItem_Click);
+			contextMenu.MenuItems.Add("Support", SupportMenuItem_Click);
+			contextMenu.MenuItems.Add("-");
+			cancelRedialMenuItem = contextMenu.MenuItems.Add("Cancel Redial", CancelRedialMenuItem_Click);
+			contextMenu.MenuItems.Add("Reinstall OpenVPN", ReinstallTapMenuItem_Click);
+			webProtectionMenuItem = contextMenu.MenuItems.Add("Web Protection", ProtectionMenuItem_Click);
+			splitTunnelMenuItem = contextMenu.MenuItems.Add("Split Tunneling", SplitTunnelToggle_Click);
+			contextMenu.MenuItems.Add("-");
+			contextMenu.MenuItems.Add("Exit", ExitMenuItem_Click);
+			contextMenu.Popup += OnTrayMenuPopup;
+			trayIcon = new System.Windows.Forms.NotifyIcon();
+			trayIcon.Text = miralio.App.ProductName;
+			trayIcon.BalloonTipTitle = miralio.App.ProductName;
+			trayIcon.Icon = currentIcon;
+			trayIcon.ContextMenu = contextMenu;
+			trayIcon.BalloonTipClicked += TrayIcon_BalloonTipClicked;
+			trayIcon.MouseDoubleClick += TrayIcon_MouseDoubleClick;
+			trayIcon.Visible = true;
+			UpdateTrayIcon();
+		}
+
+		/// <summary>
+		/// Brings the tray menu in line with the window and the connection: Open/Hide, Connect/Disconnect,
+		/// and the enabled or checked state of Cancel Redial, Web Protection and Split Tunneling.
+		/// </summary>
+		public void RefreshTrayMenu()
+		{
+			if (trayIcon == null || trayIcon.ContextMenu == null)
+			{
+				return;
+			}
+			trayIcon.ContextMenu.MenuItems[0].Text = IsVisible ? "Hide" : "Open";
+			trayIcon.ContextMenu.MenuItems[1].Text = ConnectionState == ConnectionState.Connected ? "Disconnect" : "Connect";
+			trayIcon.ContextMenu.MenuItems[1].Enabled = ConnectionState != ConnectionState.Disconnecting;
+			cancelRedialMenuItem.Enabled = Settings.Redial && ConnectionState != ConnectionState.Connected;
+			webProtectionMenuItem.Enabled = Settings.MalwareActive;
+			webProtectionMenuItem.Checked = Settings.MalwareActive && Settings.MalwareState;
+			splitTunnelMenuItem.Checked = SplitStatus == SplitStatus.Enable;
+			string text = miralio.App.ProductName + " - " + ConnectionState.ToString();
+			trayIcon.Text = text.Length > 63 ? text.Substring(0, 63) : text;
+		}
+
+		private void CreateTimers()
+		{
+			connectionTimer = new DispatcherTimer();
+			connectionTimer.Interval = TimeSpan.FromSeconds(1.0);
+			connectionTimer.Tick += OnConnectionTimerTick;
+			statusTimer = new DispatcherTimer();
+			statusTimer.Interval = TimeSpan.FromMinutes(5.0);
+			statusTimer.Tick += OnStatusTimerTick;
+			popupTimer = new DispatcherTimer();
+			popupTimer.Interval = TimeSpan.FromSeconds(30.0);
+			popupTimer.Tick += OnPopupTimerTick;
+			internetCheckTimer = new DispatcherTimer();
+			internetCheckTimer.Interval = TimeSpan.FromSeconds(10.0);
+			internetCheckTimer.Tick += InternetCheckTimer_Tick;
+		}
+
+		private void CreateWorkers()
+		{
+			corporatesWorker = new BackgroundWorker();
+			corporatesWorker.WorkerSupportsCancellation = true;
+			corporatesWorker.DoWork += CorporatesWorker_DoWork;
+			corporatesWorker.RunWorkerCompleted += CorporatesWorker_RunWorkerCompleted;
+			natWorker = new BackgroundWorker();
+			natWorker.WorkerSupportsCancellation = true;
+			natWorker.DoWork += NatWorker_DoWork;
+			natWorker.RunWorkerCompleted += NatWorker_RunWorkerCompleted;
+			updateWorker = new BackgroundWorker();
+			updateWorker.DoWork += UpdateWorker_DoWork;
+			updateWorker.RunWorkerCompleted += UpdateWorker_RunWorkerCompleted;
+			versionWorker = new BackgroundWorker();
+			versionWorker.DoWork += VersionWorker_DoWork;
+			versionWorker.RunWorkerCompleted += VersionWorker_RunWorkerCompleted;
+		}
+
+		/// <summary>
+		/// Runs after MainWindow_Loaded: starts the timers that run all the time, the start-up
+		/// downloads (public IP/location, server list, OpenVPN version) and the background checks.
+		/// </summary>
+		private void OnWindowLoadedStartServices(object sender, RoutedEventArgs e)
+		{
+			Loaded -= OnWindowLoadedStartServices;
+			statusTimer.Start();
+			internetCheckTimer.Start();
+			WebEndpoints.Fetch("http://dialer.example/dialer/select-location/Dialer_XMLS/ip_location.php");
+			WebEndpoints.Fetch(WebEndpoints.ServerListUrl);
+			WebEndpoints.Fetch(WebEndpoints.OpenVpnVersionUrl);
+			corporatesWorker.RunWorkerAsync();
+			updateWorker.RunWorkerAsync();
+			versionWorker.RunWorkerAsync();
+			InstanceHolder021.Invoke(InstanceHolder021.Instance3);
+		}
+
+		/// <summary>
+		/// Starts and stops what runs with a connection: the connection timer (tray animation while
+		/// connecting; for OpenVPN the duration and the traffic samples while connected, which
+		/// RasConnectionManager does itself for RAS), the info popup timer and the NAT check.
+		/// </summary>
+		private void OnConnectionStateTimers(object sender, EventArgs e)
+		{
+			ConnectionState state = ConnectionState;
+			if (state == ConnectionState.Connecting)
+			{
+				iconFrame = 0;
+				if (!connectionTimer.IsEnabled)
+				{
+					connectionTimer.Start();
+				}
+			}
+			else if (state == ConnectionState.Connected)
+			{
+				connectedAt = DateTime.Now;
+				Minutes = 0;
+				if (!connectionTimer.IsEnabled)
+				{
+					connectionTimer.Start();
+				}
+				popupTimer.Start();
+				Username = Settings.Username;
+				if (!natWorker.IsBusy)
+				{
+					natWorker.RunWorkerAsync();
+				}
+			}
+			else if (state == ConnectionState.Disconnected)
+			{
+				connectionTimer.Stop();
+				popupTimer.Stop();
+			}
+		}
+
+		/// <summary>
+		/// The OpenVPN tunnel's own start and end: the duration and the speed chart measure from
+		/// here, and both go into the connection log (RasConnectionManager logs RAS links).
+		/// </summary>
+		private void OnOvpnConnectionStateChanged(object sender, EventArgs e)
+		{
+			if (OVPNConnectionState == OVPNConnectionState.Connected)
+			{
+				ovpnConnectedAt = DateTime.Now;
+				isFirstSample = true;
+				Duration = "00:00:00";
+				AddConnectionLog(string.Format("{0} Connected to {1} ({2})", ovpnConnectedAt, SelectedServer != null ? SelectedServer.Name : string.Empty, UserProtocol));
+			}
+			else if (OVPNConnectionState == OVPNConnectionState.Disconnected && previousOvpnConnectionState == OVPNConnectionState.Connected)
+			{
+				AddConnectionLog(string.Format("{0} Disconnected", DateTime.Now));
+			}
+			previousOvpnConnectionState = OVPNConnectionState;
+		}
+
+		private void OnConnectionTimerTick(object sender, EventArgs e)
+		{
+			if (ConnectionState == ConnectionState.Connecting)
+			{
+				if (trayIcons != null && trayIcons.Length > 0)
+				{
+					currentIcon = trayIcons[iconFrame % trayIcons.Length];
+					trayIcon.Icon = currentIcon;
+					iconFrame++;
+				}
+				return;
+			}
+			if (ConnectionState != ConnectionState.Connected)
+			{
+				connectionTimer.Stop();
+				return;
+			}
+			Minutes = (int)(DateTime.Now - connectedAt).TotalMinutes;
+			if (OVPNConnectionState != OVPNConnectionState.Connected || ActiveAdapter == null)
+			{
+				return;
+			}
+			TimeSpan elapsed = DateTime.Now - ovpnConnectedAt;
+			Duration = string.Format("{0:00}:{1:00}:{2:00}", (int)elapsed.TotalHours, elapsed.Minutes, elapsed.Seconds);
+			IPv4InterfaceStatistics statistics = ActiveAdapter.GetIPv4Statistics();
+			SeriesData sample = new SeriesData();
+			sample.In = statistics.BytesReceived;
+			sample.Out = statistics.BytesSent;
+			if (isFirstSample)
+			{
+				speedChart.ApplyUnitScale(sample);
+				isFirstSample = false;
+				return;
+			}
+			speedChart.RecordSample(sample);
+			if (speedChart.IsDirty)
+			{
+				ServerList.ApplyChartBounds(speedChart.CurrentSpeed);
+			}
+		}
+
+		private void OnPopupTimerTick(object sender, EventArgs e)
+		{
+			popupTimer.Stop();
+			if (ConnectionState == ConnectionState.Connected && IsVisible && MainTabs.SelectedIndex == 0)
+			{
+				ServerList.InfoPopup.IsOpen = true;
+			}
+		}
+
+		private void NatWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		{
+			if (e.Error != null || e.Cancelled || natStatusResponse == null)
+			{
+				return;
+			}
+			string status = natStatusResponse.Trim();
+			bool enabled;
+			NATStatus = status;
+			NATState = status == "1" || (bool.TryParse(status, out enabled) && enabled);
+		}
+
+		private void UpdateWorker_DoWork(object sender, DoWorkEventArgs e)
+		{
+			updateText = DownloadString(WebEndpoints.UpdateTextUrl);
+		}
+
+		private void VersionWorker_DoWork(object sender, DoWorkEventArgs e)
+		{
+			UpdateChecker.CheckForUpdates();
+		}
+
+		/// <summary>
+		/// Offers a newer client version: the window's Download runs the updater (Updater.exe in
+		/// the install folder), which installs it.
+		/// </summary>
+		private void VersionWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		{
+			if (e.Error != null)
+			{
+				log.Error("Version check failed", e.Error);
+				return;
+			}
+			if (!UpdateChecker.UpdateAvailable)
+			{
+				return;
+			}
+			string updaterPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater.exe");
+			UpdateAvailableWindow updateAvailableWindow = new UpdateAvailableWindow(UpdateChecker.LatestVersion, updaterPath);
+			updateAvailableWindow.Show();
+		}
+
+		/// <summary>
+		/// All WebEndpoints.Fetch replies arrive here and are told apart by the requested URL.
+		/// </summary>
+		private void WebEndpoints_DataReceived(object sender, WebEndpoints.DownloadCompletedEventArgs e)
+		{
+			if (!Dispatcher.CheckAccess())
+			{
+				Dispatcher.BeginInvoke(new Action<object, WebEndpoints.DownloadCompletedEventArgs>(WebEndpoints_DataReceived), sender, e);
+				return;
+			}
+			if (!e.IsSuccess || string.IsNullOrEmpty(e.RequestedUrl))
+			{
+				if (e.Error != null)
+				{
+					log.Info("Download of " + e.RequestedUrl + " failed: " + e.Error.Message);
+				}
+				return;
+			}
+			string url = e.RequestedUrl.ToLower();
+			try
+			{
+				if (url.Contains("ip_location"))
+				{
+					OnIpLocationReceived(e.Result);
+				}
+				else if (url.EndsWith("servers.xml"))
+				{
+					OnServerListReceived(e.Result);
+				}
+				else if (url.Contains("openvpn-version"))
+				{
+					ServerVersionChecker serverVersionChecker = new ServerVersionChecker();
+					serverVersionChecker.DownloadResult = e;
+					serverVersionChecker.Window = this;
+					serverVersionChecker.CheckServerVersion();
+				}
+			}
+			catch (Exception ex)
+			{
+				miralio.App.Log.Info("Exception in download reply of " + e.RequestedUrl + " " + ex.ToString());
+			}
+		}
+
+		private void OnIpLocationReceived(string reply)
+		{
+			IpLocation ipLocation = IpLocation.Parse(reply);
+			if (ipLocation == null)
+			{
+				return;
+			}
+			Ip = ipLocation.Ip;
+			Location = ipLocation.Location;
+			Settings.ClientIP = ipLocation.Ip;
+			Settings.ISOCode = ipLocation.IsoCode;
+			CountryText.Text = string.Format("{0} ({1})", Location, Ip);
+		}
+
+		/// <summary>
+		/// Fills the server lists; the first list of a run then restores the last server and
+		/// protocol (and connects when auto-connect is on and the credentials are there).
+		/// </summary>
+		private void OnServerListReceived(string xml)
+		{
+			if (!ConnectionView.ServerService.LoadServerList(xml))
+			{
+				return;
+			}
+			if (isDefaultSelectionApplied || ConnectionState != ConnectionState.Disconnected)
+			{
+				return;
+			}
+			isDefaultSelectionApplied = true;
+			ApplyDefaultSelection();
+			if (isAutoConnect && !IsExitConfirmed && SelectedServer != null && SelectedProtocol != ProtocolEnum.None)
+			{
+				ServerList.ConnectToVpn();
+			}
+		}
+
+		public static bool IsPortFree(int port)
+		{
+			IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
+			foreach (IPEndPoint endPoint in properties.GetActiveTcpListeners())
+			{
+				if (endPoint.Port == port)
+				{
+					return false;
+				}
+			}
+			foreach (TcpConnectionInformation connection in properties.GetActiveTcpConnections())
+			{
+				if (connection.LocalEndPoint.Port == port)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// The MD5 of the UTF-8 bytes of input, as 32 lowercase hex digits.
+		/// </summary>
+		public static string GetMd5Hash(MD5 md5, string input)
+		{
+			byte[] data = md5.ComputeHash(Encoding.UTF8.GetBytes(input));
+			StringBuilder builder = new StringBuilder();
+			for (int i = 0; i < data.Length; i++)
+			{
+				builder.Append(data[i].ToString("x2"));
+			}
+			return builder.ToString();
+		}
+
 		private object GetPrimaryText(object state)
 		{
 			return GetValue(PrimaryTextProperty);
@@ -2197,7 +2610,7 @@ namespace ___codefort
 
 		private sealed class ServerVersionChecker
 		{
-			public DownloadStringCompletedEventArgs DownloadResult;
+			public WebEndpoints.DownloadCompletedEventArgs DownloadResult;
 
 			public MainWindow Window;
 

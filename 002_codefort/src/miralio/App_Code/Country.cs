@@ -76,7 +76,7 @@ namespace miralio.App_Code
 
             string assemblyName = Assembly.GetExecutingAssembly().GetName().ToString();
 
-            ImageSource toolTipImage = LoadImage(assemblyName, "/Resources/Images/Green_tool_tip.png");
+            ImageSource toolTipImage = LoadImage(assemblyName, "Resources/Images/Green_tool_tip.png");
 
             ImageBrush coutryFlagImg = new ImageBrush(toolTipImage);
             coutryFlagImg.Stretch = Stretch.Fill;
@@ -151,6 +151,74 @@ namespace miralio.App_Code
             else ShowIndicator();
 
             BuildToolTip();
+        }
+
+        public void CreateCountry()
+        {
+            mainWindow = Application.Current.MainWindow as MainWindow;
+
+            // The marker is built once and added to the map; later calls place and show it again.
+            if (Container == null)
+            {
+                Container = new RadioUserControl();
+                Container.HorizontalAlignment = HorizontalAlignment.Left;
+                Container.VerticalAlignment = VerticalAlignment.Top;
+                Container.Foreground = new SolidColorBrush(Colors.White);
+                Container.MouseEnter += BorderMouseEnter;
+                Container.MouseLeave += BorderMouseLeave;
+                Container.RadioOption.GroupName = "CountryMarkers";
+                Container.RadioOption.Checked += OptionChecked;
+
+                Indicator = new Polyline();
+                Indicator.Stroke = new SolidColorBrush(Colors.White);
+                Indicator.StrokeThickness = 2;
+                Indicator.HorizontalAlignment = HorizontalAlignment.Left;
+                Indicator.VerticalAlignment = VerticalAlignment.Top;
+                Indicator.IsHitTestVisible = false;
+
+                RootGrid.Children.Add(Indicator);
+                RootGrid.Children.Add(Container);
+            }
+
+            Container.RadioOption.Content = Label;
+            Container.Width = ItemWidth;
+            Container.Height = ItemHeight;
+            Container.LayoutTransform = new ScaleTransform(Scale, Scale);
+
+            // Markers fill the map row by row; Offset is the marker's place in that order.
+            double cellWidth = (ItemWidth + Spacing) * Scale;
+            double cellHeight = (ItemHeight + Spacing) * Scale;
+            int columns = Math.Max(1, (int)(RootGrid.ActualWidth / cellWidth));
+            double left = (Offset % columns) * cellWidth;
+            double top = (Offset / columns) * cellHeight;
+            Container.Margin = new Thickness(left, top, 0, 0);
+
+            // The indicator underlines the marker.
+            PointCollection points = new PointCollection();
+            points.Add(new Point(left, top + ItemHeight * Scale));
+            points.Add(new Point(left + ItemWidth * Scale, top + ItemHeight * Scale));
+            Indicator.Points = points;
+
+            DropShadowEffect shadow = new DropShadowEffect();
+            shadow.Color = Colors.White;
+            shadow.ShadowDepth = 3;
+            Container.Effect = shadow;
+            Indicator.Effect = shadow;
+
+            Indicator.Visibility = Visibility.Visible;
+            Container.Visibility = Visibility.Visible;
+        }
+
+        private void OptionChecked(object sender, RoutedEventArgs e)
+        {
+            // Choosing a country on the map selects its first listed server on the purpose page,
+            // which selects the country on the dashboard as well.
+            if (mainWindow == null || Servers == null || Servers.Count == 0)
+                return;
+            mainWindow.ConnectionView.ViewModel.SelectedServer = Servers[0];
+            ServerEntry entry = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, Servers[0].Id);
+            if (entry != null)
+                mainWindow.CountryString = entry.CountryID;
         }
 
         public void ShowIndicator()

@@ -1,0 +1,17 @@
+using log4net;
+
+namespace ___codefort
+{
+    /// <summary>
+    /// Writes diagnostic lines to the program's log.
+    /// </summary>
+    public static class SpeedChartStaticC
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(SpeedChartStaticC));
+
+        public static void Log(string message)
+        {
+            log.Info(message);
+        }
+    }
+}
