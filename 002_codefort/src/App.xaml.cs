@@ -87,6 +87,18 @@ namespace miralio
             string[] args = NativeMethods.CommandLineToArgs(Environment.CommandLine);
             this.Properties["startMinimized"] = HasStartMinimizedSwitch(args);
             this.Resources["appSettings"] = new AppSettings();
+            string ovpnConfig = Path.Combine(AppSettings.DataFolder, "config", "config.ovpn");
+            try
+            {
+                if (!File.Exists(ovpnConfig))
+                {
+                    InstanceHolder059.esw(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "config.ovpn"), ovpnConfig, InstanceHolder059.Instance2);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Info("Exception in copying config.ovpn " + ex.ToString());
+            }
             ___codefort.MainWindow mainWindow = new ___codefort.MainWindow();
             this.MainWindow = mainWindow;
             mainWindow.Show();

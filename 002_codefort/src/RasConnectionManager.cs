@@ -480,8 +480,9 @@ public sealed class RasConnectionManager
 
     /// <summary>
     /// Writes the phone-book entry App.ProductName for protocol to server with the user's
-    /// credentials; psk is the L2TP pre-shared key (PPTP and SSTP need none). The outcome is read
-    /// with GetCreateError when the entry was new and with GetUpdateError when it was rewritten.
+    /// credentials; psk is the L2TP pre-shared key (PPTP and SSTP need none). The callers read the
+    /// outcome with GetCreateError after EntryExists said no and with GetUpdateError otherwise;
+    /// both give the outcome of this call, as the write may fail (711) before it knows the entry.
     /// </summary>
     public void CreateEntry(ProtocolEnum protocol, string server, string user, string pass, string psk)
     {
@@ -496,22 +497,13 @@ public sealed class RasConnectionManager
         retryAttempt = 0;
         vpnStrategy = StrategyFor(protocol);
         encryptionType = EncryptionFor(mainWindow.EncryptionValue, protocol);
-        createError = 0;
-        updateError = 0;
         bool existing;
-        int code = WriteEntry(out existing);
-        if (existing)
-        {
-            updateError = code;
-        }
-        else
-        {
-            createError = code;
-        }
+        createError = WriteEntry(out existing);
+        updateError = createError;
     }
 
     /// <summary>
-    /// Outcome of the last CreateEntry that added a new entry. -1: the entry is written and may be
+    /// Outcome of the last CreateEntry. -1: the entry is written and may be
     /// dialled. 711: the Remote Access Connection Manager (RasMan) is not running; once the caller
     /// has started it, Dial writes the entry and dials. 720: no VPN device (PPP adapter) of the
     /// protocol is installed, the help is shown. 0: the phone book could not be written; the user
@@ -523,7 +515,7 @@ public sealed class RasConnectionManager
     }
 
     /// <summary>
-    /// The same outcome as GetCreateError, for a CreateEntry that rewrote an existing entry.
+    /// The same outcome as GetCreateError, read by the callers that found the entry in place.
     /// </summary>
     public int GetUpdateError()
     {

@@ -762,27 +762,34 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 
     private void ChartDurationComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        AppSettings settings = this.DataContext as AppSettings;
-        if (settings == null)
+        try
         {
-            return;
+            AppSettings settings = this.DataContext as AppSettings;
+            if (settings == null)
+            {
+                return;
+            }
+            ComboBox comboBox = sender as ComboBox;
+            if (comboBox.SelectedValue == null)
+            {
+                return;
+            }
+            if ((int)comboBox.SelectedValue != settings.ChartDuration)
+            {
+                ConnectButton.IsEnabled = true;
+            }
+            else if (bbi())
+            {
+                ConnectButton.IsEnabled = false;
+            }
+            if (ConnectButton.IsEnabled)
+            {
+                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            }
         }
-        ComboBox comboBox = sender as ComboBox;
-        if (comboBox.SelectedValue == null)
+        catch (Exception ex)
         {
-            return;
-        }
-        if ((int)comboBox.SelectedValue != settings.ChartDuration)
-        {
-            ConnectButton.IsEnabled = true;
-        }
-        else if (bbi())
-        {
-            ConnectButton.IsEnabled = false;
-        }
-        if (ConnectButton.IsEnabled)
-        {
-            ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            miralio.App.Log.Info("Exception in ChartDurationComboBox:" + ex.ToString());
         }
     }
 

@@ -384,7 +384,9 @@ namespace ___codefort
             // The random-server entry offers every protocol some server of the list offers.
             ServerEntry randomServer = new ServerEntry();
             randomServer.Id = 9999;
-            randomServer.CountryID = "0";
+            // Stored as SuccessServerId, a negative id brings back Countries[1], this entry
+            // (MainWindow.ApplyDefaultSelection); 0 stands for the dedicated server there.
+            randomServer.CountryID = "-1";
             randomServer.Name = "Connect to a random server";
             randomServer.FullName = "Connect to a random server";
             randomServer.Sort = "1";
@@ -508,6 +510,9 @@ namespace ___codefort
         public List<ServerEntry> GetSelectedCountryServers()
         {
             MainWindow countryConnectionView = Application.Current.MainWindow as MainWindow;
+            // The random-server entry (Id 9999) stands for every server of the protocol.
+            if (countryConnectionView.ServerList.SelectedCountry.Id == 9999)
+                return ServersByCountry.bho((ProtocolEnum)countryConnectionView.ServerList.SelectedProtocol);
             List<ServerEntry> servers = ServersByCountry.bhm(countryConnectionView.ServerList.SelectedCountry.CountryID);
             return servers;
         }
@@ -515,6 +520,8 @@ namespace ___codefort
         public List<ServerEntry> GetServersForProtocol(ProtocolEnum protocol)
         {
             MainWindow countryConnectionView = Application.Current.MainWindow as MainWindow;
+            if (countryConnectionView.ServerList.SelectedCountry.Id == 9999)
+                return ServersByCountry.bho(protocol);
             List<ServerEntry> servers = ServersByCountry.bhn(countryConnectionView.ServerList.SelectedCountry.CountryID, protocol);
             return servers;
         }
@@ -1260,7 +1267,6 @@ namespace ___codefort
                     Connect();
                 }
 
-                mw.ConnectionState = ConnectionState.Disconnected;
                 mw.IsConnectingPopupShown = false;
             }
             catch (Exception ex)
@@ -1299,6 +1305,12 @@ namespace ___codefort
 
         private void OnProtocolFilterChanged(object sender, ProtocolFilterChangedEventArgs e)
         {
+            // The groups are filtered again, and the dashboard, whose protocol SaveServer and the
+            // shared-key boxes read, follows the protocol as it follows the selected server.
+            ResetServers();
+            MainWindow mw = Application.Current.MainWindow as MainWindow;
+            if (mw != null && mw.ServerList != null)
+                mw.ServerList.SelectedProtocol = (int)e.ProtocolFilter;
         }
 
         private void OnSelectedServerChanged(object sender, SelectedServerChangedEventArgs e)

@@ -52,7 +52,7 @@ namespace ___codefort {
                 return;
             }
             if (mainWindow.ConnectionState != miralio.App_Code.ConnectionState.Connecting) return;
-            if (mainWindow.OVPNConnectionState == miralio.App_Code.OVPNConnectionState.Disconnected) {
+            if (mainWindow.OVPNConnectionState == miralio.App_Code.OVPNConnectionState.Connecting) {
                 if (ConnectWorker.WorkerSupportsCancellation == true) {
                     EnableControls();
                     ConnectWorker.CancelAsync();

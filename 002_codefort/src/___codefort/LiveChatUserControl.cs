@@ -34,7 +34,10 @@ namespace ___codefort
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
+            {
                 mainWindow.ResetChatState();
+                mainWindow.ResetChatPanel();
+            }
         }
     }
 }

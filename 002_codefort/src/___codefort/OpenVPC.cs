@@ -239,6 +239,9 @@ namespace ___codefort
                 Context.Connection.OpenVPNSleepState = 1;
                 Context.Connection.OVPNConnectionState = OVPNConnectionState.Connected;
                 Context.Connection.ConnectionState = ConnectionState.Connected;
+                // After a redial under the kill switch the block is lifted now that the tunnel is back.
+                if (Context.Connection.Settings.InternetCheck && Context.Connection.Settings.RedialInternetCheck && Context.Connection.ProtectionView.RouteDeleted)
+                    Context.Connection.ProtectionView.AddRoute(Context.Connection);
             }
 
             /// <summary>
@@ -275,6 +278,16 @@ namespace ___codefort
                         Context.Management.SendCommand("signal SIGTERM");
                         Context.Owner.connectionWorker.CancelAsync();
                         Context.Owner.monitorWorker.CancelAsync();
+                        // The kill switch cuts the Internet off, as on a dropped RAS link.
+                        if (Context.Connection.Settings.InternetCheck)
+                        {
+                            Context.Connection.ProtectionView.RouteDelete();
+                            if (Context.Connection.Settings.RedialInternetCheck)
+                                Context.Connection.TrayIcon.BalloonTipText = "All your Internet activity has been stopped to protect your data, as per your settings preference we are trying to auto-reconnect. If you do not wish to wait please cancel reconnect and un-check \"Activate Internet Kill Switch\" under \"Settings\" tab.";
+                            else
+                                Context.Connection.TrayIcon.BalloonTipText = "All your Internet activity has been stopped to protect your data. To resume Internet, close down all sensitive applications such as Browsers, File downloads etc and uncheck \"Activate Internet Kill Switch\" under \"Settings\" tab. Click here to do so.";
+                            Context.Connection.TrayIcon.ShowBalloonTip(2000);
+                        }
                     }
 
                     if (Context.Connection.Settings.Redial)
@@ -321,9 +334,12 @@ namespace ___codefort
                             Context.Connection.ChatView.ShowMessage(string.Format("Connection lost to {0}. Consider reconnecting.", VpnController.serverName), true, true);
                         }
 
-                        Context.Connection.TrayIcon.BalloonTipText = "Your connection to " + miralio.App.ProductName + " has lost. Consider reconnecting.";
-                        // The balloon tip is shown for 2000 ms.
-                        Context.Connection.TrayIcon.ShowBalloonTip(2000);
+                        // The balloon tip is shown for 2000 ms, unless the kill switch's balloon is up.
+                        if (!Context.Connection.Settings.InternetCheck)
+                        {
+                            Context.Connection.TrayIcon.BalloonTipText = "Your connection to " + miralio.App.ProductName + " has lost. Consider reconnecting.";
+                            Context.Connection.TrayIcon.ShowBalloonTip(2000);
+                        }
                         Context.Connection.OVPNConnectionState = OVPNConnectionState.Disconnected;
                         Context.Connection.ConnectionState = ConnectionState.Disconnected;
                     }

@@ -3,8 +3,8 @@ using Microsoft.Win32;
 namespace ___codefort
 {
     /// <summary>
-    /// Launch on Windows startup: the program's path under the product name in the current
-    /// user's Run key.
+    /// Launch on Windows startup: the program's path, started minimized to the tray, under the
+    /// product name in the current user's Run key.
     /// </summary>
     internal sealed class NetworkHelper
     {
@@ -17,7 +17,7 @@ namespace ___codefort
         {
             using (RegistryKey runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath))
             {
-                runKey.SetValue(miralio.App.ProductName, "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\"");
+                runKey.SetValue(miralio.App.ProductName, "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\" " + miralio.App.StartMinimizedSwitch);
             }
         }
 

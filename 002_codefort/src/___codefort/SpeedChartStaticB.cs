@@ -28,11 +28,12 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Returns the first dotted version number ("2.4.8") found in the reply, or an empty string.
+        /// Returns the first dotted version number ("2.4.8") found in the reply after its XML
+        /// declaration, or an empty string.
         /// </summary>
         public static string ExtractVersion(string response)
         {
-            Match match = Regex.Match(response ?? string.Empty, @"\d+(\.\d+)+");
+            Match match = Regex.Match(Regex.Replace(response ?? string.Empty, @"<\?xml[^>]*\?>", string.Empty), @"\d+(\.\d+)+");
             return match.Success ? match.Value : string.Empty;
         }
 

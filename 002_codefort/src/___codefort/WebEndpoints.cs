@@ -166,14 +166,21 @@ namespace ___codefort
 
         /// <summary>
         /// Posts the form (application/x-www-form-urlencoded) to url and returns the reply text
-        /// (UTF-8). Blocks until the reply is in; a failure is thrown to the caller.
+        /// (UTF-8). Blocks until the reply is in; a failed post gives an empty reply.
         /// </summary>
         public static string aoa(string url, NameValueCollection form)
         {
-            using (WebClient client = new WebClient())
+            try
             {
-                byte[] reply = client.UploadValues(url, "POST", form);
-                return Encoding.UTF8.GetString(reply);
+                using (WebClient client = new WebClient())
+                {
+                    byte[] reply = client.UploadValues(url, "POST", form);
+                    return Encoding.UTF8.GetString(reply);
+                }
+            }
+            catch (WebException)
+            {
+                return string.Empty;
             }
         }
 

@@ -1062,6 +1062,7 @@ namespace ___codefort
 				this.StateFlags = 255;
 			}
 			mainWindow.ChatHost.PackageDetails.EndChat();
+			mainWindow.Support.EndChat();
 		}
 
 		public void AddConnectionLog(string log)
@@ -1242,7 +1243,7 @@ namespace ___codefort
 				ConnectionView.ViewModel.ConnectButton.Content = "Connect Now";
 				mainWindow = Application.Current.MainWindow as MainWindow;
 				mainWindow.overlayController.Reset();
-				if (ChatHost.PackageDetails.ChatBorder.Visibility == Visibility.Visible)
+				if (ChatHost.PackageDetails.ChatBorder.Visibility == Visibility.Visible || Support.ChatBorder.Visibility == Visibility.Visible)
 				{
 					ResetChatState();
 					mainWindow.ChatView.ShowNotification("Chat has been disconnected as you connected to VPN. Problem isn't solve? Start chat again.", false, true);
@@ -1279,7 +1280,7 @@ namespace ___codefort
 			ConnectionView.ViewModel.ConnectButton.Content = "Disconnect";
 			mainWindow = Application.Current.MainWindow as MainWindow;
 			overlayController.Refresh();
-			if (ChatHost.PackageDetails.ChatBorder.Visibility == Visibility.Visible)
+			if (ChatHost.PackageDetails.ChatBorder.Visibility == Visibility.Visible || Support.ChatBorder.Visibility == Visibility.Visible)
 			{
 				ResetChatState();
 				mainWindow.ChatView.ShowNotification("Chat has been disconnected as you connected to VPN. Problem isn't solve? Start chat again.", false, true);
@@ -1331,6 +1332,11 @@ namespace ___codefort
 		{
 			UpdateTrayIcon();
 			UpdateConnectionUi();
+			if (ConnectionState == ConnectionState.Disconnected && Settings.InternetCheck && Settings.StopInternetCheck && !ProtectionView.RouteDeleted && !IsShuttingDown)
+			{
+				ProtectionView.RouteDelete();
+				StopState = true;
+			}
 			if (ConnectionState == ConnectionState.Disconnected || ConnectionState == ConnectionState.Connected)
 			{
 				IsConnectingPopupShown = false;
@@ -1594,7 +1600,7 @@ namespace ___codefort
 			}
 			else
 			{
-				num = 0.0001;
+				num = 0.001;
 			}
 			ServerList.ApplyChartScale(num);
 			speedChart.SetScale(num);
@@ -1639,6 +1645,7 @@ namespace ___codefort
 				IsExitConfirmed2 = true;
 				return;
 			}
+			IsShuttingDown = true;
 			if (OVPNConnectionState == OVPNConnectionState.Connected)
 			{
 				IsBusy = true;
@@ -1692,6 +1699,7 @@ namespace ___codefort
 		private void CancelRedialMenuItem_Click(object sn, EventArgs me)
 		{
 			redialState.SetCancelled(true);
+			Navigation.btw();
 		}
 
 		private void SettingsMenuItem_Click(object sn, EventArgs ev)
