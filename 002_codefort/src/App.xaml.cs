@@ -35,14 +35,6 @@ namespace miralio
             Log = LogManager.GetLogger(typeof(App));
         }
 
-        public string Username
-        {
-            get
-            {
-                return this.username;
-            }
-        }
-
         /// <summary>
         /// Sets a rolling log file (1 MB, 5 kept) as the root appender of log4net.
         /// </summary>
@@ -92,7 +84,8 @@ namespace miralio
             {
                 if (!File.Exists(ovpnConfig))
                 {
-                    InstanceHolder059.esw(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "config.ovpn"), ovpnConfig, InstanceHolder059.Instance2);
+                    Directory.CreateDirectory(Path.GetDirectoryName(ovpnConfig));
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "config.ovpn"), ovpnConfig);
                 }
             }
             catch (Exception ex)

@@ -63,12 +63,6 @@ namespace DotRas
             }
         }
 
-        protected override void Dispose(bool disposing)
-        {
-            this.EnableRaisingEvents = false;
-            base.Dispose(disposing);
-        }
-
         private static List<RasConnectionWatcher> Snapshot()
         {
             lock (watchers)

@@ -1,9 +1,9 @@
 // Stand-in for DotRas.RasDialer, StateChangedEventArgs and DialCompletedEventArgs (a Windows RAS
 // dial of a phone-book entry with the user's credentials). The stand-in dials on a thread-pool
-// thread: it looks the entry up in the in-memory phone book, fails with the RAS error a real dial
-// would give for a missing entry (623), a missing server address (868) or missing credentials
-// (691), otherwise reports its steps, brings the connection up (the connection watchers report
-// it) and completes. Events are raised through the SynchronizingObject when one is set.
+// thread: it looks the entry up in the in-memory phone book, fails with the RAS error for a
+// missing entry (623), a missing server address (868) or missing credentials (691), otherwise
+// reports its steps, brings the connection up (the connection watchers report it) and completes.
+// Events are raised through the SynchronizingObject when one is set.
 using System;
 using System.ComponentModel;
 using System.Net;

@@ -1,6 +1,6 @@
 // Stand-in for the DynamicDataDisplay chart library (a renderer): only the types and members that
 // the client calls. The plotter keeps its children and its visible rectangle; it draws nothing.
-// A line graph reads its points from a point data source, as in the real library.
+// A line graph reads its points from a point data source.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -63,7 +63,6 @@ namespace Microsoft.Research.DynamicDataDisplay.Charts.Axes
 {
     public class LabelTickInfo<T>
     {
-        public T Tick { get; set; }
     }
 }
 

@@ -133,7 +133,7 @@ namespace ___codefort
             ServerEntry country = SelectedCountry;
             ((miralio.App)Application.Current).TrackFeature("ConnectingCountry." + country.Country);
 
-            // With a server list already loaded the connection starts at once, and ServiceUrl
+            // With a dedicated server selected the connection starts at once, and ServiceUrl
             // keeps its previous value.
             if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
             {

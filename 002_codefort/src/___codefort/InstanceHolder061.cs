@@ -20,11 +20,6 @@ namespace ___codefort
             action(value);
         }
 
-        public static void ete(string value, Action<string> action)
-        {
-            action(value);
-        }
-
         private static void WriteLog(string text)
         {
             miralio.App.Log.Info(text);

@@ -27,22 +27,6 @@ namespace ___codefort
             }
         }
 
-        public string Country
-        {
-            get
-            {
-                return this.country;
-            }
-        }
-
-        public string City
-        {
-            get
-            {
-                return this.city;
-            }
-        }
-
         public string IsoCode
         {
             get

@@ -253,7 +253,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                InstanceHolder061.ete(ex.ToString(), InstanceHolder061.Instance2);
+                InstanceHolder061.Invoke(ex.ToString(), InstanceHolder061.Instance2);
             }
         }
 

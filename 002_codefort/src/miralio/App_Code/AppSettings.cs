@@ -130,14 +130,6 @@ namespace miralio.App_Code
             }
         }
 
-        public string SettingsPath
-        {
-            get
-            {
-                return this.settingsPath;
-            }
-        }
-
         public string ConnectionLogPath
         {
             get
