@@ -229,7 +229,7 @@ public sealed partial class SettingsPage
         return IPAddress.TryParse(address, out gateway) && gateway.AddressFamily == AddressFamily.InterNetwork && !gateway.Equals(IPAddress.Any);
     }
 
-    private static void RunHidden(string fileName, string arguments)
+    internal static void RunHidden(string fileName, string arguments)
     {
         Process process = new Process();
         process.StartInfo.CreateNoWindow = true;

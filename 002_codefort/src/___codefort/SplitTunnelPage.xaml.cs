@@ -121,8 +121,8 @@ namespace ___codefort
                     this.routedAddresses.Clear();
                     this.tunnelActive = true;
                 }
-                RunRoute("DELETE 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress);
-                RunRoute("ADD 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress + " METRIC 9999 IF " + this.vpnInterfaceIndex);
+                SettingsPage.RunHidden("ROUTE", "DELETE 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress);
+                SettingsPage.RunHidden("ROUTE", "ADD 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress + " METRIC 9999 IF " + this.vpnInterfaceIndex);
                 this.routeTimer.Start();
                 this.RouteTimer_Tick(this.routeTimer, EventArgs.Empty);
                 miralio.App.Log.Info("Split tunneling applied.");
@@ -151,14 +151,14 @@ namespace ___codefort
                     this.tunnelActive = false;
                     foreach (string address in this.routedAddresses)
                     {
-                        RunRoute("DELETE " + address + " MASK 255.255.255.255 " + this.vpnAddress);
+                        SettingsPage.RunHidden("ROUTE", "DELETE " + address + " MASK 255.255.255.255 " + this.vpnAddress);
                     }
                     this.routedAddresses.Clear();
                 }
                 if (FindVpnInterface() != null)
                 {
-                    RunRoute("DELETE 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress);
-                    RunRoute("ADD 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress + " METRIC 1 IF " + this.vpnInterfaceIndex);
+                    SettingsPage.RunHidden("ROUTE", "DELETE 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress);
+                    SettingsPage.RunHidden("ROUTE", "ADD 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress + " METRIC 1 IF " + this.vpnInterfaceIndex);
                 }
                 miralio.App.Log.Info("Split tunneling removed.");
             }
@@ -204,7 +204,7 @@ namespace ___codefort
                         {
                             continue;
                         }
-                        RunRoute("ADD " + address + " MASK 255.255.255.255 " + this.vpnAddress + " METRIC 1 IF " + this.vpnInterfaceIndex);
+                        SettingsPage.RunHidden("ROUTE", "ADD " + address + " MASK 255.255.255.255 " + this.vpnAddress + " METRIC 1 IF " + this.vpnInterfaceIndex);
                         this.routedAddresses.Add(address);
                     }
                 }
@@ -546,18 +546,6 @@ namespace ___codefort
                 || (bytes[0] == 169 && bytes[1] == 254)
                 || (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31)
                 || (bytes[0] == 192 && bytes[1] == 168));
-        }
-
-        private static void RunRoute(string arguments)
-        {
-            Process routeProcess = new Process();
-            routeProcess.StartInfo.CreateNoWindow = true;
-            routeProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            routeProcess.StartInfo.FileName = "ROUTE";
-            routeProcess.StartInfo.Arguments = arguments;
-            routeProcess.Start();
-            routeProcess.WaitForExit();
-            routeProcess.Close();
         }
 
         /// <summary>
