@@ -192,8 +192,7 @@ public sealed partial class SettingsPage
 
     /// <summary>
     /// IPv6 leak protection: blocks outgoing IPv6 traffic to public addresses with a firewall rule
-    /// named after the product and turns off the Teredo tunnel; off removes the rule and gives
-    /// Teredo its default state back.
+    /// named after the product; off removes the rule.
     /// </summary>
     private void Ipv6Worker_DoWork(object sender, DoWorkEventArgs e)
     {
@@ -205,11 +204,6 @@ public sealed partial class SettingsPage
             if (protect)
             {
                 RunHidden("netsh", "advfirewall firewall add rule name=\"" + ruleName + "\" dir=out action=block profile=any remoteip=2000::/3 enable=yes");
-                RunHidden("netsh", "interface teredo set state type=disabled");
-            }
-            else
-            {
-                RunHidden("netsh", "interface teredo set state type=default");
             }
         }
         catch (Exception ex)

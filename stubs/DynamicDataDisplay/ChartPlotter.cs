@@ -1,10 +1,7 @@
 // Stand-in for the DynamicDataDisplay chart library (a renderer): only the types and members that
 // the client calls. The plotter keeps its children and its visible rectangle; it draws nothing.
-// A line graph reads its points from a point data source.
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
@@ -18,12 +15,9 @@ namespace Microsoft.Research.DynamicDataDisplay
 
     public class LineGraph
     {
-        public LineGraph(IPointDataSource dataSource)
+        public LineGraph(ObservableDataSource<Point> dataSource)
         {
-            DataSource = dataSource;
         }
-
-        public IPointDataSource DataSource { get; set; }
     }
 
     public class ChartPlotter : Control
@@ -38,18 +32,9 @@ namespace Microsoft.Research.DynamicDataDisplay
 
         public ObservableCollection<object> Children { get; private set; }
 
-        /// <summary>Sets the visible rectangle to the bounds of every line's points.</summary>
+        /// <summary>Nothing is drawn, so there is nothing to fit.</summary>
         public void FitToView()
         {
-            Point[] points = Children.OfType<LineGraph>()
-                .Where(g => g.DataSource != null)
-                .SelectMany(g => g.DataSource.GetPoints())
-                .ToArray();
-            if (points.Length == 0)
-                return;
-            double minX = points.Min(p => p.X), maxX = points.Max(p => p.X);
-            double minY = points.Min(p => p.Y), maxY = points.Max(p => p.Y);
-            Viewport.Visible = new Rect(minX, minY, maxX - minX, maxY - minY);
         }
     }
 }
@@ -73,19 +58,11 @@ namespace Microsoft.Research.DynamicDataDisplay.ViewportRestrictions
 
 namespace Microsoft.Research.DynamicDataDisplay.DataSources
 {
-    /// <summary>A source of chart points.</summary>
-    public interface IPointDataSource
-    {
-        IEnumerable<Point> GetPoints();
-    }
-
     /// <summary>
-    /// Items kept in an observable collection and turned into chart points by the XY mapping.
+    /// Items kept in an observable collection.
     /// </summary>
-    public class ObservableDataSource<T> : IPointDataSource
+    public class ObservableDataSource<T>
     {
-        private Func<T, Point> mapping;
-
         public ObservableDataSource()
         {
             Collection = new ObservableCollection<T>();
@@ -95,14 +72,6 @@ namespace Microsoft.Research.DynamicDataDisplay.DataSources
 
         public void SetXYMapping(Func<T, Point> mapping)
         {
-            this.mapping = mapping;
-        }
-
-        public IEnumerable<Point> GetPoints()
-        {
-            if (mapping == null)
-                throw new InvalidOperationException("No XY mapping is set.");
-            return Collection.Select(mapping).ToList();
         }
     }
 }

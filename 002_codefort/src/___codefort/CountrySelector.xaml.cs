@@ -1305,9 +1305,8 @@ namespace ___codefort
 
         private void OnProtocolFilterChanged(object sender, ProtocolFilterChangedEventArgs e)
         {
-            // The groups are filtered again, and the dashboard, whose protocol SaveServer and the
+            // The dashboard, whose protocol SaveServer and the
             // shared-key boxes read, follows the protocol as it follows the selected server.
-            ResetServers();
             MainWindow mw = Application.Current.MainWindow as MainWindow;
             if (mw != null && mw.ServerList != null)
                 mw.ServerList.SelectedProtocol = (int)e.ProtocolFilter;

@@ -10,23 +10,17 @@ namespace ___codefort
     /// </summary>
     public sealed partial class PackageDetailsView : UserControl
     {
-        /// <summary>
-        /// The main tab that was selected when the view was opened; Back returns to it.
-        /// </summary>
-        private int tabOrder;
-
         public PackageDetailsView()
         {
             this.InitializeComponent();
         }
 
         /// <summary>
-        /// Keeps the tab to return to and shows the notice over the view.
+        /// Shows the notice over the view.
         /// </summary>
         /// <param name="order">The index of the main tab the user came from.</param>
         public void SetLoadingState(int order)
         {
-            this.tabOrder = order;
             this.LoadingOverlay.Visibility = Visibility.Visible;
         }
 
@@ -61,17 +55,6 @@ namespace ___codefort
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             this.LoadingOverlay.Visibility = Visibility.Collapsed;
-        }
-
-        private void BackButton_Click(object sender, RoutedEventArgs e)
-        {
-            this.LoadingOverlay.Visibility = Visibility.Collapsed;
-
-            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            if (mainWindow != null)
-            {
-                mainWindow.MainTabs.SelectedIndex = this.tabOrder;
-            }
         }
     }
 }

@@ -133,41 +133,6 @@ namespace ___codefort
             }
         }
 
-        /// <summary>
-        /// Undoes ApplySplitTunnel on a connection that is still up: the host routes go and the
-        /// VPN's default route gets its normal metric back.
-        /// </summary>
-        private void RemoveSplitTunnel()
-        {
-            try
-            {
-                this.routeTimer.Stop();
-                lock (this.routeLock)
-                {
-                    if (!this.tunnelActive)
-                    {
-                        return;
-                    }
-                    this.tunnelActive = false;
-                    foreach (string address in this.routedAddresses)
-                    {
-                        SettingsPage.RunHidden("ROUTE", "DELETE " + address + " MASK 255.255.255.255 " + this.vpnAddress);
-                    }
-                    this.routedAddresses.Clear();
-                }
-                if (FindVpnInterface() != null)
-                {
-                    SettingsPage.RunHidden("ROUTE", "DELETE 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress);
-                    SettingsPage.RunHidden("ROUTE", "ADD 0.0.0.0 MASK 0.0.0.0 " + this.vpnAddress + " METRIC 1 IF " + this.vpnInterfaceIndex);
-                }
-                miralio.App.Log.Info("Split tunneling removed.");
-            }
-            catch (Exception ex)
-            {
-                miralio.App.Log.Info("Exception in RemoveSplitTunnel: " + ex.ToString());
-            }
-        }
-
         private void RouteTimer_Tick(object sender, EventArgs e)
         {
             if (FindVpnInterface() == null)
@@ -230,7 +195,7 @@ namespace ___codefort
 
         /// <summary>
         /// Edit / Save: editing offers the running applications next to the chosen ones; saving
-        /// keeps the ticked ones and applies them to a connection that is up.
+        /// keeps the ticked ones.
         /// </summary>
         private void PrimaryButton_Click(object sender, RoutedEventArgs e)
         {
@@ -244,7 +209,6 @@ namespace ___codefort
                 this.SaveApplications();
                 this.IsEditing = false;
                 this.RemoveUnchosen();
-                this.ReapplySplitTunnel();
             }
             this.ShowEditState();
         }
@@ -289,21 +253,6 @@ namespace ___codefort
             }
             mainWindow.SplitStatus = mainWindow.SplitStatus == SplitStatus.Enable ? SplitStatus.Disable : SplitStatus.Enable;
             this.ShowSplitStatus(mainWindow.SplitStatus);
-            if (mainWindow.ConnectionState == ConnectionState.Connected && mainWindow.OVPNConnectionState != OVPNConnectionState.Connected)
-            {
-                if (mainWindow.SplitStatus == SplitStatus.Enable)
-                {
-                    this.ApplySplitTunnel();
-                }
-                else
-                {
-                    this.RemoveSplitTunnel();
-                }
-            }
-            else if (mainWindow.ConnectionState == ConnectionState.Connected)
-            {
-                mainWindow.ChatView.ShowMessage("The change takes effect the next time you connect.", false, true);
-            }
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
@@ -311,20 +260,6 @@ namespace ___codefort
             this.IsEditing = false;
             this.LoadApplications();
             this.ShowEditState();
-        }
-
-        private void ReapplySplitTunnel()
-        {
-            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            if (mainWindow == null || mainWindow.SplitStatus != SplitStatus.Enable)
-            {
-                return;
-            }
-            if (mainWindow.ConnectionState == ConnectionState.Connected && mainWindow.OVPNConnectionState != OVPNConnectionState.Connected)
-            {
-                this.RemoveSplitTunnel();
-                this.ApplySplitTunnel();
-            }
         }
 
         private void ShowSplitStatus(SplitStatus status)
