@@ -16,6 +16,7 @@ namespace ___codefort
         private Dictionary<RefreshInterval, SeriesData> accumulated;
         private Dictionary<RefreshInterval, int> countdown;
         private bool isDirty;
+        private bool resetBaseline;
         public static readonly DependencyProperty CurrentSpeedProperty;
 
         public Dictionary<RefreshInterval, Collection<SeriesData>> HistoryByPeriod
@@ -77,8 +78,9 @@ namespace ___codefort
 
         /// <summary>
         /// Multiplies every kept value by the scale when the chart unit changes: the history of each
-        /// window, the running window totals and the baseline. History entries are replaced by
-        /// scaled copies, so the object held in CurrentSpeed is not scaled here; its caller scales it.
+        /// window and the running window totals; the next reading sets the baseline. History entries
+        /// are replaced by scaled copies, so the object held in CurrentSpeed is not scaled here; its
+        /// caller scales it.
         /// </summary>
         public void SetScale(double scale)
         {
@@ -95,8 +97,7 @@ namespace ___codefort
                 this.accumulated[d].In = this.accumulated[d].In * scale;
                 this.accumulated[d].Out = this.accumulated[d].Out * scale;
             }
-            this.previousSample.In = this.previousSample.In * scale;
-            this.previousSample.Out = this.previousSample.Out * scale;
+            this.resetBaseline = true;
         }
 
         /// <summary>
@@ -128,6 +129,12 @@ namespace ___codefort
             // Cleared on every call, so it is true only when the selected window closed on this
             // very sample.
             this.isDirty = false;
+            if (this.resetBaseline)
+            {
+                this.resetBaseline = false;
+                this.ApplyUnitScale(e);
+                return;
+            }
             miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
             double num = 0.0;
 
