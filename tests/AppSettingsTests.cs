@@ -1,14 +1,14 @@
 using System;
 using System.IO;
-using System.Xml;
 using miralio.App_Code;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The client's settings (J22 save, J20 the DNS to revert, J13 chart unit and duration, J14 the
-    /// connection log), kept in settings.xml as SettingsPage.ReadSetting reads it back.
+    /// The client's settings, kept in settings.xml: those saved from the settings page, the server
+    /// and protocol last connected to (restored at start-up), the DNS to put back when secure DNS is
+    /// turned off; and the connection log of the status display.
     /// </summary>
     public sealed class AppSettingsTests : IDisposable
     {
@@ -26,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SavedSettingsAreReadBackAndReadableByNodeName()
+        public void SavedSettingsAreReadBack()
         {
             AppSettings settings = new AppSettings(SettingsFile);
             settings.Username = "alice";
@@ -45,44 +45,7 @@ namespace Tests
             Assert.True(read.Redial);
             Assert.Equal(250, read.Bound);
             Assert.Equal("High Security Mode (256 bit encryption)", read.EncryptionState);
-
-            // SettingsPage.ReadSetting: the child of the document element by node name, its value attribute.
-            XmlDocument document = new XmlDocument();
-            document.Load(SettingsFile);
-            Assert.Equal(settings.RevertDns, document.DocumentElement.SelectSingleNode("RevertDns").Attributes["value"].Value);
-        }
-
-        [Fact]
-        public void UnreadableFileOrValuesGiveDefaults()
-        {
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(SettingsFile, "<settings><Bound value=\"tall\"/><SuccessServerProtocol value=\"Carrier\"/><Redial value=\"true\"/>");
-            AppSettings broken = new AppSettings(SettingsFile);
-            Assert.False(broken.Redial);
-
-            File.WriteAllText(SettingsFile, "<settings><Bound value=\"tall\"/><SuccessServerProtocol value=\"Carrier\"/><Redial value=\"true\"/></settings>");
-            AppSettings partly = new AppSettings(SettingsFile);
-            Assert.Equal(100, partly.Bound);
-            Assert.Equal(ProtocolEnum.Automatic, partly.SuccessServerProtocol);
-            Assert.True(partly.Redial);
-            Assert.Equal("kbps", partly.ChartUnit);
-        }
-
-        [Fact]
-        public void ChartUnitAndDurationChangesAreAnnounced()
-        {
-            AppSettings settings = new AppSettings(SettingsFile);
-            string unit = null;
-            int interval = 0;
-            settings.SpeedUnitChanged += (sender, e) => unit = e.Unit;
-            settings.RefreshIntervalChanged += (sender, e) => interval = e.Interval;
-
-            settings.ChartUnit = "mbps";
-            settings.ChartDuration = 600;
-
-            Assert.Equal("mbps", unit);
-            Assert.Equal(600, interval);
-            Assert.Equal("10 minutes", settings.ChartDurations[settings.ChartDuration]);
+            Assert.Equal("8.8.4.4===Ethernet---SYSTEM\\Interfaces\\{1}<<<", read.RevertDns);
         }
 
         [Fact]

@@ -8,8 +8,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Runs the built OpenVPNInstallation.exe under Mono as the client installer does, with the
-    /// stand-in host programs of stubs/programfiles and a registry copied from stubs/registry.
+    /// Runs the built OpenVPNInstallation.exe under Mono, as it is run on Windows from the client's
+    /// folder (-install / -uninstall), with the stand-in host programs of stubs/programfiles and a
+    /// registry copied from stubs/registry. Every run must end with exit code 0.
     /// </summary>
     public sealed class OpenVpnInstallationTests : IDisposable
     {
@@ -43,6 +44,7 @@ namespace Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
                 return output;
             }
         }

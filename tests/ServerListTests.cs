@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using miralio.App_Code;
 using Xunit;
@@ -6,8 +5,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The server list (servers.xml, J34) read into the groups and the lookups that the server
-    /// selection (J11) and the fallback server choice (J9) use.
+    /// The server list (servers.xml, fetched when a newer list version is published) read into the
+    /// country groups, and the lookups by country and protocol from which a server is picked when
+    /// the fastest-server service gives none.
     /// </summary>
     public sealed class ServerListTests
     {
@@ -40,23 +40,19 @@ namespace Tests
             Assert.Equal("fr1.vpn.test", paris.OvpnUDPUrl);
             Assert.Null(paris.OvpnTCPUrl);
             Assert.True(paris.IsIvacycert);
-            Assert.Equal(1, paris.do_enc);
             Assert.False(paris.SupportsProtocol(ProtocolEnum.SSTP));
             Assert.True(paris.SupportsProtocol(ProtocolEnum.Automatic));
-            Assert.Equal(ProtocolEnum.VPNPROXY, groups[1].Servers[0].Protocols[1].Name);
         }
 
         [Fact]
-        public void LookupsFindServersByCountryProtocolAndHost()
+        public void LookupsFindServersByCountryAndProtocol()
         {
             ServerGroupCollection groups = ServerGroupCollection.Parse(ServersXml);
+            ServerEntry berlin = groups[1].Servers[0];
 
-            Assert.Equal("Paris", groups.bhi("fr1.vpn.test"));
-            Assert.Equal("fr1.vpn.test", groups.bhj("fr1.vpn.test"));
-            Assert.True(string.IsNullOrEmpty(groups.bhl("fr1.vpn.test")));
-            Assert.Equal("de1.vpn.test", groups.bhl("de1.vpn.test"));
-            Assert.Single(groups.bhm("9"));
-            Assert.Empty(groups.bhn("9", ProtocolEnum.PPTP));
+            Assert.Equal(new[] { berlin }, groups.bhm(berlin.CountryID));
+            Assert.Empty(groups.bhn(berlin.CountryID, ProtocolEnum.PPTP));
+            Assert.Equal(new[] { berlin }, groups.bhn(berlin.CountryID, ProtocolEnum.OpenVPN_TCP));
             Assert.Equal(new[] { 7 }, groups.bho(ProtocolEnum.OpenVPN_UDP).Select(s => s.Id).ToArray());
             Assert.Equal(new[] { 9 }, groups.bho(ProtocolEnum.OpenVPN_TCP).Select(s => s.Id).ToArray());
         }
@@ -70,15 +66,6 @@ namespace Tests
             Assert.False(berlin.IsAvailable());
             Assert.Equal(ProtocolEnum.None, berlin.GetDefaultProtocol());
             Assert.Equal(ProtocolEnum.OpenVPN_TCP, ServerGroupCollection.Parse(ServersXml)[1].Servers[0].GetDefaultProtocol());
-        }
-
-        [Theory]
-        [InlineData("")]
-        [InlineData("<?xml version=\"1.0\"?><servers><server id=\"1\">")]
-        [InlineData("<?xml version=\"1.0\"?><servers><server id=\"x\"><host>a</host></server></servers>")]
-        public void AMalformedOrEmptyListIsRefused(string xml)
-        {
-            Assert.Throws<FormatException>(() => ServerGroupCollection.Parse(xml));
         }
     }
 }

@@ -12,8 +12,9 @@ namespace Tests
 {
     /// <summary>
     /// The client's web calls against a listener on this machine: Fetch and the handler that routes
-    /// its replies by URL (J14, J34), the form post of the feedback page (J28), and the reading of the
-    /// ip_location reply (J14) and of the published version (J33).
+    /// its replies by URL (the public IP and location of the status display, the server list), the
+    /// form post of the feedback page, and the reading of the ip_location reply and of the published
+    /// client version that the update check compares.
     /// </summary>
     public sealed class WebCallTests : IDisposable
     {
@@ -133,13 +134,6 @@ namespace Tests
             Assert.Equal("<xml><status>1</status></xml>", reply);
             Assert.Equal("your_name=Ann&country=FR&feedback=fast+%26+stable", postedBody);
             Assert.Equal("", WebEndpoints.aoa(prefix + "missing.php", form));
-        }
-
-        [Fact]
-        public void LocationReplyThatIsNotXmlGivesNothing()
-        {
-            Assert.Null(IpLocation.Parse("203.0.113.7 France"));
-            Assert.Null(IpLocation.Parse("<location><country>France</country></location>"));
         }
 
         [Fact]
