@@ -232,10 +232,8 @@ public sealed class RasConnectionManager
     private ProtocolEnum dialProtocol;
     private string preSharedKey;
     private int createError;
-    private int updateError;
     private bool pendingWrite;
     private volatile bool waitForRasMan;
-    private bool entryOutdated;
     private bool isConnected;
     private int dialSequence;
 
@@ -344,37 +342,37 @@ public sealed class RasConnectionManager
     }
 
     /// <summary>
-    /// True from Dial until the link is up or the dial has failed. Cleared by the window when the
-    /// user cancels; a dial still running is then cancelled.
+    /// True while an attempt runs: from Dial until the link is up or the dial has failed, and while
+    /// an automatic redial is pending. Cleared by the window when the user cancels, which stops
+    /// the attempt (StopConnecting).
     /// </summary>
     public bool IsConnecting
     {
         get
         {
-            return isDialing;
+            return isDialing || isReconnecting;
         }
         set
         {
-            isDialing = value;
-            if (!value && dialer.IsBusy)
+            if (!value)
             {
-                dialer.DialAsyncCancel();
+                StopConnecting();
             }
         }
     }
 
     /// <summary>
-    /// True while an automatic redial is pending after the link dropped.
+    /// The same as IsConnecting, under the name the window's other cancel path uses.
     /// </summary>
     public bool CanReconnect
     {
         get
         {
-            return isReconnecting;
+            return IsConnecting;
         }
         set
         {
-            isReconnecting = value;
+            IsConnecting = value;
         }
     }
 
@@ -441,41 +439,12 @@ public sealed class RasConnectionManager
     }
 
     /// <summary>
-    /// Checks the existing entry before it is rewritten. A connection still up on it (left from an
-    /// earlier run) is hung up first. The entry is outdated when the device it names is no longer
-    /// installed; CreateEntry then writes it afresh instead of updating it.
+    /// True when the phone book no longer holds the entry that EntryExists found; CreateEntry then
+    /// writes it afresh instead of updating it.
     /// </summary>
     public bool IsEntryOutdated()
     {
-        entryOutdated = false;
-        try
-        {
-            if (phoneBook == null)
-            {
-                OpenPhoneBook();
-            }
-            RasConnection leftover = RasConnection.GetActiveConnectionByName(entryName, phoneBook.Path);
-            if (leftover != null)
-            {
-                leftover.HangUp();
-            }
-            RasEntry entry = phoneBook.Entries[entryName];
-            rasDevices = RasDevice.GetDevices();
-            bool deviceInstalled = false;
-            foreach (RasDevice device in rasDevices)
-            {
-                if (entry.Device != null && string.Equals(device.Name, entry.Device.Name, StringComparison.OrdinalIgnoreCase))
-                {
-                    deviceInstalled = true;
-                }
-            }
-            entryOutdated = !deviceInstalled;
-        }
-        catch (Exception)
-        {
-            // Whatever fails here fails again when the entry is written, and is reported there.
-        }
-        return entryOutdated;
+        return !EntryExists(entryName);
     }
 
     /// <summary>
@@ -499,7 +468,6 @@ public sealed class RasConnectionManager
         encryptionType = EncryptionFor(mainWindow.EncryptionValue, protocol);
         bool existing;
         createError = WriteEntry(out existing);
-        updateError = createError;
     }
 
     /// <summary>
@@ -519,7 +487,7 @@ public sealed class RasConnectionManager
     /// </summary>
     public int GetUpdateError()
     {
-        return updateError;
+        return createError;
     }
 
     /// <summary>
@@ -547,13 +515,20 @@ public sealed class RasConnectionManager
     }
 
     /// <summary>
-    /// Stops the dial that ConnectThread prepares or that is running. The caller then clears
-    /// IsConnecting and leaves the window Disconnected.
+    /// Stops the attempt: the dial that ConnectThread prepares or that is running, its timeout
+    /// timer and a pending redial. The caller then leaves the window Disconnected.
     /// </summary>
     public void StopConnecting()
     {
         dialSequence = dialSequence + 1;
+        isDialing = false;
+        isReconnecting = false;
         connectionTimer.Stop();
+        reconnectTimer.Stop();
+        if (watcherWorker.IsBusy)
+        {
+            watcherWorker.CancelAsync();
+        }
         if (dialer.IsBusy)
         {
             dialer.DialAsyncCancel();
@@ -561,23 +536,16 @@ public sealed class RasConnectionManager
     }
 
     /// <summary>
-    /// Hangs the connection up (or gives up the dial in progress) and leaves the window
-    /// Disconnected.
+    /// Hangs the connection up and leaves the window Disconnected. With no link up it only stops
+    /// the attempt, and the window keeps its state, so that the caller can dial another server.
     /// </summary>
     public void Disconnect()
     {
+        bool linkUp = isConnected;
         isDisconnecting = true;
-        dialSequence = dialSequence + 1;
+        StopConnecting();
         try
         {
-            if (watcherWorker.IsBusy)
-            {
-                watcherWorker.CancelAsync();
-            }
-            if (dialer.IsBusy)
-            {
-                dialer.DialAsyncCancel();
-            }
             RasConnection connection = null;
             if (connectionHandle != null)
             {
@@ -596,23 +564,23 @@ public sealed class RasConnectionManager
         {
             App.Log.Info("RAS hang-up failed: " + ex.Message);
         }
-        statusText = string.Format("Disconnected from {0}", serverName);
-        mainWindow.ChatView.ShowMessage(statusText, false, true);
-        mainWindow.AddConnectionLog(DateTime.Now.ToString() + " " + statusText);
-        SetDisconnected();
+        if (linkUp)
+        {
+            statusText = string.Format("Disconnected from {0}", serverName);
+            mainWindow.ChatView.ShowMessage(statusText, false, true);
+            mainWindow.AddConnectionLog(DateTime.Now.ToString() + " " + statusText);
+            SetDisconnected();
+        }
         isDisconnecting = false;
     }
 
     /// <summary>
-    /// Stops the wait of a pending redial, and the connection watcher when no link is up, when the
+    /// Stops the attempt (StopConnecting), and the connection watcher when no link is up, when the
     /// user cancels while connecting.
     /// </summary>
     public void StopWatchers()
     {
-        if (watcherWorker.IsBusy)
-        {
-            watcherWorker.CancelAsync();
-        }
+        StopConnecting();
         if (!isConnected)
         {
             connectionWatcher.EnableRaisingEvents = false;
@@ -625,13 +593,13 @@ public sealed class RasConnectionManager
     /// </summary>
     public void btw()
     {
-        bool pending = CanReconnect || reconnectTimer.IsEnabled || watcherWorker.IsBusy;
+        bool pending = isReconnecting || reconnectTimer.IsEnabled || watcherWorker.IsBusy;
         reconnectTimer.Stop();
         if (watcherWorker.IsBusy)
         {
             watcherWorker.CancelAsync();
         }
-        CanReconnect = false;
+        isReconnecting = false;
         RetryCount = 0;
         retryAttempt = 0;
         if (pending && !isDialing && !isConnected)
@@ -712,10 +680,6 @@ public sealed class RasConnectionManager
                 ReportSetupProblem();
                 return devicesAvailable ? 0 : 720;
             }
-            if (existing && entryOutdated)
-            {
-                phoneBook.Entries.Remove(entryName);
-            }
             RasEntry entry;
             if (phoneBook.Entries.Contains(entryName))
             {
@@ -736,7 +700,6 @@ public sealed class RasConnectionManager
             {
                 entry.UpdateCredentials(RasPreSharedKey.Client, preSharedKey);
             }
-            entryOutdated = false;
             return EntryReady;
         }
         catch (UnauthorizedAccessException)
@@ -929,7 +892,7 @@ public sealed class RasConnectionManager
             {
                 // The help has been shown and the window is Disconnected.
                 isDialing = false;
-                CanReconnect = false;
+                isReconnecting = false;
                 return;
             }
         }
@@ -1035,7 +998,7 @@ public sealed class RasConnectionManager
             return;
         }
         mainWindow.AddConnectionLog(DateTime.Now.ToString() + " " + message);
-        if (CanReconnect)
+        if (isReconnecting)
         {
             ContinueRedial(message);
             return;
@@ -1073,7 +1036,7 @@ public sealed class RasConnectionManager
         }
         isDialing = false;
         isConnected = true;
-        CanReconnect = false;
+        isReconnecting = false;
         RetryCount = 0;
         connectionTimer.Stop();
         connectionHandle = connection.Handle;
@@ -1082,7 +1045,7 @@ public sealed class RasConnectionManager
         Transport.Out = linkStatistics.BytesTransmitted;
         // The chart measures from the counters at connect time.
         mainWindow.BandwidthMonitor.ApplyUnitScale(CopyOf(Transport));
-        mainWindow.UserProtocol = GetProtocolName(connection);
+        mainWindow.UserProtocol = dialProtocol.ToString();
         mainWindow.Duration = linkStatistics.ConnectionDuration.ToString("hh\\:mm\\:ss");
         statusText = string.Format("Connected to {0}", serverName);
         mainWindow.ChatView.ShowMessage(statusText, false, true);
@@ -1154,14 +1117,14 @@ public sealed class RasConnectionManager
     {
         if (RetryCount >= MaxRetryCount)
         {
-            CanReconnect = false;
+            isReconnecting = false;
             RetryCount = 0;
             mainWindow.ChatView.ShowMessage("Connection attempt timed out!", true, true);
             SetDisconnected();
             return;
         }
         mainWindow.ChatView.ShowMessageWithDetail(reason, true, true, string.Format("Redialing automatically in {0} seconds....", ConnectTimeoutSeconds));
-        CanReconnect = true;
+        isReconnecting = true;
         RetryCount = RetryCount + 1;
         retryAttempt = (retryAttempt + 1) % portNumbers.Length;
         mainWindow.ConnectionState = ConnectionState.Connecting;
@@ -1186,7 +1149,7 @@ public sealed class RasConnectionManager
 
     private void OnWatcherWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-        if (e.Cancelled || e.Error != null || !CanReconnect)
+        if (e.Cancelled || e.Error != null || !isReconnecting)
         {
             return;
         }
@@ -1197,9 +1160,9 @@ public sealed class RasConnectionManager
     private void OnReconnectTimerTick(object sender, EventArgs e)
     {
         reconnectTimer.Stop();
-        if (!CanReconnect || mainWindow.ConnectionState != ConnectionState.Connecting)
+        if (!isReconnecting || mainWindow.ConnectionState != ConnectionState.Connecting)
         {
-            CanReconnect = false;
+            isReconnecting = false;
             return;
         }
         // For Automatic the port candidate settles the tunnel type tried first; the entry is
@@ -1255,28 +1218,6 @@ public sealed class RasConnectionManager
         return copy;
     }
 
-    private string GetProtocolName(RasConnection connection)
-    {
-        if (dialProtocol != ProtocolEnum.Automatic || connection.Device == null)
-        {
-            return dialProtocol.ToString();
-        }
-        string device = connection.Device.Name.ToUpperInvariant();
-        if (device.Contains("SSTP"))
-        {
-            return ProtocolEnum.SSTP.ToString();
-        }
-        if (device.Contains("L2TP"))
-        {
-            return ProtocolEnum.L2TP.ToString();
-        }
-        if (device.Contains("PPTP"))
-        {
-            return ProtocolEnum.PPTP.ToString();
-        }
-        return dialProtocol.ToString();
-    }
-
     /// <summary>
     /// Leaves the window Disconnected, with the link's fields reset.
     /// </summary>
@@ -1284,7 +1225,7 @@ public sealed class RasConnectionManager
     {
         isDialing = false;
         isConnected = false;
-        CanReconnect = false;
+        isReconnecting = false;
         connectionHandle = null;
         statusTimer.Stop();
         connectionTimer.Stop();

@@ -1,5 +1,5 @@
 // Stand-in for DotRas.RasConnection and RasLinkStatistics (an active Windows RAS connection: its
-// handle, entry and device, hanging it up, and the byte counters and duration of its link).
+// handle and entry, hanging it up, and the byte counters and duration of its link).
 // The stand-in keeps the active connections in memory. A connection's counters are those of the
 // machine's network interfaces since the connection came up; hanging up ends the connection and
 // tells the connection watchers.
@@ -15,7 +15,6 @@ namespace DotRas
         private readonly RasHandle handle;
         private readonly string entryName;
         private readonly string phoneBookPath;
-        private readonly RasDevice device;
         private readonly DateTime connectedAt;
         private readonly long receivedAtStart;
         private readonly long transmittedAtStart;
@@ -25,7 +24,6 @@ namespace DotRas
             this.handle = handle;
             this.entryName = entry.Name;
             this.phoneBookPath = phoneBookPath;
-            this.device = entry.Device;
             this.connectedAt = DateTime.Now;
             ReadCounters(out this.receivedAtStart, out this.transmittedAtStart);
         }
@@ -38,11 +36,6 @@ namespace DotRas
         public string EntryName
         {
             get { return this.entryName; }
-        }
-
-        public RasDevice Device
-        {
-            get { return this.device; }
         }
 
         public static RasConnection GetActiveConnectionByHandle(RasHandle handle)
