@@ -5,9 +5,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The server list (servers.xml, fetched when a newer list version is published) read into the
-    /// country groups, and the lookups by country and protocol from which a server is picked when
-    /// the fastest-server service gives none.
+    /// The server list (servers.xml, fetched at start-up and when a newer list version is published)
+    /// read into the country groups, and the lookups by country and protocol from which a server of
+    /// the country is picked at random when the fastest-server service gives none.
     /// </summary>
     public sealed class ServerListTests
     {
@@ -21,6 +21,9 @@ namespace Tests
             + "<location><city>Berlin</city><country>Germany</country></location>"
             + "<protocols><protocol name=\"OpenVPN_TCP\" status=\"1\"/><protocol name=\"VPN-PROXY\" status=\"1\"/></protocols>"
             + "<purposes/></server>"
+            + "<server id=\"12\"><host>de2.vpn.test</host><host_sstp>sstp-de2.vpn.test</host_sstp>"
+            + "<location><city>Hamburg</city><country>Germany</country></location>"
+            + "<protocols><protocol name=\"PPTP\" status=\"1\"/></protocols><purposes/></server>"
             + "<server id=\"11\"><host_sstp>nohost.vpn.test</host_sstp><location><city>Rome</city><country>Italy</country></location></server>"
             + "</servers>";
 
@@ -29,7 +32,7 @@ namespace Tests
         {
             ServerGroupCollection groups = ServerGroupCollection.Parse(ServersXml);
 
-            Assert.Equal(new[] { "France", "Germany" }, groups.Select(g => g.Country).ToArray());
+            Assert.Equal(new[] { "France", "Germany" }, groups.Select(g => g.GroupName).ToArray());
             ServerEntry paris = groups[0].Servers.Single();
             Assert.Equal(7, paris.Id);
             Assert.Equal("fr1.vpn.test", paris.Url);
@@ -49,9 +52,12 @@ namespace Tests
         {
             ServerGroupCollection groups = ServerGroupCollection.Parse(ServersXml);
             ServerEntry berlin = groups[1].Servers[0];
+            ServerEntry hamburg = groups[1].Servers[1];
 
-            Assert.Equal(new[] { berlin }, groups.bhm(berlin.CountryID));
-            Assert.Empty(groups.bhn(berlin.CountryID, ProtocolEnum.PPTP));
+            // The servers of a country share the id of its first server, which SuccessServerId keeps.
+            Assert.Equal("9", hamburg.CountryID);
+            Assert.Equal(new[] { berlin, hamburg }, groups.bhm(berlin.CountryID));
+            Assert.Equal(new[] { hamburg }, groups.bhn(berlin.CountryID, ProtocolEnum.PPTP));
             Assert.Equal(new[] { berlin }, groups.bhn(berlin.CountryID, ProtocolEnum.OpenVPN_TCP));
             Assert.Equal(new[] { 7 }, groups.bho(ProtocolEnum.OpenVPN_UDP).Select(s => s.Id).ToArray());
             Assert.Equal(new[] { 9 }, groups.bho(ProtocolEnum.OpenVPN_TCP).Select(s => s.Id).ToArray());

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
-using System.Xml;
 using System.Xml.Linq;
 using miralio.App_Code;
 
@@ -92,42 +90,23 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     /// servers in list order). Text before "&lt;?xml" is skipped. Each &lt;server id&gt; needs id
     /// (a number), host, host_sstp, location/city and location/country, else it is left out, as
     /// PurposeSelector.LoadServers does. Fields:
-    ///   Id = id, CountryID = id (as text); Url = host; SstpUrl = host_sstp;
-    ///   Name = city, Country = country, FullName = "city, country"; Flag and Sort = country;
+    ///   Id = id; CountryID = the id of the first server of its location/country, shared by the
+    ///   servers of that country; Url = host; SstpUrl = host_sstp;
+    ///   Name = city, Country = country, FullName = "city, country"; Sort = country;
     ///   Protocols = protocols/protocol: name (PPTP, L2TP, SSTP, OpenVPN_UDP, OpenVPN_TCP,
     ///     VPN-PROXY; others are left out), status (number) = Port, key = Host for L2TP
     ///     (pre-shared key), port = Path for OpenVPN_UDP/OpenVPN_TCP (the port written into
     ///     config.ovpn; 1194 when not given);
     ///   OvpnUDPUrl / OvpnTCPUrl = host when an OpenVPN_UDP / OpenVPN_TCP protocol is listed;
-    ///   IsIvacycert = true when the server's ca attribute is "ca2.crt" (its OpenVPN certificate);
-    ///   Purposes = purposes/purpose (id, do_enc = Encryption); do_enc = that of the last purpose.
-    /// Throws FormatException when the text is empty, not well-formed XML, or holds no usable
-    /// server; the document type declaration is refused, so no entity expansion can stall it.
+    ///   IsIvacycert = true when the server's ca attribute is "ca2.crt" (its OpenVPN certificate).
+    /// Throws XmlException when the text is not well-formed XML.
     /// </summary>
     public static ServerGroupCollection Parse(string xml)
     {
-        if (String.IsNullOrEmpty(xml))
-            throw new FormatException("The server list is empty.");
-
         int start = xml.IndexOf("<?xml", StringComparison.Ordinal);
         if (start > 0)
             xml = xml.Substring(start);
-
-        XDocument document;
-        XmlReaderSettings settings = new XmlReaderSettings();
-        settings.DtdProcessing = DtdProcessing.Prohibit;
-        settings.XmlResolver = null;
-        try
-        {
-            using (XmlReader reader = XmlReader.Create(new StringReader(xml), settings))
-            {
-                document = XDocument.Load(reader);
-            }
-        }
-        catch (XmlException ex)
-        {
-            throw new FormatException("The server list is not well-formed XML: " + ex.Message, ex);
-        }
+        XDocument document = XDocument.Parse(xml);
 
         SortedDictionary<string, ServerGroup> groups = new SortedDictionary<string, ServerGroup>(System.StringComparer.OrdinalIgnoreCase);
         foreach (XElement serverElement in document.Descendants("server"))
@@ -140,14 +119,12 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
             if (!groups.TryGetValue(server.Country, out group))
             {
                 group = new ServerGroup(server.Country, new ServerEntryCollection());
-                group.Country = server.Country;
                 groups.Add(server.Country, group);
             }
+            else
+                server.CountryID = group.Servers[0].CountryID;
             group.Servers.Add(server);
         }
-
-        if (groups.Count == 0)
-            throw new FormatException("The server list holds no usable <server> entry.");
 
         ServerGroupCollection collection = new ServerGroupCollection();
         foreach (ServerGroup group in groups.Values)
@@ -183,7 +160,6 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
         server.Name = cityElement.Value.Trim();
         server.Country = country;
         server.FullName = String.Format("{0}, {1}", server.Name, server.Country);
-        server.Flag = country;
         server.Sort = country;
 
         XAttribute caAttribute = serverElement.Attribute("ca");
@@ -203,29 +179,6 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
                     server.OvpnUDPUrl = host;
                 else if (protocol.Name == ProtocolEnum.OpenVPN_TCP)
                     server.OvpnTCPUrl = host;
-            }
-        }
-
-        server.Purposes = new Collection<Purpose>();
-        XElement purposesElement = serverElement.Element("purposes");
-        if (purposesElement != null)
-        {
-            foreach (XElement purposeElement in purposesElement.Elements("purpose"))
-            {
-                XAttribute purposeId = purposeElement.Attribute("id");
-                XAttribute doEnc = purposeElement.Attribute("do_enc");
-                int purposeValue;
-                int encryption = 0;
-                if (purposeId == null || !int.TryParse(purposeId.Value.Trim(), out purposeValue))
-                    continue;
-                if (doEnc != null && !int.TryParse(doEnc.Value.Trim(), out encryption))
-                    continue;
-
-                Purpose purpose = new Purpose();
-                purpose.Id = purposeValue;
-                purpose.Encryption = encryption;
-                server.Purposes.Add(purpose);
-                server.do_enc = encryption;
             }
         }
 
