@@ -98,6 +98,21 @@ namespace miralio
         }
 
         /// <summary>
+        /// Saves the settings (the remembered server and credentials among them) and takes the
+        /// tray icon away, however the program ends.
+        /// </summary>
+        private void Application_Exit(object sender, ExitEventArgs e)
+        {
+            ___codefort.MainWindow mainWindow = this.MainWindow as ___codefort.MainWindow;
+            if (mainWindow == null)
+            {
+                return;
+            }
+            mainWindow.Settings.Save();
+            mainWindow.TrayIcon.Dispose();
+        }
+
+        /// <summary>
         /// Analytics: records that the user used a feature (for example "ConnectingCountry.X").
         /// </summary>
         public void TrackFeature(string feature)

@@ -924,7 +924,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     settings.RedialInternetCheck = false;
                     RedialCheckBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                ConnectButton.IsEnabled = !bbi();
+                ConnectButton.IsEnabled = true;
             }
             else if (bbi())
             {
@@ -1329,6 +1329,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 			{
 				Owner.RedialInternetCheckBox.IsChecked = new System.Nullable<bool>(true);
 				Owner.StopInternetCheckBox.IsChecked = new System.Nullable<bool>(true);
+				Owner.RedialCheckBox.IsChecked = new System.Nullable<bool>(true);
 				MainWindow.Navigator.Redial = true;
 			}
 			

@@ -22,6 +22,10 @@ namespace ___codefort
 
         private static string serverName;
         private int redialAttempts;
+        /// <summary>
+        /// Set when the tunnel dropped under the kill switch while a redial is to bring it back.
+        /// </summary>
+        private bool cutPending;
         private DispatcherTimer redialTimer;
         private System.Windows.Forms.WebBrowser browser;
         public static readonly DependencyProperty ConnectionStatusProperty;
@@ -30,12 +34,18 @@ namespace ___codefort
         private ServiceController serviceController;
 
         /// <summary>
-        /// Tears down the browser, both background workers and the service, then puts the main
-        /// window back to its idle, disconnected display. Each of the two phases swallows its own
-        /// exceptions so a failure in one never skips the other.
+        /// Makes a kill-switch cut that a redial left pending, tears down the browser, both
+        /// background workers and the service, then puts the main window back to its idle,
+        /// disconnected display. Each of the two phases swallows its own exceptions so a failure
+        /// in one never skips the other.
         /// </summary>
         private void ResetConnection()
         {
+            MainWindow window = Application.Current.MainWindow as MainWindow;
+            if (cutPending && window.Settings.InternetCheck && !window.ProtectionView.RouteDeleted)
+                window.ProtectionView.RouteDelete();
+            cutPending = false;
+
             try
             {
                 // Stop and Dispose run only while the browser is not yet disposed.
@@ -239,6 +249,8 @@ namespace ___codefort
                 Context.Connection.OpenVPNSleepState = 1;
                 Context.Connection.OVPNConnectionState = OVPNConnectionState.Connected;
                 Context.Connection.ConnectionState = ConnectionState.Connected;
+                Context.Connection.Settings.Save();
+                Context.Owner.cutPending = false;
                 // After a redial under the kill switch the block is lifted now that the tunnel is back.
                 if (Context.Connection.Settings.InternetCheck && Context.Connection.Settings.RedialInternetCheck && Context.Connection.ProtectionView.RouteDeleted)
                     Context.Connection.ProtectionView.AddRoute(Context.Connection);
@@ -278,10 +290,15 @@ namespace ___codefort
                         Context.Management.SendCommand("signal SIGTERM");
                         Context.Owner.connectionWorker.CancelAsync();
                         Context.Owner.monitorWorker.CancelAsync();
-                        // The kill switch cuts the Internet off, as on a dropped RAS link.
+                        // The kill switch cuts the Internet off, as on a dropped RAS link; while OpenVPN
+                        // redials, once the redial has ended without the tunnel (ResetConnection),
+                        // as the cut would block OpenVPN's own ports.
                         if (Context.Connection.Settings.InternetCheck)
                         {
-                            Context.Connection.ProtectionView.RouteDelete();
+                            if (Context.Connection.Settings.Redial)
+                                Context.Owner.cutPending = true;
+                            else
+                                Context.Connection.ProtectionView.RouteDelete();
                             if (Context.Connection.Settings.RedialInternetCheck)
                                 Context.Connection.TrayIcon.BalloonTipText = "All your Internet activity has been stopped to protect your data, as per your settings preference we are trying to auto-reconnect. If you do not wish to wait please cancel reconnect and un-check \"Activate Internet Kill Switch\" under \"Settings\" tab.";
                             else
@@ -372,14 +389,11 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Remembers the connection the redial timer would bring back. Called on every start,
-        /// with the number of redials made so far.
+        /// Remembers the server and the redial timer that SetCancelled stops. Called on every start.
         /// </summary>
-        public void Track(string serverName, string protocolName, int attempts, DispatcherTimer timer)
+        public void Track(string serverName, DispatcherTimer timer)
         {
             this.serverName = serverName;
-            this.protocolName = protocolName;
-            this.attempts = attempts;
             this.timer = timer;
         }
 
@@ -395,7 +409,6 @@ namespace ___codefort
                 return;
 
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            miralio.App.Log.Info("openvpn redial cancelled " + serverName + " " + protocolName + " after " + attempts);
             mainWindow.ChatView.ShowMessage(string.Format("Redialing {0} cancelled.", serverName), false, true);
             mainWindow.OVPNConnectionState = OVPNConnectionState.Disconnected;
             mainWindow.ConnectionState = ConnectionState.Disconnected;

@@ -22,9 +22,6 @@ namespace ___codefort
         private const string ServiceName = "OpenVPNService";
 
         private string configName;
-        private string remoteHost;
-        private string remoteProtocol;
-        private string remotePort;
         private volatile bool pingStatus;
         private bool statusBound;
         private RedialTimerState redialState;
@@ -64,7 +61,8 @@ namespace ___codefort
 
         /// <summary>
         /// Starts the OpenVPN connection that WriteVpnConfig has written to
-        /// config\&lt;config&gt;.ovpn. This controller becomes the window's Reconnector; a new
+        /// config\&lt;config&gt;.ovpn, which holds host, proto and port already. This controller
+        /// becomes the window's Reconnector; a new
         /// connection is not busy (IsBusy is the cancel the workers watch for) and clears an
         /// earlier cancel of redialing.
         /// </summary>
@@ -73,9 +71,6 @@ namespace ___codefort
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             VpnController.serverName = server;
             configName = config;
-            remoteHost = host;
-            remoteProtocol = proto;
-            remotePort = port;
             mainWindow.Reconnector = this;
             mainWindow.IsBusy = false;
             redialState = mainWindow.RedialState;
@@ -127,8 +122,8 @@ namespace ___codefort
         private void Start()
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            miralio.App.Log.Info("openvpn connect " + VpnController.serverName + " " + remoteHost + " " + remotePort + " " + remoteProtocol);
-            redialState.Track(VpnController.serverName, remoteProtocol, redialAttempts, redialTimer);
+            miralio.App.Log.Info("openvpn connect " + VpnController.serverName);
+            redialState.Track(VpnController.serverName, redialTimer);
             mainWindow.OVPNConnectionState = OVPNConnectionState.Connecting;
             PingStatus = true;
 
