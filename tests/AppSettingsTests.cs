@@ -30,6 +30,7 @@ namespace Tests
         {
             AppSettings settings = new AppSettings(SettingsFile);
             settings.Username = "alice";
+            settings.ShouldSaveCredentials = true;
             settings.SuccessServerId = 42;
             settings.SuccessServerProtocol = ProtocolEnum.SSTP;
             settings.Redial = true;
@@ -40,6 +41,7 @@ namespace Tests
 
             AppSettings read = new AppSettings(SettingsFile);
             Assert.Equal("alice", read.Username);
+            Assert.True(read.ShouldSaveCredentials);
             Assert.Equal(42, read.SuccessServerId);
             Assert.Equal(ProtocolEnum.SSTP, read.SuccessServerProtocol);
             Assert.True(read.Redial);
@@ -49,16 +51,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ConnectionLogKeepsEveryLine()
+        public void ConnectionLogKeepsEveryLineAsGiven()
         {
             AppSettings settings = new AppSettings(SettingsFile);
             settings.AppendLog("Connected to Paris");
             settings.AppendLog("Disconnected");
 
-            string[] lines = File.ReadAllLines(settings.ConnectionLogPath);
-            Assert.Equal(2, lines.Length);
-            Assert.EndsWith("Connected to Paris", lines[0]);
-            Assert.EndsWith("Disconnected", lines[1]);
+            // The callers' lines carry their own time: they are kept as they are.
+            Assert.Equal(new[] { "Connected to Paris", "Disconnected" }, File.ReadAllLines(settings.ConnectionLogPath));
         }
     }
 }

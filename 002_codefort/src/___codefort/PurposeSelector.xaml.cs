@@ -82,7 +82,6 @@ namespace ___codefort {
             PurposeRadioList.ItemsSource = purposesView;
             Country.RootGrid = ServerListGrid;
             LoadPurposes();
-            purposeWorker.RunWorkerAsync();
         }
 
         private static void OnSelectedServerPropertyChanged(System.Windows.DependencyObject sender, System.Windows.DependencyPropertyChangedEventArgs e)
@@ -368,9 +367,19 @@ namespace ___codefort {
             }
         }
 
+        /// <summary>
+        /// Takes the servers.xml reply that the main window received; purposeWorker hands it on to
+        /// LoadServers.
+        /// </summary>
+        public void LoadServerList(string xml)
+        {
+            if (!purposeWorker.IsBusy)
+                purposeWorker.RunWorkerAsync(xml);
+        }
+
         private void OnPurposeWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            e.Result = DownloadPage(WebEndpoints.ServerListUrl);
+            e.Result = e.Argument;
         }
 
         private void OnPurposeWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)

@@ -412,9 +412,46 @@ namespace ___codefort
 			}
 		}
 
-		public string Ip { get; set; }
+		private string ip;
 
-		public string Location { get; set; }
+		private string location;
+
+		/// <summary>
+		/// The public IP and its location; the status line (CountryText) shows them whenever they change.
+		/// </summary>
+		public string Ip
+		{
+			get
+			{
+				return ip;
+			}
+			set
+			{
+				ip = value;
+				ShowIpLocation();
+			}
+		}
+
+		public string Location
+		{
+			get
+			{
+				return location;
+			}
+			set
+			{
+				location = value;
+				ShowIpLocation();
+			}
+		}
+
+		private void ShowIpLocation()
+		{
+			if (CountryText != null)
+			{
+				CountryText.Text = string.Format("{0} ({1})", location, ip);
+			}
+		}
 
 		public string Duration
 		{
@@ -2280,14 +2317,13 @@ namespace ___codefort
 
 		/// <summary>
 		/// Runs after MainWindow_Loaded: starts the timers that run all the time, the start-up
-		/// downloads (public IP/location, server list, OpenVPN version) and the background checks.
+		/// downloads (server list, OpenVPN version) and the background checks.
 		/// </summary>
 		private void OnWindowLoadedStartServices(object sender, RoutedEventArgs e)
 		{
 			Loaded -= OnWindowLoadedStartServices;
 			statusTimer.Start();
 			internetCheckTimer.Start();
-			WebEndpoints.Fetch("http://dialer.example/dialer/select-location/Dialer_XMLS/ip_location.php");
 			WebEndpoints.Fetch(WebEndpoints.ServerListUrl);
 			WebEndpoints.Fetch(WebEndpoints.OpenVpnVersionUrl);
 			corporatesWorker.RunWorkerAsync();
@@ -2500,15 +2536,16 @@ namespace ___codefort
 			Location = ipLocation.Location;
 			Settings.ClientIP = ipLocation.Ip;
 			Settings.ISOCode = ipLocation.IsoCode;
-			CountryText.Text = string.Format("{0} ({1})", Location, Ip);
 		}
 
 		/// <summary>
-		/// Fills the server lists; the first list of a run then restores the last server and
-		/// protocol (and connects when auto-connect is on and the credentials are there).
+		/// Fills the server lists of the purpose page and the server tab; the first list of a run
+		/// then restores the last server and protocol (and connects when auto-connect is on, a
+		/// server was restored and the credentials are there).
 		/// </summary>
 		private void OnServerListReceived(string xml)
 		{
+			ConnectionView.ViewModel.LoadServerList(xml);
 			if (!ConnectionView.ServerService.LoadServerList(xml))
 			{
 				return;
@@ -2519,7 +2556,7 @@ namespace ___codefort
 			}
 			isDefaultSelectionApplied = true;
 			ApplyDefaultSelection();
-			if (isAutoConnect && !IsExitConfirmed && SelectedServer != null && SelectedProtocol != ProtocolEnum.None)
+			if (isAutoConnect && !IsExitConfirmed && SelectedServer != null && SelectedServer != ServerList.Countries[0] && SelectedProtocol != ProtocolEnum.None)
 			{
 				ServerList.ConnectToVpn();
 			}

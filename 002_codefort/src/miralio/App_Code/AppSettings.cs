@@ -26,17 +26,9 @@ namespace miralio.App_Code
 
         private readonly Dictionary<int, string> chartDurations;
 
-        private string clientIP;
-
-        private string isoCode;
-
         private string username;
         private string password;
         private bool shouldSaveCredentials;
-        private int successServerId;
-        private ProtocolEnum successServerProtocol;
-        private string dedicatedServer;
-        private string dedicatedSharedKey;
         private string encryptionState;
         private bool redial;
         private bool autoConnect;
@@ -51,11 +43,6 @@ namespace miralio.App_Code
         private bool internetCheck;
         private bool redialInternetCheck;
         private bool stopInternetCheck;
-        private string defaultGateway;
-        private string revertDns;
-        private bool malwareActive;
-        private bool malwareState;
-        private string openVPNVersion;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -83,15 +70,15 @@ namespace miralio.App_Code
             this.chartDurations.Add((int)RefreshInterval.ThirtyMinutes, "30 minutes");
             this.chartDurations.Add((int)RefreshInterval.OneHour, "1 hour");
             this.chartDurations.Add((int)RefreshInterval.FiveHours, "5 hours");
-            this.clientIP = "";
-            this.isoCode = "";
+            this.ClientIP = "";
+            this.ISOCode = "";
             this.username = "";
             this.password = "";
             this.shouldSaveCredentials = false;
-            this.successServerId = 0;
-            this.successServerProtocol = ProtocolEnum.Automatic;
-            this.dedicatedServer = "";
-            this.dedicatedSharedKey = "";
+            this.SuccessServerId = 0;
+            this.SuccessServerProtocol = ProtocolEnum.Automatic;
+            this.DedicatedServer = "";
+            this.DedicatedSharedKey = "";
             this.encryptionState = "";
             this.redial = false;
             this.autoConnect = false;
@@ -106,11 +93,11 @@ namespace miralio.App_Code
             this.internetCheck = false;
             this.redialInternetCheck = false;
             this.stopInternetCheck = false;
-            this.defaultGateway = "";
-            this.revertDns = "";
-            this.malwareActive = false;
-            this.malwareState = false;
-            this.openVPNVersion = "";
+            this.DefaultGateway = "";
+            this.RevertDns = "";
+            this.MalwareActive = false;
+            this.MalwareState = false;
+            this.OpenVPNVersion = "";
             this.Load();
         }
 
@@ -118,7 +105,7 @@ namespace miralio.App_Code
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Miralio");
+                return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + miralio.App.DataFolderName;
             }
         }
 
@@ -152,42 +139,12 @@ namespace miralio.App_Code
         /// <summary>
         /// The public IP address of this computer, as the ip_location service gave it.
         /// </summary>
-        public string ClientIP
-        {
-            get
-            {
-                return this.clientIP;
-            }
-            set
-            {
-                if (this.clientIP == value)
-                {
-                    return;
-                }
-                this.clientIP = value;
-                this.OnPropertyChanged("ClientIP");
-            }
-        }
+        public string ClientIP { get; set; }
 
         /// <summary>
         /// The ISO country code of the public IP address, as the ip_location service gave it.
         /// </summary>
-        public string ISOCode
-        {
-            get
-            {
-                return this.isoCode;
-            }
-            set
-            {
-                if (this.isoCode == value)
-                {
-                    return;
-                }
-                this.isoCode = value;
-                this.OnPropertyChanged("ISOCode");
-            }
-        }
+        public string ISOCode { get; set; }
 
         /// <summary>
         /// The purposes list kept in the data folder.
@@ -273,73 +230,13 @@ namespace miralio.App_Code
             }
         }
 
-        public int SuccessServerId
-        {
-            get
-            {
-                return this.successServerId;
-            }
-            set
-            {
-                if (this.successServerId == value)
-                {
-                    return;
-                }
-                this.successServerId = value;
-                this.OnPropertyChanged("SuccessServerId");
-            }
-        }
+        public int SuccessServerId { get; set; }
 
-        public ProtocolEnum SuccessServerProtocol
-        {
-            get
-            {
-                return this.successServerProtocol;
-            }
-            set
-            {
-                if (this.successServerProtocol == value)
-                {
-                    return;
-                }
-                this.successServerProtocol = value;
-                this.OnPropertyChanged("SuccessServerProtocol");
-            }
-        }
+        public ProtocolEnum SuccessServerProtocol { get; set; }
 
-        public string DedicatedServer
-        {
-            get
-            {
-                return this.dedicatedServer;
-            }
-            set
-            {
-                if (this.dedicatedServer == value)
-                {
-                    return;
-                }
-                this.dedicatedServer = value;
-                this.OnPropertyChanged("DedicatedServer");
-            }
-        }
+        public string DedicatedServer { get; set; }
 
-        public string DedicatedSharedKey
-        {
-            get
-            {
-                return this.dedicatedSharedKey;
-            }
-            set
-            {
-                if (this.dedicatedSharedKey == value)
-                {
-                    return;
-                }
-                this.dedicatedSharedKey = value;
-                this.OnPropertyChanged("DedicatedSharedKey");
-            }
-        }
+        public string DedicatedSharedKey { get; set; }
 
         public string EncryptionState
         {
@@ -581,90 +478,15 @@ namespace miralio.App_Code
             }
         }
 
-        public string DefaultGateway
-        {
-            get
-            {
-                return this.defaultGateway;
-            }
-            set
-            {
-                if (this.defaultGateway == value)
-                {
-                    return;
-                }
-                this.defaultGateway = value;
-                this.OnPropertyChanged("DefaultGateway");
-            }
-        }
+        public string DefaultGateway { get; set; }
 
-        public string RevertDns
-        {
-            get
-            {
-                return this.revertDns;
-            }
-            set
-            {
-                if (this.revertDns == value)
-                {
-                    return;
-                }
-                this.revertDns = value;
-                this.OnPropertyChanged("RevertDns");
-            }
-        }
+        public string RevertDns { get; set; }
 
-        public bool MalwareActive
-        {
-            get
-            {
-                return this.malwareActive;
-            }
-            set
-            {
-                if (this.malwareActive == value)
-                {
-                    return;
-                }
-                this.malwareActive = value;
-                this.OnPropertyChanged("MalwareActive");
-            }
-        }
+        public bool MalwareActive { get; set; }
 
-        public bool MalwareState
-        {
-            get
-            {
-                return this.malwareState;
-            }
-            set
-            {
-                if (this.malwareState == value)
-                {
-                    return;
-                }
-                this.malwareState = value;
-                this.OnPropertyChanged("MalwareState");
-            }
-        }
+        public bool MalwareState { get; set; }
 
-        public string OpenVPNVersion
-        {
-            get
-            {
-                return this.openVPNVersion;
-            }
-            set
-            {
-                if (this.openVPNVersion == value)
-                {
-                    return;
-                }
-                this.openVPNVersion = value;
-                this.OnPropertyChanged("OpenVPNVersion");
-            }
-        }
+        public string OpenVPNVersion { get; set; }
 
         /// <summary>
         /// Adds a line to the connection log (connection.log beside settings.xml).
@@ -674,7 +496,7 @@ namespace miralio.App_Code
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(this.settingsPath));
-                File.AppendAllText(this.ConnectionLogPath, string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} {1}{2}", DateTime.Now, log, Environment.NewLine));
+                File.AppendAllText(this.ConnectionLogPath, log + Environment.NewLine);
             }
             catch (IOException ex)
             {
@@ -695,10 +517,10 @@ namespace miralio.App_Code
             WriteValue(document, root, "Username", this.username);
             WriteValue(document, root, "Password", this.password);
             WriteValue(document, root, "ShouldSaveCredentials", Convert.ToString(this.shouldSaveCredentials, CultureInfo.InvariantCulture));
-            WriteValue(document, root, "SuccessServerId", Convert.ToString(this.successServerId, CultureInfo.InvariantCulture));
-            WriteValue(document, root, "SuccessServerProtocol", this.successServerProtocol.ToString());
-            WriteValue(document, root, "DedicatedServer", this.dedicatedServer);
-            WriteValue(document, root, "DedicatedSharedKey", this.dedicatedSharedKey);
+            WriteValue(document, root, "SuccessServerId", Convert.ToString(this.SuccessServerId, CultureInfo.InvariantCulture));
+            WriteValue(document, root, "SuccessServerProtocol", this.SuccessServerProtocol.ToString());
+            WriteValue(document, root, "DedicatedServer", this.DedicatedServer);
+            WriteValue(document, root, "DedicatedSharedKey", this.DedicatedSharedKey);
             WriteValue(document, root, "EncryptionState", this.encryptionState);
             WriteValue(document, root, "Redial", Convert.ToString(this.redial, CultureInfo.InvariantCulture));
             WriteValue(document, root, "AutoConnect", Convert.ToString(this.autoConnect, CultureInfo.InvariantCulture));
@@ -713,11 +535,11 @@ namespace miralio.App_Code
             WriteValue(document, root, "InternetCheck", Convert.ToString(this.internetCheck, CultureInfo.InvariantCulture));
             WriteValue(document, root, "RedialInternetCheck", Convert.ToString(this.redialInternetCheck, CultureInfo.InvariantCulture));
             WriteValue(document, root, "StopInternetCheck", Convert.ToString(this.stopInternetCheck, CultureInfo.InvariantCulture));
-            WriteValue(document, root, "DefaultGateway", this.defaultGateway);
-            WriteValue(document, root, "RevertDns", this.revertDns);
-            WriteValue(document, root, "MalwareActive", Convert.ToString(this.malwareActive, CultureInfo.InvariantCulture));
-            WriteValue(document, root, "MalwareState", Convert.ToString(this.malwareState, CultureInfo.InvariantCulture));
-            WriteValue(document, root, "OpenVPNVersion", this.openVPNVersion);
+            WriteValue(document, root, "DefaultGateway", this.DefaultGateway);
+            WriteValue(document, root, "RevertDns", this.RevertDns);
+            WriteValue(document, root, "MalwareActive", Convert.ToString(this.MalwareActive, CultureInfo.InvariantCulture));
+            WriteValue(document, root, "MalwareState", Convert.ToString(this.MalwareState, CultureInfo.InvariantCulture));
+            WriteValue(document, root, "OpenVPNVersion", this.OpenVPNVersion);
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(this.settingsPath));
@@ -758,10 +580,10 @@ namespace miralio.App_Code
             this.username = ReadString(root, "Username", this.username);
             this.password = ReadString(root, "Password", this.password);
             this.shouldSaveCredentials = ReadBool(root, "ShouldSaveCredentials", this.shouldSaveCredentials);
-            this.successServerId = ReadInt(root, "SuccessServerId", this.successServerId);
-            this.successServerProtocol = ReadProtocol(root, "SuccessServerProtocol", this.successServerProtocol);
-            this.dedicatedServer = ReadString(root, "DedicatedServer", this.dedicatedServer);
-            this.dedicatedSharedKey = ReadString(root, "DedicatedSharedKey", this.dedicatedSharedKey);
+            this.SuccessServerId = ReadInt(root, "SuccessServerId", this.SuccessServerId);
+            this.SuccessServerProtocol = ReadProtocol(root, "SuccessServerProtocol", this.SuccessServerProtocol);
+            this.DedicatedServer = ReadString(root, "DedicatedServer", this.DedicatedServer);
+            this.DedicatedSharedKey = ReadString(root, "DedicatedSharedKey", this.DedicatedSharedKey);
             this.encryptionState = ReadString(root, "EncryptionState", this.encryptionState);
             this.redial = ReadBool(root, "Redial", this.redial);
             this.autoConnect = ReadBool(root, "AutoConnect", this.autoConnect);
@@ -776,11 +598,11 @@ namespace miralio.App_Code
             this.internetCheck = ReadBool(root, "InternetCheck", this.internetCheck);
             this.redialInternetCheck = ReadBool(root, "RedialInternetCheck", this.redialInternetCheck);
             this.stopInternetCheck = ReadBool(root, "StopInternetCheck", this.stopInternetCheck);
-            this.defaultGateway = ReadString(root, "DefaultGateway", this.defaultGateway);
-            this.revertDns = ReadString(root, "RevertDns", this.revertDns);
-            this.malwareActive = ReadBool(root, "MalwareActive", this.malwareActive);
-            this.malwareState = ReadBool(root, "MalwareState", this.malwareState);
-            this.openVPNVersion = ReadString(root, "OpenVPNVersion", this.openVPNVersion);
+            this.DefaultGateway = ReadString(root, "DefaultGateway", this.DefaultGateway);
+            this.RevertDns = ReadString(root, "RevertDns", this.RevertDns);
+            this.MalwareActive = ReadBool(root, "MalwareActive", this.MalwareActive);
+            this.MalwareState = ReadBool(root, "MalwareState", this.MalwareState);
+            this.OpenVPNVersion = ReadString(root, "OpenVPNVersion", this.OpenVPNVersion);
         }
 
         private static string ReadValue(XmlElement root, string name)
