@@ -7,8 +7,8 @@ namespace Tests
 {
     /// <summary>
     /// The client's settings, kept in settings.xml: those saved from the settings page, the server
-    /// and protocol last connected to (restored at start-up), the DNS to put back when secure DNS is
-    /// turned off; and the connection log of the status display.
+    /// and protocol last connected to (restored at start-up), the DNS that secure DNS puts on every
+    /// adapter and the one to put back when it is turned off; and the connection log of the status display.
     /// </summary>
     public sealed class AppSettingsTests : IDisposable
     {
@@ -37,6 +37,8 @@ namespace Tests
             settings.Bound = 250;
             settings.EncryptionState = "High Security Mode (256 bit encryption)";
             settings.RevertDns = "8.8.4.4===Ethernet---SYSTEM\\Interfaces\\{1}<<<";
+            Assert.Equal("8.8.8.8", settings.DnsIP);
+            settings.DnsIP = "9.9.9.9";
             settings.Save();
 
             AppSettings read = new AppSettings(SettingsFile);
@@ -48,6 +50,7 @@ namespace Tests
             Assert.Equal(250, read.Bound);
             Assert.Equal("High Security Mode (256 bit encryption)", read.EncryptionState);
             Assert.Equal("8.8.4.4===Ethernet---SYSTEM\\Interfaces\\{1}<<<", read.RevertDns);
+            Assert.Equal("9.9.9.9", read.DnsIP);
         }
 
         [Fact]

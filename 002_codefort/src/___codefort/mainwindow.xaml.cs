@@ -2202,6 +2202,7 @@ namespace ___codefort
 		{
 			Settings = (AppSettings)Application.Current.Resources["appSettings"];
 			isAutoConnect = Settings.AutoConnect;
+			DnsIP = Settings.DnsIP;
 			protocols = new Dictionary<ProtocolEnum, string>();
 			protocols.Add(ProtocolEnum.Automatic, "Automatic");
 			protocols.Add(ProtocolEnum.PPTP, "PPTP");

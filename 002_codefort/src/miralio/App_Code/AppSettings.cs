@@ -95,6 +95,7 @@ namespace miralio.App_Code
             this.stopInternetCheck = false;
             this.DefaultGateway = "";
             this.RevertDns = "";
+            this.DnsIP = "8.8.8.8";
             this.MalwareActive = false;
             this.MalwareState = false;
             this.OpenVPNVersion = "";
@@ -482,6 +483,8 @@ namespace miralio.App_Code
 
         public string RevertDns { get; set; }
 
+        public string DnsIP { get; set; }
+
         public bool MalwareActive { get; set; }
 
         public bool MalwareState { get; set; }
@@ -537,6 +540,7 @@ namespace miralio.App_Code
             WriteValue(document, root, "StopInternetCheck", Convert.ToString(this.stopInternetCheck, CultureInfo.InvariantCulture));
             WriteValue(document, root, "DefaultGateway", this.DefaultGateway);
             WriteValue(document, root, "RevertDns", this.RevertDns);
+            WriteValue(document, root, "DnsIP", this.DnsIP);
             WriteValue(document, root, "MalwareActive", Convert.ToString(this.MalwareActive, CultureInfo.InvariantCulture));
             WriteValue(document, root, "MalwareState", Convert.ToString(this.MalwareState, CultureInfo.InvariantCulture));
             WriteValue(document, root, "OpenVPNVersion", this.OpenVPNVersion);
@@ -600,6 +604,7 @@ namespace miralio.App_Code
             this.stopInternetCheck = ReadBool(root, "StopInternetCheck", this.stopInternetCheck);
             this.DefaultGateway = ReadString(root, "DefaultGateway", this.DefaultGateway);
             this.RevertDns = ReadString(root, "RevertDns", this.RevertDns);
+            this.DnsIP = ReadString(root, "DnsIP", this.DnsIP);
             this.MalwareActive = ReadBool(root, "MalwareActive", this.MalwareActive);
             this.MalwareState = ReadBool(root, "MalwareState", this.MalwareState);
             this.OpenVPNVersion = ReadString(root, "OpenVPNVersion", this.OpenVPNVersion);
