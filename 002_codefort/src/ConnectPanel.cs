@@ -16,6 +16,11 @@ public sealed partial class ConnectPanel : UserControl
 {
     public void Connect()
     {
+        Connect(statusMessage);
+    }
+
+    public void Connect(string reply)
+    {
         MainWindow app = Application.Current.MainWindow as MainWindow;
         ServerEntry country = SelectedCountry;
         if (app.ConnectionState == ConnectionState.Disconnected)
@@ -24,10 +29,11 @@ public sealed partial class ConnectPanel : UserControl
         }
         try
         {
-            // statusMessage is the decoded worker response, split on commas. Index 0 is matched
-            // against Force_ENC and used as the entry name, index 1 or 2 is the server address, so
-            // a reply with fewer fields throws and ends in PrepareConnection.
-            string[] vpnS = statusMessage.Split(new char[] { ',' });
+            // reply is the decoded worker response (this panel's statusMessage, or the purpose
+            // page's StatusText), split on commas. Index 0 is matched against Force_ENC and used
+            // as the entry name, index 1 or 2 is the server address, so a reply with fewer fields
+            // throws and ends in PrepareConnection.
+            string[] vpnS = reply.Split(new char[] { ',' });
             try
             {
                 // A failure here, such as a null Force_ENC or an empty reply, is swallowed so the
