@@ -65,7 +65,7 @@ namespace Tests
             string output = Run("-install");
 
             Assert.True(File.Exists(ServiceFile("OpenVPNService")));
-            Assert.Equal("everyone=F", File.ReadAllText(ServiceFile("OpenVPNService.acl")).Trim());
+            Assert.Equal("everyone=STOE", File.ReadAllText(ServiceFile("OpenVPNService.acl")).Trim());
             Assert.EndsWith("Key Created", output.Trim());
             XElement values = XElement.Load(Path.Combine(KeyFolder("software/wow6432node/openvpn"), "values.xml"));
             var written = values.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);

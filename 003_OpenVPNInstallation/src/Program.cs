@@ -162,7 +162,7 @@ namespace OpenVPNInstallation
 
                 }
 
-                // ASSIGNING SERVICE RIGHTS TO ADMINISTRATOR OR ANYONE CAN START THE SERVICE
+                // ASSIGNING SERVICE RIGHTS SO THAT ANYONE CAN QUERY, START AND STOP THE SERVICE
 
 
                 try
@@ -177,7 +177,7 @@ namespace OpenVPNInstallation
 
                     string arg;
 
-                    arg = @"/SERVICE ""OpenVPNService"" /GRANT=everyone=F";
+                    arg = @"/SERVICE ""OpenVPNService"" /GRANT=everyone=STOE";
 
 
                     // ASSIGNING SERVICE RIGHTS TO everyone
@@ -320,11 +320,12 @@ namespace OpenVPNInstallation
                             openvpnKey.SetValue("priority", "NORMAL_PRIORITY_CLASS");
                             openvpnKey.SetValue("service_only", "1");
                             openvpnKey.Close();
+                            x64key.Close();
                             Console.WriteLine("Key Created");
                         }
-                        catch
+                        catch (Exception e)
                         {
-
+                            Console.WriteLine("Exception:" + e.ToString());
                         }
                 }
                 else
@@ -377,12 +378,13 @@ namespace OpenVPNInstallation
                         openvpnKey.SetValue("priority", "NORMAL_PRIORITY_CLASS");
                         openvpnKey.SetValue("service_only", "1");
                         openvpnKey.Close();
+                        x86key.Close();
                         Console.WriteLine("Key Created");
 
                     }
-                    catch
+                    catch (Exception e)
                     {
-
+                        Console.WriteLine("Exception:" + e.ToString());
                     }
                 }
 
