@@ -223,7 +223,7 @@ public sealed partial class ConnectPanel : UserControl
             app.KillSwitchView.SecondaryButton.IsEnabled = true;
             app.KillSwitchView.OptionsButton.IsEnabled = true;
             app.ConnectButton.IsEnabled = true;
-            if (SelectedProtocol == 4 || SelectedProtocol == 5 || app.Navigation.Protocol == ProtocolEnum.SSTP)
+            if (SelectedProtocol == 4 || SelectedProtocol == 5 || app.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
             {
                 ChooseServer();
             }

@@ -90,11 +90,12 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         if (!application.ConnectionView.ServerService.IsDedicatedServerSelected)
         {
             List<ServerEntry> targetServers = application.ConnectionView.ServerService.GetSelectedCountryServers();
-            // The count is never negative. Random.Next(0) returns 0, so an empty list makes the
-            // indexing below throw.
+            // The count is never negative. With no server of the country in the list the panel's
+            // own selection is dialled, as in StartConnection.
             int serverCount = targetServers.Count > 0 ? targetServers.Count : 0;
             int index = new Random().Next(serverCount);
-            selectedCountry = targetServers[index];
+            if (serverCount > 0)
+                selectedCountry = targetServers[index];
         }
         miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
         if (SelectedProtocol == 2)

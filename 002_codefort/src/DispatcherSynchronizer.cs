@@ -43,7 +43,8 @@ public sealed class DispatcherSynchronizer : System.ComponentModel.ISynchronizeI
             var op = myResult.AsyncState as DispatcherOperation;
             if (op != null)
             {
-                return op.Wait();
+                op.Wait();
+                return op.Result;
             }
         }
         return null;

@@ -289,6 +289,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             foreach (DnsEntry entry in DnsEntries)
             {
                 result = string.Compare(mainWindow.DnsIP, entry.NO);
+                if (result != 0)
+                    break;
             }
         }
         catch (Exception ex)
@@ -386,6 +388,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                             string dns = (string)key.GetValue(nameServer);
                             entries.Add(new DnsEntry(dns, networkInterface.Name, path));
                         }
+                        key.Close();
                     }
                     catch (Exception ex)
                     {
@@ -423,6 +426,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         {
             UdpClient udpClient = new UdpClient("8.8.8.8", 1);
             IPEndPoint endPoint = (IPEndPoint)udpClient.Client.LocalEndPoint;
+            udpClient.Close();
             IPAddress localAddress = endPoint.Address;
             NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
             for (int i = 0; i < interfaces.Length; i++)
@@ -449,10 +453,12 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                                     if (string.Equals(valueName.ToLower(), nameServer.ToLower()))
                                     {
                                         string dns = (string)key.GetValue("NameServer");
+                                        key.Close();
                                         return new DnsEntry(dns, networkInterface.Name, path);
                                     }
                                 }
                             }
+                            key.Close();
                         }
                     }
                 }
@@ -474,6 +480,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.Ip, true);
                 key.SetValue("NameServer", dns);
+                key.Close();
             }
             foreach (DnsEntry entry in DnsEntries)
             {
@@ -545,6 +552,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 SpeedChartStaticC.Log(entry.Ip + entry.Name + entry.NO);
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.Ip, true);
                 key.SetValue("NameServer", entry.NO);
+                key.Close();
             }
         }
         catch (Exception ex)
@@ -686,7 +694,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 return;
             }
-            if ((string)comboBox.SelectedValue == settings.EncryptionState)
+            if ((string)comboBox.SelectedValue != settings.EncryptionState)
             {
                 if (comboBox.SelectedIndex == 1)
                 {
@@ -697,8 +705,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 else if (comboBox.SelectedIndex == 2)
                 {
                     mainWindow.EncryptionValue = EncryptionValue.Option3;
-                    mainWindow.ConnectionView.ViewModel.HighSecurityIcon.Visibility = System.Windows.Visibility.Collapsed;
-                    mainWindow.ConnectionView.ViewModel.StandardSecurityIcon.Visibility = System.Windows.Visibility.Visible;
+                    mainWindow.ConnectionView.ViewModel.HighSecurityIcon.Visibility = System.Windows.Visibility.Visible;
+                    mainWindow.ConnectionView.ViewModel.StandardSecurityIcon.Visibility = System.Windows.Visibility.Collapsed;
                 }
                 else if (comboBox.SelectedIndex == 0)
                 {
@@ -831,7 +839,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                         stateProcess.StartInfo.Arguments = stateArguments;
                         stateProcess.Start();
                         stateProcess.Close();
-                        string policyArguments = "advfirewall set publicprofile firewallpolicy blockinbound,allowoutbound";
+                        string policyArguments = "advfirewall set publicprofile firewallpolicy blockinboundalways,allowoutbound";
                         Process policyProcess = new Process();
                         policyProcess.StartInfo.CreateNoWindow = true;
                         policyProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -857,7 +865,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                         stateProcess.StartInfo.Arguments = stateArguments;
                         stateProcess.Start();
                         stateProcess.Close();
-                        string policyArguments = "advfirewall set publicprofile firewallpolicy blockinboundalways,allowoutbound";
+                        string policyArguments = "advfirewall set publicprofile firewallpolicy blockinbound,allowoutbound";
                         Process policyProcess = new Process();
                         policyProcess.StartInfo.CreateNoWindow = true;
                         policyProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;

@@ -94,10 +94,11 @@ public void ShowNotification(string message, bool isError, bool autoHide)
 	IsError = isError;
 	IsClosing = false;
 	PendingMessage = "";
-	// NotificationTimer_Tick clears the notice when IsShown is off and leaves it up otherwise.
-	IsShown = !autoHide;
+	// Only a notice that hides itself starts the timer, whose tick clears it.
+	IsShown = true;
 	Visibility = Visibility.Visible;
-	notificationTimer.Start();
+	if (autoHide)
+		notificationTimer.Start();
 	return;
 }
 
@@ -153,11 +154,12 @@ private void NotificationTimer_Tick(object sender, EventArgs e)
 	// While a message is up, a tick means its display time has run out.
 	if (IsShown)
 	{
-		// Nothing queued: stop and mark hidden so the next tick does not start the reset branch.
+		// Nothing queued: the display time is over, so the timer stops and the panel is cleared.
 		if (string.IsNullOrEmpty(PendingMessage))
 		{
 			notificationTimer.Stop();
 			IsShown = false;
+			ResetControl();
 			return;
 		}
 

@@ -16,7 +16,7 @@ namespace ___codefort
         /// Stores the chosen server and protocol, writes the tunnel configuration from the two
         /// comma-separated values in the purpose selector's status text, stops any running session,
         /// then records the tunnel adapter. Any exception, including a status text without a comma,
-        /// is swallowed, so the steps before the failure stay applied.
+        /// is logged, and the steps before the failure stay applied.
         /// </summary>
         public void SaveConnectionSettings()
         {
@@ -79,8 +79,9 @@ namespace ___codefort
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                SpeedChartStaticC.Log(ex.ToString());
             }
         }
 
@@ -130,14 +131,15 @@ namespace ___codefort
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                SpeedChartStaticC.Log(ex.ToString());
             }
         }
 
         /// <summary>
         /// This matches SaveServer but also stops the running session, and it shows any exception
-        /// in a message box instead of swallowing it.
+        /// in a message box instead of logging it.
         /// </summary>
         public void SaveServerWithLogging(string serverName)
         {
@@ -190,7 +192,7 @@ namespace ___codefort
 
         /// <summary>
         /// This only runs while a connection is not Disconnected. It uses statusMessage, which must
-        /// hold at least one comma, and it does not stop the session. Failures are swallowed.
+        /// hold at least one comma, and it does not stop the session. Failures are logged.
         /// </summary>
         public void RefreshAdapterSettings()
         {
@@ -239,8 +241,9 @@ namespace ___codefort
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    SpeedChartStaticC.Log(ex.ToString());
                 }
             }
         }

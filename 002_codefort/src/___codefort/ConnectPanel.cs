@@ -247,10 +247,11 @@ namespace ___codefort
             // The "ZZZ" sort key is set on every call, even when the entry is not added to the
             // list below.
             country.Sort = "ZZZ";
-            // A country is added only while no current country is tracked. Otherwise the list
-            // stays as it is, and only the tracked reference moves to the new entry.
-            if (currentCountry == null)
+            // A country that is not the tracked one replaces it in the list; adding the tracked
+            // one again leaves the list as it is.
+            if (currentCountry != country)
             {
+                Countries.Remove(currentCountry);
                 Countries.Add(country);
             }
             currentCountry = country;

@@ -145,7 +145,9 @@ namespace ___codefort
                         File.WriteAllText(FilePath, "");
                         FileSecurity fs = File.GetAccessControl(FilePath);
 
-                        SecurityIdentifier dir = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        // Write access goes to the signed-in user alone, who may run the program
+                        // again without administrator rights.
+                        SecurityIdentifier dir = identity.User;
                         fs.AddAccessRule(new FileSystemAccessRule(dir, FileSystemRights.Write, AccessControlType.Allow));
                         File.SetAccessControl(FilePath, fs);
                     }

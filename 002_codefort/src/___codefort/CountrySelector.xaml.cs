@@ -781,9 +781,9 @@ namespace ___codefort
                 return;
             }
 
-            // This runs before the selection checks, so the checks and the dial below see a fresh
-            // DedicatedServer entry rather than one left from an earlier selection.
-            ResetDedicatedServer();
+            // The entry that holds the typed dedicated URL is kept for the checks and the dial
+            // below; only a missing one is created.
+            if (DedicatedServer == null) ResetDedicatedServer();
 
             if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
             if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }

@@ -61,8 +61,8 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// True when a server offers the purpose with do_enc=1, i.e. the purpose runs without
-        /// encryption.
+        /// True when a server offers the purpose with do_enc=1, i.e. the purpose is run
+        /// encrypted (the purpose page shows the high-security icon).
         /// </summary>
         public bool ald(int purposeId)
         {

@@ -95,10 +95,11 @@ public void Show(string message, bool isError, bool autoHide)
 	IsError = isError;
 	IsClosing = false;
 	PendingMessage = "";
-	// NotificationTimer_Tick clears the notice when IsShown is off and leaves it up otherwise.
-	IsShown = !autoHide;
+	// Only a notice that hides itself starts the timer, whose tick clears it.
+	IsShown = true;
 	Visibility = Visibility.Visible;
-	notificationTimer.Start();
+	if (autoHide)
+		notificationTimer.Start();
 	return;
 }
 
@@ -158,12 +159,12 @@ private void NotificationTimer_Tick(object sender, EventArgs e)
 	// While a message is up, a tick means its display time has run out.
 	if (IsShown)
 	{
-		// Nothing queued: stop and mark hidden, so the next tick does not reach the reset branch
-		// below.
+		// Nothing queued: the display time is over, so the timer stops and the panel is cleared.
 		if (string.IsNullOrEmpty(PendingMessage))
 		{
 			notificationTimer.Stop();
 			IsShown = false;
+			ResetControl();
 			return;
 		}
 

@@ -129,13 +129,13 @@ namespace ___codefort
             [DispId(106)]
             void Stop();
             [DispId(200)]
-            object ActiveDocument { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+            object Application { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
             [DispId(201)]
-            object Container { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
-            [DispId(202)]
-            object TopLevelContainer { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
-            [DispId(203)]
             object Parent { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+            [DispId(202)]
+            object Container { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+            [DispId(203)]
+            object ActiveDocument { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
             [DispId(204)]
             bool TopLevel { get; }
             [DispId(205)]

@@ -36,8 +36,8 @@ namespace ___codefort
         /// <summary>
         /// Makes a kill-switch cut that a redial left pending, tears down the browser, both
         /// background workers and the service, then puts the main window back to its idle,
-        /// disconnected display. Each of the two phases swallows its own exceptions so a failure
-        /// in one never skips the other.
+        /// disconnected display. Each of the three phases (browser, workers and service, window)
+        /// swallows its own exceptions so a failure in one never skips the others.
         /// </summary>
         private void ResetConnection()
         {
@@ -68,10 +68,16 @@ namespace ___codefort
                 connectionWorker.Dispose();
                 monitorWorker.Dispose();
 
-                // If anything above throws, the catch below skips stopping the service and every
-                // window reset that follows.
+                // If anything above throws, the catch below skips stopping the service, but not
+                // the window reset that follows.
                 serviceController.Stop();
+            }
+            catch
+            {
+            }
 
+            try
+            {
                 // A null main window or one of another type throws here, and the swallowed
                 // exception leaves the display unchanged.
                 MainWindow mainWindow = Application.Current.MainWindow as MainWindow;

@@ -183,6 +183,8 @@ namespace ___codefort {
                     }
                     catch
                     {
+                        if (reader != null)
+                            reader.Close();
                         InstanceHolder059.esw(settings.VF, settings.VC, InstanceHolder059.Instance2);
                         reader = System.Xml.XmlReader.Create(settings.VF);
                         document = System.Xml.Linq.XDocument.Load(reader);
@@ -215,8 +217,9 @@ namespace ___codefort {
                                                                                                       select element);
                 PurposeComboBox.ItemsSource = Purposes;
             }
-            catch
+            catch (System.Exception ex)
             {
+                miralio.App.Log.Info("Exception in LoadPurposes:" + ex.ToString());
             }
             ProtocolComboBox.SelectedIndex = 0;
         }
@@ -240,6 +243,9 @@ namespace ___codefort {
                         if (serverElement.Attribute("id") == null
                             || serverElement.Element("host") == null
                             || serverElement.Element("host_sstp") == null
+                            || serverElement.Element("protocols") == null
+                            || serverElement.Element("purposes") == null
+                            || serverElement.Element("location") == null
                             || serverElement.Element("location").Element("city") == null
                             || serverElement.Element("location").Element("country") == null)
                             continue;
@@ -593,12 +599,12 @@ namespace ___codefort {
                 mainWindow.Enc = miralio.App_Code.Enc.Disable;
                 encryptionFlag = 1;
             }
-            if (mainWindow.Enc == miralio.App_Code.Enc.Disable)
+            if (mainWindow.Enc == miralio.App_Code.Enc.Enable)
             {
                 HighSecurityIcon.Visibility = Visibility.Collapsed;
                 StandardSecurityIcon.Visibility = Visibility.Visible;
             }
-            else if (mainWindow.Enc == miralio.App_Code.Enc.Enable)
+            else if (mainWindow.Enc == miralio.App_Code.Enc.Disable)
             {
                 StandardSecurityIcon.Visibility = Visibility.Collapsed;
                 HighSecurityIcon.Visibility = System.Windows.Visibility.Visible;
@@ -616,8 +622,8 @@ namespace ___codefort {
             }
             else if (string.Compare(AdapterHelper.egd(mainWindow.Settings.EncryptionState, AdapterHelper.efa), AdapterHelper.egd("High Security Mode (256 bit encryption)", AdapterHelper.efa)) == 0)
             {
-                HighSecurityIcon.Visibility = Visibility.Collapsed;
-                StandardSecurityIcon.Visibility = Visibility.Visible;
+                StandardSecurityIcon.Visibility = Visibility.Collapsed;
+                HighSecurityIcon.Visibility = Visibility.Visible;
             }
         }
 

@@ -265,8 +265,7 @@ namespace ___codefort
 
             SeriesData y = new SeriesData();
 
-            // Negative deltas are not clamped in this method, so a counter reset subtracts from
-            // the window totals.
+            // A counter that went backwards gives no delta, as in RecordSample.
             if (e.In > 0.0)
             {
                 y.In = e.In - this.previousSample.In;
@@ -276,11 +275,21 @@ namespace ___codefort
                 y.In = 0.0;
             }
 
+            if (y.In < 0.0)
+            {
+                y.In = 0.0;
+            }
+
             if (e.Out > 0.0)
             {
                 y.Out = e.Out - this.previousSample.Out;
             }
             else
+            {
+                y.Out = 0.0;
+            }
+
+            if (y.Out < 0.0)
             {
                 y.Out = 0.0;
             }

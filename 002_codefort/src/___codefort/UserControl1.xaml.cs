@@ -17,7 +17,8 @@ namespace ___codefort
         /// <summary>
         /// Rewrites the OpenVPN config in place and then starts the tunnel. The remote line and the
         /// launcher call both follow the same rule: only OpenVPN_TCP uses tcp, every other protocol
-        /// value uses udp. Any failure is logged, and nothing is rethrown.
+        /// value uses udp. Any failure is logged, and nothing is rethrown; a config that could not
+        /// be written starts no tunnel.
         /// </summary>
         public void WriteVpnConfig(ProtocolEnum protocol, string server, string host, string port)
         {
@@ -112,10 +113,15 @@ namespace ___codefort
                 }
                 catch (Exception ex)
                 {
+                    // Without a written config the tunnel is not started; the window goes back to
+                    // its disconnected state.
                     SpeedChartStaticC.Log(ex.ToString());
+                    onVar.ChatView.ShowMessage("Unable to write the OpenVPN configuration.", true, true);
+                    onVar.OVPNConnectionState = OVPNConnectionState.Disconnected;
+                    onVar.ConnectionState = ConnectionState.Disconnected;
+                    onVar.EnableGui();
+                    return;
                 }
-                // Reached even when the config rewrite above failed, because that inner catch only
-                // logs. The tunnel then starts with whatever file is on disk.
                 this.Launcher = new VpnController();
                 if (protocol != ProtocolEnum.OpenVPN_TCP)
                 {

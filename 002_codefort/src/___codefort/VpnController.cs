@@ -160,12 +160,6 @@ namespace ___codefort
                 miralio.App.Log.Info("openvpn start failed " + ex.ToString());
                 session = null;
                 mainWindow.ChatView.ShowMessage("Unable to start the OpenVPN service.", true, true);
-                // ResetConnection skips the window when the service never started (stopping it
-                // throws), so the window is put back here first.
-                mainWindow.OVPNConnectionState = OVPNConnectionState.Disconnected;
-                mainWindow.ConnectionState = ConnectionState.Disconnected;
-                mainWindow.IsBusy = false;
-                mainWindow.EnableGui();
                 ResetConnection();
             }
         }

@@ -56,9 +56,8 @@ namespace ___codefort
                 {
                     string xmlData = Encoding.Default.GetString(e.Result);
                     // Keeps the response up to and including the first "</xml>", which is six
-                    // characters long. If the tag is missing, IndexOf returns -1 and this keeps
-                    // the first five characters; a response shorter than five characters throws.
-                    string resultData = xmlData.Substring(0, xmlData.IndexOf("</xml>") + 6);
+                    // characters long. A response without the tag is shown whole.
+                    string resultData = xmlData.IndexOf("</xml>") < 0 ? xmlData : xmlData.Substring(0, xmlData.IndexOf("</xml>") + 6);
 
                     SpeedChartStaticB.ShowMessage(string.Format("Success. Response:\n{0}", resultData), false);
 

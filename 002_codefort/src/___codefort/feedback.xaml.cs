@@ -362,12 +362,13 @@ namespace ___codefort
                     {
                         string name = entry.Element("ISO_3166-1_Country_name").Value;
                         string code = entry.Element("ISO_3166-1_Alpha-2_Code_element").Value;
-                        countries.Add(code, name);
+                        countries[code] = name;
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                InstanceHolder061.Invoke(ex.ToString(), InstanceHolder061.Instance2);
             }
 
             return countries;

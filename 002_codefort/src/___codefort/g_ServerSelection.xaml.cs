@@ -199,6 +199,8 @@ namespace ___codefort
             List<ServerEntry> y = m.ConnectionView.ServerService.GetSelectedCountryServers();
             int @as = y.Count > 0 ? y.Count : 0;
             int be = new Random().Next(@as);
+            // A country without servers has no address to give.
+            if (@as == 0) return e;
             ServerEntry x = y[be];
             // Protocol 4, or OpenVPN UDP chosen in navigation, takes precedence over protocol 5,
             // which uses the TCP URL. All other protocols use the plain Url.
@@ -229,6 +231,8 @@ namespace ___codefort
 
             int be = y.Count > 0 ? y.Count : 0;
             int bf = new Random().Next(be);
+            // With no server left to pick there is no address to give.
+            if (be == 0) return m;
             ServerEntry e = y[bf];
             if (SelectedProtocol == 4 || x.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { m = e.OvpnUDPUrl; }
             else if (SelectedProtocol == 5) { m = e.OvpnTCPUrl; }

@@ -1917,7 +1917,7 @@ namespace ___codefort
 				if (!Environment.Is64BitOperatingSystem)
 				{
 					Version version = Environment.OSVersion.Version;
-					if (version.Major < 6 || Environment.OSVersion.Version.Minor < 2)
+					if (version.Major < 6 || (version.Major == 6 && Environment.OSVersion.Version.Minor < 2))
 					{
 						try
 						{
@@ -1959,7 +1959,7 @@ namespace ___codefort
 					}
 					return;
 				}
-				if (Environment.OSVersion.Version.Major < 6 || Environment.OSVersion.Version.Minor < 2)
+				if (Environment.OSVersion.Version.Major < 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 2))
 				{
 					try
 					{
@@ -2669,8 +2669,8 @@ namespace ___codefort
 					Window.Settings.OpenVPNVersion = version;
 					return;
 				}
-				long currentVersion = Convert.ToInt64(Window.Settings.OpenVPNVersion.Replace(".", ""));
-				long latestVersion = Convert.ToInt64(version.Replace(".", ""));
+				Version currentVersion = new Version(Window.Settings.OpenVPNVersion);
+				Version latestVersion = new Version(version);
 				if (currentVersion < latestVersion)
 				{
 					try

@@ -74,7 +74,7 @@ namespace miralio.App_Code
             nameOfToolTip.TextAlignment = TextAlignment.Center;
             nameOfToolTip.Foreground = new SolidColorBrush(Colors.White);
 
-            string assemblyName = Assembly.GetExecutingAssembly().GetName().ToString();
+            string assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
 
             ImageSource toolTipImage = LoadImage(assemblyName, "Resources/Images/Green_tool_tip.png");
 
