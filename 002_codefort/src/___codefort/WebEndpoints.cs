@@ -57,7 +57,8 @@ namespace ___codefort
                     string xmlData = Encoding.Default.GetString(e.Result);
                     // Keeps the response up to and including the first "</xml>", which is six
                     // characters long. A response without the tag is shown whole.
-                    string resultData = xmlData.IndexOf("</xml>") < 0 ? xmlData : xmlData.Substring(0, xmlData.IndexOf("</xml>") + 6);
+                    int xmlEnd = xmlData.IndexOf("</xml>");
+                    string resultData = xmlEnd < 0 ? xmlData : xmlData.Substring(0, xmlEnd + 6);
 
                     SpeedChartStaticB.ShowMessage(string.Format("Success. Response:\n{0}", resultData), false);
 
