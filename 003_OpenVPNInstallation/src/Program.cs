@@ -33,7 +33,6 @@ namespace OpenVPNInstallation
 
                     // REMOVING ANY PREVIOUS INSTALLATION
                     Console.WriteLine("Removing Old OpenVPN Service...");
-                    int ret = -1;
 
                     string ApprunPath = System.Environment.GetEnvironmentVariable("programfiles") + "\\" + appName;
                     string ovpn_exe = System.IO.Path.Combine(ApprunPath, "bin\\openvpnserv.exe");
@@ -76,7 +75,6 @@ namespace OpenVPNInstallation
                                 }
 
 
-                                ret = process.ExitCode;
                                 output = outputTask.Result;
                                 error = errorTask.Result;
 
@@ -97,8 +95,7 @@ namespace OpenVPNInstallation
 
                 try
                 {
-                    // INSTALLING NEW VERISON 
-                    int ret = -1;
+                    // INSTALLING NEW VERSION
 
                     Console.WriteLine("Installing New OpenVPN Service...");
 
@@ -145,7 +142,6 @@ namespace OpenVPNInstallation
                                 }
 
 
-                                ret = process.ExitCode;
                                 output = outputTask.Result;
                                 error = errorTask.Result;
 
@@ -168,16 +164,13 @@ namespace OpenVPNInstallation
                 try
                 {
 
-                    int ret = -1;
                     string ApprunPath = System.Environment.GetEnvironmentVariable("programfiles") + "\\" + appName;
 
                     string subinacl = System.IO.Path.Combine(ApprunPath, "bin\\subinacl.exe");
                     string output = string.Empty;
                     string error = string.Empty;
 
-                    string arg;
-
-                    arg = @"/SERVICE ""OpenVPNService"" /GRANT=everyone=STOE";
+                    string arg = @"/SERVICE ""OpenVPNService"" /GRANT=everyone=STOE";
 
 
                     // ASSIGNING SERVICE RIGHTS TO everyone
@@ -223,7 +216,6 @@ namespace OpenVPNInstallation
                                 }
 
 
-                                ret = process.ExitCode;
                                 output = outputTask.Result;
                                 error = errorTask.Result;
 
@@ -257,16 +249,16 @@ namespace OpenVPNInstallation
                         try
                         {
                             // DELETING PREVIOUS KEY IF EXISTS - 64BIT OS
-                            RegistryKey openKeyx = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
+                            RegistryKey previousKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
 
 
-                            if (openKeyx != null)
+                            if (previousKey != null)
                             {
                                 Console.WriteLine("Key  Exist");
-                                RegistryKey Software = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
+                                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
 
-                                Software.DeleteSubKeyTree("OpenVPN");
-                                Software.Close();
+                                parentKey.DeleteSubKeyTree("OpenVPN");
+                                parentKey.Close();
                                 Console.WriteLine("Delete Previous Key");
                             }
                             else
@@ -274,7 +266,7 @@ namespace OpenVPNInstallation
                                 Console.WriteLine("Key Dont Exist");
                             }
 
-                            openKeyx.Close();
+                            previousKey.Close();
                         }
                         catch
                         {
@@ -282,19 +274,19 @@ namespace OpenVPNInstallation
 
                         try
                         {
-                            RegistryKey openKeyy = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\OpenVPN", true);
+                            RegistryKey previousWow6432Key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\OpenVPN", true);
 
-                            if (openKeyy != null)
+                            if (previousWow6432Key != null)
                             {
                                 Console.WriteLine("Key  Exist");
-                                RegistryKey Software = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node", true);
+                                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node", true);
 
-                                Software.DeleteSubKeyTree("OpenVPN");
-                                Software.Close();
+                                parentKey.DeleteSubKeyTree("OpenVPN");
+                                parentKey.Close();
                                 Console.WriteLine("Delete Previous Key");
                             }
                             
-                            openKeyy.Close();
+                            previousWow6432Key.Close();
                             
 
                         }
@@ -338,19 +330,19 @@ namespace OpenVPNInstallation
                         try
                         {
                             // DELETING PREVIOUS KEY IF EXISTS - 32BIT OS
-                            RegistryKey openKeyx = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
+                            RegistryKey previousKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
 
-                            if (openKeyx != null)
+                            if (previousKey != null)
                             {
                                 Console.WriteLine("Key  Exist");
-                                RegistryKey Software = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
+                                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
 
-                                Software.DeleteSubKeyTree("OpenVPN");
-                                Software.Close();
+                                parentKey.DeleteSubKeyTree("OpenVPN");
+                                parentKey.Close();
                                 Console.WriteLine("Delete Previous Key");
                             }
                             
-                            openKeyx.Close();
+                            previousKey.Close();
                         }
                         catch
                         {
@@ -400,7 +392,6 @@ namespace OpenVPNInstallation
 
                 try
                 {
-                    int ret = -1;
 
 
                     Console.WriteLine("Removing openVPN Service...");
@@ -446,7 +437,6 @@ namespace OpenVPNInstallation
                                 }
 
 
-                                ret = process.ExitCode;
                                 output = outputTask.Result;
                                 error = errorTask.Result;
 
@@ -475,15 +465,15 @@ namespace OpenVPNInstallation
 
 
 
-                            RegistryKey openKeyx = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
+                            RegistryKey previousKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
 
-                            if (openKeyx != null)
+                            if (previousKey != null)
                             {
                                 Console.WriteLine("Key  Exist");
-                                RegistryKey Software = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
+                                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
 
-                                Software.DeleteSubKeyTree("OpenVPN");
-                                Software.Close();
+                                parentKey.DeleteSubKeyTree("OpenVPN");
+                                parentKey.Close();
                                 Console.WriteLine("Delete Previous Key");
                             }
                             else
@@ -491,7 +481,7 @@ namespace OpenVPNInstallation
                                 Console.WriteLine("Key Dont Exist");
                             }
 
-                            openKeyx.Close();
+                            previousKey.Close();
                         }
                         catch
                         {
@@ -500,19 +490,19 @@ namespace OpenVPNInstallation
 
                         try
                         {
-                            RegistryKey openKeyy = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\OpenVPN", true);
+                            RegistryKey previousWow6432Key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\OpenVPN", true);
 
-                            if (openKeyy != null)
+                            if (previousWow6432Key != null)
                             {
                                 Console.WriteLine("Key  Exist");
-                                RegistryKey Software = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node", true);
+                                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node", true);
 
-                                Software.DeleteSubKeyTree("OpenVPN");
-                                Software.Close();
+                                parentKey.DeleteSubKeyTree("OpenVPN");
+                                parentKey.Close();
                                 Console.WriteLine("Delete Previous Key");
                             }
 
-                            openKeyy.Close();
+                            previousWow6432Key.Close();
                         }
                         catch
                         {
@@ -534,18 +524,18 @@ namespace OpenVPNInstallation
                         Console.WriteLine("Removing openVPN Registery Keys ...");
                         try
                         {
-                            RegistryKey openKeyx = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
+                            RegistryKey previousKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OpenVPN", true);
 
-                            if (openKeyx != null)
+                            if (previousKey != null)
                             {
                                 Console.WriteLine("Key  Exist");
-                                RegistryKey Software = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
+                                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", true);
 
-                                Software.DeleteSubKeyTree("OpenVPN");
-                                Software.Close();
+                                parentKey.DeleteSubKeyTree("OpenVPN");
+                                parentKey.Close();
                                 Console.WriteLine("Delete Previous Key");
                             }
-                            openKeyx.Close();
+                            previousKey.Close();
                         }
                         catch
                         {
@@ -569,8 +559,7 @@ namespace OpenVPNInstallation
 
         private static string ReadStream(object streamReader)
         {
-            string result1 = ((StreamReader)streamReader).ReadToEnd();
-            return result1;
+            return ((StreamReader)streamReader).ReadToEnd();
         }
 
 
