@@ -28,15 +28,14 @@ namespace Updater
         {
             InitializeComponent();
             Title = App.resellerName + " Updater";
-            Button1.Content = "Cancel";
+            CancelButton.Content = "Cancel";
             Uri uri = new Uri(App.updaterUrl);
 
             string[] segments = uri.Segments;
 
             string subFolderPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\" + App.resellerName + "\\";
 
-            Boolean subFolderExists = Directory.Exists(subFolderPath);
-            if (!subFolderExists)
+            if (!Directory.Exists(subFolderPath))
                 Directory.CreateDirectory(subFolderPath);
             fileName = subFolderPath + segments[segments.Length - 1];
             wc = new WebClient();
@@ -53,7 +52,7 @@ namespace Updater
 					}
             );
 
-            this.contextMenu.MenuItems[0].Click += new System.EventHandler(this.ContextMenuItem1Click);
+            this.contextMenu.MenuItems[0].Click += new System.EventHandler(this.ExitMenuItemClick);
 
             using (var iconStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Updater;component/Resources/Miralio_Images/w2-" + App.resellerName + ".ico")).Stream)
             {
@@ -66,7 +65,7 @@ namespace Updater
 
         }
 
-        void ContextMenuItem1Click(object sender, EventArgs e)
+        void ExitMenuItemClick(object sender, EventArgs e)
         {
             System.Windows.Application.Current.Shutdown();
         }
@@ -82,11 +81,11 @@ namespace Updater
                 try
                 {
                     CreateBat(appDataPath, App.resellerName + "_setup");
-                    Process P = new Process();
-                    P.StartInfo.UseShellExecute = false;
-                    P.StartInfo.FileName = appDataPath + "\\temp.bat";
-                    P.StartInfo.CreateNoWindow = true;
-                    P.Start();
+                    Process batchProcess = new Process();
+                    batchProcess.StartInfo.UseShellExecute = false;
+                    batchProcess.StartInfo.FileName = appDataPath + "\\temp.bat";
+                    batchProcess.StartInfo.CreateNoWindow = true;
+                    batchProcess.Start();
                 }
                 catch
                 {
@@ -105,7 +104,7 @@ namespace Updater
         }        
        
 
-        private void Button1_Click(object sender, RoutedEventArgs e)
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
 
             if (wc.IsBusy)
