@@ -130,13 +130,13 @@ namespace ___codefort
             {
                 // A tracked country is dropped before the dedicated-server check, so the list
                 // holds at most the one entry re-added below.
-                if (currentCountry != null && StringComparer.IsMatch(currentCountry.FullName, StringComparer.Default))
+                if (currentCountry != null && !string.IsNullOrEmpty(currentCountry.FullName))
                 {
                     RemoveCountry(currentCountry);
                 }
                 // The result is not null-checked here. A missing main window throws inside the try
                 // and ends the refresh silently, like any other error in this method.
-                MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+                MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
                 if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
                 {
                     // The Contains check keeps repeated refreshes from adding the same dedicated
@@ -144,7 +144,7 @@ namespace ___codefort
                     if (!Countries.Contains(mainWindow.ConnectionView.ServerService.DedicatedServer))
                     {
                         Countries.Add(mainWindow.ConnectionView.ServerService.DedicatedServer);
-                        InstanceHolder146.Select(ServerBox, mainWindow.ConnectionView.ServerService.DedicatedServer, InstanceHolder146.Instance2);
+                        ServerBox.SelectedItem = mainWindow.ConnectionView.ServerService.DedicatedServer;
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace ___codefort
         /// </summary>
         public void ResetViewport()
         {
-            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
             {
                 mainWindow.ConnectionManager.ResetViewport();
@@ -172,7 +172,7 @@ namespace ___codefort
         /// </summary>
         public void ApplyChartBounds(SeriesData data)
         {
-            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null)
             {
                 return;
@@ -181,14 +181,14 @@ namespace ___codefort
             // visible area is pinned from the settings.
             if (mainWindow.AppSettings.IsChartAutoscaled)
             {
-                Disposer.Refresh(chart, Disposer.Default);
+                chart.FitToView();
             }
             else
             {
-                Viewport2D viewport = InstanceHolder022.GetViewport(chart, InstanceHolder022.Instance);
+                Viewport2D viewport = chart.Viewport;
                 // The fixed view is built from 0, 0, 60 and the user's Bound. With a Bound of 100,
                 // the values passed are 0, 0, 60 and 100.
-                InstanceHolder024.SetVisible(viewport, InstanceHolder023.CreateRect(0d, 0d, 60d, mainWindow.AppSettings.Bound, InstanceHolder023.Instance), InstanceHolder024.Instance);
+                viewport.Visible = new Rect(0d, 0d, 60d, mainWindow.AppSettings.Bound);
             }
             // The data is forwarded only after the visible area has been refreshed or pinned. When
             // no main window is found, neither step runs.
@@ -197,7 +197,7 @@ namespace ___codefort
 
         public void ApplyChartScale(double scale)
         {
-            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
             {
                 mainWindow.ConnectionManager.ApplyChartScale(scale);
@@ -206,7 +206,7 @@ namespace ___codefort
 
         public void ApplyChartSeries(Collection<SeriesData> series)
         {
-            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
             {
                 mainWindow.ConnectionManager.ApplyChartSeries(series);
@@ -219,7 +219,7 @@ namespace ___codefort
         /// </summary>
         public void InitializeChart()
         {
-            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null && mainWindow.ConnectionManager != null)
             {
                 mainWindow.ConnectionManager.Attach(chart);
@@ -232,7 +232,7 @@ namespace ___codefort
         /// </summary>
         public void chj()
         {
-            MainWindow mainWindow = WindowLocator.Locate(ApplicationProvider.Resolve(ApplicationProvider.Default), WindowLocator.Default) as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             Collection<SeriesData> series;
             if (mainWindow != null && mainWindow.BandwidthMonitor != null
                 && mainWindow.BandwidthMonitor.HistoryByPeriod.TryGetValue((RefreshInterval)mainWindow.AppSettings.ChartDuration, out series))

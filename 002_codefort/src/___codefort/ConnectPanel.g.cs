@@ -9,7 +9,7 @@ namespace ___codefort {
     /// </summary>
     public sealed partial class ConnectPanel : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
         private bool MatchesCountry(ServerEntry server) {
-            return InstanceHolder009.ent(server.CountryID, SelectedCountry.CountryID, InstanceHolder009.Instance1);
+            return server.CountryID == SelectedCountry.CountryID;
         }
         private static bool HasIvacCertificate(ServerEntry server) {
             return server.IsIvacycert;

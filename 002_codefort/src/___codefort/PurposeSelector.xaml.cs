@@ -169,7 +169,7 @@ namespace ___codefort {
             try
             {
                 string purposesPath = "";
-                miralio.App_Code.AppSettings settings = InstanceHolder185.ekq(InstanceHolder178.ejw(System.Windows.Application.Current, InstanceHolder178.Instance), "appSettings", InstanceHolder185.Instance) as miralio.App_Code.AppSettings;
+                miralio.App_Code.AppSettings settings = System.Windows.Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
                 if (settings != null)
                     purposesPath = settings.VC;
                 System.Xml.Linq.XDocument document = null;
@@ -185,7 +185,8 @@ namespace ___codefort {
                     {
                         if (reader != null)
                             reader.Close();
-                        InstanceHolder059.esw(settings.VF, settings.VC, InstanceHolder059.Instance2);
+                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(settings.VC));
+                        System.IO.File.Copy(settings.VF, settings.VC, true);
                         reader = System.Xml.XmlReader.Create(settings.VF);
                         document = System.Xml.Linq.XDocument.Load(reader);
                     }
@@ -443,7 +444,7 @@ namespace ___codefort {
                 MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
                 if (mainWindow == null)
                     return;
-                if (string.Compare(AdapterHelper.egd(StatusText, AdapterHelper.efa), AdapterHelper.egd("Error", AdapterHelper.efa)) == 0)
+                if (string.Compare(StatusText.ToLower(), "Error".ToLower()) == 0)
                 {
                     mainWindow.ConnectionView.ServerService.IsEnabled = true;
                     mainWindow.ConnectionView.ViewModel.IsEnabled = true;
@@ -615,12 +616,12 @@ namespace ___codefort {
                 HighSecurityIcon.Visibility = Visibility.Collapsed;
                 StandardSecurityIcon.Visibility = Visibility.Visible;
             }
-            if (string.Compare(AdapterHelper.egd(mainWindow.Settings.EncryptionState, AdapterHelper.efa), AdapterHelper.egd("Best of both Worlds Mode (128 bit encryption)", AdapterHelper.efa)) == 0)
+            if (string.Compare(mainWindow.Settings.EncryptionState.ToLower(), "Best of both Worlds Mode (128 bit encryption)".ToLower()) == 0)
             {
                 HighSecurityIcon.Visibility = Visibility.Collapsed;
                 StandardSecurityIcon.Visibility = Visibility.Visible;
             }
-            else if (string.Compare(AdapterHelper.egd(mainWindow.Settings.EncryptionState, AdapterHelper.efa), AdapterHelper.egd("High Security Mode (256 bit encryption)", AdapterHelper.efa)) == 0)
+            else if (string.Compare(mainWindow.Settings.EncryptionState.ToLower(), "High Security Mode (256 bit encryption)".ToLower()) == 0)
             {
                 StandardSecurityIcon.Visibility = Visibility.Collapsed;
                 HighSecurityIcon.Visibility = Visibility.Visible;
@@ -764,15 +765,15 @@ namespace ___codefort {
                 }
                 else
                 {
-                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.WatcherWorker, EnumeratorHelper.dyt))
+                    if (mainWindow.CurrentNavigator.WatcherWorker.IsBusy)
                         mainWindow.CurrentNavigator.StopWatchers();
                     if (mainWindow.CurrentNavigator.CanReconnect)
                     {
                         mainWindow.CurrentNavigator.CanReconnect = false;
                         mainWindow.ChatView.ShowMessage("Cancelled.", false, true);
                     }
-                    if (EnumeratorHelper.dzh(mainWindow.CurrentNavigator.ReconnectTimer, EnumeratorHelper.dyi))
-                        Disposer.ecg(mainWindow.CurrentNavigator.ReconnectTimer, Disposer.ebf);
+                    if (mainWindow.CurrentNavigator.ReconnectTimer.IsEnabled)
+                        mainWindow.CurrentNavigator.ReconnectTimer.Stop();
                 }
                 mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Disconnected;
                 ConnectPanel.EnableControls();

@@ -253,7 +253,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                InstanceHolder061.Invoke(ex.ToString(), InstanceHolder061.Instance2);
+                miralio.App.Log.Info(ex.ToString());
             }
         }
 
@@ -368,7 +368,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                InstanceHolder061.Invoke(ex.ToString(), InstanceHolder061.Instance2);
+                miralio.App.Log.Info(ex.ToString());
             }
 
             return countries;

@@ -1297,7 +1297,7 @@ namespace ___codefort
 			{
 				if (Settings.MalwareActive && Settings.MalwareState)
 				{
-					InstanceHolder021.Invoke(InstanceHolder021.Instance1);
+					WebProtection.Invoke(WebProtection.Start);
 				}
 				ConnectButton.Content = "Cancel";
 				ConnectionView.ServerService.connectButton.Content = "Cancel";
@@ -1389,9 +1389,9 @@ namespace ___codefort
 		{
 			try
 			{
-				InstanceHolder021.Invoke(InstanceHolder021.Instance1);
-				InstanceHolder021.Invoke(InstanceHolder021.Instance2);
-				InstanceHolder021.Invoke(InstanceHolder021.Instance3);
+				WebProtection.Invoke(WebProtection.Start);
+				WebProtection.Invoke(WebProtection.RefreshTray);
+				WebProtection.Invoke(WebProtection.ShowState);
 			}
 			catch
 			{
@@ -1402,9 +1402,9 @@ namespace ___codefort
 		{
 			try
 			{
-				InstanceHolder021.Invoke(InstanceHolder021.Instance3);
-				InstanceHolder021.Invoke(InstanceHolder021.Instance4);
-				InstanceHolder021.Invoke(InstanceHolder021.Instance2);
+				WebProtection.Invoke(WebProtection.ShowState);
+				WebProtection.Invoke(WebProtection.Stop);
+				WebProtection.Invoke(WebProtection.RefreshTray);
 			}
 			catch
 			{
@@ -1923,7 +1923,7 @@ namespace ___codefort
 						{
 							workingDirectory = Path.Combine(appFolder, "driver", "i386_nd5");
 							batchFile = Path.Combine(appFolder, "driver\\i386_nd5\\install_tap.bat");
-							InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+							miralio.App.Log.Info(batchFile);
 							process = new Process();
 							process.StartInfo.UseShellExecute = true;
 							process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
@@ -1943,7 +1943,7 @@ namespace ___codefort
 						{
 							workingDirectory = Path.Combine(appFolder, "driver", "i386_nd6");
 							batchFile = Path.Combine(appFolder, "driver\\i386_nd6\\install_tap.bat");
-							InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+							miralio.App.Log.Info(batchFile);
 							process = new Process();
 							process.StartInfo.UseShellExecute = true;
 							process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
@@ -1965,7 +1965,7 @@ namespace ___codefort
 					{
 						workingDirectory = Path.Combine(appFolder, "driver", "amd64_nd5");
 						batchFile = Path.Combine(appFolder, "driver\\amd64_nd5\\install_tap.bat");
-						InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+						miralio.App.Log.Info(batchFile);
 						process = new Process();
 						process.StartInfo.UseShellExecute = true;
 						process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
@@ -1985,7 +1985,7 @@ namespace ___codefort
 					{
 						workingDirectory = Path.Combine(appFolder, "driver", "amd64_nd6");
 						batchFile = Path.Combine(appFolder, "driver\\amd64_nd6\\addtap.bat");
-						InstanceHolder061.Invoke(batchFile, InstanceHolder061.Instance2);
+						miralio.App.Log.Info(batchFile);
 						process = new Process();
 						process.StartInfo.UseShellExecute = true;
 						process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
@@ -2002,7 +2002,8 @@ namespace ___codefort
 			}
 			catch (Exception ex)
 			{
-				InstanceHolder099.Invoke(ex, InstanceHolder099.Instance1);
+				miralio.App.Log.Error("Unexpected error", ex);
+				SpeedChartStaticB.ShowMessage(ex.Message, true);
 			}
 		}
 
@@ -2025,7 +2026,7 @@ namespace ___codefort
 
 		private void ProtectionMenuItem_Click(object sn, EventArgs me)
 		{
-			InstanceHolder021.Invoke(InstanceHolder021.Instance7);
+			WebProtection.Invoke(WebProtection.Toggle);
 		}
 
 		private void InternetCheckTimer_Tick(object se, EventArgs ec)
@@ -2082,8 +2083,8 @@ namespace ___codefort
 				}
 				try
 				{
-					InstanceHolder061.Invoke(iniPath, InstanceHolder061.Instance1);
-					InstanceHolder061.Invoke(settingsFolder, InstanceHolder061.Instance3);
+					File.Delete(iniPath);
+					Directory.Delete(settingsFolder);
 				}
 				catch
 				{
@@ -2330,7 +2331,7 @@ namespace ___codefort
 			corporatesWorker.RunWorkerAsync();
 			updateWorker.RunWorkerAsync();
 			versionWorker.RunWorkerAsync();
-			InstanceHolder021.Invoke(InstanceHolder021.Instance3);
+			WebProtection.Invoke(WebProtection.ShowState);
 		}
 
 		/// <summary>

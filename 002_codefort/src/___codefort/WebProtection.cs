@@ -5,14 +5,14 @@ using miralio.App_Code;
 namespace ___codefort
 {
     /// <summary>
-    /// Call proxy for the Web Protection add-on actions of the main window. The add-on is an
+    /// The Web Protection add-on actions of the main window. The add-on is an
     /// outside component; the window keeps its state in AppSettings.MalwareActive (add-on present)
     /// and AppSettings.MalwareState (protection switched on) and shows it in MainWindow.MalwareStatus.
-    /// Instance1 marks protection as running, Instance2 refreshes the tray menu, Instance3 shows the
-    /// saved protection state, Instance4 marks protection as stopped, Instance7 switches protection
-    /// on or off (tray item).
+    /// Start marks protection as running, RefreshTray refreshes the tray menu, ShowState shows the
+    /// saved protection state, Stop marks protection as stopped, Toggle switches protection on or
+    /// off (tray item).
     /// </summary>
-    internal static class InstanceHolder021
+    internal static class WebProtection
     {
         public const string ActiveText = "Web Protection is active";
 
@@ -20,15 +20,15 @@ namespace ___codefort
 
         public const string NotInstalledText = "Web Protection is not installed";
 
-        public static readonly Action<MainWindow> Instance1 = StartProtection;
+        public static readonly Action<MainWindow> Start = StartProtection;
 
-        public static readonly Action<MainWindow> Instance2 = RefreshMenu;
+        public static readonly Action<MainWindow> RefreshTray = RefreshMenu;
 
-        public static readonly Action<MainWindow> Instance3 = ShowProtectionState;
+        public static readonly Action<MainWindow> ShowState = ShowProtectionState;
 
-        public static readonly Action<MainWindow> Instance4 = StopProtection;
+        public static readonly Action<MainWindow> Stop = StopProtection;
 
-        public static readonly Action<MainWindow> Instance7 = ToggleProtection;
+        public static readonly Action<MainWindow> Toggle = ToggleProtection;
 
         public static void Invoke(Action<MainWindow> action)
         {
