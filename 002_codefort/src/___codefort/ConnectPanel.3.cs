@@ -11,7 +11,7 @@ namespace ___codefort
         /// Checks run in order: credentials, then SmartDNS, then an action chosen by the current
         /// connection state.
         /// </summary>
-        private void ConnectButton_Click(object e, System.Windows.RoutedEventArgs m)
+        private void ConnectButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
 
@@ -166,10 +166,10 @@ namespace ___codefort
             RefreshControls();
         }
 
-        private void UsernameTextChanged(object e, TextChangedEventArgs m)
+        private void UsernameTextChanged(object sender, TextChangedEventArgs e)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            var box = e as TextBox;
+            var box = sender as TextBox;
             if (mainWindow == null)
                 return;
 

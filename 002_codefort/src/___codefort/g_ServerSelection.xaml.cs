@@ -18,16 +18,16 @@ namespace ___codefort
     {
 
 
-        private void OnProtocolChanged(object e, System.Windows.Controls.SelectionChangedEventArgs m)
+        private void OnProtocolChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
 
-            if (!(e is System.Windows.Controls.ComboBox)) { return; }
-            System.Windows.Controls.ComboBox x = e as System.Windows.Controls.ComboBox;
+            if (!(sender is System.Windows.Controls.ComboBox)) { return; }
+            System.Windows.Controls.ComboBox x = sender as System.Windows.Controls.ComboBox;
             int y = x.SelectedIndex;
             // With no selection the event is marked handled and nothing else runs.
             if (y == -1)
             {
-                m.Handled = true;
+                e.Handled = true;
                 return;
             }
             MainWindow mw = System.Windows.Application.Current.MainWindow as MainWindow;
@@ -68,11 +68,11 @@ namespace ___codefort
             catch { }
 
             // This runs even if the block above threw, because its exceptions are swallowed.
-            if (m.AddedItems.Count <= 0)
+            if (e.AddedItems.Count <= 0)
             {
                 return;
             }
-            ServerEntry selected = m.AddedItems[0] as ServerEntry;
+            ServerEntry selected = e.AddedItems[0] as ServerEntry;
             if (mw == null || mw.ConnectionView == null || mw.ConnectionView.ServerService == null)
             {
                 return;

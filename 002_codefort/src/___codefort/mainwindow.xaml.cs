@@ -1108,12 +1108,12 @@ namespace ___codefort
 			AppSettings.AppendLog(log);
 		}
 
-		private void OnGettingStartedClick(object sn, RoutedEventArgs e)
+		private void OnGettingStartedClick(object sender, RoutedEventArgs e)
 		{
 			ShowGettingStartedBanner();
 		}
 
-		private void FeedbackButton_Click(object sn, RoutedEventArgs e)
+		private void FeedbackButton_Click(object sender, RoutedEventArgs e)
 		{
 			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
 			if (mainWindow == null)
@@ -1128,7 +1128,7 @@ namespace ___codefort
 			mainWindow.MainTabs.SelectedIndex = 7;
 		}
 
-		private void SupportButton_Click(object sn, RoutedEventArgs e)
+		private void SupportButton_Click(object sender, RoutedEventArgs e)
 		{
 			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
 			if (mainWindow == null)
@@ -1365,7 +1365,7 @@ namespace ___codefort
 			}
 		}
 
-		private void MainWindow_ConnectionStateChanged(object e, EventArgs me)
+		private void MainWindow_ConnectionStateChanged(object sender, EventArgs e)
 		{
 			UpdateTrayIcon();
 			UpdateConnectionUi();
@@ -1452,7 +1452,7 @@ namespace ___codefort
 			corporatesText = SpeedChartStaticB.DecodeResponse(corporatesText);
 		}
 
-		private void CorporatesWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		private void CorporatesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			if (e.Error == null)
 			{
@@ -1511,7 +1511,7 @@ namespace ___codefort
 			}
 		}
 
-		private void UpdateWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		private void UpdateWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			if (e.Error == null)
 			{
@@ -1528,9 +1528,9 @@ namespace ___codefort
 			}
 		}
 
-		private void TrayIcon_BalloonTipClicked(object sn, EventArgs me)
+		private void TrayIcon_BalloonTipClicked(object sender, EventArgs e)
 		{
-			System.Windows.Forms.NotifyIcon notifyIcon = sn as System.Windows.Forms.NotifyIcon;
+			System.Windows.Forms.NotifyIcon notifyIcon = sender as System.Windows.Forms.NotifyIcon;
 			if (notifyIcon == null)
 			{
 				return;
@@ -1572,7 +1572,7 @@ namespace ___codefort
 			HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
 		}
 
-		private void TrayIcon_MouseDoubleClick(object sn, System.Windows.Forms.MouseEventArgs me)
+		private void TrayIcon_MouseDoubleClick(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
 			TrayIcon.ContextMenu.MenuItems[0].Text = "Hide";
 			Show();
@@ -1628,10 +1628,10 @@ namespace ___codefort
 			latencyChart.SetData(speedChart.HistoryByPeriod[(RefreshInterval)e.Interval]);
 		}
 
-		private void Settings_SpeedUnitChanged(object sender, AppSettings.SpeedUnitChangedEventArgs ec)
+		private void Settings_SpeedUnitChanged(object sender, AppSettings.SpeedUnitChangedEventArgs e)
 		{
 			double num = 0.0;
-			if (ec.Unit == "kbps")
+			if (e.Unit == "kbps")
 			{
 				num = 1000.0;
 			}
@@ -1662,7 +1662,7 @@ namespace ___codefort
 		{
 		}
 
-		private void ExitMenuItem_Click(object sn, EventArgs ev)
+		private void ExitMenuItem_Click(object sender, EventArgs e)
 		{
 			IsClosingAllowed = true;
 			if (ConnectionState != ConnectionState.Connected)
@@ -1702,7 +1702,7 @@ namespace ___codefort
 			Application.Current.Shutdown();
 		}
 
-		private void SplitTunnelToggle_Click(object AS, EventArgs H)
+		private void SplitTunnelToggle_Click(object sender, EventArgs e)
 		{
 			if (SplitStatus == SplitStatus.Disable)
 			{
@@ -1722,24 +1722,24 @@ namespace ___codefort
 			}
 		}
 
-		private void AboutMenuItem_Click(object sn, EventArgs me)
+		private void AboutMenuItem_Click(object sender, EventArgs e)
 		{
 			AboutUsWindow aboutUsWindow = new AboutUsWindow();
 			aboutUsWindow.Show();
 		}
 
-		private void OnTrayMenuPopup(object sn, EventArgs me)
+		private void OnTrayMenuPopup(object sender, EventArgs e)
 		{
 			RefreshTrayMenu();
 		}
 
-		private void CancelRedialMenuItem_Click(object sn, EventArgs me)
+		private void CancelRedialMenuItem_Click(object sender, EventArgs e)
 		{
 			redialState.SetCancelled(true);
 			Navigation.btw();
 		}
 
-		private void SettingsMenuItem_Click(object sn, EventArgs ev)
+		private void SettingsMenuItem_Click(object sender, EventArgs e)
 		{
 			SettingsTab.IsSelected = true;
 			TrayIcon.ContextMenu.MenuItems[0].Text = "Hide";
@@ -1750,7 +1750,7 @@ namespace ___codefort
 			Activate();
 		}
 
-		private void ConnectMenuItem_Click(object sn, EventArgs ev)
+		private void ConnectMenuItem_Click(object sender, EventArgs e)
 		{
 			if (ConnectionState == ConnectionState.Connected)
 			{
@@ -1793,7 +1793,7 @@ namespace ___codefort
 			}
 		}
 
-		private void ShowHideMenuItem_Click(object sn, EventArgs ev)
+		private void ShowHideMenuItem_Click(object sender, EventArgs e)
 		{
 			if (TrayIcon.ContextMenu.MenuItems[0].Text == "Hide")
 			{
@@ -1812,7 +1812,7 @@ namespace ___codefort
 			Activate();
 		}
 
-		private void ConnectButton_Click(object sn, RoutedEventArgs ev)
+		private void ConnectButton_Click(object sender, RoutedEventArgs e)
 		{
 			ServerList.ConnectToVpn();
 		}
@@ -1844,7 +1844,7 @@ namespace ___codefort
 			return arrayList;
 		}
 
-		private void MainWindow_Closing(object sn, CancelEventArgs ev)
+		private void MainWindow_Closing(object sender, CancelEventArgs e)
 		{
 			if (TrayIcon != null)
 			{
@@ -1876,10 +1876,10 @@ namespace ___codefort
 			}
 			ServerList.InfoPopup.IsOpen = false;
 			KillSwitchView.SaveApplications();
-			ev.Cancel = true;
+			e.Cancel = true;
 		}
 
-		private void SupportMenuItem_Click(object sn, EventArgs ev)
+		private void SupportMenuItem_Click(object sender, EventArgs e)
 		{
 			string fileName = "http://www.vendor.example/support/";
 			Process.Start(new ProcessStartInfo(fileName));
@@ -1900,7 +1900,7 @@ namespace ___codefort
 			return result;
 		}
 
-		private void ReinstallTapMenuItem_Click(object C0, EventArgs D1)
+		private void ReinstallTapMenuItem_Click(object sender, EventArgs e)
 		{
 			MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
 			try
@@ -2020,16 +2020,16 @@ namespace ___codefort
 			Process.Start(new ProcessStartInfo(fileName));
 		}
 
-		private void MainWindow_StateChanged(object sn, EventArgs me)
+		private void MainWindow_StateChanged(object sender, EventArgs e)
 		{
 		}
 
-		private void ProtectionMenuItem_Click(object sn, EventArgs me)
+		private void ProtectionMenuItem_Click(object sender, EventArgs e)
 		{
 			WebProtection.Invoke(WebProtection.Toggle);
 		}
 
-		private void InternetCheckTimer_Tick(object se, EventArgs ec)
+		private void InternetCheckTimer_Tick(object sender, EventArgs e)
 		{
 			UpdateChecker.Refresh();
 			if (!UpdateChecker.IsInternetAvailable)
@@ -2442,7 +2442,7 @@ namespace ___codefort
 			}
 		}
 
-		private void NatWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		private void NatWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			if (e.Error != null || e.Cancelled || natStatusResponse == null)
 			{
@@ -2468,7 +2468,7 @@ namespace ___codefort
 		/// Offers a newer client version: the window's Download runs the updater (Updater.exe in
 		/// the install folder), which installs it.
 		/// </summary>
-		private void VersionWorker_RunWorkerCompleted(object p, RunWorkerCompletedEventArgs e)
+		private void VersionWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			if (e.Error != null)
 			{
