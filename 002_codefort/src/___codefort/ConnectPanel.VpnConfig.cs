@@ -10,7 +10,7 @@ using miralio.App_Code;
 namespace ___codefort
 {
     /// <summary>
-    /// Interaction logic for UserControl1.xaml
+    /// ConnectPanel: the OpenVPN config written for a connect, and the speed-test address.
     /// </summary>
     public sealed partial class ConnectPanel : UserControl, IComponentConnector
     {

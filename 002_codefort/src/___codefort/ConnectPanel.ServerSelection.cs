@@ -12,7 +12,7 @@ namespace ___codefort
     using global::miralio.App_Code;
 
     /// <summary>
-    /// Interaction logic for g_ServerSelection.xaml
+    /// ConnectPanel: the protocol filter and the server picked for the OpenVPN config.
     /// </summary>
     public sealed partial class ConnectPanel : System.Windows.Controls.UserControl
     {
