@@ -6,7 +6,7 @@ using System;
 [System.Security.SuppressUnmanagedCodeSecurity]
 public static class NativeMethods
 {
-    public delegate IntPtr MessageHandler(WM2 uMsg, IntPtr wParam, IntPtr lParam, out bool handled);
+    public delegate IntPtr MessageHandler(WindowMessage uMsg, IntPtr wParam, IntPtr lParam, out bool handled);
 
     [System.Runtime.InteropServices.DllImport("Shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern IntPtr CommandLineToArgvW([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string cmdLine, out Int32 numArgs);
