@@ -21,9 +21,9 @@ public sealed partial class ConnectPanel : UserControl
 
     public void Connect(string reply)
     {
-        MainWindow app = Application.Current.MainWindow as MainWindow;
+        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
         ServerEntry country = SelectedCountry;
-        if (app.ConnectionState == ConnectionState.Disconnected)
+        if (mainWindow.ConnectionState == ConnectionState.Disconnected)
         {
             return;
         }
@@ -39,13 +39,13 @@ public sealed partial class ConnectPanel : UserControl
                 // A failure here, such as a null Force_ENC or an empty reply, is swallowed so the
                 // connection attempt still goes ahead with whatever encryption value is already
                 // set.
-                if (!app.Force_ENC.ToLower().Contains(vpnS[0].ToLower()))
+                if (!mainWindow.Force_ENC.ToLower().Contains(vpnS[0].ToLower()))
                 {
-                    app.Encryption();
+                    mainWindow.Encryption();
                 }
                 else
                 {
-                    app.EncryptionValue = EncryptionValue.Option2;
+                    mainWindow.EncryptionValue = EncryptionValue.Option2;
                 }
             }
             catch
@@ -66,9 +66,9 @@ public sealed partial class ConnectPanel : UserControl
                 {
                     // When the server list has no L2TP entry, the dedicated server's shared key is
                     // carried in Host and later passed to CreateEntry.
-                    protocol.Host = app.ConnectionView.ServerService.DedicatedServerSharedKey;
-                    if (app.ConnectionView.ServerService.IsDedicatedServerSelected
-                        && string.IsNullOrEmpty(app.ConnectionView.ServerService.DedicatedServerSharedKey))
+                    protocol.Host = mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey;
+                    if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected
+                        && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
                     {
                         SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
                         return;
@@ -80,23 +80,23 @@ public sealed partial class ConnectPanel : UserControl
             // A missing entry reports through GetCreateError, while an existing one is rewritten
             // and reports through GetUpdateError, so errorCode always comes from the call that
             // ran.
-            if (!app.CurrentNavigator.EntryExists(App.ProductName))
+            if (!mainWindow.CurrentNavigator.EntryExists(App.ProductName))
             {
-                app.CurrentNavigator.CreateEntry(
+                mainWindow.CurrentNavigator.CreateEntry(
                     (ProtocolEnum)SelectedProtocol,
                     SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
                     LoginModel.Text,
                     PasswordInput.Password,
                     protocol.Host
                     );
-                errorCode = app.CurrentNavigator.GetCreateError();
+                errorCode = mainWindow.CurrentNavigator.GetCreateError();
             }
             else
             {
-                app.CurrentNavigator.IsEntryOutdated();
+                mainWindow.CurrentNavigator.IsEntryOutdated();
                 if (SelectedProtocol != 0)
                 {
-                    app.CurrentNavigator.CreateEntry(
+                    mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
                         SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
                         LoginModel.Text,
@@ -106,7 +106,7 @@ public sealed partial class ConnectPanel : UserControl
                 }
                 else
                 {
-                    app.CurrentNavigator.CreateEntry(
+                    mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
                         vpnS[2],
                         LoginModel.Text,
@@ -114,7 +114,7 @@ public sealed partial class ConnectPanel : UserControl
                         protocol.Host
                         );
                 }
-                errorCode = app.CurrentNavigator.GetUpdateError();
+                errorCode = mainWindow.CurrentNavigator.GetUpdateError();
             }
 
             // 711 and 720 are checked here before the general case. After 711 the dial still goes
@@ -128,7 +128,7 @@ public sealed partial class ConnectPanel : UserControl
             }
             else if (errorCode == 720)
             {
-                app.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+                mainWindow.WebProtectionView.Show("Connection failed with Error 720.", false, true);
                 return;
             }
             else if (errorCode == 0)
@@ -136,23 +136,23 @@ public sealed partial class ConnectPanel : UserControl
                 return;
             }
 
-            app.CurrentNavigator.SetEntryName(vpnS[0]);
-            app.CurrentNavigator.Dial();
+            mainWindow.CurrentNavigator.SetEntryName(vpnS[0]);
+            mainWindow.CurrentNavigator.Dial();
             // The retry counter is reset only after Dial is issued, so each user-started attempt
             // begins counting from zero.
-            app.CurrentNavigator.RetryCount = 0;
-            app.ConnectionState = ConnectionState.Connecting;
+            mainWindow.CurrentNavigator.RetryCount = 0;
+            mainWindow.ConnectionState = ConnectionState.Connecting;
             // The remembered server is stored only when auto-connect is ticked. Otherwise it is
             // cleared to 0 and Automatic, so a stale choice is not reused.
             if (AutoConnectCheckBox.IsChecked == true)
             {
-                app.AppSettings.SuccessServerId = Convert.ToInt32(country.CountryID);
-                app.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+                mainWindow.AppSettings.SuccessServerId = Convert.ToInt32(country.CountryID);
+                mainWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
             }
             else
             {
-                app.AppSettings.SuccessServerId = 0;
-                app.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
+                mainWindow.AppSettings.SuccessServerId = 0;
+                mainWindow.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
             }
         }
         catch
@@ -165,15 +165,15 @@ public sealed partial class ConnectPanel : UserControl
 
     public bool EnsureRasServiceRunning()
     {
-        MainWindow app = Application.Current.MainWindow as MainWindow;
+        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
         // This is checked before touching the service controller so that a missing service is
         // reported separately from a service that fails to start.
-        if (!app.ProtectionView.CheckRasService())
+        if (!mainWindow.ProtectionView.CheckRasService())
         {
-            app.ConnectionState = ConnectionState.Disconnected;
-            app.ChatView.ShowNotification(string.Format("RasMan service is not running on your Windows, please start that first."), false, false, "");
-            app.TrayIcon.BalloonTipText = "One of the required services (RasMan service) is not running, VPN will not work. Click here to fix it.";
-            app.TrayIcon.ShowBalloonTip(2000);
+            mainWindow.ConnectionState = ConnectionState.Disconnected;
+            mainWindow.ChatView.ShowNotification(string.Format("RasMan service is not running on your Windows, please start that first."), false, false, "");
+            mainWindow.TrayIcon.BalloonTipText = "One of the required services (RasMan service) is not running, VPN will not work. Click here to fix it.";
+            mainWindow.TrayIcon.ShowBalloonTip(2000);
             return false;
         }
 
@@ -187,16 +187,16 @@ public sealed partial class ConnectPanel : UserControl
             if (sc.Status == ServiceControllerStatus.Stopped)
             {
                 sc.Start();
-                app.TrayIcon.BalloonTipText = "RRAS service was started successfully. You may now use " + App.ProductName + ".";
-                app.TrayIcon.ShowBalloonTip(2000);
+                mainWindow.TrayIcon.BalloonTipText = "RRAS service was started successfully. You may now use " + App.ProductName + ".";
+                mainWindow.TrayIcon.ShowBalloonTip(2000);
             }
         }
         catch (Exception)
         {
-            app.ConnectionState = ConnectionState.Disconnected;
-            app.ChatView.ShowNotification(string.Format("There seems to be some issue with your Operating System, the RRAS service could not start."), false, false, "");
-            app.TrayIcon.BalloonTipText = "There seems to be some issue with your Operating System, the RRAS service could not start. Please consult our support.";
-            app.TrayIcon.ShowBalloonTip(2000);
+            mainWindow.ConnectionState = ConnectionState.Disconnected;
+            mainWindow.ChatView.ShowNotification(string.Format("There seems to be some issue with your Operating System, the RRAS service could not start."), false, false, "");
+            mainWindow.TrayIcon.BalloonTipText = "There seems to be some issue with your Operating System, the RRAS service could not start. Please consult our support.";
+            mainWindow.TrayIcon.ShowBalloonTip(2000);
             StartRRAS = false;
         }
         return StartRRAS;
@@ -204,9 +204,9 @@ public sealed partial class ConnectPanel : UserControl
 
     public void RefreshControls()
     {
-        MainWindow app = Application.Current.MainWindow as MainWindow;
+        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
         ServerEntry country = SelectedCountry;
-        if (app == null)
+        if (mainWindow == null)
         {
             return;
         }
@@ -216,14 +216,14 @@ public sealed partial class ConnectPanel : UserControl
         // server fields.
         if (string.Compare(statusMessage.ToLower(), "Error".ToLower()) == 0)
         {
-            app.ConnectionView.ServerService.IsEnabled = true;
-            app.ConnectionView.ViewModel.IsEnabled = true;
-            app.ServerList.ConnectButton.IsEnabled = true;
-            app.KillSwitchView.PrimaryButton.IsEnabled = true;
-            app.KillSwitchView.SecondaryButton.IsEnabled = true;
-            app.KillSwitchView.OptionsButton.IsEnabled = true;
-            app.ConnectButton.IsEnabled = true;
-            if (SelectedProtocol == 4 || SelectedProtocol == 5 || app.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+            mainWindow.ConnectionView.ServerService.IsEnabled = true;
+            mainWindow.ConnectionView.ViewModel.IsEnabled = true;
+            mainWindow.ServerList.ConnectButton.IsEnabled = true;
+            mainWindow.KillSwitchView.PrimaryButton.IsEnabled = true;
+            mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
+            mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
+            mainWindow.ConnectButton.IsEnabled = true;
+            if (SelectedProtocol == 4 || SelectedProtocol == 5 || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
             {
                 ChooseServer();
             }
@@ -238,14 +238,14 @@ public sealed partial class ConnectPanel : UserControl
         // 5 and OpenVPN_UDP go to the adapter path, and the rest dial the Windows entry.
         if (statusMessage != "")
         {
-            app.ConnectionView.ServerService.IsEnabled = true;
-            app.ConnectionView.ViewModel.IsEnabled = true;
-            app.ServerList.ConnectButton.IsEnabled = true;
-            app.KillSwitchView.PrimaryButton.IsEnabled = true;
-            app.KillSwitchView.SecondaryButton.IsEnabled = true;
-            app.KillSwitchView.OptionsButton.IsEnabled = true;
-            app.ConnectButton.IsEnabled = true;
-            if (4 != SelectedProtocol && 5 != SelectedProtocol && app.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
+            mainWindow.ConnectionView.ServerService.IsEnabled = true;
+            mainWindow.ConnectionView.ViewModel.IsEnabled = true;
+            mainWindow.ServerList.ConnectButton.IsEnabled = true;
+            mainWindow.KillSwitchView.PrimaryButton.IsEnabled = true;
+            mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
+            mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
+            mainWindow.ConnectButton.IsEnabled = true;
+            if (4 != SelectedProtocol && 5 != SelectedProtocol && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
             {
                 Connect();
             }
@@ -258,32 +258,32 @@ public sealed partial class ConnectPanel : UserControl
 
         // An empty statusMessage means no fetch has happened yet, so the controls are locked and
         // the background fetch is started.
-        app.IsConnectControlsEnabled = false;
-        app.ConnectionState = ConnectionState.Connecting;
+        mainWindow.IsConnectControlsEnabled = false;
+        mainWindow.ConnectionState = ConnectionState.Connecting;
         if (SelectedProtocol == 4 || SelectedProtocol == 5)
         {
-            app.OVPNConnectionState = OVPNConnectionState.Connecting;
+            mainWindow.OVPNConnectionState = OVPNConnectionState.Connecting;
         }
 
-        if (SelectedProtocol == 0 && app.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+        if (SelectedProtocol == 0 && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
         {
-            app.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for OpenVPN ", false, false);
-            app.OVPNConnectionState = OVPNConnectionState.Connecting;
+            mainWindow.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for OpenVPN ", false, false);
+            mainWindow.OVPNConnectionState = OVPNConnectionState.Connecting;
         }
         else if (SelectedProtocol != 0)
         {
-            app.ChatView.ShowStatus("Identifying the fastest server in " + country.Country, false, false);
+            mainWindow.ChatView.ShowStatus("Identifying the fastest server in " + country.Country, false, false);
         }
         else
         {
-            app.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for PPTP & L2TP ", false, false);
+            mainWindow.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for PPTP & L2TP ", false, false);
         }
 
-        app.ConnectionView.ServerService.IsEnabled = false;
-        app.ConnectionView.ViewModel.LoadingGrid.IsEnabled = true;
-        app.KillSwitchView.PrimaryButton.IsEnabled = false;
-        app.KillSwitchView.SecondaryButton.IsEnabled = false;
-        app.KillSwitchView.OptionsButton.IsEnabled = false;
+        mainWindow.ConnectionView.ServerService.IsEnabled = false;
+        mainWindow.ConnectionView.ViewModel.LoadingGrid.IsEnabled = true;
+        mainWindow.KillSwitchView.PrimaryButton.IsEnabled = false;
+        mainWindow.KillSwitchView.SecondaryButton.IsEnabled = false;
+        mainWindow.KillSwitchView.OptionsButton.IsEnabled = false;
         // The guard keeps a second click from calling RunWorkerAsync on a busy worker, which would
         // throw.
         if (ConnectWorker.IsBusy)
@@ -318,14 +318,14 @@ public sealed partial class ConnectPanel : UserControl
 
     public static void EnableControls()
     {
-        MainWindow app = Application.Current.MainWindow as MainWindow;
-        app.ConnectionView.ServerService.IsEnabled = true;
-        app.ConnectionView.ViewModel.IsEnabled = true;
-        app.ServerList.ConnectButton.IsEnabled = true;
-        app.KillSwitchView.PrimaryButton.IsEnabled = true;
-        app.KillSwitchView.SecondaryButton.IsEnabled = true;
-        app.KillSwitchView.OptionsButton.IsEnabled = true;
-        app.ConnectButton.IsEnabled = true;
+        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+        mainWindow.ConnectionView.ServerService.IsEnabled = true;
+        mainWindow.ConnectionView.ViewModel.IsEnabled = true;
+        mainWindow.ServerList.ConnectButton.IsEnabled = true;
+        mainWindow.KillSwitchView.PrimaryButton.IsEnabled = true;
+        mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
+        mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
+        mainWindow.ConnectButton.IsEnabled = true;
     }
 
     private void OnWorkerDoWork(object sender, DoWorkEventArgs e)

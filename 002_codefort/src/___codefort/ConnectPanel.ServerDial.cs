@@ -16,31 +16,31 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
     /// </summary>
     public void StartConnection()
     {
-        MainWindow application = Application.Current.MainWindow as MainWindow;
+        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
         ServerEntry selectedCountry = this.SelectedCountry;
-        if (application.ConnectionView.ServerService.IsDedicatedServerSelected)
-            application.ConnectionView.ServerService.RefreshHostNameTextBoxes();
+        if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
+            mainWindow.ConnectionView.ServerService.RefreshHostNameTextBoxes();
         miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
         if (SelectedProtocol == 0 || SelectedProtocol == 2)
         {
             // The dedicated server's shared key goes in Host for protocols 0 and 2, even when no
             // dedicated server is selected.
-            protocol.Host = application.ConnectionView.ServerService.DedicatedServerSharedKey;
+            protocol.Host = mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey;
             // An empty key stops the dial only when a dedicated server is selected.
-            if (application.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(application.ConnectionView.ServerService.DedicatedServerSharedKey))
+            if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
             {
                 SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
                 return;
             }
         }
-        bool hasEntry = application.CurrentNavigator.EntryExists(miralio.App.ProductName);
+        bool hasEntry = mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName);
         if (hasEntry)
-            application.CurrentNavigator.IsEntryOutdated();
+            mainWindow.CurrentNavigator.IsEntryOutdated();
         string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
-        application.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+        mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
         // Which error getter is read depends on whether the phone-book entry existed before
         // dialing.
-        int errorCode = hasEntry ? application.CurrentNavigator.GetUpdateError() : application.CurrentNavigator.GetCreateError();
+        int errorCode = hasEntry ? mainWindow.CurrentNavigator.GetUpdateError() : mainWindow.CurrentNavigator.GetCreateError();
         // For 711, the connection continues only if EnsureRasServiceRunning returns true.
         if (errorCode == 711)
         {
@@ -49,7 +49,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         }
         else if (errorCode == 720)
         {
-            application.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+            mainWindow.WebProtectionView.Show("Connection failed with Error 720.", false, true);
             return;
         }
         else if (errorCode == 0)
@@ -58,20 +58,20 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
             // skipped.
             return;
         }
-        application.CurrentNavigator.Dial();
-        application.CurrentNavigator.RetryCount = 0;
-        application.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
+        mainWindow.CurrentNavigator.Dial();
+        mainWindow.CurrentNavigator.RetryCount = 0;
+        mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
         // When auto-connect is off, the stored server is reset to 0 with Automatic, so an earlier
         // choice does not survive.
         if (this.AutoConnectCheckBox.IsChecked == true)
         {
-            application.AppSettings.SuccessServerId = Convert.ToInt32(selectedCountry.CountryID);
-            application.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+            mainWindow.AppSettings.SuccessServerId = Convert.ToInt32(selectedCountry.CountryID);
+            mainWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
         }
         else
         {
-            application.AppSettings.SuccessServerId = 0;
-            application.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
+            mainWindow.AppSettings.SuccessServerId = 0;
+            mainWindow.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
         }
     }
 
@@ -81,15 +81,15 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
     /// </summary>
     public void PrepareConnection()
     {
-        MainWindow application = Application.Current.MainWindow as MainWindow;
-        if (application.ConnectionState == miralio.App_Code.ConnectionState.Disconnected)
+        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+        if (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Disconnected)
             return;
         ServerEntry selectedCountry = this.SelectedCountry;
-        if (application.ConnectionView.ServerService.IsDedicatedServerSelected)
-            application.ConnectionView.ServerService.RefreshHostNameTextBoxes();
-        if (!application.ConnectionView.ServerService.IsDedicatedServerSelected)
+        if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
+            mainWindow.ConnectionView.ServerService.RefreshHostNameTextBoxes();
+        if (!mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
         {
-            List<ServerEntry> targetServers = application.ConnectionView.ServerService.GetSelectedCountryServers();
+            List<ServerEntry> targetServers = mainWindow.ConnectionView.ServerService.GetSelectedCountryServers();
             // The count is never negative. With no server of the country in the list the panel's
             // own selection is dialled, as in StartConnection.
             int serverCount = targetServers.Count > 0 ? targetServers.Count : 0;
@@ -109,8 +109,8 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
             }
             else
             {
-                protocol.Host = application.ConnectionView.ServerService.DedicatedServerSharedKey;
-                if (application.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(application.ConnectionView.ServerService.DedicatedServerSharedKey))
+                protocol.Host = mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey;
+                if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
                 {
                     SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
                     return;
@@ -121,10 +121,10 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         {
             // Any exception here, including one from a null Force_ENC or Url, is swallowed, so the
             // encryption step is skipped and dialing goes on.
-            if (!string.Equals(application.Force_ENC.ToLower(), selectedCountry.Url.ToLower()))
-                application.Encryption();
+            if (!string.Equals(mainWindow.Force_ENC.ToLower(), selectedCountry.Url.ToLower()))
+                mainWindow.Encryption();
             else
-                application.EncryptionValue = EncryptionValue.Option2;
+                mainWindow.EncryptionValue = EncryptionValue.Option2;
         }
         catch
         {
@@ -133,17 +133,17 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         // does.
         string str = (SelectedProtocol != 3 && SelectedProtocol != 0) ? selectedCountry.Url : selectedCountry.SstpUrl;
         int errorCode;
-        if (application.CurrentNavigator.EntryExists(miralio.App.ProductName))
+        if (mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName))
         {
-            application.CurrentNavigator.IsEntryOutdated();
-            application.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, str, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
-            errorCode = application.CurrentNavigator.GetUpdateError();
+            mainWindow.CurrentNavigator.IsEntryOutdated();
+            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, str, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+            errorCode = mainWindow.CurrentNavigator.GetUpdateError();
         }
         else
         {
             string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
-            application.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
-            errorCode = application.CurrentNavigator.GetCreateError();
+            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+            errorCode = mainWindow.CurrentNavigator.GetCreateError();
         }
         if (errorCode == 711)
         {
@@ -152,25 +152,25 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         }
         else if (errorCode == 720)
         {
-            application.WebProtectionView.Show("Connection failed with Error 720.", false, true);
+            mainWindow.WebProtectionView.Show("Connection failed with Error 720.", false, true);
             return;
         }
         else if (errorCode == 0)
         {
             return;
         }
-        application.CurrentNavigator.Dial();
-        application.CurrentNavigator.RetryCount = 0;
-        application.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
+        mainWindow.CurrentNavigator.Dial();
+        mainWindow.CurrentNavigator.RetryCount = 0;
+        mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Connecting;
         if (this.AutoConnectCheckBox.IsChecked == true)
         {
-            application.AppSettings.SuccessServerId = Convert.ToInt32(selectedCountry.CountryID);
-            application.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+            mainWindow.AppSettings.SuccessServerId = Convert.ToInt32(selectedCountry.CountryID);
+            mainWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
         }
         else
         {
-            application.AppSettings.SuccessServerId = 0;
-            application.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
+            mainWindow.AppSettings.SuccessServerId = 0;
+            mainWindow.AppSettings.SuccessServerProtocol = ProtocolEnum.Automatic;
         }
     }
 
@@ -180,36 +180,36 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
     /// </summary>
     public void ChooseServer()
     {
-        MainWindow application;
+        MainWindow mainWindow;
         try
         {
-            application = Application.Current.MainWindow as MainWindow;
-            if (application.ConnectionState != miralio.App_Code.ConnectionState.Disconnected)
+            mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow.ConnectionState != miralio.App_Code.ConnectionState.Disconnected)
             {
                 ServerEntry selectedCountry = this.SelectedCountry;
                 string configPath = string.Empty;
                 // The UDP list is used when navigation is already OpenVPN_UDP and the panel
                 // protocol is 0.
-                if (application.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP && SelectedProtocol == 0)
+                if (mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP && SelectedProtocol == 0)
                 {
-                    List<ServerEntry> udpServers = application.ConnectionView.ServerService.GetServersForProtocol(ProtocolEnum.OpenVPN_UDP);
+                    List<ServerEntry> udpServers = mainWindow.ConnectionView.ServerService.GetServersForProtocol(ProtocolEnum.OpenVPN_UDP);
                     int serverCount = udpServers.Count > 0 ? udpServers.Count : 0;
                     int index = new Random().Next(serverCount);
                     selectedCountry = udpServers[index];
                     // GetProtocol must return a value for the picked server, or reading Path
                     // throws into the catch below.
-                    configPath = selectedCountry.GetProtocol(application.Navigation.Protocol).Path;
-                    application.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
+                    configPath = selectedCountry.GetProtocol(mainWindow.Navigation.Protocol).Path;
+                    mainWindow.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
                     this.WriteVpnConfig((ProtocolEnum)SelectedProtocol, selectedCountry.OvpnUDPUrl, selectedCountry.OvpnUDPUrl, configPath);
                 }
                 else
                 {
-                    List<ServerEntry> servers = application.ConnectionView.ServerService.GetServersForProtocol((ProtocolEnum)SelectedProtocol);
+                    List<ServerEntry> servers = mainWindow.ConnectionView.ServerService.GetServersForProtocol((ProtocolEnum)SelectedProtocol);
                     int serverCount = servers.Count > 0 ? servers.Count : 0;
                     int index = new Random().Next(serverCount);
                     selectedCountry = servers[index];
                     configPath = selectedCountry.GetProtocol((ProtocolEnum)SelectedProtocol).Path;
-                    application.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
+                    mainWindow.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
                     // Protocol 4 takes the UDP address and every other protocol takes TCP. The
                     // same URL is passed twice.
                     string ovpnUrl = SelectedProtocol == 4 ? selectedCountry.OvpnUDPUrl : selectedCountry.OvpnTCPUrl;
@@ -219,24 +219,24 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                 {
                     // This stores the panel's country ID, not the ID of the randomly picked
                     // server.
-                    application.AppSettings.SuccessServerId = Convert.ToInt32(this.SelectedCountry.CountryID);
-                    application.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
+                    mainWindow.AppSettings.SuccessServerId = Convert.ToInt32(this.SelectedCountry.CountryID);
+                    mainWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
-                application.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-                for (int i = 0; i < application.NetworkInterfaces.Length; i++)
+                mainWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+                for (int i = 0; i < mainWindow.NetworkInterfaces.Length; i++)
                 {
-                    string description = application.NetworkInterfaces[i].Description.ToLower();
+                    string description = mainWindow.NetworkInterfaces[i].Description.ToLower();
                     // Both sides are lowered, so the match ignores case. There is no break, so the
                     // last matching adapter wins.
                     if (string.Equals(description, "TAP-Windows Adapter V9".ToLower()))
                     {
-                        application.AdapterCount = i;
-                        application.ActiveAdapter = application.NetworkInterfaces[application.AdapterCount];
+                        mainWindow.AdapterCount = i;
+                        mainWindow.ActiveAdapter = mainWindow.NetworkInterfaces[mainWindow.AdapterCount];
                     }
                 }
             }
             // This log runs even when Disconnected. A null ActiveAdapter ends up in the catch log.
-            SpeedChartStaticC.Log(application.ActiveAdapter.ToString());
+            SpeedChartStaticC.Log(mainWindow.ActiveAdapter.ToString());
         }
         catch (Exception ex)
         {

@@ -30,7 +30,7 @@ namespace ___codefort
                 e.Handled = true;
                 return;
             }
-            MainWindow mw = System.Windows.Application.Current.MainWindow as MainWindow;
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             try
             {
                 // Entries with PurposeID 88 or 89 redirect the box to Countries[1] instead of
@@ -41,28 +41,28 @@ namespace ___codefort
                 }
                 else if (!string.IsNullOrEmpty(SelectedCountry.Purpose))
                 {
-                    mw.CountryCount = 0;
+                    mainWindow.CountryCount = 0;
                     // If exit was confirmed, the flag is consumed here and the user is returned to
                     // tab 0. Otherwise the user goes to tab 1 only when both credentials are
                     // filled in.
-                    if (!mw.IsExitConfirmed)
+                    if (!mainWindow.IsExitConfirmed)
                     {
                         if (!string.IsNullOrWhiteSpace(LoginModel.Text) && !string.IsNullOrWhiteSpace(PasswordInput.Password))
                         {
-                            mw.MainTabs.SelectedIndex = 1;
+                            mainWindow.MainTabs.SelectedIndex = 1;
                         }
                         else
                         {
-                            mw.ChatView.ShowMessage("Please Enter Your Username and Password ", false, false);
+                            mainWindow.ChatView.ShowMessage("Please Enter Your Username and Password ", false, false);
                         }
                     }
                     else
                     {
-                        mw.IsExitConfirmed = false;
-                        mw.MainTabs.SelectedIndex = 0;
+                        mainWindow.IsExitConfirmed = false;
+                        mainWindow.MainTabs.SelectedIndex = 0;
                     }
-                    mw.ConnectionView.ServerTabs.SelectedIndex = 0;
-                    mw.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
+                    mainWindow.ConnectionView.ServerTabs.SelectedIndex = 0;
+                    mainWindow.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
                 }
             }
             catch { }
@@ -73,11 +73,11 @@ namespace ___codefort
                 return;
             }
             ServerEntry selected = e.AddedItems[0] as ServerEntry;
-            if (mw == null || mw.ConnectionView == null || mw.ConnectionView.ServerService == null)
+            if (mainWindow == null || mainWindow.ConnectionView == null || mainWindow.ConnectionView.ServerService == null)
             {
                 return;
             }
-            CountrySelector service = mw.ConnectionView.ServerService;
+            CountrySelector service = mainWindow.ConnectionView.ServerService;
             if (service.DedicatedServer == null)
             {
                 service.ResetDedicatedServer();
@@ -89,7 +89,7 @@ namespace ___codefort
             bool sameServer = !string.IsNullOrEmpty(service.DedicatedServer.Url) && selected.Url == service.DedicatedServer.Url;
             if (!sameServer)
             {
-                mw.ConnectionView.ViewModel.SelectedServer = selected;
+                mainWindow.ConnectionView.ViewModel.SelectedServer = selected;
                 if (!string.IsNullOrEmpty(service.DedicatedServer.Url))
                 {
                     string sharedKey = service.DedicatedServerSharedKey;
@@ -110,12 +110,12 @@ namespace ___codefort
                 }
                 // Saved settings are applied after the rebuild or reset, so a stored dedicated URL
                 // and shared key override whatever was just set on the service.
-                if (!string.IsNullOrEmpty(mw.Settings.DedicatedServer))
+                if (!string.IsNullOrEmpty(mainWindow.Settings.DedicatedServer))
                 {
-                    service.DedicatedServer.Url = mw.Settings.DedicatedServer;
-                    if (!string.IsNullOrEmpty(mw.Settings.DedicatedSharedKey))
+                    service.DedicatedServer.Url = mainWindow.Settings.DedicatedServer;
+                    if (!string.IsNullOrEmpty(mainWindow.Settings.DedicatedSharedKey))
                     {
-                        service.DedicatedServerSharedKey = mw.Settings.DedicatedSharedKey;
+                        service.DedicatedServerSharedKey = mainWindow.Settings.DedicatedSharedKey;
                     }
                 }
                 service.IsDedicatedServerSelected = false;
@@ -195,8 +195,8 @@ namespace ___codefort
         public string GetConfigUrl()
         {
             string e = string.Empty;
-            MainWindow m = System.Windows.Application.Current.MainWindow as MainWindow;
-            List<ServerEntry> y = m.ConnectionView.ServerService.GetSelectedCountryServers();
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            List<ServerEntry> y = mainWindow.ConnectionView.ServerService.GetSelectedCountryServers();
             int @as = y.Count > 0 ? y.Count : 0;
             int be = new Random().Next(@as);
             // A country without servers has no address to give.
@@ -204,7 +204,7 @@ namespace ___codefort
             ServerEntry x = y[be];
             // Protocol 4, or OpenVPN UDP chosen in navigation, takes precedence over protocol 5,
             // which uses the TCP URL. All other protocols use the plain Url.
-            if (SelectedProtocol == 4 || m.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { e = x.OvpnUDPUrl; }
+            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { e = x.OvpnUDPUrl; }
             else if (SelectedProtocol == 5) { e = x.OvpnTCPUrl; }
             else { e = x.Url; }
             return e;
@@ -213,7 +213,7 @@ namespace ___codefort
         public string PickRandomServerUrl()
         {
             string m = string.Empty;
-            MainWindow x = System.Windows.Application.Current.MainWindow as MainWindow;
+            MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             List<ServerEntry> y = new List<ServerEntry>();
             foreach (ServerEntry @as in Countries)
             {
@@ -221,7 +221,7 @@ namespace ___codefort
                 // Servers are matched to the main window's country string without regard to case.
                 // The placeholder, Id 9999, unavailable servers and servers without the selected
                 // protocol are left out of the pick.
-                if (!x.CountryString.ToLower().Equals(@as.CountryID.ToLower())) continue;
+                if (!mainWindow.CountryString.ToLower().Equals(@as.CountryID.ToLower())) continue;
                 if (@as.Name == "Select Purpose or Country") continue;
                 if (@as.Id == 9999) continue;
                 if (!@as.IsAvailable()) continue;
@@ -234,7 +234,7 @@ namespace ___codefort
             // With no server left to pick there is no address to give.
             if (be == 0) return m;
             ServerEntry e = y[bf];
-            if (SelectedProtocol == 4 || x.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { m = e.OvpnUDPUrl; }
+            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { m = e.OvpnUDPUrl; }
             else if (SelectedProtocol == 5) { m = e.OvpnTCPUrl; }
             else { m = e.Url; }
             return m;

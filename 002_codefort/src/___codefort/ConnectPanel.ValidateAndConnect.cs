@@ -27,15 +27,15 @@ namespace ___codefort
         /// </returns>
         public bool ValidateAndConnect()
         {
-            var a = Application.Current.MainWindow as MainWindow;
+            var mainWindow = Application.Current.MainWindow as MainWindow;
 
-            if (a.StopState)
+            if (mainWindow.StopState)
             {
-                a.ProtectionView.AddRoute(a);
-                a.StopState = false;
+                mainWindow.ProtectionView.AddRoute(mainWindow);
+                mainWindow.StopState = false;
             }
 
-            if (a.Settings.InternetCheck && a.ProtectionView.RouteDeleted)
+            if (mainWindow.Settings.InternetCheck && mainWindow.ProtectionView.RouteDeleted)
             {
                 SpeedChartStaticB.ShowMessage(
                     "Please first re-enable your Internet by unchecking \"Activate Internet Kill Switch\" from the Settings tab",
@@ -44,20 +44,20 @@ namespace ___codefort
                 return false;
             }
 
-            if (a == null)
+            if (mainWindow == null)
             {
                 return true;
             }
 
-            if (a.ProtectionView.IsAdmin() && a.AppSettings.Dns && !a.ProtectionView.CompareDns())
+            if (mainWindow.ProtectionView.IsAdmin() && mainWindow.AppSettings.Dns && !mainWindow.ProtectionView.CompareDns())
             {
-                if (!a.ProtectionView.ChangeDns())
+                if (!mainWindow.ProtectionView.ChangeDns())
                 {
                     return false;
                 }
             }
 
-            if (a.Settings.InternetCheck && !a.ProtectionView.IsAdmin())
+            if (mainWindow.Settings.InternetCheck && !mainWindow.ProtectionView.IsAdmin())
             {
                 SpeedChartStaticB.ShowMessage(
                     "You have activated \"Internet Kill Switch\",to use this feature,start program with Admin rights then press connect",
@@ -66,8 +66,8 @@ namespace ___codefort
                 return false;
             }
 
-            if (a.ServerList.SelectedProtocol == 4 || a.ServerList.SelectedProtocol == 5
-                || a.ServerList.SelectedProtocol == 0)
+            if (mainWindow.ServerList.SelectedProtocol == 4 || mainWindow.ServerList.SelectedProtocol == 5
+                || mainWindow.ServerList.SelectedProtocol == 0)
             {
                 try
                 {
@@ -75,13 +75,13 @@ namespace ___codefort
                     bool availableNetworkCard = false;
                     string networkInterfaceName = "TAP-Windows Adapter V9";
 
-                    a.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-                    for (nbr = 0; nbr < a.NetworkInterfaces.Length; nbr++)
+                    mainWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+                    for (nbr = 0; nbr < mainWindow.NetworkInterfaces.Length; nbr++)
                     {
-                        if (a.NetworkInterfaces[nbr].Description.ToLower().Contains(networkInterfaceName.ToLower()))
+                        if (mainWindow.NetworkInterfaces[nbr].Description.ToLower().Contains(networkInterfaceName.ToLower()))
                         {
-                            a.AdapterCount = nbr;
-                            a.ActiveAdapter = a.NetworkInterfaces[a.AdapterCount];
+                            mainWindow.AdapterCount = nbr;
+                            mainWindow.ActiveAdapter = mainWindow.NetworkInterfaces[mainWindow.AdapterCount];
                             availableNetworkCard = true;
                         }
                     }
@@ -105,16 +105,16 @@ namespace ___codefort
 
             if (!string.IsNullOrEmpty(SelectedCountry.Purpose))
             {
-                a.MainTabs.SelectedIndex = 1;
-                a.ConnectionView.ServerTabs.SelectedIndex = 0;
-                a.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
+                mainWindow.MainTabs.SelectedIndex = 1;
+                mainWindow.ConnectionView.ServerTabs.SelectedIndex = 0;
+                mainWindow.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
                 SpeedChartStaticB.ShowMessage("Please make selection on map, then press Connect.", false);
                 return false;
             }
 
             if (LoginModel.Text == null || LoginModel.Text == string.Empty)
             {
-                a.ChatView.ShowNotification("Please Enter Username and password ", false, true);
+                mainWindow.ChatView.ShowNotification("Please Enter Username and password ", false, true);
                 return false;
             }
 
@@ -122,7 +122,7 @@ namespace ___codefort
 
             if (PasswordInput.Password == null || PasswordInput.Password == string.Empty)
             {
-                a.ChatView.ShowNotification("Please Enter Username and password ", false, true);
+                mainWindow.ChatView.ShowNotification("Please Enter Username and password ", false, true);
                 return false;
             }
 
@@ -170,7 +170,7 @@ namespace ___codefort
                 return false;
             }
 
-            if (a.ConnectionView.ServerService.IsDedicatedServerSelected)
+            if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
             {
                 if ((ProtocolEnum)ProtocolBox.SelectedValue == ProtocolEnum.OpenVPN_TCP
                     || (ProtocolEnum)ProtocolBox.SelectedValue == ProtocolEnum.OpenVPN_UDP)
@@ -184,8 +184,8 @@ namespace ___codefort
 
             try
             {
-                if (a.ConnectionView.ServerService.IsDedicatedServerSelected
-                    && string.IsNullOrEmpty(a.ConnectionView.ServerService.DedicatedServer.Url))
+                if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected
+                    && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServer.Url))
                 {
                     SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false);
                     return false;
@@ -225,9 +225,9 @@ namespace ___codefort
                 v.SortDescriptions.Add(new SortDescription("Sort", ListSortDirection.Ascending));
                 v.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
             }
-            MainWindow m = Application.Current.MainWindow as MainWindow;
-            if (m != null && m.ConnectionView != null && m.ConnectionView.ServerService != null)
-                m.ConnectionView.ServerService.ProtocolFilter = (ProtocolEnum)ProtocolBox.SelectedValue;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow != null && mainWindow.ConnectionView != null && mainWindow.ConnectionView.ServerService != null)
+                mainWindow.ConnectionView.ServerService.ProtocolFilter = (ProtocolEnum)ProtocolBox.SelectedValue;
         }
         #endregion
     }

@@ -24,13 +24,13 @@ namespace ___codefort
         {
             try
             {
-                MainWindow onVar = Application.Current.MainWindow as MainWindow;
+                MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), miralio.App.ProductName);
                 string path = Path.Combine(folder, "config\\config.ovpn");
-                onVar.ConnectionState = ConnectionState.Connecting;
+                mainWindow.ConnectionState = ConnectionState.Connecting;
                 try
                 {
-                    if (onVar.SplitStatus == SplitStatus.Enable)
+                    if (mainWindow.SplitStatus == SplitStatus.Enable)
                     {
                         // Filtering before appending stops remote and route lines from piling up
                         // across connects, because each pass rewrites the file with only the lines
@@ -116,10 +116,10 @@ namespace ___codefort
                     // Without a written config the tunnel is not started; the window goes back to
                     // its disconnected state.
                     SpeedChartStaticC.Log(ex.ToString());
-                    onVar.ChatView.ShowMessage("Unable to write the OpenVPN configuration.", true, true);
-                    onVar.OVPNConnectionState = OVPNConnectionState.Disconnected;
-                    onVar.ConnectionState = ConnectionState.Disconnected;
-                    onVar.EnableGui();
+                    mainWindow.ChatView.ShowMessage("Unable to write the OpenVPN configuration.", true, true);
+                    mainWindow.OVPNConnectionState = OVPNConnectionState.Disconnected;
+                    mainWindow.ConnectionState = ConnectionState.Disconnected;
+                    mainWindow.EnableGui();
                     return;
                 }
                 this.Launcher = new VpnController();
@@ -145,8 +145,8 @@ namespace ___codefort
         /// </summary>
         public void StartConnection2()
         {
-            MainWindow onVar = Application.Current.MainWindow as MainWindow;
-            if (onVar.ConnectionState != ConnectionState.Disconnected)
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow.ConnectionState != ConnectionState.Disconnected)
             {
                 return;
             }
@@ -155,7 +155,7 @@ namespace ___codefort
                 return;
             }
             ServerEntry selectedCountry = this.SelectedCountry;
-            if (onVar.ConnectionView.ServerService.IsDedicatedServerSelected)
+            if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
             {
                 this.StartConnection();
                 return;
@@ -163,22 +163,22 @@ namespace ___codefort
             // With an ISO code, only the speed-test address is built and the controls are
             // refreshed, with the state left as is. Without one, the state is set to Connecting
             // and PrepareConnection runs.
-            bool flag = onVar.AppSettings.ISOCode != null && onVar.AppSettings.ISOCode != "";
+            bool flag = mainWindow.AppSettings.ISOCode != null && mainWindow.AppSettings.ISOCode != "";
             if (flag)
             {
                 this.ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}", new object[]
                 {
                     "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
                     selectedCountry.CountryID,
-                    onVar.AppSettings.ISOCode,
-                    onVar.AppSettings.ClientIP
+                    mainWindow.AppSettings.ISOCode,
+                    mainWindow.AppSettings.ClientIP
                 });
                 this.statusMessage = "";
                 this.RefreshControls();
             }
             else
             {
-                onVar.ConnectionState = ConnectionState.Connecting;
+                mainWindow.ConnectionState = ConnectionState.Connecting;
                 this.PrepareConnection();
             }
         }
@@ -189,14 +189,14 @@ namespace ___codefort
         /// </summary>
         public void BuildSpeedTestUrl()
         {
-            MainWindow onVar = Application.Current.MainWindow as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             ServerEntry selectedCountry = this.SelectedCountry;
             this.ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", new object[]
             {
                 "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
                 selectedCountry.CountryID,
-                onVar.AppSettings.ISOCode,
-                onVar.AppSettings.ClientIP,
+                mainWindow.AppSettings.ISOCode,
+                mainWindow.AppSettings.ClientIP,
                 9
             });
             this.statusMessage = "";
