@@ -509,20 +509,20 @@ namespace ___codefort
         /// </summary>
         public List<ServerEntry> GetSelectedCountryServers()
         {
-            MainWindow countryConnectionView = Application.Current.MainWindow as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             // The random-server entry (Id 9999) stands for every server of the protocol.
-            if (countryConnectionView.ServerList.SelectedCountry.Id == 9999)
-                return ServersByCountry.bho((ProtocolEnum)countryConnectionView.ServerList.SelectedProtocol);
-            List<ServerEntry> servers = ServersByCountry.bhm(countryConnectionView.ServerList.SelectedCountry.CountryID);
+            if (mainWindow.ServerList.SelectedCountry.Id == 9999)
+                return ServersByCountry.bho((ProtocolEnum)mainWindow.ServerList.SelectedProtocol);
+            List<ServerEntry> servers = ServersByCountry.bhm(mainWindow.ServerList.SelectedCountry.CountryID);
             return servers;
         }
 
         public List<ServerEntry> GetServersForProtocol(ProtocolEnum protocol)
         {
-            MainWindow countryConnectionView = Application.Current.MainWindow as MainWindow;
-            if (countryConnectionView.ServerList.SelectedCountry.Id == 9999)
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow.ServerList.SelectedCountry.Id == 9999)
                 return ServersByCountry.bho(protocol);
-            List<ServerEntry> servers = ServersByCountry.bhn(countryConnectionView.ServerList.SelectedCountry.CountryID, protocol);
+            List<ServerEntry> servers = ServersByCountry.bhn(mainWindow.ServerList.SelectedCountry.CountryID, protocol);
             return servers;
         }
 
@@ -1186,8 +1186,8 @@ namespace ___codefort
                 // cleared, so later updates leave the visibility alone.
                 if (IsLayoutPending)
                 {
-                    MainWindow thisApp = Application.Current.MainWindow as MainWindow;
-                    if (thisApp.SelectedProtocol == ProtocolEnum.L2TP || thisApp.SelectedProtocol == ProtocolEnum.Automatic)
+                    MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+                    if (mainWindow.SelectedProtocol == ProtocolEnum.L2TP || mainWindow.SelectedProtocol == ProtocolEnum.Automatic)
                     {
                         UpdateSharedKeyVisibility(true);
                     }

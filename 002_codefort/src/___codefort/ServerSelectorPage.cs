@@ -44,21 +44,21 @@ namespace ___codefort
         /// </summary>
         private void ServerTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            MainWindow app = Application.Current.MainWindow as MainWindow;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             TabControl tabControl = sender as TabControl;
             // Busy means either the connection state is Connecting or the connecting popup is
             // open; either one alone is enough to refuse the switch.
-            bool isBusy = (app.ConnectionState == miralio.App_Code.ConnectionState.Connecting) || app.IsConnectingPopupShown;
+            bool isBusy = (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Connecting) || mainWindow.IsConnectingPopupShown;
             if (isBusy)
             {
                 // Setting SelectedIndex raises SelectionChanged again; while still busy that
                 // nested call only reapplies the same index.
                 tabControl.SelectedIndex = this.selectedTabIndex;
                 // The wait message is shown only when KillSwitchView.IsEditing is false.
-                if (!app.KillSwitchView.IsEditing)
+                if (!mainWindow.KillSwitchView.IsEditing)
                 {
                     string sMessage = "Please wait while we connect.";
-                    app.ChatView.ShowMessage(sMessage, true, true);
+                    mainWindow.ChatView.ShowMessage(sMessage, true, true);
                 }
             }
             else

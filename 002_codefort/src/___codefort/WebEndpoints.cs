@@ -191,14 +191,14 @@ namespace ___codefort
         /// </summary>
         public static void aob(string url, SortMode mode)
         {
-            MainWindow connection = Application.Current.MainWindow as MainWindow;
-            if (connection == null || connection.ConnectionView == null)
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null || mainWindow.ConnectionView == null)
                 return;
 
-            connection.ConnectionView.StatusHeader.ShowPage(url);
+            mainWindow.ConnectionView.StatusHeader.ShowPage(url);
             LogoVisibilityUpdater updater = new LogoVisibilityUpdater();
-            updater.Connection = connection;
-            connection.Dispatcher.BeginInvoke(new Action(updater.ShowLogo));
+            updater.Connection = mainWindow;
+            mainWindow.Dispatcher.BeginInvoke(new Action(updater.ShowLogo));
         }
     }
 }
