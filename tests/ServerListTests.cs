@@ -56,11 +56,11 @@ namespace Tests
 
             // The servers of a country share the id of its first server, which SuccessServerId keeps.
             Assert.Equal("9", hamburg.CountryID);
-            Assert.Equal(new[] { berlin, hamburg }, groups.bhm(berlin.CountryID));
-            Assert.Equal(new[] { hamburg }, groups.bhn(berlin.CountryID, ProtocolEnum.PPTP));
-            Assert.Equal(new[] { berlin }, groups.bhn(berlin.CountryID, ProtocolEnum.OpenVPN_TCP));
-            Assert.Equal(new[] { 7 }, groups.bho(ProtocolEnum.OpenVPN_UDP).Select(s => s.Id).ToArray());
-            Assert.Equal(new[] { 9 }, groups.bho(ProtocolEnum.OpenVPN_TCP).Select(s => s.Id).ToArray());
+            Assert.Equal(new[] { berlin, hamburg }, groups.GetServersByCountry(berlin.CountryID));
+            Assert.Equal(new[] { hamburg }, groups.GetServersByCountryAndProtocol(berlin.CountryID, ProtocolEnum.PPTP));
+            Assert.Equal(new[] { berlin }, groups.GetServersByCountryAndProtocol(berlin.CountryID, ProtocolEnum.OpenVPN_TCP));
+            Assert.Equal(new[] { 7 }, groups.GetServersByProtocol(ProtocolEnum.OpenVPN_UDP).Select(s => s.Id).ToArray());
+            Assert.Equal(new[] { 9 }, groups.GetServersByProtocol(ProtocolEnum.OpenVPN_TCP).Select(s => s.Id).ToArray());
         }
 
         [Fact]

@@ -129,11 +129,11 @@ namespace Tests
             form.Add("country", "FR");
             form.Add("feedback", "fast & stable");
 
-            string reply = WebEndpoints.aoa(prefix + "feedback.php", form);
+            string reply = WebEndpoints.PostForm(prefix + "feedback.php", form);
 
             Assert.Equal("<xml><status>1</status></xml>", reply);
             Assert.Equal("your_name=Ann&country=FR&feedback=fast+%26+stable", postedBody);
-            Assert.Equal("", WebEndpoints.aoa(prefix + "missing.php", form));
+            Assert.Equal("", WebEndpoints.PostForm(prefix + "missing.php", form));
         }
 
         [Fact]

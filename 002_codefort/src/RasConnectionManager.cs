@@ -591,7 +591,7 @@ public sealed class RasConnectionManager
     /// Ends a pending automatic redial. The settings call it when the kill switch's block is lifted,
     /// so that the user has the plain Internet back instead of a redial still waiting.
     /// </summary>
-    public void btw()
+    public void CancelRedial()
     {
         bool pending = isReconnecting || reconnectTimer.IsEnabled || watcherWorker.IsBusy;
         reconnectTimer.Stop();

@@ -219,7 +219,7 @@ public sealed partial class ServerEntry : DependencyObject
     /// <summary>
     /// Raised by the Url setter when the URL changes; the handlers are kept in the handler field.
     /// </summary>
-    public event UrlChangedHandler ghp
+    public event UrlChangedHandler UrlChanged
     {
         add { this.handler += value; }
         remove { this.handler -= value; }
@@ -337,7 +337,7 @@ public sealed partial class ServerEntry : DependencyObject
     }
 
     /// <summary>
-    /// Host dialled for PPTP and L2TP. Setting a different value raises ghp with the new URL.
+    /// Host dialled for PPTP and L2TP. Setting a different value raises UrlChanged with the new URL.
     /// </summary>
     public string Url
     {

@@ -19,7 +19,7 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     /// <summary>
     /// Name of the server whose host (Url) is uniqueName, or an empty string.
     /// </summary>
-    public string bhi(string uniqueName)
+    public string GetServerNameByHost(string uniqueName)
     {
         ServerEntry server = this.FindByHost(uniqueName);
         return server == null ? String.Empty : server.Name;
@@ -28,7 +28,7 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     /// <summary>
     /// OpenVPN UDP address of the server whose host (Url) is uniqueName, or an empty string.
     /// </summary>
-    public string bhj(string uniqueName)
+    public string GetOvpnUdpUrlByHost(string uniqueName)
     {
         ServerEntry server = this.FindByHost(uniqueName);
         return server == null ? String.Empty : server.OvpnUDPUrl;
@@ -37,7 +37,7 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     /// <summary>
     /// OpenVPN TCP address of the server whose host (Url) is uniqueName, or an empty string.
     /// </summary>
-    public string bhl(string uniqueName)
+    public string GetOvpnTcpUrlByHost(string uniqueName)
     {
         ServerEntry server = this.FindByHost(uniqueName);
         return server == null ? String.Empty : server.OvpnTCPUrl;
@@ -46,7 +46,7 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     /// <summary>
     /// Servers of the list (golden-package groups left out) whose CountryID is countryId.
     /// </summary>
-    public List<ServerEntry> bhm(string countryId)
+    public List<ServerEntry> GetServersByCountry(string countryId)
     {
         List<ServerEntry> servers = new List<ServerEntry>();
         foreach (ServerEntry server in this.GetListServers())
@@ -58,12 +58,12 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     }
 
     /// <summary>
-    /// The servers of bhm(countryId) that support the protocol.
+    /// The servers of GetServersByCountry(countryId) that support the protocol.
     /// </summary>
-    public List<ServerEntry> bhn(string countryId, ProtocolEnum protocol)
+    public List<ServerEntry> GetServersByCountryAndProtocol(string countryId, ProtocolEnum protocol)
     {
         List<ServerEntry> servers = new List<ServerEntry>();
-        foreach (ServerEntry server in this.bhm(countryId))
+        foreach (ServerEntry server in this.GetServersByCountry(countryId))
         {
             if (server.SupportsProtocol(protocol))
                 servers.Add(server);
@@ -74,7 +74,7 @@ public sealed class ServerGroupCollection : ObservableCollection<ServerGroup>
     /// <summary>
     /// Every server of the list, in any country, that supports the protocol.
     /// </summary>
-    public List<ServerEntry> bho(ProtocolEnum protocol)
+    public List<ServerEntry> GetServersByProtocol(ProtocolEnum protocol)
     {
         List<ServerEntry> servers = new List<ServerEntry>();
         foreach (ServerEntry server in this.GetListServers())

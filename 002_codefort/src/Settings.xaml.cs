@@ -97,7 +97,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 settings.StopInternetCheck = StopInternetCheckBox.IsChecked.Value;
                 settings.IsChartAutoscaled = ChartAutoscaleCheckBox.IsChecked.Value;
                 settings.Bound = Convert.ToInt32(BoundTextBox.Text);
-                mainWindow.ServerList.chj();
+                mainWindow.ServerList.ShowChartHistory();
                 mainWindow.ServerList.ResetViewport();
                 settings.ChartDuration = (int)ChartDurationComboBox.SelectedValue;
                 settings.Save();
@@ -109,11 +109,11 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if (settings.LaunchOnStartup)
             {
-                new NetworkHelper().aog();
+                new NetworkHelper().EnableLaunchOnStartup();
             }
             else
             {
-                new NetworkHelper().aoh();
+                new NetworkHelper().DisableLaunchOnStartup();
             }
             button.IsEnabled = false;
         }
@@ -132,7 +132,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             CheckBox checkBox = sender as CheckBox;
             if (InternetCheckBox.IsChecked == true)
             {
-                ConnectButton.IsEnabled = !bbi();
+                ConnectButton.IsEnabled = !MatchesSavedSettings();
                 return;
             }
             if (settings == null)
@@ -143,7 +143,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -259,7 +259,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 }
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -602,7 +602,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -631,7 +631,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -664,7 +664,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -716,7 +716,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 }
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -757,7 +757,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -786,7 +786,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -881,7 +881,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 }
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -934,7 +934,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 }
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -984,7 +984,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             {
                 ConnectButton.IsEnabled = true;
             }
-            else if (bbi())
+            else if (MatchesSavedSettings())
             {
                 ConnectButton.IsEnabled = false;
             }
@@ -1131,7 +1131,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 udpProcess.Start();
                 udpProcess.WaitForExit();
                 udpProcess.Close();
-                mainWindow.CurrentNavigator.btw();
+                mainWindow.CurrentNavigator.CancelRedial();
             }
             RouteDeleted = false;
         }
@@ -1243,7 +1243,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
     private void EnableIpv6CheckBox()
     {
         ConnectButton.IsEnabled = true;
-        if (bbi())
+        if (MatchesSavedSettings())
         {
             ConnectButton.IsEnabled = false;
         }
@@ -1411,7 +1411,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 			
 			public void RefreshState()
 			{
-				MainWindow.Navigator.btw();
+				MainWindow.Navigator.CancelRedial();
 			}
 		}
 		

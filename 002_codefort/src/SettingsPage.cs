@@ -38,7 +38,7 @@ public sealed partial class SettingsPage
     /// True when every option on the page still holds the value saved in the settings, so there
     /// is nothing to save.
     /// </summary>
-    public bool bbi()
+    public bool MatchesSavedSettings()
     {
         AppSettings settings = this.DataContext as AppSettings;
         if (settings == null)

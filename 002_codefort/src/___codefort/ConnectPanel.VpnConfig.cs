@@ -88,7 +88,7 @@ namespace ___codefort
                         using (StreamWriter streamWriter = new StreamWriter(fileStream))
                         {
                             bool flag = false;
-                            List<ServerEntry> list3 = CountryCatalog.bfH.Where(MatchesCountry).ToList<ServerEntry>();
+                            List<ServerEntry> list3 = CountryCatalog.AllServers.Where(MatchesCountry).ToList<ServerEntry>();
                             if (list3 != null && list3.Count > 0)
                             {
                                 // If any catalog entry matching the country has the certificate
@@ -126,12 +126,12 @@ namespace ___codefort
                 if (protocol != ProtocolEnum.OpenVPN_TCP)
                 {
                     miralio.App.Log.Info("dashboard ovpnconnect udp");
-                    this.Launcher.ang("config", server, host, "udp", port);
+                    this.Launcher.Connect("config", server, host, "udp", port);
                 }
                 else
                 {
                     miralio.App.Log.Info("dashboard ovpnconnect tcp");
-                    this.Launcher.ang("config", server, host, "tcp", port);
+                    this.Launcher.Connect("config", server, host, "tcp", port);
                 }
             }
             catch (Exception ex)

@@ -230,7 +230,7 @@ namespace ___codefort
         /// Shows the speed history of the selected chart duration again, for example after the
         /// chart settings were saved. Nothing happens while no speed history exists.
         /// </summary>
-        public void chj()
+        public void ShowChartHistory()
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             Collection<SeriesData> series;

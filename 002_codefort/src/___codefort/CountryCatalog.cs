@@ -8,6 +8,6 @@ namespace ___codefort
     /// </summary>
     public static class CountryCatalog
     {
-        public static IEnumerable<ServerEntry> bfH = new List<ServerEntry>();
+        public static IEnumerable<ServerEntry> AllServers = new List<ServerEntry>();
     }
 }

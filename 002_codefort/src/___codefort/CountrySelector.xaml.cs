@@ -221,7 +221,7 @@ namespace ___codefort
         public void ResetDedicatedServer()
         {
             DedicatedServer = new ServerEntry();
-            DedicatedServer.ghp += new ServerEntry.UrlChangedHandler(DedicatedUrlChanged);
+            DedicatedServer.UrlChanged += new ServerEntry.UrlChangedHandler(DedicatedUrlChanged);
             // This is for not displaying previously selected item even it is hidden.
             if (serversItemsControl.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated)
             {
@@ -254,7 +254,7 @@ namespace ___codefort
             DedicatedServer.Url = url;
             DedicatedServer.SstpUrl = url;
             DedicatedServer.Protocols = protocols;
-            DedicatedServer.ghp += new ServerEntry.UrlChangedHandler(DedicatedUrlChanged);
+            DedicatedServer.UrlChanged += new ServerEntry.UrlChangedHandler(DedicatedUrlChanged);
             // This is for not displaying previously selected item even it is hidden.
             if (serversItemsControl.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated)
             {
@@ -356,7 +356,7 @@ namespace ___codefort
         /// <summary>
         /// Takes a downloaded servers.xml (ServerGroupCollection.Parse): the groups by country, with
         /// a golden-package group first holding "Connect to a random server" (Id 9999) and the
-        /// dedicated server, go to ServersByCountry; every server goes to CountryCatalog.bfH; the
+        /// dedicated server, go to ServersByCountry; every server goes to CountryCatalog.AllServers; the
         /// dashboard list (MainWindow.ServerList.Countries) gets, in this order, the placeholder
         /// "Select Purpose or Country" (Id -1), the random-server entry, one entry per purpose of the
         /// Personalized Selection tab, then the servers. Entries of an earlier list are replaced;
@@ -405,7 +405,7 @@ namespace ___codefort
             groups.Insert(0, new ServerGroup("Golden Package", goldenServers, true));
 
             ServersByCountry = groups;
-            CountryCatalog.bfH = servers;
+            CountryCatalog.AllServers = servers;
             ResetServers();
             if (DedicatedServer == null)
                 ResetDedicatedServer();
@@ -442,7 +442,7 @@ namespace ___codefort
                 int index = 0;
                 foreach (Purpose purpose in mw.ConnectionView.ViewModel.Purposes)
                 {
-                    if (purpose.Id > 0 && SpeedChartStaticE.box<ServerEntry>(countries, purpose.Id) == null)
+                    if (purpose.Id > 0 && ServerLookup.FindByPurposeId<ServerEntry>(countries, purpose.Id) == null)
                     {
                         ServerEntry purposeEntry = new ServerEntry(purpose.Name, String.Empty, "ZZZ", true, true, purpose.Name, purpose.Id, false, String.Empty, index);
                         purposeEntry.FullName = purpose.Name;
@@ -459,7 +459,7 @@ namespace ___codefort
             // A selection from the earlier list moves to the entry of the same Id.
             if (selected != null && !countries.Contains(selected))
             {
-                ServerEntry match = SpeedChartStaticE.FindById<ServerEntry>(countries, selected.Id);
+                ServerEntry match = ServerLookup.FindById<ServerEntry>(countries, selected.Id);
                 if (match != null)
                     mw.ServerList.SelectedCountry = match;
             }
@@ -481,7 +481,7 @@ namespace ___codefort
         public String GetCountryServerName(String uniqueName)
         {
             String serverName = String.Empty;
-            serverName = ServersByCountry.bhi(uniqueName);
+            serverName = ServersByCountry.GetServerNameByHost(uniqueName);
 
             return serverName;
         }
@@ -493,11 +493,11 @@ namespace ___codefort
             // Ids 4 and 0 use one lookup and 5 uses another. Any other id returns an empty string.
             if (4 == id || 0 == id)
             {
-                return ServersByCountry.bhj(uniqueName);
+                return ServersByCountry.GetOvpnUdpUrlByHost(uniqueName);
             }
             else if (5 == id)
             {
-                return ServersByCountry.bhl(uniqueName);
+                return ServersByCountry.GetOvpnTcpUrlByHost(uniqueName);
             }
 
             return url;
@@ -512,8 +512,8 @@ namespace ___codefort
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             // The random-server entry (Id 9999) stands for every server of the protocol.
             if (mainWindow.ServerList.SelectedCountry.Id == 9999)
-                return ServersByCountry.bho((ProtocolEnum)mainWindow.ServerList.SelectedProtocol);
-            List<ServerEntry> servers = ServersByCountry.bhm(mainWindow.ServerList.SelectedCountry.CountryID);
+                return ServersByCountry.GetServersByProtocol((ProtocolEnum)mainWindow.ServerList.SelectedProtocol);
+            List<ServerEntry> servers = ServersByCountry.GetServersByCountry(mainWindow.ServerList.SelectedCountry.CountryID);
             return servers;
         }
 
@@ -521,8 +521,8 @@ namespace ___codefort
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow.ServerList.SelectedCountry.Id == 9999)
-                return ServersByCountry.bho(protocol);
-            List<ServerEntry> servers = ServersByCountry.bhn(mainWindow.ServerList.SelectedCountry.CountryID, protocol);
+                return ServersByCountry.GetServersByProtocol(protocol);
+            List<ServerEntry> servers = ServersByCountry.GetServersByCountryAndProtocol(mainWindow.ServerList.SelectedCountry.CountryID, protocol);
             return servers;
         }
 
@@ -590,7 +590,7 @@ namespace ___codefort
             // dedicated server.
             if (SelectedServer != null && SelectedServer.Id == 9999)
             {
-                List<ServerEntry> servers = ServersByCountry.bho(ProtocolFilter);
+                List<ServerEntry> servers = ServersByCountry.GetServersByProtocol(ProtocolFilter);
                 // Random.Next(n) returns 0 to n-1, so with 3 servers for the filter the pick is
                 // index 0, 1 or 2 with equal odds. An empty list gives Next(0) = 0 and the indexer
                 // throws ArgumentOutOfRangeException, which nothing in this method catches.
@@ -797,7 +797,7 @@ namespace ___codefort
             ServerEntry curServer = null;
             if (SelectedServer != null && SelectedServer.Id == 9999)
             {
-                List<ServerEntry> servers = ServersByCountry.bho(ProtocolFilter);
+                List<ServerEntry> servers = ServersByCountry.GetServersByProtocol(ProtocolFilter);
                 // Same pick as in Connect: uniform over the list for the current protocol filter.
                 // An empty list makes the indexer throw ArgumentOutOfRangeException.
                 curServer = servers[rand.Next(servers.Count)];
@@ -1011,7 +1011,7 @@ namespace ___codefort
                 {
                     // Any exception from FindById leaves DedicatedServer null, which leads to the
                     // add-new path further down.
-                    DedicatedServer = SpeedChartStaticE.FindById<ServerEntry>(mw.ServerList.Countries, 0);
+                    DedicatedServer = ServerLookup.FindById<ServerEntry>(mw.ServerList.Countries, 0);
                 }
                 catch
                 {
@@ -1205,7 +1205,7 @@ namespace ___codefort
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
                 ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = SpeedChartStaticA.bnc<Expander>(cc);
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
 
                 if (exp != null)
                 {
@@ -1219,7 +1219,7 @@ namespace ___codefort
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
                 ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = SpeedChartStaticA.bnc<Expander>(cc);
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
 
                 if (exp != null)
                 {
@@ -1299,7 +1299,7 @@ namespace ___codefort
 
             // The URL is re-applied only when the selection is not already the entry returned by
             // FindById for Id 0.
-            if (mw.ServerList.SelectedCountry != SpeedChartStaticE.FindById<ServerEntry>(mw.ServerList.Countries, 0))
+            if (mw.ServerList.SelectedCountry != ServerLookup.FindById<ServerEntry>(mw.ServerList.Countries, 0))
                 ASyncFunctionUrlChanged(null);
         }
 
@@ -1328,7 +1328,7 @@ namespace ___codefort
                 mw = Application.Current.MainWindow as MainWindow;
                 if (mw != null)
                 {
-                    mw.ServerList.SelectedCountry = SpeedChartStaticE.bow<ServerEntry>(mw.ServerList.Countries, e.SelectedServer.CountryID);
+                    mw.ServerList.SelectedCountry = ServerLookup.FindByCountryId<ServerEntry>(mw.ServerList.Countries, e.SelectedServer.CountryID);
                 }
             }
             catch
@@ -1379,7 +1379,7 @@ namespace ___codefort
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
                 ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = SpeedChartStaticA.bnc<Expander>(cc);
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
 
                 if (exp != null && exp != sender as Expander && exp.IsExpanded)
                 {
@@ -1402,7 +1402,7 @@ namespace ___codefort
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
                 ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = SpeedChartStaticA.bnc<Expander>(cc);
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
 
                 if (exp != null && exp != sender as Expander && !exp.IsExpanded)
                 {

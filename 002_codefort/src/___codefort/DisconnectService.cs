@@ -64,7 +64,7 @@ namespace ___codefort
         /// True when a server offers the purpose with do_enc=1, i.e. the purpose is run
         /// encrypted (the purpose page shows the high-security icon).
         /// </summary>
-        public bool ald(int purposeId)
+        public bool IsPurposeEncrypted(int purposeId)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null)
@@ -114,7 +114,7 @@ namespace ___codefort
             mainWindow.CountryCount = shown;
             if (shown == 1)
             {
-                ServerEntry entry = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, lastShown.Servers[0].Id);
+                ServerEntry entry = ServerLookup.FindById<ServerEntry>(mainWindow.ServerList.Countries, lastShown.Servers[0].Id);
                 if (entry != null)
                     mainWindow.CountryString = entry.CountryID;
             }
@@ -124,7 +124,7 @@ namespace ___codefort
         /// Builds the markers again from the purpose page's server list, one per country, in the
         /// order the list gives.
         /// </summary>
-        public void alm()
+        public void RebuildMarkers()
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null || Country.RootGrid == null)

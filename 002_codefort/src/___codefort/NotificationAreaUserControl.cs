@@ -121,7 +121,7 @@ namespace ___codefort
         /// <summary>
         /// Closes the bar and drops the current and the queued message.
         /// </summary>
-        public void asr()
+        public void Close()
         {
             this.Message = "";
             this.IsError = false;
@@ -139,7 +139,7 @@ namespace ___codefort
 
         private void OnCloseClick(object sender, RoutedEventArgs e)
         {
-            this.asr();
+            this.Close();
         }
 
         private void OnPopupMouseEnter(object sender, EventArgs e)
@@ -156,7 +156,7 @@ namespace ___codefort
         {
             if (!this.IsTimerRunning)
             {
-                this.asr();
+                this.Close();
                 this.timer.Stop();
                 return;
             }

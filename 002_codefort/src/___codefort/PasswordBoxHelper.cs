@@ -5,8 +5,8 @@ namespace ___codefort
 {
     public static partial class PasswordBoxHelper
     {
-        public static readonly DependencyProperty PasswordProperty = DependencyProperty.RegisterAttached("Password", typeof(string), typeof(PasswordBoxHelper), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, aqw));
-        public static readonly DependencyProperty AttachProperty = DependencyProperty.RegisterAttached("Attach", typeof(bool), typeof(PasswordBoxHelper), new PropertyMetadata(false, bfY));
+        public static readonly DependencyProperty PasswordProperty = DependencyProperty.RegisterAttached("Password", typeof(string), typeof(PasswordBoxHelper), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnPasswordPropertyChanged));
+        public static readonly DependencyProperty AttachProperty = DependencyProperty.RegisterAttached("Attach", typeof(bool), typeof(PasswordBoxHelper), new PropertyMetadata(false, OnAttachPropertyChanged));
         private static readonly DependencyProperty IsUpdatingProperty;
 
         static PasswordBoxHelper()
@@ -47,7 +47,7 @@ namespace ___codefort
         /// <summary>
         /// Writes a bound Password into the box, unless the change came from the box itself.
         /// </summary>
-        private static void aqw(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        private static void OnPasswordPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
             PasswordBox pBox = sender as PasswordBox;
             if (pBox == null)
@@ -61,7 +61,7 @@ namespace ___codefort
         /// <summary>
         /// Attach = true makes the box copy every change of its password into Password.
         /// </summary>
-        private static void bfY(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        private static void OnAttachPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
             PasswordBox pBox = sender as PasswordBox;
             if (pBox == null)

@@ -13,7 +13,7 @@ namespace ___codefort
         /// <summary>
         /// Starts the program when the current user logs on.
         /// </summary>
-        public void aog()
+        public void EnableLaunchOnStartup()
         {
             using (RegistryKey runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath))
             {
@@ -24,7 +24,7 @@ namespace ___codefort
         /// <summary>
         /// Stops starting the program at logon.
         /// </summary>
-        public void aoh()
+        public void DisableLaunchOnStartup()
         {
             using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RunKeyPath, true))
             {

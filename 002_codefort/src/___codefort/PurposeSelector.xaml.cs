@@ -171,7 +171,7 @@ namespace ___codefort {
                 string purposesPath = "";
                 miralio.App_Code.AppSettings settings = System.Windows.Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
                 if (settings != null)
-                    purposesPath = settings.VC;
+                    purposesPath = settings.UserPurposesPath;
                 System.Xml.Linq.XDocument document = null;
                 System.Xml.XmlReader reader = null;
                 try
@@ -185,9 +185,9 @@ namespace ___codefort {
                     {
                         if (reader != null)
                             reader.Close();
-                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(settings.VC));
-                        System.IO.File.Copy(settings.VF, settings.VC, true);
-                        reader = System.Xml.XmlReader.Create(settings.VF);
+                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(settings.UserPurposesPath));
+                        System.IO.File.Copy(settings.DefaultPurposesPath, settings.UserPurposesPath, true);
+                        reader = System.Xml.XmlReader.Create(settings.DefaultPurposesPath);
                         document = System.Xml.Linq.XDocument.Load(reader);
                     }
                 }
@@ -344,7 +344,7 @@ namespace ___codefort {
             for (int index = 0; index < PurposeRadioList.Items.Count; ++index)
             {
                 ContentPresenter presenter = (PurposeRadioList.ItemContainerGenerator.ContainerFromIndex(index) as ContentPresenter);
-                System.Windows.Controls.RadioButton radioButton = SpeedChartStaticA.bnc<System.Windows.Controls.RadioButton>(presenter);
+                System.Windows.Controls.RadioButton radioButton = VisualTreeSearch.FindDescendant<System.Windows.Controls.RadioButton>(presenter);
                 if (radioButton == null)
                     continue;
                 ServerEntry server = radioButton.DataContext as ServerEntry;
@@ -397,7 +397,7 @@ namespace ___codefort {
                 MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
                 if (mainWindow != null && mainWindow.overlayController != null)
                 {
-                    mainWindow.overlayController.alm();
+                    mainWindow.overlayController.RebuildMarkers();
                     mainWindow.overlayController.all(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
                 }
                 PurposeComboBox.Style = (this.FindResource("GreenComboBoxStyle") as Style);
@@ -458,7 +458,7 @@ namespace ___codefort {
                     ConnectButton.Visibility = Visibility.Visible;
                     LoadingGrid.Visibility = Visibility.Collapsed;
                     StatusTextBlock.Visibility = Visibility.Collapsed;
-                    WebEndpoints.aob("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
+                    WebEndpoints.ShowStatusPage("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
                     int protocolIndex = ProtocolComboBox.SelectedIndex;
                     if (4 == protocolIndex || 5 == protocolIndex || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
                     {
@@ -486,12 +486,12 @@ namespace ___codefort {
                     MainWindow.SetShowHideMyControl(ConnectingImage, false);
                     StatusTextBlock.Visibility = Visibility.Collapsed;
                     ConnectButton.Visibility = Visibility.Visible;
-                    WebEndpoints.aob("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
+                    WebEndpoints.ShowStatusPage("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
                     int protocolIndex = ProtocolComboBox.SelectedIndex;
                     if (4 != protocolIndex && 5 != protocolIndex && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
                     {
                         mainWindow.IsConnectingPopupShown = false;
-                        cjw();
+                        ConnectToFastestServer();
                     }
                     else
                     {
@@ -515,7 +515,7 @@ namespace ___codefort {
                     StatusTextBlock.Visibility = Visibility.Visible;
                     CancelButton.Visibility = Visibility.Visible;
                     CancelButton.IsEnabled = true;
-                    WebEndpoints.aob("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/index.php", SortMode.ByName);
+                    WebEndpoints.ShowStatusPage("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/index.php", SortMode.ByName);
                     ConnectButton.Visibility = Visibility.Collapsed;
                     LastSelectionTime = DateTime.Now;
                     int protocolIndex = ProtocolComboBox.SelectedIndex;
@@ -544,7 +544,7 @@ namespace ___codefort {
         /// for the country chosen on the map, as the dashboard does with its own reply. Any failure,
         /// such as a reply with too few fields, falls back to a random server of that country.
         /// </summary>
-        public void cjw()
+        public void ConnectToFastestServer()
         {
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             mainWindow.ServerList.Connect(StatusText);
@@ -563,11 +563,11 @@ namespace ___codefort {
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             if (mainWindow == null)
                 return;
-            ServerEntry match = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
+            ServerEntry match = ServerLookup.FindById<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
             if (match == null || !match.SupportsProtocol((miralio.App_Code.ProtocolEnum)mainWindow.ServerList.SelectedProtocol))
                 mainWindow.ServerList.SelectedCountry = mainWindow.ServerList.Countries[0];
             else
-                mainWindow.ServerList.SelectedCountry = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
+                mainWindow.ServerList.SelectedCountry = ServerLookup.FindById<ServerEntry>(mainWindow.ServerList.Countries, SelectedServer.Id);
         }
 
         private bool FilterServer(object item)
@@ -595,7 +595,7 @@ namespace ___codefort {
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             encryptionFlag = 0;
             mainWindow.Enc = miralio.App_Code.Enc.Enable;
-            if (mainWindow.overlayController.ald(SelectedPurpose.Id))
+            if (mainWindow.overlayController.IsPurposeEncrypted(SelectedPurpose.Id))
             {
                 mainWindow.Enc = miralio.App_Code.Enc.Disable;
                 encryptionFlag = 1;
@@ -639,7 +639,7 @@ namespace ___codefort {
                 mainWindow.CountryString = string.Empty;
                 if (mainWindow == null)
                     return;
-                mainWindow.overlayController.alm();
+                mainWindow.overlayController.RebuildMarkers();
                 if (serverCount > 0)
                 {
                     PurposeListBorder.Visibility = Visibility.Collapsed;
@@ -680,7 +680,7 @@ namespace ___codefort {
                     mainWindow.overlayController.all(SelectedPurpose.Id);
                     if (SelectedPurpose.Id > 0)
                     {
-                        mainWindow.ServerList.SelectedCountry = SpeedChartStaticE.box<ServerEntry>(mainWindow.ServerList.Countries, SelectedPurpose.Id);
+                        mainWindow.ServerList.SelectedCountry = ServerLookup.FindByPurposeId<ServerEntry>(mainWindow.ServerList.Countries, SelectedPurpose.Id);
                     }
                 }
             }

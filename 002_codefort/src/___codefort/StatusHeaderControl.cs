@@ -6,7 +6,7 @@ namespace ___codefort
 {
     /// <summary>
     /// Header of the server page (ServerSelectorPage.StatusHeader): the widget page that
-    /// WebEndpoints.aob shows while the fastest server is looked up, and LogoImage, the progress
+    /// WebEndpoints.ShowStatusPage shows while the fastest server is looked up, and LogoImage, the progress
     /// image shown until that page has loaded.
     /// </summary>
     public sealed partial class StatusHeaderControl : UserControl

@@ -66,7 +66,7 @@ namespace ___codefort
         /// connection is not busy (IsBusy is the cancel the workers watch for) and clears an
         /// earlier cancel of redialing.
         /// </summary>
-        public void ang(string config, string server, string host, string proto, string port)
+        public void Connect(string config, string server, string host, string proto, string port)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             VpnController.serverName = server;
@@ -117,7 +117,7 @@ namespace ___codefort
 
         /// <summary>
         /// Writes the management port, starts the service, opens the management session and
-        /// starts both workers. Used by ang and by the redial timer.
+        /// starts both workers. Used by Connect and by the redial timer.
         /// </summary>
         private void Start()
         {

@@ -168,7 +168,7 @@ namespace ___codefort
         /// Posts the form (application/x-www-form-urlencoded) to url and returns the reply text
         /// (UTF-8). Blocks until the reply is in; a failed post gives an empty reply.
         /// </summary>
-        public static string aoa(string url, NameValueCollection form)
+        public static string PostForm(string url, NameValueCollection form)
         {
             try
             {
@@ -189,7 +189,7 @@ namespace ___codefort
         /// Personalized and Server Selection tabs), with the header's progress image while it loads.
         /// The page is shown as given; mode does not change it.
         /// </summary>
-        public static void aob(string url, SortMode mode)
+        public static void ShowStatusPage(string url, SortMode mode)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null || mainWindow.ConnectionView == null)

@@ -210,7 +210,7 @@ namespace ___codefort
                 mainWindow.Cursor = Cursors.Wait;
                 mainWindow.ForceCursor = true;
 
-                string response = WebEndpoints.aoa("about:blank/feedback.php", parameters);
+                string response = WebEndpoints.PostForm("about:blank/feedback.php", parameters);
 
                 mainWindow.Cursor = Cursors.Arrow;
                 mainWindow.ForceCursor = false;
@@ -313,7 +313,7 @@ namespace ___codefort
             if (binding.ValidationRules.Count > 0)
             {
                 NonEmptyValidationRule requiredRule = binding.ValidationRules[0] as NonEmptyValidationRule;
-                lA formatRule = binding.ValidationRules[0] as lA;
+                EmailValidationRule formatRule = binding.ValidationRules[0] as EmailValidationRule;
 
                 if (requiredRule != null)
                 {
@@ -346,7 +346,7 @@ namespace ___codefort
                 MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
                 if (mainWindow != null)
                 {
-                    filePath = Path.Combine(mainWindow.AppSettings.VO, "iso_3166-1_list_en.xml");
+                    filePath = Path.Combine(mainWindow.AppSettings.InstallFolder, "iso_3166-1_list_en.xml");
                 }
 
                 XmlReader reader = XmlReader.Create(filePath);

@@ -991,7 +991,7 @@ namespace ___codefort
 			SelectedProtocol = ProtocolEnum.None;
 			if (Settings.SuccessServerId > 0)
 			{
-				ServerEntry server = SpeedChartStaticE.FindById<ServerEntry>(ServerList.Countries, Settings.SuccessServerId);
+				ServerEntry server = ServerLookup.FindById<ServerEntry>(ServerList.Countries, Settings.SuccessServerId);
 				if (server != null)
 				{
 					SelectedServer = server;
@@ -1736,7 +1736,7 @@ namespace ___codefort
 		private void CancelRedialMenuItem_Click(object sender, EventArgs e)
 		{
 			redialState.SetCancelled(true);
-			Navigation.btw();
+			Navigation.CancelRedial();
 		}
 
 		private void SettingsMenuItem_Click(object sender, EventArgs e)

@@ -150,7 +150,7 @@ namespace miralio.App_Code
         /// <summary>
         /// The purposes list kept in the data folder.
         /// </summary>
-        public string VC
+        public string UserPurposesPath
         {
             get
             {
@@ -159,9 +159,9 @@ namespace miralio.App_Code
         }
 
         /// <summary>
-        /// The purposes list shipped in the install folder, used when VC cannot be read.
+        /// The purposes list shipped in the install folder, used when UserPurposesPath cannot be read.
         /// </summary>
-        public string VF
+        public string DefaultPurposesPath
         {
             get
             {
@@ -172,7 +172,7 @@ namespace miralio.App_Code
         /// <summary>
         /// The install folder, which holds iso_3166-1_list_en.xml.
         /// </summary>
-        public string VO
+        public string InstallFolder
         {
             get
             {

@@ -216,7 +216,7 @@ namespace miralio.App_Code
             if (mainWindow == null || Servers == null || Servers.Count == 0)
                 return;
             mainWindow.ConnectionView.ViewModel.SelectedServer = Servers[0];
-            ServerEntry entry = SpeedChartStaticE.FindById<ServerEntry>(mainWindow.ServerList.Countries, Servers[0].Id);
+            ServerEntry entry = ServerLookup.FindById<ServerEntry>(mainWindow.ServerList.Countries, Servers[0].Id);
             if (entry != null)
                 mainWindow.CountryString = entry.CountryID;
         }

@@ -7,7 +7,7 @@ namespace ___codefort
     /// Look-ups over lists of ServerEntry. Each gives the first match, or the default value (null)
     /// when no entry matches; items that are not ServerEntry never match.
     /// </summary>
-    public static class SpeedChartStaticE
+    public static class ServerLookup
     {
         public static T FindById<T>(IEnumerable<T> items, int id)
         {
@@ -23,7 +23,7 @@ namespace ___codefort
         /// <summary>
         /// Match on CountryID, ignoring case.
         /// </summary>
-        public static T bow<T>(IEnumerable<T> items, string countryId)
+        public static T FindByCountryId<T>(IEnumerable<T> items, string countryId)
         {
             foreach (T item in items)
             {
@@ -37,7 +37,7 @@ namespace ___codefort
         /// <summary>
         /// Match on PurposeID (the purpose entries of the country list).
         /// </summary>
-        public static T box<T>(IEnumerable<T> items, int purposeId)
+        public static T FindByPurposeId<T>(IEnumerable<T> items, int purposeId)
         {
             foreach (T item in items)
             {

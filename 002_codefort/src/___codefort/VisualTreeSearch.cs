@@ -6,13 +6,13 @@ namespace ___codefort
     /// <summary>
     /// Visual-tree helper shared by the pages.
     /// </summary>
-    public static class SpeedChartStaticA
+    public static class VisualTreeSearch
     {
         /// <summary>
         /// Walks down the visual tree from element, depth first, and returns the first child of
         /// type T, or null (also for a null element).
         /// </summary>
-        public static T bnc<T>(DependencyObject element) where T : DependencyObject
+        public static T FindDescendant<T>(DependencyObject element) where T : DependencyObject
         {
             if (element == null)
                 return null;
@@ -23,7 +23,7 @@ namespace ___codefort
                 T match = child as T;
                 if (match != null)
                     return match;
-                match = bnc<T>(child);
+                match = FindDescendant<T>(child);
                 if (match != null)
                     return match;
             }

@@ -7,7 +7,7 @@ namespace ___codefort
     /// <summary>
     /// E-mail rule of the feedback form: the text must be one address of the form name@domain.tld.
     /// </summary>
-    internal sealed class lA : ValidationRuleBase
+    internal sealed class EmailValidationRule : ValidationRuleBase
     {
         private static readonly Regex EmailPattern = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
 
