@@ -119,7 +119,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         }
         catch (Exception ex)
         {
-            SpeedChartStaticB.ShowMessage(ex.Message, true);
+            PageHelper.ShowMessage(ex.Message, true);
             miralio.App.Log.Info("SaveSetting ButtonClick" + ex.ToString());
         }
     }
@@ -191,8 +191,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                SpeedChartStaticB.ShowMessage("Couldn't find an active Internet connection, please restore it before changing DNS settings.", false);
-                SpeedChartStaticC.Log("Couldn't find an active Internet connection, please restore it before changing DNS settings.");
+                PageHelper.ShowMessage("Couldn't find an active Internet connection, please restore it before changing DNS settings.", false);
+                DiagnosticLog.Log("Couldn't find an active Internet connection, please restore it before changing DNS settings.");
                 return;
             }
             string dnsIp = mainWindow.DnsIP;
@@ -207,7 +207,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                 {
                     checkBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                SpeedChartStaticC.Log("To use this feature please start this program with ");
+                DiagnosticLog.Log("To use this feature please start this program with ");
                 mainWindow.HelpPanel.ShowNotification("To use this feature please start this program with ", false, true);
                 return;
             }
@@ -549,7 +549,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         {
             foreach (DnsEntry entry in DnsEntries)
             {
-                SpeedChartStaticC.Log(entry.Ip + entry.Name + entry.NO);
+                DiagnosticLog.Log(entry.Ip + entry.Name + entry.NO);
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.Ip, true);
                 key.SetValue("NameServer", entry.NO);
                 key.Close();
@@ -972,8 +972,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             if (!InternetCheckBox.IsChecked.Value)
             {
                 checkBox.IsChecked = new System.Nullable<bool>(false);
-                SpeedChartStaticB.ShowMessage("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
-                SpeedChartStaticC.Log("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
+                PageHelper.ShowMessage("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
+                DiagnosticLog.Log("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
                 return;
             }
             if (settings == null)
@@ -1229,8 +1229,8 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 
     private static void ShowIksNoConnectionMessage()
     {
-        SpeedChartStaticB.ShowMessage("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
-        SpeedChartStaticC.Log("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
+        PageHelper.ShowMessage("Couldn't find an active Internet connection, please restore it before changing IKS settings.", false);
+        DiagnosticLog.Log("Couldn't find an active Internet connection, please restore it before changing IKS settings.");
     }
 
     private static void ShowOverlay()

@@ -133,7 +133,7 @@ namespace ___codefort {
                 ((miralio.App)System.Windows.Application.Current).SetUsername(LoginModel.Text);
                 return;
             }
-            SpeedChartStaticB.ShowMessage("User/Pass fields must not be empty.", true);
+            PageHelper.ShowMessage("User/Pass fields must not be empty.", true);
             AutoConnectCheckBox.IsChecked = false;
         }
 

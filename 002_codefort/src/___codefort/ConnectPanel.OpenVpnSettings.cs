@@ -59,7 +59,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, arrAlgs[0], configPath));
+                DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, arrAlgs[0], configPath));
                 // The session is stopped after the configuration is written and before the adapter
                 // list is read again.
                 parentWindow.overlayController.Disconnect();
@@ -81,7 +81,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                SpeedChartStaticC.Log(ex.ToString());
+                DiagnosticLog.Log(ex.ToString());
             }
         }
 
@@ -119,7 +119,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
+                DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
 
                 parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 for (int i = 0; i < parentWindow.NetworkInterfaces.Length; i++)
@@ -133,7 +133,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                SpeedChartStaticC.Log(ex.ToString());
+                DiagnosticLog.Log(ex.ToString());
             }
         }
 
@@ -171,7 +171,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
+                DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
                 parentWindow.overlayController.Disconnect();
 
                 parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
@@ -229,7 +229,7 @@ namespace ___codefort
                         parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                     }
 
-                    SpeedChartStaticC.Log(string.Concat((ProtocolEnum)SelectedProtocol, protocolList[0], configPath));
+                    DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, protocolList[0], configPath));
 
                     parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                     for (int i = 0; i < parentWindow.NetworkInterfaces.Length; i++)
@@ -243,7 +243,7 @@ namespace ___codefort
                 }
                 catch (Exception ex)
                 {
-                    SpeedChartStaticC.Log(ex.ToString());
+                    DiagnosticLog.Log(ex.ToString());
                 }
             }
         }

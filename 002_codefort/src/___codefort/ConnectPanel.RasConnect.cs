@@ -70,7 +70,7 @@ public sealed partial class ConnectPanel : UserControl
                     if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected
                         && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
                     {
-                        SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                        PageHelper.ShowMessage("Please select a preshared key.", false);
                         return;
                     }
                 }
@@ -333,7 +333,7 @@ public sealed partial class ConnectPanel : UserControl
         // This runs on the worker thread and only sets statusMessage. All UI work waits for
         // OnWorkerCompleted.
         statusMessage = DownloadString(ServiceUrl);
-        statusMessage = SpeedChartStaticB.DecodeResponse(statusMessage);
+        statusMessage = PageHelper.DecodeResponse(statusMessage);
         if (statusMessage == "")
         {
             statusMessage = "Error";

@@ -29,7 +29,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
             // An empty key stops the dial only when a dedicated server is selected.
             if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
             {
-                SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                PageHelper.ShowMessage("Please select a preshared key.", false);
                 return;
             }
         }
@@ -112,7 +112,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                 protocol.Host = mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey;
                 if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServerSharedKey))
                 {
-                    SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                    PageHelper.ShowMessage("Please select a preshared key.", false);
                     return;
                 }
             }
@@ -236,11 +236,11 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                 }
             }
             // This log runs even when Disconnected. A null ActiveAdapter ends up in the catch log.
-            SpeedChartStaticC.Log(mainWindow.ActiveAdapter.ToString());
+            DiagnosticLog.Log(mainWindow.ActiveAdapter.ToString());
         }
         catch (Exception ex)
         {
-            SpeedChartStaticC.Log(ex.ToString());
+            DiagnosticLog.Log(ex.ToString());
         }
     }
 }

@@ -37,7 +37,7 @@ namespace ___codefort
 
             if (mainWindow.Settings.InternetCheck && mainWindow.ProtectionView.RouteDeleted)
             {
-                SpeedChartStaticB.ShowMessage(
+                PageHelper.ShowMessage(
                     "Please first re-enable your Internet by unchecking \"Activate Internet Kill Switch\" from the Settings tab",
                     false);
 
@@ -59,7 +59,7 @@ namespace ___codefort
 
             if (mainWindow.Settings.InternetCheck && !mainWindow.ProtectionView.IsAdmin())
             {
-                SpeedChartStaticB.ShowMessage(
+                PageHelper.ShowMessage(
                     "You have activated \"Internet Kill Switch\",to use this feature,start program with Admin rights then press connect",
                     false);
 
@@ -88,7 +88,7 @@ namespace ___codefort
 
                     if (!availableNetworkCard)
                     {
-                        SpeedChartStaticB.ShowMessage("Please install TAP Driver to use OpenVPN. Right click on the task bar icon and click 'Reinstall OpenVPN' to quicky install the driver.", false);
+                        PageHelper.ShowMessage("Please install TAP Driver to use OpenVPN. Right click on the task bar icon and click 'Reinstall OpenVPN' to quicky install the driver.", false);
                         return false;
                     }
                 }
@@ -99,7 +99,7 @@ namespace ___codefort
 
             if (SelectedCountry.FullName == "Select Purpose or Country")
             {
-                SpeedChartStaticB.ShowMessage("Please Select Purpose or Country.", false);
+                PageHelper.ShowMessage("Please Select Purpose or Country.", false);
                 return false;
             }
 
@@ -108,7 +108,7 @@ namespace ___codefort
                 mainWindow.MainTabs.SelectedIndex = 1;
                 mainWindow.ConnectionView.ServerTabs.SelectedIndex = 0;
                 mainWindow.ConnectionView.ViewModel.UpdateCountrySummary(SelectedCountry.PurposeID, SelectedCountry.PurposeSort);
-                SpeedChartStaticB.ShowMessage("Please make selection on map, then press Connect.", false);
+                PageHelper.ShowMessage("Please make selection on map, then press Connect.", false);
                 return false;
             }
 
@@ -166,7 +166,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                SpeedChartStaticB.ShowMessage(ex.ToString(), false);
+                PageHelper.ShowMessage(ex.ToString(), false);
                 return false;
             }
 
@@ -175,7 +175,7 @@ namespace ___codefort
                 if ((ProtocolEnum)ProtocolBox.SelectedValue == ProtocolEnum.OpenVPN_TCP
                     || (ProtocolEnum)ProtocolBox.SelectedValue == ProtocolEnum.OpenVPN_UDP)
                 {
-                    SpeedChartStaticB.ShowMessage(
+                    PageHelper.ShowMessage(
                         "OpenVPN UDP and TCP are not supported with the Dedicated IP plan. Please select a different protocol.",
                         false);
                     return false;
@@ -187,7 +187,7 @@ namespace ___codefort
                 if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected
                     && string.IsNullOrEmpty(mainWindow.ConnectionView.ServerService.DedicatedServer.Url))
                 {
-                    SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false);
+                    PageHelper.ShowMessage("Please enter a dedicated server url.", false);
                     return false;
                 }
             }

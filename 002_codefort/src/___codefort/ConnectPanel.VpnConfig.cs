@@ -115,7 +115,7 @@ namespace ___codefort
                 {
                     // Without a written config the tunnel is not started; the window goes back to
                     // its disconnected state.
-                    SpeedChartStaticC.Log(ex.ToString());
+                    DiagnosticLog.Log(ex.ToString());
                     mainWindow.ChatView.ShowMessage("Unable to write the OpenVPN configuration.", true, true);
                     mainWindow.OVPNConnectionState = OVPNConnectionState.Disconnected;
                     mainWindow.ConnectionState = ConnectionState.Disconnected;
@@ -136,7 +136,7 @@ namespace ___codefort
             }
             catch (Exception ex)
             {
-                SpeedChartStaticC.Log(ex.ToString());
+                DiagnosticLog.Log(ex.ToString());
             }
         }
 

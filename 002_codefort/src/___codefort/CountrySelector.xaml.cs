@@ -373,7 +373,7 @@ namespace ___codefort
             catch (Exception ex)
             {
                 miralio.App.Log.Info("Server list not loaded: " + ex.Message);
-                SpeedChartStaticB.ShowMessage("Sorry, unable to receive server list, try again later or contact our support.", true);
+                PageHelper.ShowMessage("Sorry, unable to receive server list, try again later or contact our support.", true);
                 return false;
             }
 
@@ -575,12 +575,12 @@ namespace ___codefort
             // The checks run in a fixed order: something is selected, the dedicated entry exists,
             // its URL is set, and a key is present for L2TP or Automatic. The first one that fails
             // shows a message and stops.
-            if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
-            if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
-            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
+            if (!IsServerSelectionActive) { PageHelper.ShowMessage("Please select server.", false); return; }
+            if (DedicatedServer == null && IsDedicatedServerSelected) { PageHelper.ShowMessage("Please enter a dedicated server url.", false); return; }
+            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { PageHelper.ShowMessage("Please enter a dedicated server url.", false); return; }
             if (IsDedicatedServerSelected && (ProtocolFilter == ProtocolEnum.L2TP || ProtocolFilter == ProtocolEnum.Automatic) && String.IsNullOrEmpty(DedicatedServerSharedKey))
             {
-                SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                PageHelper.ShowMessage("Please select a preshared key.", false);
                 return;
             }
 
@@ -644,7 +644,7 @@ namespace ___codefort
 
             // This is the last gate before dialling. A server without a URL, including a freshly
             // created empty entry, stops here with a message.
-            if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
+            if (String.IsNullOrEmpty(curServer.Url)) { PageHelper.ShowMessage("Please select server.", false); return; }
 
             try
             {
@@ -745,7 +745,7 @@ namespace ___codefort
 
             if (String.IsNullOrEmpty(mw.AppSettings.Username) || String.IsNullOrEmpty(mw.AppSettings.Password))
             {
-                SpeedChartStaticB.ShowMessage("Please enter username/password on Dashboard.", false);
+                PageHelper.ShowMessage("Please enter username/password on Dashboard.", false);
                 return;
             }
 
@@ -785,12 +785,12 @@ namespace ___codefort
             // below; only a missing one is created.
             if (DedicatedServer == null) ResetDedicatedServer();
 
-            if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
-            if (DedicatedServer == null && IsDedicatedServerSelected) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
-            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { SpeedChartStaticB.ShowMessage("Please enter a dedicated server url.", false); return; }
+            if (!IsServerSelectionActive) { PageHelper.ShowMessage("Please select server.", false); return; }
+            if (DedicatedServer == null && IsDedicatedServerSelected) { PageHelper.ShowMessage("Please enter a dedicated server url.", false); return; }
+            if (IsDedicatedServerSelected && String.IsNullOrEmpty(DedicatedServer.Url)) { PageHelper.ShowMessage("Please enter a dedicated server url.", false); return; }
             if (IsDedicatedServerSelected && (ProtocolFilter == ProtocolEnum.L2TP || ProtocolFilter == ProtocolEnum.Automatic) && String.IsNullOrEmpty(DedicatedServerSharedKey))
             {
-                SpeedChartStaticB.ShowMessage("Please select a preshared key.", false);
+                PageHelper.ShowMessage("Please select a preshared key.", false);
                 return;
             }
 
@@ -825,7 +825,7 @@ namespace ___codefort
             // read its Url.
             if (DedicatedServer == null) ResetDedicatedServer();
 
-            if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
+            if (String.IsNullOrEmpty(curServer.Url)) { PageHelper.ShowMessage("Please select server.", false); return; }
 
             Protocol protocol = new Protocol();
             // Only the L2TP filter resolves a key here. For Automatic, protocol stays a new
@@ -940,10 +940,10 @@ namespace ___codefort
             {
                 if (!mw.ServerList.ValidateAndConnect()) return;
 
-                if (!IsServerSelectionActive) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
+                if (!IsServerSelectionActive) { PageHelper.ShowMessage("Please select server.", false); return; }
 
                 ServerEntry curServer = SelectedServer;
-                if (String.IsNullOrEmpty(curServer.Url)) { SpeedChartStaticB.ShowMessage("Please select server.", false); return; }
+                if (String.IsNullOrEmpty(curServer.Url)) { PageHelper.ShowMessage("Please select server.", false); return; }
 
                 String url = String.Empty;
                 // Automatic counts as UDP here; only the OpenVPN_TCP filter picks OvpnTCPUrl.
@@ -1363,7 +1363,7 @@ namespace ___codefort
                 HitTestResult result = VisualTreeHelper.HitTest(border, position);
                 // The "Disconnect VPN first." message shows only when the click did not land on a
                 // Button inside the border.
-                Button btn = SpeedChartStaticB.FindAncestor<Button>(result.VisualHit);
+                Button btn = PageHelper.FindAncestor<Button>(result.VisualHit);
 
                 if (btn == null && mw.ConnectionState == ConnectionState.Connected)
                 {

@@ -103,7 +103,7 @@ namespace ___codefort
                 }
                 catch (Exception ex)
                 {
-                    SpeedChartStaticC.Log(ex.ToString());
+                    DiagnosticLog.Log(ex.ToString());
                 }
                 if (marker.Servers.Count > 0)
                 {
@@ -154,7 +154,7 @@ namespace ___codefort
                 }
                 catch (Exception ex)
                 {
-                    SpeedChartStaticC.Log(ex.ToString());
+                    DiagnosticLog.Log(ex.ToString());
                 }
                 markers.Add(marker);
                 markerServers[marker] = new List<ServerEntry>(marker.Servers);

@@ -315,12 +315,12 @@ namespace ___codefort {
                 }
                 else
                 {
-                    SpeedChartStaticB.ShowMessage("Sorry, unable to receive server list, try again later or contact our support.", true);
+                    PageHelper.ShowMessage("Sorry, unable to receive server list, try again later or contact our support.", true);
                 }
             }
             catch (System.Exception ex)
             {
-                SpeedChartStaticB.ShowMessage(ex.Message, true);
+                PageHelper.ShowMessage(ex.Message, true);
             }
         }
 
@@ -407,7 +407,7 @@ namespace ___codefort {
         private void OnDownloadWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             StatusText = DownloadPage(DownloadUrl);
-            StatusText = SpeedChartStaticB.DecodeResponse(StatusText);
+            StatusText = PageHelper.DecodeResponse(StatusText);
             if (StatusText == "")
                 StatusText = "Error";
         }

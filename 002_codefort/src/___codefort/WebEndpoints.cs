@@ -45,7 +45,7 @@ namespace ___codefort
         public const int PacketSize = 1448;
 
         /// <summary>
-        /// Reports the outcome of a values upload through SpeedChartStaticB. A null e is neither
+        /// Reports the outcome of a values upload through PageHelper. A null e is neither
         /// success nor error; because the else-if tests e.Error, a null e throws there.
         /// </summary>
         private static void UploadValuesCallback(object sender, System.Net.UploadValuesCompletedEventArgs e)
@@ -60,16 +60,16 @@ namespace ___codefort
                     int xmlEnd = xmlData.IndexOf("</xml>");
                     string resultData = xmlEnd < 0 ? xmlData : xmlData.Substring(0, xmlEnd + 6);
 
-                    SpeedChartStaticB.ShowMessage(string.Format("Success. Response:\n{0}", resultData), false);
+                    PageHelper.ShowMessage(string.Format("Success. Response:\n{0}", resultData), false);
 
                     return;
                 }
 
-                SpeedChartStaticB.ShowMessage("Cancelled.", false);
+                PageHelper.ShowMessage("Cancelled.", false);
             }
             else if (e.Error != null)
             {
-                SpeedChartStaticB.ShowMessage(Utility.FormatException(e.Error), true);
+                PageHelper.ShowMessage(Utility.FormatException(e.Error), true);
             }
         }
 

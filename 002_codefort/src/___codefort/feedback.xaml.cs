@@ -182,7 +182,7 @@ namespace ___codefort
                 // if country is not selected.
                 if (string.IsNullOrEmpty(this.SelectedCountry) || this.SelectedCountry == "-- Select Country --")
                 {
-                    SpeedChartStaticB.ShowMessage("Please select a country from the list.", true);
+                    PageHelper.ShowMessage("Please select a country from the list.", true);
                 }
 
                 if (!nameResult.IsValid || !emailResult.IsValid || !messageResult.IsValid || string.IsNullOrEmpty(this.SelectedCountry) || this.SelectedCountry == "-- Select Country --")
@@ -217,7 +217,7 @@ namespace ___codefort
 
                 if (string.IsNullOrEmpty(response))
                 {
-                    SpeedChartStaticB.ShowMessage("Invalid server response.", true);
+                    PageHelper.ShowMessage("Invalid server response.", true);
                 }
                 else
                 {
@@ -232,7 +232,7 @@ namespace ___codefort
 
                         if (status == 1)
                         {
-                            SpeedChartStaticB.ShowMessage("Feedback was sent.", false);
+                            PageHelper.ShowMessage("Feedback was sent.", false);
                             this.NameTextBox.Text = "";
                             this.CountryComboBox.SelectedIndex = 0;
                             this.EmailTextBox.Text = "";
@@ -242,12 +242,12 @@ namespace ___codefort
                         {
                             XmlNode errorNode = root.SelectSingleNode("error_description");
                             string errorDescription = errorNode.InnerText;
-                            SpeedChartStaticB.ShowMessage(string.Format("The server returned the following error message: \"{0}\"", errorDescription), true);
+                            PageHelper.ShowMessage(string.Format("The server returned the following error message: \"{0}\"", errorDescription), true);
                         }
                     }
                     catch (Exception ex)
                     {
-                        SpeedChartStaticB.ShowMessage(ex.Message, true);
+                        PageHelper.ShowMessage(ex.Message, true);
                     }
                 }
             }

@@ -1449,7 +1449,7 @@ namespace ___codefort
 		private void CorporatesWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			corporatesText = DownloadString("about:blank/allowed_user.txt");
-			corporatesText = SpeedChartStaticB.DecodeResponse(corporatesText);
+			corporatesText = PageHelper.DecodeResponse(corporatesText);
 		}
 
 		private void CorporatesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -2003,7 +2003,7 @@ namespace ___codefort
 			catch (Exception ex)
 			{
 				miralio.App.Log.Error("Unexpected error", ex);
-				SpeedChartStaticB.ShowMessage(ex.Message, true);
+				PageHelper.ShowMessage(ex.Message, true);
 			}
 		}
 
@@ -2664,7 +2664,7 @@ namespace ___codefort
 			public void CheckServerVersion()
 			{
 				string version = string.Empty;
-				version = SpeedChartStaticB.ExtractVersion(DownloadResult.Result.ToString());
+				version = PageHelper.ExtractVersion(DownloadResult.Result.ToString());
 				if (string.IsNullOrEmpty(Window.Settings.OpenVPNVersion) || string.IsNullOrEmpty(version))
 				{
 					Window.Settings.OpenVPNVersion = version;

@@ -8,7 +8,7 @@ namespace ___codefort
     /// <summary>
     /// Message box, reply and visual-tree helpers shared by the pages.
     /// </summary>
-    public static class SpeedChartStaticB
+    public static class PageHelper
     {
         /// <summary>
         /// Shows a message box titled with the product name, with the error icon when isError is set.
