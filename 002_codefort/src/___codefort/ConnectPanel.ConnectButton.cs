@@ -15,7 +15,7 @@ namespace ___codefort
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
 
-            if (string.IsNullOrEmpty(LoginModel.Text) || PasswordInput.Password == null || PasswordInput.Password == "")
+            if (string.IsNullOrEmpty(UsernameInput.Text) || PasswordInput.Password == null || PasswordInput.Password == "")
             {
                 mainWindow.ChatView.ShowMessage("Please Enter Username and password ", false, true);
                 return;
@@ -116,7 +116,7 @@ namespace ___codefort
                 return;
             }
 
-            if (string.IsNullOrEmpty(LoginModel.Text) || string.IsNullOrEmpty(PasswordInput.ToString()))
+            if (string.IsNullOrEmpty(UsernameInput.Text) || string.IsNullOrEmpty(PasswordInput.ToString()))
             {
                 mainWindow.ChatView.ShowMessage("Please Enter Your Username and Password ", false, false);
                 return;

@@ -80,7 +80,7 @@ namespace ___codefort {
             mainWindow.ConnectionState = miralio.App_Code.ConnectionState.Disconnected;
         }
 
-        private void OnPasswordBoxLoaded(object sender, System.Windows.RoutedEventArgs args) {
+        private void OnPasswordChanged(object sender, System.Windows.RoutedEventArgs args) {
             System.Windows.Controls.PasswordBox passwordBox = sender as System.Windows.Controls.PasswordBox;
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             if (mainWindow == null) return;
@@ -128,9 +128,9 @@ namespace ___codefort {
         private void OnMouseClickNoop(object sender, System.Windows.Input.MouseButtonEventArgs args) {
         }
 
-        private void OnLoginClick(object sender, System.Windows.RoutedEventArgs args) {
-            if (!AutoConnectCheckBox.IsChecked.Value || (!string.IsNullOrEmpty(LoginModel.Text) && !string.IsNullOrEmpty(PasswordInput.Password))) {
-                ((miralio.App)System.Windows.Application.Current).SetUsername(LoginModel.Text);
+        private void OnAutoConnectClick(object sender, System.Windows.RoutedEventArgs args) {
+            if (!AutoConnectCheckBox.IsChecked.Value || (!string.IsNullOrEmpty(UsernameInput.Text) && !string.IsNullOrEmpty(PasswordInput.Password))) {
+                ((miralio.App)System.Windows.Application.Current).SetUsername(UsernameInput.Text);
                 return;
             }
             PageHelper.ShowMessage("User/Pass fields must not be empty.", true);

@@ -85,7 +85,7 @@ public sealed partial class ConnectPanel : UserControl
                 mainWindow.CurrentNavigator.CreateEntry(
                     (ProtocolEnum)SelectedProtocol,
                     SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
-                    LoginModel.Text,
+                    UsernameInput.Text,
                     PasswordInput.Password,
                     protocol.Host
                     );
@@ -99,7 +99,7 @@ public sealed partial class ConnectPanel : UserControl
                     mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
                         SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
-                        LoginModel.Text,
+                        UsernameInput.Text,
                         PasswordInput.Password,
                         protocol.Host
                         );
@@ -109,7 +109,7 @@ public sealed partial class ConnectPanel : UserControl
                     mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
                         vpnS[2],
-                        LoginModel.Text,
+                        UsernameInput.Text,
                         PasswordInput.Password,
                         protocol.Host
                         );

@@ -37,7 +37,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         if (hasEntry)
             mainWindow.CurrentNavigator.IsEntryOutdated();
         string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
-        mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+        mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
         // Which error getter is read depends on whether the phone-book entry existed before
         // dialing.
         int errorCode = hasEntry ? mainWindow.CurrentNavigator.GetUpdateError() : mainWindow.CurrentNavigator.GetCreateError();
@@ -136,13 +136,13 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         if (mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName))
         {
             mainWindow.CurrentNavigator.IsEntryOutdated();
-            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, str, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, str, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
             errorCode = mainWindow.CurrentNavigator.GetUpdateError();
         }
         else
         {
             string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
-            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.LoginModel.Text, this.PasswordInput.Password, protocol.Host);
+            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
             errorCode = mainWindow.CurrentNavigator.GetCreateError();
         }
         if (errorCode == 711)

@@ -18,14 +18,14 @@ namespace ___codefort
     {
 
 
-        private void OnProtocolChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void OnServerBoxSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
 
             if (!(sender is System.Windows.Controls.ComboBox)) { return; }
-            System.Windows.Controls.ComboBox x = sender as System.Windows.Controls.ComboBox;
-            int y = x.SelectedIndex;
+            System.Windows.Controls.ComboBox comboBox = sender as System.Windows.Controls.ComboBox;
+            int selectedIndex = comboBox.SelectedIndex;
             // With no selection the event is marked handled and nothing else runs.
-            if (y == -1)
+            if (selectedIndex == -1)
             {
                 e.Handled = true;
                 return;
@@ -47,7 +47,7 @@ namespace ___codefort
                     // filled in.
                     if (!mainWindow.IsExitConfirmed)
                     {
-                        if (!string.IsNullOrWhiteSpace(LoginModel.Text) && !string.IsNullOrWhiteSpace(PasswordInput.Password))
+                        if (!string.IsNullOrWhiteSpace(UsernameInput.Text) && !string.IsNullOrWhiteSpace(PasswordInput.Password))
                         {
                             mainWindow.MainTabs.SelectedIndex = 1;
                         }
@@ -152,92 +152,92 @@ namespace ___codefort
 
 
 
-        private Boolean IsSelectionValid(object e)
+        private Boolean IsSelectionValid(object item)
         {
-            if (e == null) return false;
-            ServerEntry m = e as ServerEntry;
-            if (m == null) return false;
+            if (item == null) return false;
+            ServerEntry server = item as ServerEntry;
+            if (server == null) return false;
 
             // The placeholder entry, purpose entries and Id 0 entries are always accepted,
             // whatever protocol is selected.
-            if (m.FullName == "Select Purpose or Country")
+            if (server.FullName == "Select Purpose or Country")
             {
                 return true;
             }
-            if (!string.IsNullOrEmpty(m.Purpose))
+            if (!string.IsNullOrEmpty(server.Purpose))
             {
                 return true;
             }
-            if (m.Id == 0)
+            if (server.Id == 0)
             {
                 return true;
             }
 
-            miralio.App_Code.Protocol @as = m.GetProtocol((miralio.App_Code.ProtocolEnum)SelectedProtocol);
-            if (@as == null)
+            miralio.App_Code.Protocol protocol = server.GetProtocol((miralio.App_Code.ProtocolEnum)SelectedProtocol);
+            if (protocol == null)
             {
                 return false;
             }
             // SSTP is accepted only for port 1 with a non-empty SstpUrl. Any other SSTP entry is
             // rejected, even with a nonzero port.
-            if (@as.Name == miralio.App_Code.ProtocolEnum.SSTP && @as.Port == 1 && !string.IsNullOrEmpty(m.SstpUrl))
+            if (protocol.Name == miralio.App_Code.ProtocolEnum.SSTP && protocol.Port == 1 && !string.IsNullOrEmpty(server.SstpUrl))
             {
                 return true;
             }
-            if (@as.Name == miralio.App_Code.ProtocolEnum.SSTP)
+            if (protocol.Name == miralio.App_Code.ProtocolEnum.SSTP)
             {
                 return false;
             }
             // For other protocols, a port of 0 marks the protocol as unusable on this server.
-            return @as.Port != 0;
+            return protocol.Port != 0;
         }
 
         public string GetConfigUrl()
         {
-            string e = string.Empty;
+            string url = string.Empty;
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
-            List<ServerEntry> y = mainWindow.ConnectionView.ServerService.GetSelectedCountryServers();
-            int @as = y.Count > 0 ? y.Count : 0;
-            int be = new Random().Next(@as);
+            List<ServerEntry> servers = mainWindow.ConnectionView.ServerService.GetSelectedCountryServers();
+            int serverCount = servers.Count > 0 ? servers.Count : 0;
+            int index = new Random().Next(serverCount);
             // A country without servers has no address to give.
-            if (@as == 0) return e;
-            ServerEntry x = y[be];
+            if (serverCount == 0) return url;
+            ServerEntry server = servers[index];
             // Protocol 4, or OpenVPN UDP chosen in navigation, takes precedence over protocol 5,
             // which uses the TCP URL. All other protocols use the plain Url.
-            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { e = x.OvpnUDPUrl; }
-            else if (SelectedProtocol == 5) { e = x.OvpnTCPUrl; }
-            else { e = x.Url; }
-            return e;
+            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { url = server.OvpnUDPUrl; }
+            else if (SelectedProtocol == 5) { url = server.OvpnTCPUrl; }
+            else { url = server.Url; }
+            return url;
         }
 
         public string PickRandomServerUrl()
         {
-            string m = string.Empty;
+            string url = string.Empty;
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
-            List<ServerEntry> y = new List<ServerEntry>();
-            foreach (ServerEntry @as in Countries)
+            List<ServerEntry> candidates = new List<ServerEntry>();
+            foreach (ServerEntry candidate in Countries)
             {
-                if (@as.CountryID == null) continue;
+                if (candidate.CountryID == null) continue;
                 // Servers are matched to the main window's country string without regard to case.
                 // The placeholder, Id 9999, unavailable servers and servers without the selected
                 // protocol are left out of the pick.
-                if (!mainWindow.CountryString.ToLower().Equals(@as.CountryID.ToLower())) continue;
-                if (@as.Name == "Select Purpose or Country") continue;
-                if (@as.Id == 9999) continue;
-                if (!@as.IsAvailable()) continue;
-                if (!@as.SupportsProtocol((miralio.App_Code.ProtocolEnum)SelectedProtocol)) continue;
-                y.Add(@as);
+                if (!mainWindow.CountryString.ToLower().Equals(candidate.CountryID.ToLower())) continue;
+                if (candidate.Name == "Select Purpose or Country") continue;
+                if (candidate.Id == 9999) continue;
+                if (!candidate.IsAvailable()) continue;
+                if (!candidate.SupportsProtocol((miralio.App_Code.ProtocolEnum)SelectedProtocol)) continue;
+                candidates.Add(candidate);
             }
 
-            int be = y.Count > 0 ? y.Count : 0;
-            int bf = new Random().Next(be);
+            int count = candidates.Count > 0 ? candidates.Count : 0;
+            int index = new Random().Next(count);
             // With no server left to pick there is no address to give.
-            if (be == 0) return m;
-            ServerEntry e = y[bf];
-            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { m = e.OvpnUDPUrl; }
-            else if (SelectedProtocol == 5) { m = e.OvpnTCPUrl; }
-            else { m = e.Url; }
-            return m;
+            if (count == 0) return url;
+            ServerEntry server = candidates[index];
+            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { url = server.OvpnUDPUrl; }
+            else if (SelectedProtocol == 5) { url = server.OvpnTCPUrl; }
+            else { url = server.Url; }
+            return url;
         }
     }
 }

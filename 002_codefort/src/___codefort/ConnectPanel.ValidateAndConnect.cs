@@ -112,13 +112,13 @@ namespace ___codefort
                 return false;
             }
 
-            if (LoginModel.Text == null || LoginModel.Text == string.Empty)
+            if (UsernameInput.Text == null || UsernameInput.Text == string.Empty)
             {
                 mainWindow.ChatView.ShowNotification("Please Enter Username and password ", false, true);
                 return false;
             }
 
-            LoginModel.Text = LoginModel.Text.Trim(new[] { ' ' });
+            UsernameInput.Text = UsernameInput.Text.Trim(new[] { ' ' });
 
             if (PasswordInput.Password == null || PasswordInput.Password == string.Empty)
             {
@@ -153,7 +153,7 @@ namespace ___codefort
                     }
                 }
 
-                string UserPass = LoginModel.Text + Environment.NewLine + PasswordInput.Password;
+                string UserPass = UsernameInput.Text + Environment.NewLine + PasswordInput.Password;
                 Tempsw = new StreamWriter(FilePath, false);
                 try
                 {

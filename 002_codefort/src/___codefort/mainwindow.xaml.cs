@@ -1780,7 +1780,7 @@ namespace ___codefort
 				TrayIcon.ShowBalloonTip(1000);
 				return;
 			}
-			if (ServerList.LoginModel.Text == null || ServerList.LoginModel.Text == "")
+			if (ServerList.UsernameInput.Text == null || ServerList.UsernameInput.Text == "")
 			{
 				TrayIcon.BalloonTipText = "Connection failed. Please enter user name on dashboard.";
 				TrayIcon.ShowBalloonTip(1000);
@@ -2089,11 +2089,11 @@ namespace ___codefort
 				catch
 				{
 				}
-				mainWindow.ServerList.LoginModel.Text = login;
+				mainWindow.ServerList.UsernameInput.Text = login;
 				mainWindow.ServerList.PasswordInput.Password = password;
 				mainWindow.ServerList.AutoConnectCheckBox.IsChecked = true;
 			}
-			bool canAutoConnect = !isAutoConnect || (ProtectionView.AutoConnectCheckBox.IsChecked.Value && !string.IsNullOrEmpty(ServerList.LoginModel.Text) && !string.IsNullOrEmpty(ServerList.PasswordInput.Password));
+			bool canAutoConnect = !isAutoConnect || (ProtectionView.AutoConnectCheckBox.IsChecked.Value && !string.IsNullOrEmpty(ServerList.UsernameInput.Text) && !string.IsNullOrEmpty(ServerList.PasswordInput.Password));
 			if (!canAutoConnect)
 			{
 				IsExitConfirmed = true;
