@@ -33,13 +33,13 @@ public sealed partial class ConnectPanel : UserControl
             // page's StatusText), split on commas. Index 0 is matched against Force_ENC and used
             // as the entry name, index 1 or 2 is the server address, so a reply with fewer fields
             // throws and ends in PrepareConnection.
-            string[] vpnS = reply.Split(new char[] { ',' });
+            string[] replyFields = reply.Split(new char[] { ',' });
             try
             {
                 // A failure here, such as a null Force_ENC or an empty reply, is swallowed so the
                 // connection attempt still goes ahead with whatever encryption value is already
                 // set.
-                if (!mainWindow.Force_ENC.ToLower().Contains(vpnS[0].ToLower()))
+                if (!mainWindow.Force_ENC.ToLower().Contains(replyFields[0].ToLower()))
                 {
                     mainWindow.Encryption();
                 }
@@ -84,7 +84,7 @@ public sealed partial class ConnectPanel : UserControl
             {
                 mainWindow.CurrentNavigator.CreateEntry(
                     (ProtocolEnum)SelectedProtocol,
-                    SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
+                    SelectedProtocol == 3 ? replyFields[2] : replyFields[1],
                     UsernameInput.Text,
                     PasswordInput.Password,
                     protocol.Host
@@ -98,7 +98,7 @@ public sealed partial class ConnectPanel : UserControl
                 {
                     mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
-                        SelectedProtocol == 3 ? vpnS[2] : vpnS[1],
+                        SelectedProtocol == 3 ? replyFields[2] : replyFields[1],
                         UsernameInput.Text,
                         PasswordInput.Password,
                         protocol.Host
@@ -108,7 +108,7 @@ public sealed partial class ConnectPanel : UserControl
                 {
                     mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
-                        vpnS[2],
+                        replyFields[2],
                         UsernameInput.Text,
                         PasswordInput.Password,
                         protocol.Host
@@ -136,7 +136,7 @@ public sealed partial class ConnectPanel : UserControl
                 return;
             }
 
-            mainWindow.CurrentNavigator.SetEntryName(vpnS[0]);
+            mainWindow.CurrentNavigator.SetEntryName(replyFields[0]);
             mainWindow.CurrentNavigator.Dial();
             // The retry counter is reset only after Dial is issued, so each user-started attempt
             // begins counting from zero.
@@ -177,16 +177,16 @@ public sealed partial class ConnectPanel : UserControl
             return false;
         }
 
-        bool StartRRAS = true;
+        bool running = true;
         try
         {
-            ServiceController sc = new ServiceController("RasMan");
+            ServiceController rasMan = new ServiceController("RasMan");
 
             // Only a Stopped service is started. Other states, such as StartPending, pass through
             // and return true without waiting.
-            if (sc.Status == ServiceControllerStatus.Stopped)
+            if (rasMan.Status == ServiceControllerStatus.Stopped)
             {
-                sc.Start();
+                rasMan.Start();
                 mainWindow.TrayIcon.BalloonTipText = "RRAS service was started successfully. You may now use " + App.ProductName + ".";
                 mainWindow.TrayIcon.ShowBalloonTip(2000);
             }
@@ -197,9 +197,9 @@ public sealed partial class ConnectPanel : UserControl
             mainWindow.ChatView.ShowNotification(string.Format("There seems to be some issue with your Operating System, the RRAS service could not start."), false, false, "");
             mainWindow.TrayIcon.BalloonTipText = "There seems to be some issue with your Operating System, the RRAS service could not start. Please consult our support.";
             mainWindow.TrayIcon.ShowBalloonTip(2000);
-            StartRRAS = false;
+            running = false;
         }
-        return StartRRAS;
+        return running;
     }
 
     public void RefreshControls()
@@ -300,11 +300,11 @@ public sealed partial class ConnectPanel : UserControl
         {
             // The bytes are decoded with the client's UTF-8 encoding explicitly instead of relying
             // on DownloadString's response-header detection.
-            using (WebClient wcc = new WebClient())
+            using (WebClient client = new WebClient())
             {
-                wcc.Encoding = Encoding.UTF8;
-                var data = wcc.DownloadData(url);
-                ret = wcc.Encoding.GetString(data);
+                client.Encoding = Encoding.UTF8;
+                var data = client.DownloadData(url);
+                ret = client.Encoding.GetString(data);
             }
         }
         catch

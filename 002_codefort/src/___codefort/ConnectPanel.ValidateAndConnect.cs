@@ -128,40 +128,40 @@ namespace ___codefort
 
             PasswordInput.Password = PasswordInput.Password.Trim(new[] { ' ' });
 
-            string FilePath;
-            StreamWriter Tempsw;
+            string loginFilePath;
+            StreamWriter writer;
             try
             {
                 var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string appFolder = commonAppData + miralio.App.DataFolderName;
-                FilePath = appFolder + "config\\login.conf";
+                loginFilePath = appFolder + "config\\login.conf";
 
-                if (!string.IsNullOrEmpty(FilePath))
+                if (!string.IsNullOrEmpty(loginFilePath))
                 {
                     var identity = WindowsIdentity.GetCurrent();
                     var principal = new WindowsPrincipal(identity);
                     if (principal.IsInRole(WindowsBuiltInRole.Administrator))
                     {
-                        File.WriteAllText(FilePath, "");
-                        FileSecurity fs = File.GetAccessControl(FilePath);
+                        File.WriteAllText(loginFilePath, "");
+                        FileSecurity security = File.GetAccessControl(loginFilePath);
 
                         // Write access goes to the signed-in user alone, who may run the program
                         // again without administrator rights.
-                        SecurityIdentifier dir = identity.User;
-                        fs.AddAccessRule(new FileSystemAccessRule(dir, FileSystemRights.Write, AccessControlType.Allow));
-                        File.SetAccessControl(FilePath, fs);
+                        SecurityIdentifier userSid = identity.User;
+                        security.AddAccessRule(new FileSystemAccessRule(userSid, FileSystemRights.Write, AccessControlType.Allow));
+                        File.SetAccessControl(loginFilePath, security);
                     }
                 }
 
-                string UserPass = UsernameInput.Text + Environment.NewLine + PasswordInput.Password;
-                Tempsw = new StreamWriter(FilePath, false);
+                string credentials = UsernameInput.Text + Environment.NewLine + PasswordInput.Password;
+                writer = new StreamWriter(loginFilePath, false);
                 try
                 {
-                    Tempsw.WriteLine(UserPass);
+                    writer.WriteLine(credentials);
                 }
                 finally
                 {
-                    if (Tempsw != null) Tempsw.Dispose();
+                    if (writer != null) writer.Dispose();
                 }
             }
             catch (Exception ex)
@@ -191,9 +191,9 @@ namespace ___codefort
                     return false;
                 }
             }
-            catch (Exception et)
+            catch (Exception ex)
             {
-                Console.WriteLine(et.ToString());
+                Console.WriteLine(ex.ToString());
             }
 
             return true;

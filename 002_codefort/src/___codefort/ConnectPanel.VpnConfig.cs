@@ -35,78 +35,78 @@ namespace ___codefort
                         // Filtering before appending stops remote and route lines from piling up
                         // across connects, because each pass rewrites the file with only the lines
                         // the predicate keeps.
-                        List<string> list = File.ReadLines(path).Where(ShouldRouteAllTraffic).ToList<string>();
-                        File.WriteAllLines(path, list);
+                        List<string> keptLines = File.ReadLines(path).Where(ShouldRouteAllTraffic).ToList<string>();
+                        File.WriteAllLines(path, keptLines);
                         using (FileStream fileStream = File.Open(path, FileMode.Append, FileAccess.Write))
                         {
-                            using (StreamWriter _out = new StreamWriter(fileStream))
+                            using (StreamWriter writer = new StreamWriter(fileStream))
                             {
                                 // route-nopull ignores routes pushed by the server. The default
                                 // route then goes through the tunnel with metric 9999, so any
                                 // lower-metric route wins. The host route keeps the VPN server
                                 // itself reachable via the local gateway.
-                                _out.WriteLine("route-nopull");
-                                _out.WriteLine("route 0.0.0.0 0.0.0.0 vpn_gateway 9999");
-                                _out.WriteLine("route vpn_gateway 255.255.255.255 net_gateway");
+                                writer.WriteLine("route-nopull");
+                                writer.WriteLine("route 0.0.0.0 0.0.0.0 vpn_gateway 9999");
+                                writer.WriteLine("route vpn_gateway 255.255.255.255 net_gateway");
                                 if (protocol != ProtocolEnum.OpenVPN_TCP)
                                 {
-                                    _out.WriteLine("remote " + host + " " + port + " udp");
+                                    writer.WriteLine("remote " + host + " " + port + " udp");
                                 }
                                 else
                                 {
-                                    _out.WriteLine("remote " + host + " " + port + " tcp");
+                                    writer.WriteLine("remote " + host + " " + port + " tcp");
                                 }
                             }
                         }
                     }
                     else
                     {
-                        List<string> list2 = File.ReadLines(path).Where(ShouldRouteAllTrafficCopy).ToList<string>();
-                        File.WriteAllLines(path, list2);
+                        List<string> keptLines = File.ReadLines(path).Where(ShouldRouteAllTrafficCopy).ToList<string>();
+                        File.WriteAllLines(path, keptLines);
                         using (FileStream fileStream = File.Open(path, FileMode.Append, FileAccess.Write))
                         {
-                            using (StreamWriter _out = new StreamWriter(fileStream))
+                            using (StreamWriter writer = new StreamWriter(fileStream))
                             {
                                 if (protocol != ProtocolEnum.OpenVPN_TCP)
                                 {
-                                    _out.WriteLine("remote " + host + " " + port + " udp");
+                                    writer.WriteLine("remote " + host + " " + port + " udp");
                                 }
                                 else
                                 {
-                                    _out.WriteLine("remote " + host + " " + port + " tcp");
+                                    writer.WriteLine("remote " + host + " " + port + " tcp");
                                 }
                             }
                         }
                     }
                     // The appended text must be flushed and closed before this read, or the
                     // certificate swap below would miss the new remote line.
-                    string text2 = File.ReadAllText(path);
-                    // FileMode.Create truncates the file, so the whole config is held in text2
+                    string config = File.ReadAllText(path);
+                    // FileMode.Create truncates the file, so the whole config is held in config
                     // until it is written back.
                     using (FileStream fileStream = File.Open(path, FileMode.Create, FileAccess.Write))
                     {
                         using (StreamWriter streamWriter = new StreamWriter(fileStream))
                         {
-                            bool flag = false;
-                            List<ServerEntry> list3 = CountryCatalog.AllServers.Where(MatchesCountry).ToList<ServerEntry>();
-                            if (list3 != null && list3.Count > 0)
+                            bool useSecondCertificate = false;
+                            List<ServerEntry> countryServers = CountryCatalog.AllServers.Where(MatchesCountry).ToList<ServerEntry>();
+                            if (countryServers != null && countryServers.Count > 0)
                             {
                                 // If any catalog entry matching the country has the certificate
                                 // flag, ca2.crt is used. Otherwise the text is switched back to
                                 // ca.crt, so repeated connects can move between the two.
-                                flag = list3.Where(HasIvacCertificate).Count<ServerEntry>() > 0;
+                                useSecondCertificate = countryServers.Where(HasIvacCertificate).Count<ServerEntry>() > 0;
                             }
-                            if (flag)
+                            if (useSecondCertificate)
                             {
                                 // Plain substring replacement, so any other text in the file
                                 // containing "ca.crt" changes too.
-                                text2 = text2.Replace("ca.crt", "ca2.crt");
-                                streamWriter.Write(text2);
+                                config = config.Replace("ca.crt", "ca2.crt");
+                                streamWriter.Write(config);
                             }
                             else
                             {
-                                text2 = text2.Replace("ca2.crt", "ca.crt");
-                                streamWriter.Write(text2);
+                                config = config.Replace("ca2.crt", "ca.crt");
+                                streamWriter.Write(config);
                             }
                         }
                     }
