@@ -25,15 +25,13 @@ public sealed partial class LatencyChart : DependencyObject
     {
         InitializeMeasures(RefreshInterval.OneMinute);
     }
-    private static Point Transform(Point e)
+    private static Point MapInPoint(Point e)
     {
-        var p = e;
-        return p;
+        return e;
     }
-    private static Point Transform2(Point e)
+    private static Point MapOutPoint(Point e)
     {
-        var p = e;
-        return p;
+        return e;
     }
 }
 

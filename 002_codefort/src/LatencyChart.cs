@@ -32,8 +32,8 @@ public sealed partial class LatencyChart
     {
         inSource = new ObservableDataSource<Point>();
         outSource = new ObservableDataSource<Point>();
-        inSource.SetXYMapping(Transform);
-        outSource.SetXYMapping(Transform2);
+        inSource.SetXYMapping(MapInPoint);
+        outSource.SetXYMapping(MapOutPoint);
         Collection<SeriesData> history = new Collection<SeriesData>();
         MainWindow mainWindow = Application.Current == null ? null : Application.Current.MainWindow as MainWindow;
         if (mainWindow != null && mainWindow.BandwidthMonitor != null)

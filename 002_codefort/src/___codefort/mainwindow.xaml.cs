@@ -230,7 +230,7 @@ namespace ___codefort
 
 		private bool isShuttingDown;
 
-		private bool isExitConfirmed2;
+		private bool isExitDeclined;
 
 		public DateTime LastChecked
 		{
@@ -324,15 +324,15 @@ namespace ___codefort
 			}
 		}
 
-		public bool IsExitConfirmed2
+		public bool IsExitDeclined
 		{
 			get
 			{
-				return isExitConfirmed2;
+				return isExitDeclined;
 			}
 			set
 			{
-				isExitConfirmed2 = value;
+				isExitDeclined = value;
 			}
 		}
 
@@ -1059,11 +1059,11 @@ namespace ___codefort
 		{
 			MainTabs.SelectedIndex = 0;
 			string appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
-			string text2 = Path.Combine(appFolder, "Banners\\GettingStarted\\index.html");
+			string bannerPath = Path.Combine(appFolder, "Banners\\GettingStarted\\index.html");
 			LiveChatHost.ChatEngine = new ExtendedWebBrowser();
 			LiveChatHost.ChatEngine.Name = "LiveChatWebBrowser";
 			LiveChatHost.ChatEngine.ScriptErrorsSuppressed = true;
-			LiveChatHost.ChatEngine.Navigate(text2);
+			LiveChatHost.ChatEngine.Navigate(bannerPath);
 			LiveChatHost.FormsHost.Child = LiveChatHost.ChatEngine;
 			LiveChatHost.Visibility = Visibility.Visible;
 			this.StateFlags |= 2;
@@ -1482,8 +1482,8 @@ namespace ___codefort
 				string action = "server_check_nat_firewall_status";
 				WebRequest httpWebRequest = WebRequest.Create("https://dialer-api.example/nat_firewall/nat_firewall_all.php");
 				httpWebRequest.Method = "POST";
-				string s = string.Format("&action={0}&var1={1}&var2={2}", action, userHash, Username);
-				byte[] bytes = Encoding.ASCII.GetBytes(s);
+				string postData = string.Format("&action={0}&var1={1}&var2={2}", action, userHash, Username);
+				byte[] bytes = Encoding.ASCII.GetBytes(postData);
 				httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 				httpWebRequest.ContentLength = bytes.Length;
 				Stream stream = httpWebRequest.GetRequestStream();
@@ -1679,7 +1679,7 @@ namespace ___codefort
 			MessageBoxResult result = MessageBox.Show("Closing this app will also disconnect your VPN connection. Do you want to proceed?", Assembly.GetExecutingAssembly().GetName().CodeBase, MessageBoxButton.YesNo, MessageBoxImage.Question);
 			if (result != MessageBoxResult.Yes)
 			{
-				IsExitConfirmed2 = true;
+				IsExitDeclined = true;
 				return;
 			}
 			IsShuttingDown = true;
