@@ -288,7 +288,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         {
             foreach (DnsEntry entry in DnsEntries)
             {
-                result = string.Compare(mainWindow.DnsIP, entry.NO);
+                result = string.Compare(mainWindow.DnsIP, entry.NameServer);
                 if (result != 0)
                     break;
             }
@@ -338,7 +338,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             string revertDns = "";
             foreach (DnsEntry entry in DnsEntries)
             {
-                revertDns = string.Concat(new string[] { revertDns, entry.NO, "===", entry.Name, "---", entry.Ip, "<<<" });
+                revertDns = string.Concat(new string[] { revertDns, entry.NameServer, "===", entry.Name, "---", entry.RegistryPath, "<<<" });
             }
             mainWindow.AppSettings.RevertDns = revertDns;
         }
@@ -355,7 +355,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             string revertDns = "";
             foreach (DnsEntry entry in DnsEntries)
             {
-                revertDns = string.Concat(new string[] { revertDns, entry.NO, "===", entry.Name, "---", entry.Ip, "<<<" });
+                revertDns = string.Concat(new string[] { revertDns, entry.NameServer, "===", entry.Name, "---", entry.RegistryPath, "<<<" });
             }
             mainWindow.AppSettings.RevertDns = revertDns;
         }
@@ -478,7 +478,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         {
             foreach (DnsEntry entry in DnsEntries)
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.Ip, true);
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.RegistryPath, true);
                 key.SetValue("NameServer", dns);
                 key.Close();
             }
@@ -549,9 +549,9 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
         {
             foreach (DnsEntry entry in DnsEntries)
             {
-                DiagnosticLog.Log(entry.Ip + entry.Name + entry.NO);
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.Ip, true);
-                key.SetValue("NameServer", entry.NO);
+                DiagnosticLog.Log(entry.RegistryPath + entry.Name + entry.NameServer);
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(entry.RegistryPath, true);
+                key.SetValue("NameServer", entry.NameServer);
                 key.Close();
             }
         }
@@ -1259,13 +1259,13 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 			
 			private string name;
 			
-			private string ip;
+			private string registryPath;
 			
-			public DnsEntry(string dns, string name, string ip)
+			public DnsEntry(string dns, string name, string registryPath)
 			{
-				NO = dns;
+				NameServer = dns;
 				Name = name;
-				Ip = ip;
+				RegistryPath = registryPath;
 			}
 		}
 		

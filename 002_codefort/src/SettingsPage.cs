@@ -237,7 +237,7 @@ public sealed partial class SettingsPage
 
     public sealed partial class DnsEntry
     {
-        public string NO
+        public string NameServer
         {
             get { return this.dns; }
             set { this.dns = value; }
@@ -249,10 +249,10 @@ public sealed partial class SettingsPage
             set { this.name = value; }
         }
 
-        public string Ip
+        public string RegistryPath
         {
-            get { return this.ip; }
-            set { this.ip = value; }
+            get { return this.registryPath; }
+            set { this.registryPath = value; }
         }
     }
 }
