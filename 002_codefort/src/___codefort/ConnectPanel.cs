@@ -154,7 +154,7 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Like the chart methods below, this forwards to the main window's connection manager. It
+        /// Like the chart methods below, this forwards to the main window's latency chart. It
         /// does nothing when no main window is found.
         /// </summary>
         public void ResetViewport()
@@ -162,13 +162,13 @@ namespace ___codefort
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
             {
-                mainWindow.ConnectionManager.ResetViewport();
+                mainWindow.LatencyChart.ResetViewport();
             }
         }
 
         /// <summary>
         /// Sets the chart's visible range from the user's settings, then hands the data on to the
-        /// connection manager.
+        /// latency chart.
         /// </summary>
         public void ApplyChartBounds(SeriesData data)
         {
@@ -192,7 +192,7 @@ namespace ___codefort
             }
             // The data is forwarded only after the visible area has been refreshed or pinned. When
             // no main window is found, neither step runs.
-            mainWindow.ConnectionManager.ApplyChartBounds(data);
+            mainWindow.LatencyChart.ApplyChartBounds(data);
         }
 
         public void ApplyChartScale(double scale)
@@ -200,7 +200,7 @@ namespace ___codefort
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
             {
-                mainWindow.ConnectionManager.ApplyChartScale(scale);
+                mainWindow.LatencyChart.ApplyChartScale(scale);
             }
         }
 
@@ -209,20 +209,20 @@ namespace ___codefort
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null)
             {
-                mainWindow.ConnectionManager.ApplyChartSeries(series);
+                mainWindow.LatencyChart.ApplyChartSeries(series);
             }
         }
 
         /// <summary>
-        /// Puts the connection manager's in and out lines on the chart; the dashboard calls this
+        /// Puts the latency chart's in and out lines on the chart; the dashboard calls this
         /// when the chart is loaded without them.
         /// </summary>
         public void InitializeChart()
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            if (mainWindow != null && mainWindow.ConnectionManager != null)
+            if (mainWindow != null && mainWindow.LatencyChart != null)
             {
-                mainWindow.ConnectionManager.Attach(chart);
+                mainWindow.LatencyChart.Attach(chart);
             }
         }
 

@@ -376,7 +376,7 @@ namespace ___codefort
 			}
 		}
 
-		public LatencyChart ConnectionManager
+		public LatencyChart LatencyChart
 		{
 			get
 			{
