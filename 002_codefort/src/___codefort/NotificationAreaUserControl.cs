@@ -55,7 +55,7 @@ namespace ___codefort
             }
             set
             {
-                this.SetValue(NotificationAreaUserControl.MessageProperty, (object)value);
+                this.SetValue(NotificationAreaUserControl.MessageProperty, value);
             }
         }
 
@@ -67,7 +67,7 @@ namespace ___codefort
             }
             set
             {
-                this.SetValue(NotificationAreaUserControl.IsErrorProperty, (object)value);
+                this.SetValue(NotificationAreaUserControl.IsErrorProperty, value);
             }
         }
 

@@ -16,7 +16,7 @@ namespace ___codefort
 
         public static void SetAttach(DependencyObject dp, bool value)
         {
-            dp.SetValue(PasswordBoxHelper.AttachProperty, (object)value);
+            dp.SetValue(PasswordBoxHelper.AttachProperty, value);
         }
 
         public static bool GetAttach(DependencyObject dp)
@@ -31,7 +31,7 @@ namespace ___codefort
 
         public static void SetPassword(DependencyObject dp, string value)
         {
-            dp.SetValue(PasswordBoxHelper.PasswordProperty, (object)value);
+            dp.SetValue(PasswordBoxHelper.PasswordProperty, value);
         }
 
         private static bool GetIsUpdating(DependencyObject dp)
@@ -41,7 +41,7 @@ namespace ___codefort
 
         private static void SetIsUpdating(DependencyObject dp, bool value)
         {
-            dp.SetValue(PasswordBoxHelper.IsUpdatingProperty, (object)value);
+            dp.SetValue(PasswordBoxHelper.IsUpdatingProperty, value);
         }
 
         /// <summary>
@@ -49,13 +49,13 @@ namespace ___codefort
         /// </summary>
         private static void OnPasswordPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            PasswordBox pBox = sender as PasswordBox;
-            if (pBox == null)
+            PasswordBox passwordBox = sender as PasswordBox;
+            if (passwordBox == null)
                 return;
-            pBox.PasswordChanged -= PasswordBoxHelper.OnPasswordChanged;
-            if (!PasswordBoxHelper.GetIsUpdating((DependencyObject)pBox))
-                pBox.Password = (string)e.NewValue;
-            pBox.PasswordChanged += PasswordBoxHelper.OnPasswordChanged;
+            passwordBox.PasswordChanged -= PasswordBoxHelper.OnPasswordChanged;
+            if (!PasswordBoxHelper.GetIsUpdating(passwordBox))
+                passwordBox.Password = (string)e.NewValue;
+            passwordBox.PasswordChanged += PasswordBoxHelper.OnPasswordChanged;
         }
 
         /// <summary>
@@ -63,21 +63,21 @@ namespace ___codefort
         /// </summary>
         private static void OnAttachPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            PasswordBox pBox = sender as PasswordBox;
-            if (pBox == null)
+            PasswordBox passwordBox = sender as PasswordBox;
+            if (passwordBox == null)
                 return;
             if ((bool)e.OldValue)
-                pBox.PasswordChanged -= PasswordBoxHelper.OnPasswordChanged;
+                passwordBox.PasswordChanged -= PasswordBoxHelper.OnPasswordChanged;
             if ((bool)e.NewValue)
-                pBox.PasswordChanged += PasswordBoxHelper.OnPasswordChanged;
+                passwordBox.PasswordChanged += PasswordBoxHelper.OnPasswordChanged;
         }
 
         private static void OnPasswordChanged(object sender, RoutedEventArgs e)
         {
-            PasswordBox pBox = sender as PasswordBox;
-            PasswordBoxHelper.SetIsUpdating((DependencyObject)pBox, true);
-            PasswordBoxHelper.SetPassword((DependencyObject)pBox, pBox.Password);
-            PasswordBoxHelper.SetIsUpdating((DependencyObject)pBox, false);
+            PasswordBox passwordBox = sender as PasswordBox;
+            PasswordBoxHelper.SetIsUpdating(passwordBox, true);
+            PasswordBoxHelper.SetPassword(passwordBox, passwordBox.Password);
+            PasswordBoxHelper.SetIsUpdating(passwordBox, false);
         }
     }
 }

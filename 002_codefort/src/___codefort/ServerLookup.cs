@@ -13,7 +13,7 @@ namespace ___codefort
         {
             foreach (T item in items)
             {
-                ServerEntry server = (object)item as ServerEntry;
+                ServerEntry server = item as ServerEntry;
                 if (server != null && server.Id == id)
                     return item;
             }
@@ -27,7 +27,7 @@ namespace ___codefort
         {
             foreach (T item in items)
             {
-                ServerEntry server = (object)item as ServerEntry;
+                ServerEntry server = item as ServerEntry;
                 if (server != null && String.Equals(server.CountryID, countryId, StringComparison.OrdinalIgnoreCase))
                     return item;
             }
@@ -41,7 +41,7 @@ namespace ___codefort
         {
             foreach (T item in items)
             {
-                ServerEntry server = (object)item as ServerEntry;
+                ServerEntry server = item as ServerEntry;
                 if (server != null && server.PurposeID == purposeId)
                     return item;
             }
