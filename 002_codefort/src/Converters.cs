@@ -62,22 +62,22 @@ public sealed class ThroughputConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        int ChartDisplayedInDecimalPoints = 0;
+        int decimals = 0;
         var mainWindow = Application.Current.MainWindow as MainWindow;
         if (mainWindow != null)
         {
-            var AppSettings = mainWindow.AppSettings;
-            if (AppSettings != null && AppSettings.ChartUnit == "mbps") ChartDisplayedInDecimalPoints = 3;
+            var settings = mainWindow.AppSettings;
+            if (settings != null && settings.ChartUnit == "mbps") decimals = 3;
         }
 
         // Any parameter other than "In", including null, selects Out.
         if ((string)parameter == "In")
         {
-            value = Math.Round(((SeriesData)value).In, ChartDisplayedInDecimalPoints);
+            value = Math.Round(((SeriesData)value).In, decimals);
         }
         else
         {
-            value = Math.Round(((SeriesData)value).Out, ChartDisplayedInDecimalPoints);
+            value = Math.Round(((SeriesData)value).Out, decimals);
         }
         return value;
     }
@@ -143,9 +143,9 @@ public sealed class ChartDurationConverter : ConverterExtension, IValueConverter
         var mainWindow = Application.Current.MainWindow as MainWindow;
         if (mainWindow != null)
         {
-            var ChartDurations = mainWindow.AppSettings.ChartDurations;
-            var AppSettings = mainWindow.AppSettings;
-            returnResult = ChartDurations[AppSettings.ChartDuration];
+            var durations = mainWindow.AppSettings.ChartDurations;
+            var settings = mainWindow.AppSettings;
+            returnResult = durations[settings.ChartDuration];
         }
 
         return returnResult;

@@ -143,7 +143,7 @@ namespace ___codefort
         /// <summary>
         /// Does nothing unless the state is Disconnected and validation passes.
         /// </summary>
-        public void StartConnection2()
+        public void StartCountryConnection()
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow.ConnectionState != ConnectionState.Disconnected)
@@ -163,8 +163,8 @@ namespace ___codefort
             // With an ISO code, only the speed-test address is built and the controls are
             // refreshed, with the state left as is. Without one, the state is set to Connecting
             // and PrepareConnection runs.
-            bool flag = mainWindow.AppSettings.ISOCode != null && mainWindow.AppSettings.ISOCode != "";
-            if (flag)
+            bool hasIsoCode = mainWindow.AppSettings.ISOCode != null && mainWindow.AppSettings.ISOCode != "";
+            if (hasIsoCode)
             {
                 this.ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}", new object[]
                 {
@@ -184,7 +184,7 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Same address as in StartConnection2 plus a protocol parameter fixed at 9. ISOCode is
+        /// Same address as in StartCountryConnection plus a protocol parameter fixed at 9. ISOCode is
         /// passed as given, so a null becomes an empty value in the query.
         /// </summary>
         public void BuildSpeedTestUrl()
