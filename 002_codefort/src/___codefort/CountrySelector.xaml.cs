@@ -204,7 +204,7 @@ namespace ___codefort
 
             // The control listens to its own events: a newly generated server list gets its
             // filters again, and a server picked here is selected on the dashboard too.
-            serversItemsControl.ItemContainerGenerator.StatusChanged += new EventHandler(CountryUpadate);
+            serversItemsControl.ItemContainerGenerator.StatusChanged += new EventHandler(CountryUpdate);
             ProtocolFilterChanged += new ProtocolFilterChangedHandler(OnProtocolFilterChanged);
             SelectedServerChanged += new SelectedServerChangedHandler(OnSelectedServerChanged);
         }
@@ -348,7 +348,7 @@ namespace ___codefort
 
                     TextBox dhtextBox = (TextBox)presenter.ContentTemplate.FindName("DedicatedHostNameTextBox", presenter);
                     if (dhtextBox != null)
-                        ASyncFunctionUrlChanged(dhtextBox.Text);
+                        ApplyDedicatedUrl(dhtextBox.Text);
                 }
             }
         }
@@ -475,7 +475,7 @@ namespace ___codefort
             if (DedicatedServer == null || String.IsNullOrEmpty(DedicatedServer.Url))
                 return;
 
-            ASyncFunctionUrlChanged(DedicatedServer.Url);
+            ApplyDedicatedUrl(DedicatedServer.Url);
         }
 
         public String GetCountryServerName(String uniqueName)
@@ -995,11 +995,11 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Runs synchronously on the calling thread. firstparam is the typed URL. With null it
+        /// Runs synchronously on the calling thread. newUrl is the typed URL. With null it
         /// re-applies the current dedicated entry's URL. An empty URL removes the dedicated entry
         /// from the country list.
         /// </summary>
-        private void ASyncFunctionUrlChanged(string firstparam = null)
+        private void ApplyDedicatedUrl(string newUrl = null)
         {
             try
             {
@@ -1019,16 +1019,16 @@ namespace ___codefort
                 }
 
                 // With no typed URL and no existing entry there is nothing to apply.
-                if (firstparam == null && DedicatedServer == null)
+                if (newUrl == null && DedicatedServer == null)
                     return;
 
                 String url = "";
-                if (firstparam != null)
-                    url = firstparam;
+                if (newUrl != null)
+                    url = newUrl;
                 else if (DedicatedServer != null)
                     url = DedicatedServer.Url;
                 else
-                    url = firstparam;
+                    url = newUrl;
 
                 if (String.IsNullOrEmpty(url))
                 {
@@ -1154,11 +1154,11 @@ namespace ___codefort
                 }
                 // The URL is applied only once containers are generated, so a change before the
                 // list is built is dropped.
-                ASyncFunctionUrlChanged(e.Url);
+                ApplyDedicatedUrl(e.Url);
             }
         }
 
-        private void CountryUpadate(object sender, System.EventArgs e)
+        private void CountryUpdate(object sender, System.EventArgs e)
         {
             // This is for not displaying previously selected item even it is hidden.
             if (serversItemsControl.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated)
@@ -1204,8 +1204,8 @@ namespace ___codefort
         {
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
-                ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
+                ContentPresenter presenter = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(presenter);
 
                 if (exp != null)
                 {
@@ -1218,8 +1218,8 @@ namespace ___codefort
         {
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
-                ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
+                ContentPresenter presenter = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(presenter);
 
                 if (exp != null)
                 {
@@ -1300,7 +1300,7 @@ namespace ___codefort
             // The URL is re-applied only when the selection is not already the entry returned by
             // FindById for Id 0.
             if (mw.ServerList.SelectedCountry != ServerLookup.FindById<ServerEntry>(mw.ServerList.Countries, 0))
-                ASyncFunctionUrlChanged(null);
+                ApplyDedicatedUrl(null);
         }
 
         private void OnProtocolFilterChanged(object sender, ProtocolFilterChangedEventArgs e)
@@ -1322,7 +1322,7 @@ namespace ___codefort
                 if (e.SelectedServer.Id <= 0)
                     return;
 
-                CountryUpadate(sender, EventArgs.Empty);
+                CountryUpdate(sender, EventArgs.Empty);
                 IsServerSelectionActive = true;
                 IsDedicatedServerSelected = false;
                 mw = Application.Current.MainWindow as MainWindow;
@@ -1378,8 +1378,8 @@ namespace ___codefort
             int expandedCount = 0;
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
-                ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
+                ContentPresenter presenter = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(presenter);
 
                 if (exp != null && exp != sender as Expander && exp.IsExpanded)
                 {
@@ -1401,8 +1401,8 @@ namespace ___codefort
             int collapsedCount = 0;
             for (int i = 0; i < serversItemsControl.Items.Count; i++)
             {
-                ContentPresenter cc = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
-                Expander exp = VisualTreeSearch.FindDescendant<Expander>(cc);
+                ContentPresenter presenter = serversItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+                Expander exp = VisualTreeSearch.FindDescendant<Expander>(presenter);
 
                 if (exp != null && exp != sender as Expander && !exp.IsExpanded)
                 {
