@@ -16,10 +16,10 @@ namespace ___codefort
 
         private void OnContentLoaded(object sender, EventArgs e)
         {
-            Loaded = true;
+            IsContentLoaded = true;
         }
 
-        public bool Loaded
+        public bool IsContentLoaded
         {
             get { return isLoaded; }
             set { isLoaded = value; }
@@ -27,7 +27,7 @@ namespace ___codefort
 
         private void OnLoadCompleted(object sender, NavigationFinishedEventArgs e)
         {
-            Loaded = true;
+            IsContentLoaded = true;
         }
 
         private void OnResetChatRequested(object sender, RoutedEventArgs e)

@@ -31,7 +31,7 @@ namespace ___codefort
             get { return isOpen; }
             set { isOpen = value; }
         }
-        public bool IsMouseOver
+        public bool IsPointerOver
         {
             get { return isMouseOver; }
             set { isMouseOver = value; }
@@ -144,12 +144,12 @@ namespace ___codefort
 
         private void OnPopupMouseEnter(object sender, EventArgs e)
         {
-            this.IsMouseOver = true;
+            this.IsPointerOver = true;
         }
 
         private void OnPopupMouseLeave(object sender, EventArgs e)
         {
-            this.IsMouseOver = false;
+            this.IsPointerOver = false;
         }
 
         private void OnTimerTick(object sender, EventArgs e)
