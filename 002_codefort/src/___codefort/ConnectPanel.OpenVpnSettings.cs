@@ -25,9 +25,9 @@ namespace ___codefort
 
             try
             {
-                // The text needs at least one comma; with none, arrAlgs has one element and
-                // arrAlgs[1] throws before the configuration is written.
-                string[] arrAlgs = parentWindow.ConnectionView.ViewModel.StatusText.Split(',');
+                // The text needs at least one comma; with none, statusFields has one element and
+                // statusFields[1] throws before the configuration is written.
+                string[] statusFields = parentWindow.ConnectionView.ViewModel.StatusText.Split(',');
                 string configPath = string.Empty;
                 miralio.App_Code.Protocol openVpnProtocol;
 
@@ -47,7 +47,7 @@ namespace ___codefort
                 // This is set before WriteVpnConfig, so a later failure leaves the main window
                 // holding the new protocol with no matching configuration written.
                 parentWindow.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
-                WriteVpnConfig((ProtocolEnum)SelectedProtocol, arrAlgs[0], arrAlgs[1], configPath);
+                WriteVpnConfig((ProtocolEnum)SelectedProtocol, statusFields[0], statusFields[1], configPath);
 
                 // IsChecked is a nullable bool, and comparing with true treats the unchecked and
                 // indeterminate states alike.
@@ -59,7 +59,7 @@ namespace ___codefort
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
-                DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, arrAlgs[0], configPath));
+                DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, statusFields[0], configPath));
                 // The session is stopped after the configuration is written and before the adapter
                 // list is read again.
                 parentWindow.overlayController.Disconnect();

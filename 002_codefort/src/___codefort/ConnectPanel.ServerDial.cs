@@ -131,12 +131,12 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         }
         // Protocols 0 and 3 dial the SSTP URL here. In the else branch below, only protocol 3
         // does.
-        string str = (SelectedProtocol != 3 && SelectedProtocol != 0) ? selectedCountry.Url : selectedCountry.SstpUrl;
+        string dialUrl = (SelectedProtocol != 3 && SelectedProtocol != 0) ? selectedCountry.Url : selectedCountry.SstpUrl;
         int errorCode;
         if (mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName))
         {
             mainWindow.CurrentNavigator.IsEntryOutdated();
-            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, str, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
+            mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, dialUrl, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
             errorCode = mainWindow.CurrentNavigator.GetUpdateError();
         }
         else

@@ -214,16 +214,16 @@ namespace ___codefort
         /// </param>
         private void OnServerFilterChanged(object sender, SelectionChangedEventArgs e)
         {
-            ICollectionView v;
+            ICollectionView view;
 
-            v = CollectionViewSource.GetDefaultView(ServerBox.ItemsSource);
+            view = CollectionViewSource.GetDefaultView(ServerBox.ItemsSource);
 
-            if (v != null)
+            if (view != null)
             {
-                v.Filter = null;
-                v.Filter += IsSelectionValid;
-                v.SortDescriptions.Add(new SortDescription("Sort", ListSortDirection.Ascending));
-                v.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
+                view.Filter = null;
+                view.Filter += IsSelectionValid;
+                view.SortDescriptions.Add(new SortDescription("Sort", ListSortDirection.Ascending));
+                view.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
             }
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow != null && mainWindow.ConnectionView != null && mainWindow.ConnectionView.ServerService != null)

@@ -78,11 +78,11 @@ namespace miralio.App_Code
 
             ImageSource toolTipImage = LoadImage(assemblyName, "Resources/Images/Green_tool_tip.png");
 
-            ImageBrush coutryFlagImg = new ImageBrush(toolTipImage);
-            coutryFlagImg.Stretch = Stretch.Fill;
-            coutryFlagImg.TileMode = TileMode.None;
+            ImageBrush toolTipBrush = new ImageBrush(toolTipImage);
+            toolTipBrush.Stretch = Stretch.Fill;
+            toolTipBrush.TileMode = TileMode.None;
 
-            nameOfToolTip.Background = coutryFlagImg;
+            nameOfToolTip.Background = toolTipBrush;
 
             DockPanel infoPanel = new DockPanel();
             infoPanel.Background = background;
@@ -111,20 +111,20 @@ namespace miralio.App_Code
             Container.ToolTip = toolTip;
         }
 
-        public ImageSource LoadImage(string assembleName, string fileName)
+        public ImageSource LoadImage(string assemblyName, string fileName)
         {
             // Builds a pack URI into this assembly's resources, so the file must be compiled as a
             // Resource in the executing assembly.
-            Uri source = new Uri(string.Concat("pack://application:,,,/", assembleName, ";component/", fileName), UriKind.RelativeOrAbsolute);
+            Uri source = new Uri(string.Concat("pack://application:,,,/", assemblyName, ";component/", fileName), UriKind.RelativeOrAbsolute);
             ImageSource image = new BitmapImage(source);
             return image;
         }
 
-        public void Refresh(int servId = 0)
+        public void Refresh(int purposeId = 0)
         {
             // Zero means no purpose filter: the marker is rebuilt from the current list and the
             // tooltip is left as it is.
-            if (servId == 0)
+            if (purposeId == 0)
             {
                 CreateCountry();
                 return;
@@ -136,7 +136,7 @@ namespace miralio.App_Code
             // breaks on the first match.
             foreach (ServerEntry server in Servers)
                 foreach (Purpose currentPurpose in server.Purposes)
-                    if (currentPurpose.Id == servId)
+                    if (currentPurpose.Id == purposeId)
                     {
                         newCollection.Add(server);
                         break;
