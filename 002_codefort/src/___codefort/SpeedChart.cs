@@ -84,9 +84,9 @@ namespace ___codefort
         /// </summary>
         public void SetScale(double scale)
         {
-            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            foreach (RefreshInterval interval in Enum.GetValues(typeof(RefreshInterval)))
             {
-                Collection<SeriesData> series = this.history[d];
+                Collection<SeriesData> series = this.history[interval];
                 for (int i = 0; i < series.Count; i++)
                 {
                     SeriesData scaled = new SeriesData();
@@ -94,8 +94,8 @@ namespace ___codefort
                     scaled.Out = series[i].Out * scale;
                     series[i] = scaled;
                 }
-                this.accumulated[d].In = this.accumulated[d].In * scale;
-                this.accumulated[d].Out = this.accumulated[d].Out * scale;
+                this.accumulated[interval].In = this.accumulated[interval].In * scale;
+                this.accumulated[interval].Out = this.accumulated[interval].Out * scale;
             }
             this.resetBaseline = true;
         }
@@ -104,27 +104,27 @@ namespace ___codefort
         /// Sets the baseline without recording a point, so the next RecordSample measures its delta
         /// from this reading instead of from zero.
         /// </summary>
-        public void ApplyUnitScale(SeriesData e)
+        public void ApplyUnitScale(SeriesData sample)
         {
             miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
-            double num = 0.0;
+            double unitFactor = 0.0;
 
             if (appSettings.ChartUnit != "kbps")
             {
-                num = 8E-06;
+                unitFactor = 8E-06;
             }
             else
             {
                 // 8/1024 (0.0078125) turns bytes into kilobits counted in 1024s; 8E-06 turns bytes
                 // into megabits counted in millions.
-                num = 0.0078125;
+                unitFactor = 0.0078125;
             }
 
-            this.previousSample.In = e.In * num;
-            this.previousSample.Out = e.Out * num;
+            this.previousSample.In = sample.In * unitFactor;
+            this.previousSample.Out = sample.Out * unitFactor;
         }
 
-        public void RecordSample(SeriesData e)
+        public void RecordSample(SeriesData sample)
         {
             // Cleared on every call, so it is true only when the selected window closed on this
             // very sample.
@@ -132,55 +132,55 @@ namespace ___codefort
             if (this.resetBaseline)
             {
                 this.resetBaseline = false;
-                this.ApplyUnitScale(e);
+                this.ApplyUnitScale(sample);
                 return;
             }
             miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
-            double num = 0.0;
+            double unitFactor = 0.0;
 
             if (appSettings.ChartUnit != "kbps")
             {
-                num = 8E-06;
+                unitFactor = 8E-06;
             }
             else
             {
-                num = 0.0078125;
+                unitFactor = 0.0078125;
             }
 
-            e.In = e.In * num;
-            e.Out = e.Out * num;
-            SeriesData y = new SeriesData();
+            sample.In = sample.In * unitFactor;
+            sample.Out = sample.Out * unitFactor;
+            SeriesData delta = new SeriesData();
 
             // A zero or negative reading gives no delta, yet it still becomes the new baseline
             // below. The next positive reading then counts its full value as the delta.
-            if (e.In > 0.0)
+            if (sample.In > 0.0)
             {
-                y.In = e.In - this.previousSample.In;
+                delta.In = sample.In - this.previousSample.In;
             }
             else
             {
-                y.In = 0.0;
+                delta.In = 0.0;
             }
 
             // A counter that went backwards would give a negative speed, so the delta is held at
             // zero.
-            if (y.In < 0.0)
+            if (delta.In < 0.0)
             {
-                y.In = 0.0;
+                delta.In = 0.0;
             }
 
-            if (e.Out > 0.0)
+            if (sample.Out > 0.0)
             {
-                y.Out = e.Out - this.previousSample.Out;
+                delta.Out = sample.Out - this.previousSample.Out;
             }
             else
             {
-                y.Out = 0.0;
+                delta.Out = 0.0;
             }
 
-            if (y.Out < 0.0)
+            if (delta.Out < 0.0)
             {
-                y.Out = 0.0;
+                delta.Out = 0.0;
             }
 
             // Any exception here is swallowed and the computed delta is kept.
@@ -191,139 +191,139 @@ namespace ___codefort
 
                 if (!window.UpdateChecker.IsInternetAvailable)
                 {
-                    y.In = 0.0;
-                    y.Out = 0.0;
+                    delta.In = 0.0;
+                    delta.Out = 0.0;
                 }
             }
             catch { };
 
             // The baseline must be updated only after both deltas are computed from the old one.
-            this.previousSample.In = e.In;
-            this.previousSample.Out = e.Out;
+            this.previousSample.In = sample.In;
+            this.previousSample.Out = sample.Out;
 
             // Every window adds the delta before any window is flushed, so a sample that closes a
             // window is counted in that window's total.
-            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            foreach (RefreshInterval interval in Enum.GetValues(typeof(RefreshInterval)))
             {
-                this.accumulated[d].In = this.accumulated[d].In + y.In;
-                this.accumulated[d].Out = this.accumulated[d].Out + y.Out;
-                this.countdown[d] = this.countdown[d] - 1;
+                this.accumulated[interval].In = this.accumulated[interval].In + delta.In;
+                this.accumulated[interval].Out = this.accumulated[interval].Out + delta.Out;
+                this.countdown[interval] = this.countdown[interval] - 1;
             }
 
-            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            foreach (RefreshInterval interval in Enum.GetValues(typeof(RefreshInterval)))
             {
-                if (this.countdown[d] == 0)
+                if (this.countdown[interval] == 0)
                 {
                     // The reset count is the enum value divided by 60, so it only matches the
                     // constructor's starting counts if each enum value is 60 times that count. For
                     // example, a value of 600 gives 10 samples for TenMinutes.
-                    this.countdown[d] = (int)d / 60;
+                    this.countdown[interval] = (int)interval / 60;
 
                     // Caps each window at sixty points by dropping the oldest one.
-                    if (this.history[d].Count >= 60)
+                    if (this.history[interval].Count >= 60)
                     {
-                        this.history[d].RemoveAt(0);
+                        this.history[interval].RemoveAt(0);
                     }
 
                     // The total object itself goes into history and CurrentSpeed. It is replaced
                     // rather than zeroed afterwards, so those stored points are never changed
                     // later.
-                    this.history[d].Add(this.accumulated[d]);
+                    this.history[interval].Add(this.accumulated[interval]);
 
                     // ChartDuration is compared against the raw enum value, so the setting must
                     // use the same numbers.
-                    if ((int)d == appSettings.ChartDuration)
+                    if ((int)interval == appSettings.ChartDuration)
                     {
                         this.isDirty = true;
-                        this.CurrentSpeed = this.accumulated[d];
+                        this.CurrentSpeed = this.accumulated[interval];
                     }
 
-                    this.accumulated[d] = new SeriesData();
+                    this.accumulated[interval] = new SeriesData();
                 }
             }
         }
 
-        public void RecordSampleRaw(SeriesData e)
+        public void RecordSampleRaw(SeriesData sample)
         {
             this.isDirty = false;
 
             miralio.App_Code.AppSettings appSettings = Application.Current.Resources["appSettings"] as miralio.App_Code.AppSettings;
-            double num = 0.0;
+            double unitFactor = 0.0;
 
             if (appSettings.ChartUnit != "kbps")
             {
-                num = 8E-06;
+                unitFactor = 8E-06;
             }
             else
             {
                 // 8/1000 gives decimal kilobits, unlike the 1024-based factor in RecordSample.
-                num = 0.008;
+                unitFactor = 0.008;
             }
 
-            e.In = e.In * num;
-            e.Out = e.Out * num;
+            sample.In = sample.In * unitFactor;
+            sample.Out = sample.Out * unitFactor;
 
-            SeriesData y = new SeriesData();
+            SeriesData delta = new SeriesData();
 
             // A counter that went backwards gives no delta, as in RecordSample.
-            if (e.In > 0.0)
+            if (sample.In > 0.0)
             {
-                y.In = e.In - this.previousSample.In;
+                delta.In = sample.In - this.previousSample.In;
             }
             else
             {
-                y.In = 0.0;
+                delta.In = 0.0;
             }
 
-            if (y.In < 0.0)
+            if (delta.In < 0.0)
             {
-                y.In = 0.0;
+                delta.In = 0.0;
             }
 
-            if (e.Out > 0.0)
+            if (sample.Out > 0.0)
             {
-                y.Out = e.Out - this.previousSample.Out;
+                delta.Out = sample.Out - this.previousSample.Out;
             }
             else
             {
-                y.Out = 0.0;
+                delta.Out = 0.0;
             }
 
-            if (y.Out < 0.0)
+            if (delta.Out < 0.0)
             {
-                y.Out = 0.0;
+                delta.Out = 0.0;
             }
 
-            this.previousSample.In = e.In;
-            this.previousSample.Out = e.Out;
+            this.previousSample.In = sample.In;
+            this.previousSample.Out = sample.Out;
 
-            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            foreach (RefreshInterval interval in Enum.GetValues(typeof(RefreshInterval)))
             {
-                this.accumulated[d].In = this.accumulated[d].In + y.In;
-                this.accumulated[d].Out = this.accumulated[d].Out + y.Out;
-                this.countdown[d] = this.countdown[d] - 1;
+                this.accumulated[interval].In = this.accumulated[interval].In + delta.In;
+                this.accumulated[interval].Out = this.accumulated[interval].Out + delta.Out;
+                this.countdown[interval] = this.countdown[interval] - 1;
             }
 
-            foreach (RefreshInterval d in Enum.GetValues(typeof(RefreshInterval)))
+            foreach (RefreshInterval interval in Enum.GetValues(typeof(RefreshInterval)))
             {
-                if (this.countdown[d] == 0)
+                if (this.countdown[interval] == 0)
                 {
-                    this.countdown[d] = (int)d / 60;
+                    this.countdown[interval] = (int)interval / 60;
 
-                    if (this.history[d].Count >= 60)
+                    if (this.history[interval].Count >= 60)
                     {
-                        this.history[d].RemoveAt(0);
+                        this.history[interval].RemoveAt(0);
                     }
 
-                    this.history[d].Add(this.accumulated[d]);
+                    this.history[interval].Add(this.accumulated[interval]);
 
-                    if ((int)d == appSettings.ChartDuration)
+                    if ((int)interval == appSettings.ChartDuration)
                     {
                         this.isDirty = true;
-                        this.CurrentSpeed = this.accumulated[d];
+                        this.CurrentSpeed = this.accumulated[interval];
                     }
 
-                    this.accumulated[d] = new SeriesData();
+                    this.accumulated[interval] = new SeriesData();
                 }
             }
         }
