@@ -1413,21 +1413,21 @@ namespace ___codefort
 
 		public static int[] BuildPortRange()
 		{
-			int[] numArray = new int[2];
-			for (int num = 8080; num <= 8700; num += 2)
+			int[] ports = new int[2];
+			for (int port = 8080; port <= 8700; port += 2)
 			{
-				if (!IsPortFree(num))
+				if (!IsPortFree(port))
 				{
 					continue;
 				}
-				numArray[0] = num;
-				if (IsPortFree(num + 1))
+				ports[0] = port;
+				if (IsPortFree(port + 1))
 				{
-					numArray[1] = num + 1;
-					return numArray;
+					ports[1] = port + 1;
+					return ports;
 				}
 			}
-			return numArray;
+			return ports;
 		}
 
 		public static string DownloadString(string url)
@@ -1630,20 +1630,19 @@ namespace ___codefort
 
 		private void Settings_SpeedUnitChanged(object sender, AppSettings.SpeedUnitChangedEventArgs e)
 		{
-			double num = 0.0;
+			double scale = 0.0;
 			if (e.Unit == "kbps")
 			{
-				num = 1000.0;
+				scale = 1000.0;
 			}
 			else
 			{
-				num = 0.001;
+				scale = 0.001;
 			}
-			ServerList.ApplyChartScale(num);
-			speedChart.SetScale(num);
-			speedChart.CurrentSpeed.In = Math.Round(speedChart.CurrentSpeed.In * num, 3);
-			SeriesData currentSpeed = speedChart.CurrentSpeed;
-			currentSpeed.Out = Math.Round(speedChart.CurrentSpeed.Out * num, 3);
+			ServerList.ApplyChartScale(scale);
+			speedChart.SetScale(scale);
+			speedChart.CurrentSpeed.In = Math.Round(speedChart.CurrentSpeed.In * scale, 3);
+			speedChart.CurrentSpeed.Out = Math.Round(speedChart.CurrentSpeed.Out * scale, 3);
 		}
 
 		public void NoOpHandlerOne()

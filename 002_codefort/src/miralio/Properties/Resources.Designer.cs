@@ -48,8 +48,7 @@ namespace miralio.Properties
         {
             get
             {
-                object obj2 = ResourceManager.GetObject("ProgressIndicator", resourceCulture);
-                return (Bitmap) obj2;
+                return (Bitmap) ResourceManager.GetObject("ProgressIndicator", resourceCulture);
             }
         }
 
