@@ -62,7 +62,7 @@ namespace ___codefort
                 DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, statusFields[0], configPath));
                 // The session is stopped after the configuration is written and before the adapter
                 // list is read again.
-                parentWindow.overlayController.Disconnect();
+                parentWindow.overlayController.DisableMarkers();
 
                 // The interface list is read fresh on each call so the index stored below matches
                 // the array kept on the main window.
@@ -172,7 +172,7 @@ namespace ___codefort
                 }
 
                 DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, serverName, configPath));
-                parentWindow.overlayController.Disconnect();
+                parentWindow.overlayController.DisableMarkers();
 
                 parentWindow.NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 for (int i = 0; i < parentWindow.NetworkInterfaces.Length; i++)

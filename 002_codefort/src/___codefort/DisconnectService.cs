@@ -29,7 +29,7 @@ namespace ___codefort
         /// Called once the connection chosen on the map has been handed to the tunnel: the markers
         /// are taken off input until the next connection state change (Refresh).
         /// </summary>
-        public void Disconnect()
+        public void DisableMarkers()
         {
             foreach (Country marker in markers)
                 marker.Container.IsEnabled = false;
@@ -87,7 +87,7 @@ namespace ___codefort
         /// 0) and hides the others. CountryCount gets the number shown; with a single country left,
         /// CountryString gets its id.
         /// </summary>
-        public void all(int purposeId)
+        public void ShowMarkersForPurpose(int purposeId)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow == null)

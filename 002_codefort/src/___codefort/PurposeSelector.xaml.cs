@@ -398,7 +398,7 @@ namespace ___codefort {
                 if (mainWindow != null && mainWindow.overlayController != null)
                 {
                     mainWindow.overlayController.RebuildMarkers();
-                    mainWindow.overlayController.all(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
+                    mainWindow.overlayController.ShowMarkersForPurpose(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
                 }
                 PurposeComboBox.Style = (this.FindResource("GreenComboBoxStyle") as Style);
             }
@@ -651,7 +651,7 @@ namespace ___codefort {
                     PurposeSelectorBorder.IsEnabled = false;
                 }
                 UpdateEncryptionIcons();
-                mainWindow.overlayController.all(serverCount);
+                mainWindow.overlayController.ShowMarkersForPurpose(serverCount);
             }
             catch
             {
@@ -677,7 +677,7 @@ namespace ___codefort {
                 {
                     PurposeListBorder.Visibility = Visibility.Collapsed;
                     PurposeSelectorBorder.IsEnabled = true;
-                    mainWindow.overlayController.all(SelectedPurpose.Id);
+                    mainWindow.overlayController.ShowMarkersForPurpose(SelectedPurpose.Id);
                     if (SelectedPurpose.Id > 0)
                     {
                         mainWindow.ServerList.SelectedCountry = ServerLookup.FindByPurposeId<ServerEntry>(mainWindow.ServerList.Countries, SelectedPurpose.Id);
@@ -703,7 +703,7 @@ namespace ___codefort {
                 return;
             // The markers are laid out again now that the map has its size, and follow the
             // connection state.
-            mainWindow.overlayController.all(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
+            mainWindow.overlayController.ShowMarkersForPurpose(SelectedPurpose == null ? 0 : SelectedPurpose.Id);
             mainWindow.overlayController.Refresh();
         }
 
