@@ -16,7 +16,7 @@ namespace ___codefort
         private bool isOpen;
         private bool isMouseOver;
         private bool isTimerRunning;
-        private string url;
+        private string detail;
 
         public NotificationAreaUserControl()
         {
@@ -36,10 +36,10 @@ namespace ___codefort
             get { return isMouseOver; }
             set { isMouseOver = value; }
         }
-        public string Url
+        public string Detail
         {
-            get { return url; }
-            set { url = value; }
+            get { return detail; }
+            set { detail = value; }
         }
         public bool IsTimerRunning
         {
@@ -87,11 +87,11 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// As ShowMessageWithDetail; url is the message queued behind this one (empty for none).
+        /// As ShowMessageWithDetail; detail is the message queued behind this one (empty for none).
         /// </summary>
-        public void ShowNotification(string message, bool isError, bool autoHide, string url)
+        public void ShowNotification(string message, bool isError, bool autoHide, string detail)
         {
-            this.ShowMessageWithDetail(message, isError, autoHide, url);
+            this.ShowMessageWithDetail(message, isError, autoHide, detail);
         }
 
         public void ShowStatus(string message, bool isError, bool autoHide)
@@ -110,7 +110,7 @@ namespace ___codefort
             this.Message = message;
             this.IsError = isError;
             this.IsOpen = true;
-            this.Url = detail;
+            this.Detail = detail;
             // OnTimerTick closes the bar when this flag is off, and otherwise shows the queued
             // message or leaves the current one up.
             this.IsTimerRunning = !autoHide || !string.IsNullOrEmpty(detail);
@@ -126,7 +126,7 @@ namespace ___codefort
             this.Message = "";
             this.IsError = false;
             this.IsOpen = false;
-            this.Url = "";
+            this.Detail = "";
             this.IsTimerRunning = false;
             this.Visibility = Visibility.Collapsed;
         }
@@ -160,7 +160,7 @@ namespace ___codefort
                 this.timer.Stop();
                 return;
             }
-            if (string.IsNullOrEmpty(this.Url))
+            if (string.IsNullOrEmpty(this.Detail))
             {
                 this.timer.Stop();
                 this.IsTimerRunning = false;
@@ -168,10 +168,10 @@ namespace ___codefort
             }
             this.timer.Stop();
             this.timer.Interval = new TimeSpan(0, 0, 25);
-            this.Message = this.Url;
+            this.Message = this.Detail;
             this.IsError = false;
             this.IsOpen = false;
-            this.Url = "";
+            this.Detail = "";
             this.IsTimerRunning = true;
             this.timer.Start();
         }
