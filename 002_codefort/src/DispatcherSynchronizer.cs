@@ -37,10 +37,10 @@ public sealed class DispatcherSynchronizer : System.ComponentModel.ISynchronizeI
     /// </summary>
     public object EndInvoke(IAsyncResult result)
     {
-        DispatcherAsyncResult myResult = result as DispatcherAsyncResult;
-        if (myResult != null)
+        DispatcherAsyncResult asyncResult = result as DispatcherAsyncResult;
+        if (asyncResult != null)
         {
-            var op = myResult.AsyncState as DispatcherOperation;
+            var op = asyncResult.AsyncState as DispatcherOperation;
             if (op != null)
             {
                 op.Wait();

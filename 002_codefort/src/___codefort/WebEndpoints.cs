@@ -105,17 +105,17 @@ namespace ___codefort
                 if (e.Error == null && !e.Cancelled)
                 {
                     // With no handler attached, the result is dropped without notice.
-                    if (hsGetDataHandler == null)
+                    if (dataReceived == null)
                         return;
 
-                    hsGetDataHandler(null, new DownloadCompletedEventArgs(RequestUrl, true, e.Result, null));
+                    dataReceived(null, new DownloadCompletedEventArgs(RequestUrl, true, e.Result, null));
                 }
                 else
                 {
-                    if (hsGetDataHandler == null)
+                    if (dataReceived == null)
                         return;
 
-                    hsGetDataHandler(null, new DownloadCompletedEventArgs(RequestUrl, false, "", e.Error));
+                    dataReceived(null, new DownloadCompletedEventArgs(RequestUrl, false, "", e.Error));
                 }
             }
         }
@@ -134,7 +134,7 @@ namespace ___codefort
         /// One handler is shared by all downloads, so subscribers tell the results apart by
         /// RequestedUrl.
         /// </summary>
-        static GetDataAsyncCompletedHandler hsGetDataHandler;
+        static GetDataAsyncCompletedHandler dataReceived;
 
         static WebEndpoints()
         {
@@ -145,8 +145,8 @@ namespace ___codefort
         /// </summary>
         public static event GetDataAsyncCompletedHandler DataReceived
         {
-            add { hsGetDataHandler += value; }
-            remove { hsGetDataHandler -= value; }
+            add { dataReceived += value; }
+            remove { dataReceived -= value; }
         }
 
         /// <summary>
