@@ -96,13 +96,7 @@ public sealed partial class ProtocolEnumConverter : IValueConverter
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var protocolStr = value.ToString();
-
-        Type enumType = typeof(ProtocolEnum);
-
-        var result = Enum.Parse(enumType, protocolStr);
-
-        return result;
+        return Enum.Parse(typeof(ProtocolEnum), value.ToString());
     }
 }
 

@@ -513,8 +513,7 @@ namespace ___codefort
             // The random-server entry (Id 9999) stands for every server of the protocol.
             if (mainWindow.ServerList.SelectedCountry.Id == 9999)
                 return ServersByCountry.GetServersByProtocol((ProtocolEnum)mainWindow.ServerList.SelectedProtocol);
-            List<ServerEntry> servers = ServersByCountry.GetServersByCountry(mainWindow.ServerList.SelectedCountry.CountryID);
-            return servers;
+            return ServersByCountry.GetServersByCountry(mainWindow.ServerList.SelectedCountry.CountryID);
         }
 
         public List<ServerEntry> GetServersForProtocol(ProtocolEnum protocol)
@@ -522,8 +521,7 @@ namespace ___codefort
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (mainWindow.ServerList.SelectedCountry.Id == 9999)
                 return ServersByCountry.GetServersByProtocol(protocol);
-            List<ServerEntry> servers = ServersByCountry.GetServersByCountryAndProtocol(mainWindow.ServerList.SelectedCountry.CountryID, protocol);
-            return servers;
+            return ServersByCountry.GetServersByCountryAndProtocol(mainWindow.ServerList.SelectedCountry.CountryID, protocol);
         }
 
         public void Connect()

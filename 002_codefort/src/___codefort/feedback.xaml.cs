@@ -384,8 +384,7 @@ namespace ___codefort
         [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0"), System.Diagnostics.DebuggerNonUserCodeAttribute()]
         internal System.Delegate CreateDelegate(System.Type delegateType, string handler)
         {
-            var result = System.Delegate.CreateDelegate(delegateType, this, handler);
-            return result;
+            return System.Delegate.CreateDelegate(delegateType, this, handler);
         }
         #endregion Temporary user control UI implementation
     }

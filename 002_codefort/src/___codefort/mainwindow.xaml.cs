@@ -1537,7 +1537,7 @@ namespace ___codefort
 			}
 			try
 			{
-				string text = notifyIcon.BalloonTipText.ToString();
+				string text = notifyIcon.BalloonTipText;
 				text = text.Trim();
 				UpdateString = UpdateString.Trim();
 				if (string.IsNullOrEmpty(text))
