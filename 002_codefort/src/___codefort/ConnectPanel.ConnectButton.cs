@@ -38,11 +38,11 @@ namespace ___codefort
             {
                 // For protocol choices 4 and 5 only the busy flag is set, and no disconnect is
                 // issued from here.
-                if (SelectedProtocol != 5 && SelectedProtocol != 4)
+                if (SelectedProtocol != (int)ProtocolEnum.OpenVPN_TCP && SelectedProtocol != (int)ProtocolEnum.OpenVPN_UDP)
                 {
                     // Choice 0 over an OpenVPN UDP link switches the navigation protocol to
                     // Automatic instead of disconnecting.
-                    if (SelectedProtocol == 0 && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+                    if (SelectedProtocol == (int)ProtocolEnum.Automatic && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
                     {
                         mainWindow.IsBusy = true;
                         mainWindow.Navigation.Protocol = ProtocolEnum.Automatic;
@@ -143,13 +143,13 @@ namespace ___codefort
 
             // Choices 4 and 5 send protocol 9 and 8 in the query, and other choices leave the
             // parameter out.
-            if (SelectedProtocol == 4)
+            if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP)
             {
                 ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}",
                     "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",
                     country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 9);
             }
-            else if (SelectedProtocol == 5)
+            else if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_TCP)
             {
                 ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}",
                     "https://dialer.example/dialer/select-location/Dialer_XMLS/oauth/cedexis-speed.php?miralio_app=1&",

@@ -15,10 +15,10 @@ namespace ___codefort {
             mainWindow.Enc = miralio.App_Code.Enc.Enable;
             if (mainWindow == null) return;
             if (mainWindow.ConnectionState == miralio.App_Code.ConnectionState.Connected) {
-                if (SelectedProtocol == 5 || SelectedProtocol == 4) {
+                if (SelectedProtocol == (int)miralio.App_Code.ProtocolEnum.OpenVPN_TCP || SelectedProtocol == (int)miralio.App_Code.ProtocolEnum.OpenVPN_UDP) {
                     mainWindow.IsBusy = true;
                 }
-                else if (SelectedProtocol != 0 || mainWindow.Navigation.Protocol != miralio.App_Code.ProtocolEnum.OpenVPN_UDP) {
+                else if (SelectedProtocol != (int)miralio.App_Code.ProtocolEnum.Automatic || mainWindow.Navigation.Protocol != miralio.App_Code.ProtocolEnum.OpenVPN_UDP) {
                     mainWindow.IsBusy = true;
                     mainWindow.CurrentNavigator.Disconnect();
                 }
@@ -38,10 +38,10 @@ namespace ___codefort {
                     StartConnection();
                     return;
                 }
-                if (SelectedProtocol == 4) {
+                if (SelectedProtocol == (int)miralio.App_Code.ProtocolEnum.OpenVPN_UDP) {
                     ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 9);
                 }
-                else if (SelectedProtocol == 5) {
+                else if (SelectedProtocol == (int)miralio.App_Code.ProtocolEnum.OpenVPN_TCP) {
                     ServiceUrl = string.Format("{0}country={1}&c={2}&ip={3}&protocol={4}", "https://locations.example/select-location/speed-test.php?app=1&", country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 8);
                 }
                 else {

@@ -33,7 +33,7 @@ namespace ___codefort
 
                 // Protocol value 0 takes its path from the server's OpenVPN_UDP entry, yet 0
                 // itself is still what gets stored and passed to WriteVpnConfig.
-                if (SelectedProtocol == 0)
+                if (SelectedProtocol == (int)ProtocolEnum.Automatic)
                 {
                     openVpnProtocol = selectedServer.GetProtocol(ProtocolEnum.OpenVPN_UDP);
                     configPath = openVpnProtocol.Path;
@@ -99,7 +99,7 @@ namespace ___codefort
                 string configPath = string.Empty;
                 miralio.App_Code.Protocol openVpnProtocol;
 
-                if (SelectedProtocol != 0)
+                if (SelectedProtocol != (int)ProtocolEnum.Automatic)
                 {
                     openVpnProtocol = selectedServer.GetProtocol((ProtocolEnum)SelectedProtocol);
                     configPath = openVpnProtocol.Path;
@@ -151,7 +151,7 @@ namespace ___codefort
                 string configPath = string.Empty;
                 miralio.App_Code.Protocol openVpnProtocol;
 
-                if (SelectedProtocol != 0)
+                if (SelectedProtocol != (int)ProtocolEnum.Automatic)
                 {
                     openVpnProtocol = selectedServer.GetProtocol((ProtocolEnum)SelectedProtocol);
                     configPath = openVpnProtocol.Path;
@@ -209,7 +209,7 @@ namespace ___codefort
                     string configPath = string.Empty;
                     miralio.App_Code.Protocol openVpnProtocol;
 
-                    if (SelectedProtocol == 0)
+                    if (SelectedProtocol == (int)ProtocolEnum.Automatic)
                     {
                         openVpnProtocol = selectedServer.GetProtocol(ProtocolEnum.OpenVPN_UDP);
                         configPath = openVpnProtocol.Path;

@@ -55,7 +55,7 @@ public sealed partial class ConnectPanel : UserControl
             Protocol protocol = new Protocol();
             // Protocol 0 is treated like 2 for the pre-shared key, because the automatic entry may
             // end up on L2TP.
-            if (SelectedProtocol == 2 || SelectedProtocol == 0)
+            if (SelectedProtocol == (int)ProtocolEnum.L2TP || SelectedProtocol == (int)ProtocolEnum.Automatic)
             {
                 Protocol serverProtocol = country.GetProtocol(ProtocolEnum.L2TP);
                 if (serverProtocol != null)
@@ -84,7 +84,7 @@ public sealed partial class ConnectPanel : UserControl
             {
                 mainWindow.CurrentNavigator.CreateEntry(
                     (ProtocolEnum)SelectedProtocol,
-                    SelectedProtocol == 3 ? replyFields[2] : replyFields[1],
+                    SelectedProtocol == (int)ProtocolEnum.SSTP ? replyFields[2] : replyFields[1],
                     UsernameInput.Text,
                     PasswordInput.Password,
                     protocol.Host
@@ -94,11 +94,11 @@ public sealed partial class ConnectPanel : UserControl
             else
             {
                 mainWindow.CurrentNavigator.IsEntryOutdated();
-                if (SelectedProtocol != 0)
+                if (SelectedProtocol != (int)ProtocolEnum.Automatic)
                 {
                     mainWindow.CurrentNavigator.CreateEntry(
                         (ProtocolEnum)SelectedProtocol,
-                        SelectedProtocol == 3 ? replyFields[2] : replyFields[1],
+                        SelectedProtocol == (int)ProtocolEnum.SSTP ? replyFields[2] : replyFields[1],
                         UsernameInput.Text,
                         PasswordInput.Password,
                         protocol.Host
@@ -223,7 +223,7 @@ public sealed partial class ConnectPanel : UserControl
             mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
             mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
             mainWindow.ConnectButton.IsEnabled = true;
-            if (SelectedProtocol == 4 || SelectedProtocol == 5 || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+            if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP || SelectedProtocol == (int)ProtocolEnum.OpenVPN_TCP || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
             {
                 ChooseServer();
             }
@@ -245,7 +245,7 @@ public sealed partial class ConnectPanel : UserControl
             mainWindow.KillSwitchView.SecondaryButton.IsEnabled = true;
             mainWindow.KillSwitchView.OptionsButton.IsEnabled = true;
             mainWindow.ConnectButton.IsEnabled = true;
-            if (4 != SelectedProtocol && 5 != SelectedProtocol && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
+            if ((int)ProtocolEnum.OpenVPN_UDP != SelectedProtocol && (int)ProtocolEnum.OpenVPN_TCP != SelectedProtocol && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
             {
                 Connect();
             }
@@ -260,17 +260,17 @@ public sealed partial class ConnectPanel : UserControl
         // the background fetch is started.
         mainWindow.IsConnectControlsEnabled = false;
         mainWindow.ConnectionState = ConnectionState.Connecting;
-        if (SelectedProtocol == 4 || SelectedProtocol == 5)
+        if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP || SelectedProtocol == (int)ProtocolEnum.OpenVPN_TCP)
         {
             mainWindow.OVPNConnectionState = OVPNConnectionState.Connecting;
         }
 
-        if (SelectedProtocol == 0 && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+        if (SelectedProtocol == (int)ProtocolEnum.Automatic && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
         {
             mainWindow.ChatView.ShowStatus("Identifying the fastest server in " + country.Country + " for OpenVPN ", false, false);
             mainWindow.OVPNConnectionState = OVPNConnectionState.Connecting;
         }
-        else if (SelectedProtocol != 0)
+        else if (SelectedProtocol != (int)ProtocolEnum.Automatic)
         {
             mainWindow.ChatView.ShowStatus("Identifying the fastest server in " + country.Country, false, false);
         }

@@ -21,7 +21,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         if (mainWindow.ConnectionView.ServerService.IsDedicatedServerSelected)
             mainWindow.ConnectionView.ServerService.RefreshHostNameTextBoxes();
         miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
-        if (SelectedProtocol == 0 || SelectedProtocol == 2)
+        if (SelectedProtocol == (int)ProtocolEnum.Automatic || SelectedProtocol == (int)ProtocolEnum.L2TP)
         {
             // The dedicated server's shared key goes in Host for protocols 0 and 2, even when no
             // dedicated server is selected.
@@ -36,7 +36,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         bool hasEntry = mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName);
         if (hasEntry)
             mainWindow.CurrentNavigator.IsEntryOutdated();
-        string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
+        string serverUrl = SelectedProtocol == (int)ProtocolEnum.SSTP ? selectedCountry.SstpUrl : selectedCountry.Url;
         mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
         // Which error getter is read depends on whether the phone-book entry existed before
         // dialing.
@@ -98,7 +98,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                 selectedCountry = targetServers[index];
         }
         miralio.App_Code.Protocol protocol = new miralio.App_Code.Protocol();
-        if (SelectedProtocol == 2)
+        if (SelectedProtocol == (int)ProtocolEnum.L2TP)
         {
             // The server's own L2TP protocol is used when present. Otherwise the dedicated key is
             // used, as in StartConnection.
@@ -131,7 +131,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         }
         // Protocols 0 and 3 dial the SSTP URL here. In the else branch below, only protocol 3
         // does.
-        string dialUrl = (SelectedProtocol != 3 && SelectedProtocol != 0) ? selectedCountry.Url : selectedCountry.SstpUrl;
+        string dialUrl = (SelectedProtocol != (int)ProtocolEnum.SSTP && SelectedProtocol != (int)ProtocolEnum.Automatic) ? selectedCountry.Url : selectedCountry.SstpUrl;
         int errorCode;
         if (mainWindow.CurrentNavigator.EntryExists(miralio.App.ProductName))
         {
@@ -141,7 +141,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
         }
         else
         {
-            string serverUrl = SelectedProtocol == 3 ? selectedCountry.SstpUrl : selectedCountry.Url;
+            string serverUrl = SelectedProtocol == (int)ProtocolEnum.SSTP ? selectedCountry.SstpUrl : selectedCountry.Url;
             mainWindow.CurrentNavigator.CreateEntry((ProtocolEnum)SelectedProtocol, serverUrl, this.UsernameInput.Text, this.PasswordInput.Password, protocol.Host);
             errorCode = mainWindow.CurrentNavigator.GetCreateError();
         }
@@ -190,7 +190,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                 string configPath = string.Empty;
                 // The UDP list is used when navigation is already OpenVPN_UDP and the panel
                 // protocol is 0.
-                if (mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP && SelectedProtocol == 0)
+                if (mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP && SelectedProtocol == (int)ProtocolEnum.Automatic)
                 {
                     List<ServerEntry> udpServers = mainWindow.ConnectionView.ServerService.GetServersForProtocol(ProtocolEnum.OpenVPN_UDP);
                     int serverCount = udpServers.Count > 0 ? udpServers.Count : 0;
@@ -212,7 +212,7 @@ public sealed partial class ConnectPanel : UserControl, IComponentConnector
                     mainWindow.SelectedProtocol = (ProtocolEnum)SelectedProtocol;
                     // Protocol 4 takes the UDP address and every other protocol takes TCP. The
                     // same URL is passed twice.
-                    string ovpnUrl = SelectedProtocol == 4 ? selectedCountry.OvpnUDPUrl : selectedCountry.OvpnTCPUrl;
+                    string ovpnUrl = SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP ? selectedCountry.OvpnUDPUrl : selectedCountry.OvpnTCPUrl;
                     this.WriteVpnConfig((ProtocolEnum)SelectedProtocol, ovpnUrl, ovpnUrl, configPath);
                 }
                 if (this.AutoConnectCheckBox.IsChecked == true)

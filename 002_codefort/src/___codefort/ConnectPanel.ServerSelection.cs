@@ -204,8 +204,8 @@ namespace ___codefort
             ServerEntry server = servers[index];
             // Protocol 4, or OpenVPN UDP chosen in navigation, takes precedence over protocol 5,
             // which uses the TCP URL. All other protocols use the plain Url.
-            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { url = server.OvpnUDPUrl; }
-            else if (SelectedProtocol == 5) { url = server.OvpnTCPUrl; }
+            if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { url = server.OvpnUDPUrl; }
+            else if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_TCP) { url = server.OvpnTCPUrl; }
             else { url = server.Url; }
             return url;
         }
@@ -234,8 +234,8 @@ namespace ___codefort
             // With no server left to pick there is no address to give.
             if (count == 0) return url;
             ServerEntry server = candidates[index];
-            if (SelectedProtocol == 4 || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { url = server.OvpnUDPUrl; }
-            else if (SelectedProtocol == 5) { url = server.OvpnTCPUrl; }
+            if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP || mainWindow.Navigation.SelectedProtocol == ProtocolEnum.OpenVPN_UDP) { url = server.OvpnUDPUrl; }
+            else if (SelectedProtocol == (int)ProtocolEnum.OpenVPN_TCP) { url = server.OvpnTCPUrl; }
             else { url = server.Url; }
             return url;
         }

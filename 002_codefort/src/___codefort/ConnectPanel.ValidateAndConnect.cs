@@ -66,8 +66,8 @@ namespace ___codefort
                 return false;
             }
 
-            if (mainWindow.ServerList.SelectedProtocol == 4 || mainWindow.ServerList.SelectedProtocol == 5
-                || mainWindow.ServerList.SelectedProtocol == 0)
+            if (mainWindow.ServerList.SelectedProtocol == (int)ProtocolEnum.OpenVPN_UDP || mainWindow.ServerList.SelectedProtocol == (int)ProtocolEnum.OpenVPN_TCP
+                || mainWindow.ServerList.SelectedProtocol == (int)ProtocolEnum.Automatic)
             {
                 try
                 {

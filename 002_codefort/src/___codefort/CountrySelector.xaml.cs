@@ -491,11 +491,11 @@ namespace ___codefort
             String url = String.Empty;
 
             // Ids 4 and 0 use one lookup and 5 uses another. Any other id returns an empty string.
-            if (4 == id || 0 == id)
+            if ((int)ProtocolEnum.OpenVPN_UDP == id || (int)ProtocolEnum.Automatic == id)
             {
                 return ServersByCountry.GetOvpnUdpUrlByHost(uniqueName);
             }
-            else if (5 == id)
+            else if ((int)ProtocolEnum.OpenVPN_TCP == id)
             {
                 return ServersByCountry.GetOvpnTcpUrlByHost(uniqueName);
             }
@@ -1445,41 +1445,41 @@ namespace ___codefort
             // nothing.
             switch (index)
             {
-                case 0:
+                case (int)ProtocolEnum.Automatic:
                     ProtocolFilter = ProtocolEnum.Automatic;
                     ResetServers();
                     IsMainExpanderExpanded = false;
                     mainExpander.Header = "Expand All";
                     UpdateSharedKeyVisibility(true);
                     break;
-                case 1:
+                case (int)ProtocolEnum.PPTP:
                     ProtocolFilter = ProtocolEnum.PPTP;
                     ResetServers();
                     IsMainExpanderExpanded = false;
                     mainExpander.Header = "Expand All";
                     UpdateSharedKeyVisibility(false);
                     break;
-                case 2:
+                case (int)ProtocolEnum.L2TP:
                     ProtocolFilter = ProtocolEnum.L2TP;
                     ResetServers();
                     IsMainExpanderExpanded = false;
                     mainExpander.Header = "Expand All";
                     UpdateSharedKeyVisibility(true);
                     break;
-                case 3:
+                case (int)ProtocolEnum.SSTP:
                     ProtocolFilter = ProtocolEnum.SSTP;
                     ResetServers();
                     IsMainExpanderExpanded = false;
                     mainExpander.Header = "Expand All";
                     UpdateSharedKeyVisibility(false);
                     break;
-                case 4:
+                case (int)ProtocolEnum.OpenVPN_UDP:
                     ProtocolFilter = ProtocolEnum.OpenVPN_UDP;
                     ResetServers();
                     IsMainExpanderExpanded = false;
                     mainExpander.Header = "Expand All";
                     break;
-                case 5:
+                case (int)ProtocolEnum.OpenVPN_TCP:
                     ProtocolFilter = ProtocolEnum.OpenVPN_TCP;
                     ResetServers();
                     IsMainExpanderExpanded = false;

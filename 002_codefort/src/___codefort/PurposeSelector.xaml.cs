@@ -460,7 +460,7 @@ namespace ___codefort {
                     StatusTextBlock.Visibility = Visibility.Collapsed;
                     WebEndpoints.ShowStatusPage("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
                     int protocolIndex = ProtocolComboBox.SelectedIndex;
-                    if (4 == protocolIndex || 5 == protocolIndex || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+                    if ((int)ProtocolEnum.OpenVPN_UDP == protocolIndex || (int)ProtocolEnum.OpenVPN_TCP == protocolIndex || mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
                     {
                         mainWindow.IsBusy = true;
                         mainWindow.ServerList.ChooseServer();
@@ -488,7 +488,7 @@ namespace ___codefort {
                     ConnectButton.Visibility = Visibility.Visible;
                     WebEndpoints.ShowStatusPage("https://service.example/dialer/select-location/Dialer_XMLS/widgets/flash_loader/loader.php", SortMode.ByName);
                     int protocolIndex = ProtocolComboBox.SelectedIndex;
-                    if (4 != protocolIndex && 5 != protocolIndex && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
+                    if ((int)ProtocolEnum.OpenVPN_UDP != protocolIndex && (int)ProtocolEnum.OpenVPN_TCP != protocolIndex && mainWindow.Navigation.Protocol != ProtocolEnum.OpenVPN_UDP)
                     {
                         mainWindow.IsConnectingPopupShown = false;
                         ConnectToFastestServer();
@@ -519,14 +519,14 @@ namespace ___codefort {
                     ConnectButton.Visibility = Visibility.Collapsed;
                     LastSelectionTime = DateTime.Now;
                     int protocolIndex = ProtocolComboBox.SelectedIndex;
-                    if (4 == protocolIndex || 5 == protocolIndex)
+                    if ((int)ProtocolEnum.OpenVPN_UDP == protocolIndex || (int)ProtocolEnum.OpenVPN_TCP == protocolIndex)
                         mainWindow.OVPNConnectionState = miralio.App_Code.OVPNConnectionState.Connecting;
-                    if (0 == protocolIndex && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
+                    if ((int)ProtocolEnum.Automatic == protocolIndex && mainWindow.Navigation.Protocol == ProtocolEnum.OpenVPN_UDP)
                     {
                         mainWindow.ChatView.ShowMessage("Identifying the fastest server for OpenVPN", false, false);
                         mainWindow.OVPNConnectionState = miralio.App_Code.OVPNConnectionState.Connecting;
                     }
-                    else if (0 == protocolIndex)
+                    else if ((int)ProtocolEnum.Automatic == protocolIndex)
                     {
                         mainWindow.ChatView.ShowMessage("Identifying the fastest server for PPTP & L2TP ", false, false);
                     }
@@ -737,9 +737,9 @@ namespace ___codefort {
             if (!mainWindow.ServerList.ValidateAndConnect())
                 return;
             ServerEntry country = mainWindow.ServerList.SelectedCountry;
-            if (4 == protocolIndex)
+            if ((int)ProtocolEnum.OpenVPN_UDP == protocolIndex)
                 DownloadUrl = string.Format("{0}?purpose={1}&country={2}&c={3}&ip={4}&protocol={5}", WebEndpoints.SuggestedServersUrl, SelectedPurpose.Id, country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 9);
-            else if (5 == protocolIndex)
+            else if ((int)ProtocolEnum.OpenVPN_TCP == protocolIndex)
                 DownloadUrl = string.Format("{0}?purpose={1}&country={2}&c={3}&ip={4}&protocol={5}", WebEndpoints.SuggestedServersUrl, SelectedPurpose.Id, country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP, 8);
             else
                 DownloadUrl = string.Format("{0}?purpose={1}&country={2}&c={3}&ip={4}", WebEndpoints.SuggestedServersUrl, SelectedPurpose.Id, country.CountryID, mainWindow.AppSettings.ISOCode, mainWindow.AppSettings.ClientIP);
