@@ -13,7 +13,7 @@ namespace ___codefort
     using miralio.App_Code;
 
     /// <summary>
-    /// Interaction logic for ConnectPanel.xaml
+    /// ConnectPanel (pages/dashboard.xaml): the checks made before a connect, and the server filter.
     /// </summary>
     public sealed partial class ConnectPanel : UserControl
     {
