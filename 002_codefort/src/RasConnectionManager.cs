@@ -80,31 +80,31 @@ public sealed class RasConnectionManager
 
 
     /// <summary>
-    /// The enable and disable helpers below only post a status line. Each pair reports the attempt
+    /// The enable helpers below and their failEnable twins only post a status line. Each pair reports the attempt
     /// and the failure for one Windows service, and the same false, true arguments are passed every
     /// time.
     /// </summary>
-    private void enableRasldm()
+    private void enableRasMan()
     {
         mainWindow.ChatView.ShowMessage("Enabling Remote Access Connection Manger Service", false, true);
     }
-    private void disableRasldm()
+    private void failEnableRasMan()
     {
         mainWindow.ChatView.ShowMessage("Unable to enable Remote Access Connection Manger Service.", false, true);
     }
-    private void enableRasautoankm()
+    private void enableRasAuto()
     {
         mainWindow.ChatView.ShowMessage("Enabling Remote Access Auto Connection Manger Service.", false, true);
     }
-    private void disableRasautoankm()
+    private void failEnableRasAuto()
     {
         mainWindow.ChatView.ShowMessage("Unable to enable Remote Access Auto Connection Manger Service.", false, true);
     }
-    private void enableTapisrv()
+    private void enableTapiSrv()
     {
         mainWindow.ChatView.ShowMessage("Enabling Telephony Service", false, true);
     }
-    private void disableTapisrv()
+    private void failEnableTapiSrv()
     {
         mainWindow.ChatView.ShowMessage("Unable to enable Telephony Service.", false, true);
     }
@@ -113,27 +113,27 @@ public sealed class RasConnectionManager
     /// Start messages mirror the enable messages above, covering the service start step after its
     /// startup mode is set.
     /// </summary>
-    private void startRasldm()
+    private void startRasMan()
     {
         mainWindow.ChatView.ShowMessage("Starting Remote Access Connection Manger Service", false, true);
     }
-    private void failstartRasldm()
+    private void failStartRasMan()
     {
         mainWindow.ChatView.ShowMessage("Unable to start Remote Access Connection Manger Service.", false, true);
     }
-    private void startRasautoankm()
+    private void startRasAuto()
     {
         mainWindow.ChatView.ShowMessage("Starting Remote Access Auto Connection Manger Service.", false, true);
     }
-    private void failstartRasautoankm()
+    private void failStartRasAuto()
     {
         mainWindow.ChatView.ShowMessage("Unable to start Remote Access Auto Connection Manger Service.", false, true);
     }
-    private void startTapisrv()
+    private void startTapiSrv()
     {
         mainWindow.ChatView.ShowMessage("Starting Telephony Service", false, true);
     }
-    private void failstartTapisrv()
+    private void failStartTapiSrv()
     {
         mainWindow.ChatView.ShowMessage("Unable to start Telephony Service.", false, true);
     }
@@ -141,7 +141,7 @@ public sealed class RasConnectionManager
     /// <summary>
     /// Shown when a service could not be enabled, pointing the user to administrator rights.
     /// </summary>
-    private void failedErr()
+    private void enableFailed()
     {
         mainWindow.ChatView.ShowMessage("Unable to enable service. Please re-start as admin and try again. If problem persists contact our support.", false, true);
     }
@@ -150,11 +150,11 @@ public sealed class RasConnectionManager
     /// Reports the outcome of the repair attempt. Both messages end the check with a next step for
     /// the user.
     /// </summary>
-    private void suErr()
+    private void repairSucceeded()
     {
         mainWindow.ChatView.ShowMessage("Problem reolved. Please try to connect again.", false, true);
     }
-    private void ufaiErr()
+    private void repairFailed()
     {
         mainWindow.ChatView.ShowMessage("Problem not reolved. Use either TCP or UDP protocols to connect, or contact our support to manually resolve the issue.", false, true);
     }
@@ -1272,14 +1272,14 @@ public sealed class RasConnectionManager
 
     private void OnServiceWorkerDoWork(object sender, DoWorkEventArgs e)
     {
-        bool enabled = EnableService("RasMan", enableRasldm, disableRasldm);
-        enabled = EnableService("RasAuto", enableRasautoankm, disableRasautoankm) && enabled;
-        enabled = EnableService("TapiSrv", enableTapisrv, disableTapisrv) && enabled;
+        bool enabled = EnableService("RasMan", enableRasMan, failEnableRasMan);
+        enabled = EnableService("RasAuto", enableRasAuto, failEnableRasAuto) && enabled;
+        enabled = EnableService("TapiSrv", enableTapiSrv, failEnableTapiSrv) && enabled;
         // Telephony first: RasMan depends on it. Dialling needs RasMan only, so a RasAuto that does
         // not start is reported but does not fail the repair.
-        bool started = StartService("TapiSrv", startTapisrv, failstartTapisrv);
-        started = StartService("RasMan", startRasldm, failstartRasldm) && started;
-        StartService("RasAuto", startRasautoankm, failstartRasautoankm);
+        bool started = StartService("TapiSrv", startTapiSrv, failStartTapiSrv);
+        started = StartService("RasMan", startRasMan, failStartRasMan) && started;
+        StartService("RasAuto", startRasAuto, failStartRasAuto);
         e.Result = enabled && started;
     }
 
@@ -1288,11 +1288,11 @@ public sealed class RasConnectionManager
         isServiceCheckRunning = false;
         if (e.Error == null && (bool)e.Result)
         {
-            suErr();
+            repairSucceeded();
         }
         else
         {
-            ufaiErr();
+            repairFailed();
         }
     }
 
@@ -1324,7 +1324,7 @@ public sealed class RasConnectionManager
                 return true;
             }
             // 5 is "access denied": only an elevated program may change a service.
-            Report(exitCode == 5 ? new Action(failedErr) : fail);
+            Report(exitCode == 5 ? new Action(enableFailed) : fail);
         }
         catch (Win32Exception)
         {
