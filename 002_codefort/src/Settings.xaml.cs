@@ -132,7 +132,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             CheckBox checkBox = sender as CheckBox;
             if (InternetCheckBox.IsChecked == true)
             {
-                ConnectButton.IsEnabled = !MatchesSavedSettings();
+                SaveButton.IsEnabled = !MatchesSavedSettings();
                 return;
             }
             if (settings == null)
@@ -141,15 +141,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if (checkBox.IsChecked != settings.Redial)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -257,15 +257,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     process.Close();
                     RevertAllDns();
                 }
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -600,15 +600,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if (checkBox.IsChecked != settings.AutoConnect)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -629,15 +629,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             CheckBox checkBox = sender as CheckBox;
             if (checkBox.IsChecked != settings.LaunchOnStartup)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -662,15 +662,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if ((string)comboBox.SelectedValue != settings.ChartUnit)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -714,15 +714,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     mainWindow.ConnectionView.ViewModel.HighSecurityIcon.Visibility = System.Windows.Visibility.Visible;
                     mainWindow.ConnectionView.ViewModel.StandardSecurityIcon.Visibility = System.Windows.Visibility.Collapsed;
                 }
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -755,11 +755,11 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if (checkBox.IsChecked != settings.IsChartAutoscaled)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
         }
         catch (Exception ex)
@@ -784,15 +784,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if ((int)comboBox.SelectedValue != settings.ChartDuration)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -879,15 +879,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                         miralio.App.Log.Info("An unhandled exception has occurred " + ex.ToString());
                     }
                 }
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -932,15 +932,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
                     settings.RedialInternetCheck = false;
                     RedialCheckBox.IsChecked = new System.Nullable<bool>(false);
                 }
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -982,15 +982,15 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
             }
             if (checkBox.IsChecked != settings.StopInternetCheck)
             {
-                ConnectButton.IsEnabled = true;
+                SaveButton.IsEnabled = true;
             }
             else if (MatchesSavedSettings())
             {
-                ConnectButton.IsEnabled = false;
+                SaveButton.IsEnabled = false;
             }
-            if (ConnectButton.IsEnabled)
+            if (SaveButton.IsEnabled)
             {
-                ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
         catch (Exception ex)
@@ -1242,13 +1242,13 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 
     private void EnableIpv6CheckBox()
     {
-        ConnectButton.IsEnabled = true;
+        SaveButton.IsEnabled = true;
         if (MatchesSavedSettings())
         {
-            ConnectButton.IsEnabled = false;
+            SaveButton.IsEnabled = false;
         }
         Ipv6ProtectionCheckBox.IsEnabled = true;
-        ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         MainWindow.SetShowHideMyControl(((MainWindow)Application.Current.MainWindow).LogoImage, false);
         ((MainWindow)Application.Current.MainWindow).OverlayGrid.Visibility = System.Windows.Visibility.Collapsed;
     }
@@ -1373,7 +1373,7 @@ public sealed partial class SettingsPage : System.Windows.Controls.UserControl, 
 				Owner.InternetCheckBox.IsEnabled = true;
 				if (!redialEnabled || internetCheckEnabled)
 				{
-					Owner.ConnectButton.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+					Owner.SaveButton.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
 				}
 				MainWindow.SetShowHideMyControl(MainWindow.LogoImage, false);
 				MainWindow.OverlayGrid.Visibility = System.Windows.Visibility.Collapsed;
