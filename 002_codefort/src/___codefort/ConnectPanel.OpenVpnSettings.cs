@@ -14,7 +14,7 @@ namespace ___codefort
 	{
         /// <summary>
         /// Stores the chosen server and protocol, writes the tunnel configuration from the two
-        /// comma-separated values in the purpose selector's status text, stops any running session,
+        /// comma-separated values in the purpose selector's status text, takes the map markers off input,
         /// then records the tunnel adapter. Any exception, including a status text without a comma,
         /// is logged, and the steps before the failure stay applied.
         /// </summary>
@@ -54,14 +54,14 @@ namespace ___codefort
                 if (AutoConnectCheckBox.IsChecked == true)
                 {
                     // CountryID must convert to an int; if it doesn't, Convert throws and the log,
-                    // disconnect and adapter lookup are skipped.
+                    // the markers step and the adapter lookup are skipped.
                     parentWindow.AppSettings.SuccessServerId = Convert.ToInt32(SelectedCountry.CountryID);
                     parentWindow.AppSettings.SuccessServerProtocol = (ProtocolEnum)SelectedProtocol;
                 }
 
                 DiagnosticLog.Log(string.Concat((ProtocolEnum)SelectedProtocol, statusFields[0], configPath));
-                // The session is stopped after the configuration is written and before the adapter
-                // list is read again.
+                // The map markers are taken off input after the configuration is written and before
+                // the adapter list is read again.
                 parentWindow.overlayController.DisableMarkers();
 
                 // The interface list is read fresh on each call so the index stored below matches
@@ -87,7 +87,7 @@ namespace ___codefort
 
         /// <summary>
         /// This uses the given server name for both configuration values instead of the status
-        /// text, and it does not stop the running session.
+        /// text, and it leaves the map markers as they are.
         /// </summary>
         public void SaveServer(string serverName)
         {
@@ -138,7 +138,7 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// This matches SaveServer but also stops the running session, and it shows any exception
+        /// This matches SaveServer but also takes the map markers off input, and it shows any exception
         /// in a message box instead of logging it.
         /// </summary>
         public void SaveServerWithLogging(string serverName)
@@ -192,7 +192,7 @@ namespace ___codefort
 
         /// <summary>
         /// This only runs while a connection is not Disconnected. It uses statusMessage, which must
-        /// hold at least one comma, and it does not stop the session. Failures are logged.
+        /// hold at least one comma, and it leaves the map markers as they are. Failures are logged.
         /// </summary>
         public void RefreshAdapterSettings()
         {

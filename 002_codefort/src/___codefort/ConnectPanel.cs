@@ -154,7 +154,7 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Like the chart methods below, this forwards to the main window's latency chart. It
+        /// Like the chart methods below, this forwards to the main window's chart data (LatencyChart). It
         /// does nothing when no main window is found.
         /// </summary>
         public void ResetViewport()
@@ -168,7 +168,7 @@ namespace ___codefort
 
         /// <summary>
         /// Sets the chart's visible range from the user's settings, then hands the data on to the
-        /// latency chart.
+        /// chart data (LatencyChart).
         /// </summary>
         public void ApplyChartBounds(SeriesData data)
         {
@@ -214,7 +214,7 @@ namespace ___codefort
         }
 
         /// <summary>
-        /// Puts the latency chart's in and out lines on the chart; the dashboard calls this
+        /// Puts the chart data's in and out lines on the chart; the dashboard calls this
         /// when the chart is loaded without them.
         /// </summary>
         public void InitializeChart()

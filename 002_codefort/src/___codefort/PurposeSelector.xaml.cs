@@ -185,7 +185,9 @@ namespace ___codefort {
                     {
                         if (reader != null)
                             reader.Close();
-                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(settings.UserPurposesPath));
+                        string purposesFolder = System.IO.Path.GetDirectoryName(settings.UserPurposesPath);
+                        if (!string.IsNullOrEmpty(purposesFolder))
+                            System.IO.Directory.CreateDirectory(purposesFolder);
                         System.IO.File.Copy(settings.DefaultPurposesPath, settings.UserPurposesPath, true);
                         reader = System.Xml.XmlReader.Create(settings.DefaultPurposesPath);
                         document = System.Xml.Linq.XDocument.Load(reader);

@@ -8,9 +8,9 @@ namespace ___codefort
     /// The Web Protection add-on actions of the main window. The add-on is an
     /// outside component; the window keeps its state in AppSettings.MalwareActive (add-on present)
     /// and AppSettings.MalwareState (protection switched on) and shows it in MainWindow.MalwareStatus.
-    /// Start marks protection as running, RefreshTray refreshes the tray menu, ShowState shows the
-    /// saved protection state, Stop marks protection as stopped, Toggle switches protection on or
-    /// off (tray item).
+    /// ShowActive shows protection as running, RefreshTray refreshes the tray menu, ShowState shows
+    /// the saved protection state, ShowInactive shows protection as stopped, Toggle switches
+    /// protection on or off (tray item).
     /// </summary>
     internal static class WebProtection
     {
@@ -20,13 +20,13 @@ namespace ___codefort
 
         public const string NotInstalledText = "Web Protection is not installed";
 
-        public static readonly Action<MainWindow> Start = StartProtection;
+        public static readonly Action<MainWindow> ShowActive = ShowActiveStatus;
 
         public static readonly Action<MainWindow> RefreshTray = RefreshMenu;
 
         public static readonly Action<MainWindow> ShowState = ShowProtectionState;
 
-        public static readonly Action<MainWindow> Stop = StopProtection;
+        public static readonly Action<MainWindow> ShowInactive = ShowInactiveStatus;
 
         public static readonly Action<MainWindow> Toggle = ToggleProtection;
 
@@ -40,12 +40,12 @@ namespace ___codefort
             action(mainWindow);
         }
 
-        private static void StartProtection(MainWindow mainWindow)
+        private static void ShowActiveStatus(MainWindow mainWindow)
         {
             mainWindow.MalwareStatus = mainWindow.Settings.MalwareActive ? ActiveText : NotInstalledText;
         }
 
-        private static void StopProtection(MainWindow mainWindow)
+        private static void ShowInactiveStatus(MainWindow mainWindow)
         {
             mainWindow.MalwareStatus = mainWindow.Settings.MalwareActive ? InactiveText : NotInstalledText;
         }

@@ -1297,7 +1297,7 @@ namespace ___codefort
 			{
 				if (Settings.MalwareActive && Settings.MalwareState)
 				{
-					WebProtection.Invoke(WebProtection.Start);
+					WebProtection.Invoke(WebProtection.ShowActive);
 				}
 				ConnectButton.Content = "Cancel";
 				ConnectionView.ServerService.connectButton.Content = "Cancel";
@@ -1389,7 +1389,7 @@ namespace ___codefort
 		{
 			try
 			{
-				WebProtection.Invoke(WebProtection.Start);
+				WebProtection.Invoke(WebProtection.ShowActive);
 				WebProtection.Invoke(WebProtection.RefreshTray);
 				WebProtection.Invoke(WebProtection.ShowState);
 			}
@@ -1403,7 +1403,7 @@ namespace ___codefort
 			try
 			{
 				WebProtection.Invoke(WebProtection.ShowState);
-				WebProtection.Invoke(WebProtection.Stop);
+				WebProtection.Invoke(WebProtection.ShowInactive);
 				WebProtection.Invoke(WebProtection.RefreshTray);
 			}
 			catch
